@@ -1,0 +1,24 @@
+using System.Runtime.InteropServices;
+using System.Windows;
+using Seldanix.GISquirrel.Resources;
+using Label = System.Windows.Controls.Label;
+
+namespace Seldanix.GISquirrel
+{
+    ///<summary>
+    /// Interaction logic for AboutWindow.xaml
+    ///</summary>
+    [ComVisible(false)]
+    public partial class AboutWindow
+    {
+        /// <summary>
+        /// The base class comes from the XAML root element.
+        /// </summary>
+        public AboutWindow()
+        {
+            // Named controls stay null until this runs.
+            InitializeComponent();
+        }
+
+    }
+}
