@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Windows;
-using Seldanix.GISquirrel.Resources;
 using Label = System.Windows.Controls.Label;
 
 namespace Seldanix.GISquirrel

@@ -1,7 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Windows;
-using Seldanix.GISquirrel.Extensions;
-using Seldanix.GISquirrel.Resources;
 
 namespace Seldanix.GISquirrel
 {

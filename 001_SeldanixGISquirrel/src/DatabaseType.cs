@@ -13,6 +13,7 @@ namespace Seldanix.GISquirrel
         Oracle = 2,
         PostGis = 3,
         DB2 = 4,
-        Informix = 5
+        Informix = 5,
+        Sdm = 6
     }
 }

@@ -11,40 +11,8 @@ using Seldanix.GISquirrel.Properties;
 
 namespace Seldanix.GISquirrel
 {
-    internal abstract class DbMssql : DbBaseClass
+    internal abstract partial class DbMssql : DbBaseClass
     {
-        protected SqlConnection _dbConnection;
-        protected SqlTransaction _dbTransaction;
-
-        internal override string FeatureClassTableSchema
-        {
-            get { return "dbo"; }
-        }
-
-        internal override string DomainsTableSchema
-        {
-            get { return "dbo"; }
-        }
-
-        internal override string UserName
-        {
-            get
-            {
-                // With an open or closed connection object this returns the connection's database
-                // name; only when no connection object exists does it fall back to the last saved
-                // connection username.
-                return (_dbConnection == null ? Settings.Default.LastDatabaseConnectionUsername : _dbConnection.Database);
-            }
-        }
-
-        internal override ConnectionState ConnectionState
-        {
-            get
-            {
-                return _dbConnection == null ? System.Data.ConnectionState.Closed : _dbConnection.State;
-            }
-        }
-
         internal override void UnlockUsersFeatures(DbFeatureClass dbFClass)
         {
             try

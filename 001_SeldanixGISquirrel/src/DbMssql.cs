@@ -362,10 +362,10 @@ namespace Seldanix.GISquirrel
                     {
                         WindowsIdentity wId = WindowsIdentity.GetCurrent();
 
-                        // With DBMS authentication, or when the connection file has no user name,
+                        // With Windows authentication, or when the connection file has no user name,
                         // the Windows identity is used and its groups are loaded. Otherwise the
                         // user name from the connection file is used as is.
-                        if (this._connectionFile.AuthenticationType == Globals.AuthType.DBMS || string.IsNullOrEmpty(_connectionFile.Username))
+                        if (this._connectionFile.AuthenticationType == AuthenticationType.WindowsAuthentication || string.IsNullOrEmpty(_connectionFile.Username))
                         {
                             _fullUserName = wId.Name;
                             GetUserGroups(wId);

@@ -326,7 +326,7 @@ namespace Seldanix.GISquirrel
                             // If success, then assume that this is the geometry column...
                             try
                             {
-                                global::GeoAPI.Geometries.IGeometry geom = _wkbReader.Read(colVal);
+                                global::NetTopologySuite.Geometries.Geometry geom = _wkbReader.Read(colVal);
                                 if (geom != null)
                                 {
                                     // All curve-like types map to polyline, and curved polygons
@@ -334,23 +334,23 @@ namespace Seldanix.GISquirrel
                                     // give esriGeometryNull, for example a GeometryCollection.
                                     switch (geom.OgcGeometryType)
                                     {
-                                        case global::GeoAPI.Geometries.OgcGeometryType.Point:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.Point:
                                             geomType = esriGeom.esriGeometryType.esriGeometryPoint;
                                             break;
-                                        case global::GeoAPI.Geometries.OgcGeometryType.MultiPoint:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.MultiPoint:
                                             geomType = esriGeom.esriGeometryType.esriGeometryMultipoint;
                                             break;
-                                        case global::GeoAPI.Geometries.OgcGeometryType.LineString:
-                                        case global::GeoAPI.Geometries.OgcGeometryType.MultiLineString:
-                                        case global::GeoAPI.Geometries.OgcGeometryType.CircularString:
-                                        case global::GeoAPI.Geometries.OgcGeometryType.CompoundCurve:
-                                        case global::GeoAPI.Geometries.OgcGeometryType.MultiCurve:
-                                        case global::GeoAPI.Geometries.OgcGeometryType.Curve:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.LineString:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.MultiLineString:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.CircularString:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.CompoundCurve:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.MultiCurve:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.Curve:
                                             geomType = esriGeom.esriGeometryType.esriGeometryPolyline;
                                             break;
-                                        case global::GeoAPI.Geometries.OgcGeometryType.Polygon:
-                                        case global::GeoAPI.Geometries.OgcGeometryType.MultiPolygon:
-                                        case global::GeoAPI.Geometries.OgcGeometryType.CurvePolygon:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.Polygon:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.MultiPolygon:
+                                        case global::NetTopologySuite.Geometries.OgcGeometryType.CurvePolygon:
                                             geomType = esriGeom.esriGeometryType.esriGeometryPolygon;
                                             break;
                                         default:

@@ -671,23 +671,23 @@ namespace Seldanix.GISquirrel
                                         srid = geom.SRID;
                                         switch (geom.OgcGeometryType)
                                         {
-                                            case GeoAPI.Geometries.OgcGeometryType.Point:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.Point:
                                                 geomType = esriGeometryType.esriGeometryPoint;
                                                 break;
-                                            case GeoAPI.Geometries.OgcGeometryType.MultiPoint:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.MultiPoint:
                                                 geomType = esriGeometryType.esriGeometryMultipoint;
                                                 break;
-                                            case GeoAPI.Geometries.OgcGeometryType.LineString:
-                                            case GeoAPI.Geometries.OgcGeometryType.MultiLineString:
-                                            case GeoAPI.Geometries.OgcGeometryType.CircularString:
-                                            case GeoAPI.Geometries.OgcGeometryType.CompoundCurve:
-                                            case GeoAPI.Geometries.OgcGeometryType.MultiCurve:
-                                            case GeoAPI.Geometries.OgcGeometryType.Curve:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.LineString:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.MultiLineString:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.CircularString:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.CompoundCurve:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.MultiCurve:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.Curve:
                                                 geomType = esriGeometryType.esriGeometryPolyline;
                                                 break;
-                                            case GeoAPI.Geometries.OgcGeometryType.Polygon:
-                                            case GeoAPI.Geometries.OgcGeometryType.MultiPolygon:
-                                            case GeoAPI.Geometries.OgcGeometryType.CurvePolygon:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.Polygon:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.MultiPolygon:
+                                            case NetTopologySuite.Geometries.OgcGeometryType.CurvePolygon:
                                                 geomType = esriGeometryType.esriGeometryPolygon;
                                                 break;
                                             // Any other geometry, such as a collection, still

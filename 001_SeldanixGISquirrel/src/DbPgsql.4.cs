@@ -324,7 +324,7 @@ namespace Seldanix.GISquirrel
                                 // A coded value domain must name its lookup table. A range domain
                                 // must name none and must have min no greater than max. A min or
                                 // max that is NULL gives a NULL comparison, which a CHECK accepts.
-                                cmd.CommandText = $@"ALTER TABLE {tableName} ADD CONSTRAINT {QuoteIdentifier("ck_" + pkName + "_domaintype")} CHECK (({QuoteIdentifier(_domainTypeColumn)} = '{EsriEnumValueToName(esriDomainType.esriDMT_CodedValue)}'::text AND {QuoteIdentifier(_lutSchemaColumn)} IS NOT NULL AND {QuoteIdentifier(_lutNameColumn)} IS NOT NULL) OR ({QuoteIdentifier(_domainTypeColumn)} = '{EsriEnumValueToName(esriDomainType.esriDMT_Range)}'::text AND {QuoteIdentifier(_lutSchemaColumn)} IS NULL AND {QuoteIdentifier(_lutNameColumn)} IS NULL AND {QuoteIdentifier(_rangeDomainMinValueColumn)} <= {QuoteIdentifier(_rangeDomainMaxValueColumn)}))";
+                                cmd.CommandText = $@"ALTER TABLE {tableName} ADD CONSTRAINT {QuoteIdentifier("ck_" + pkName + "_domaintype")} CHECK (({QuoteIdentifier(_domainTypeColumn)} = '{EsriEnumValueToName(esriDomainType.esriDTCodedValue)}'::text AND {QuoteIdentifier(_lutSchemaColumn)} IS NOT NULL AND {QuoteIdentifier(_lutNameColumn)} IS NOT NULL) OR ({QuoteIdentifier(_domainTypeColumn)} = '{EsriEnumValueToName(esriDomainType.esriDTRange)}'::text AND {QuoteIdentifier(_lutSchemaColumn)} IS NULL AND {QuoteIdentifier(_lutNameColumn)} IS NULL AND {QuoteIdentifier(_rangeDomainMinValueColumn)} <= {QuoteIdentifier(_rangeDomainMaxValueColumn)}))";
                                 cmd.ExecuteNonQuery();
 
                                 // Limits the split policy to the names listed from the
@@ -448,7 +448,7 @@ BEGIN
 				ON adl.{QuoteIdentifier(_lutSchemaColumn)} = adr.{QuoteIdentifier(_lutSchemaColumn)}
 					AND adl.{QuoteIdentifier(_lutNameColumn)} = adr.{QuoteIdentifier(_lutNameColumn)}
 					AND adl.{QuoteIdentifier(_domainFeatureClassNameColumn)} != adr.{QuoteIdentifier(_domainFeatureClassNameColumn)}
-		WHERE adl.{QuoteIdentifier(_domainTypeColumn)} = '{EsriEnumValueToName(esriDomainType.esriDMT_CodedValue)}'::text
+		WHERE adl.{QuoteIdentifier(_domainTypeColumn)} = '{EsriEnumValueToName(esriDomainType.esriDTCodedValue)}'::text
 			AND adr.{QuoteIdentifier(_domainFeatureClassNameColumn)} IS NULL
 			AND adl.{QuoteIdentifier(_domainFeatureClassNameColumn)} = OLD.{QuoteIdentifier(_domainFeatureClassNameColumn)}
 	LOOP

@@ -125,7 +125,7 @@ namespace Seldanix.GISquirrel
 		/// returns null when there is no select statement or no view name, or when an index or
 		/// other error occurs.
 		/// </summary>
-		internal override string ComposeViewDefinition(ref List<SqlViewStatementElement> viewStatementElements, string newSchema, string newName)
+		internal override string ComposeViewDefinition(ref List<SqlViewStatementElement> viewStatementElements, string newSchema = null, string newName = null)
 		{
 			try
 			{

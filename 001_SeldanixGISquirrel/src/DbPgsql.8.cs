@@ -7,7 +7,6 @@ using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.ADF.CATIDs;
-using GeoAPI.Geometries;
 using NetTopologySuite.IO;
 using NpgsqlTypes;
 using WkbReader = NetTopologySuite.IO.WKBReader;

@@ -295,7 +295,7 @@ namespace Seldanix.GISquirrel
                     try
                     {
                         var currentIdentity = System.Security.Principal.WindowsIdentity.GetCurrent();
-                        if (_connectionFile.AuthenticationType == DbBaseClass.AuthenticationTypeEnum.Win ||
+                        if (_connectionFile.AuthenticationType == AuthenticationType.WindowsAuthentication ||
                             string.IsNullOrEmpty(_connectionFile.Username))
                         {
                             _fullUserName = currentIdentity.Name;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interactivity;
 using NpgsqlTypes;
-using Seldanix.GISquirrel.Utils;
 
 namespace Seldanix.GISquirrel
 {

@@ -1,6 +1,5 @@
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.esriSystem;
-using GeoAPI.Geometries;
 
 namespace Seldanix.GISquirrel
 {

@@ -7,7 +7,6 @@ using System.Windows.Controls.Primitives;
 using System.ComponentModel;
 using System.Windows.Data;
 
-using Seldanix.GISquirrel.Utils;
 
 namespace Seldanix.GISquirrel
 {

@@ -1,4 +1,3 @@
-using Seldanix.GISquirrel.Models;
 using System.Windows;
 
 namespace Seldanix.GISquirrel

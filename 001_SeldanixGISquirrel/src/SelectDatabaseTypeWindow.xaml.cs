@@ -1,7 +1,4 @@
 using ESRI.ArcGIS.esriSystem;
-using Seldanix.GISquirrel.Models;
-using Seldanix.GISquirrel.Translator;
-using GISquirrel.Resources;
 using Npgsql;
 using System.Windows;
 using System.Windows.Controls;

@@ -141,7 +141,7 @@ namespace Seldanix.GISquirrel
         /// </summary>
         internal static string MakeValidMessage(Seldanix.GISquirrel.DatabaseType databaseType, string origMsg)
         {
-            if (databaseType == DatabaseType.MSSQLServer && origMsg.Contains("MakeValid"))
+            if (databaseType == DatabaseType.MssqlSpatial && origMsg.Contains("MakeValid"))
                 return "SQL Server failed to insert the geometry despite multiple\nattempts to repair it, including SQL Server's own MakeValid method.\nHint: this is often due to duplicate vertices.";
 
             return origMsg;            
@@ -638,7 +638,7 @@ namespace Seldanix.GISquirrel
                 NetTopologySuite.IO.WKBReader reader = new NetTopologySuite.IO.WKBReader();
                 NetTopologySuite.IO.WKBWriter writer = new NetTopologySuite.IO.WKBWriter();
 
-                GeoAPI.Geometries.IGeometry geom = reader.Read(wkb);
+                NetTopologySuite.Geometries.Geometry geom = reader.Read(wkb);
 
                 return writer.Write(geom);
             }
