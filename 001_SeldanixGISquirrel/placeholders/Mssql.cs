@@ -7,3 +7,4 @@ internal override int CountFeatureClass(DbFeatureClass d) => throw null;
 internal override DbFeatureClassDataSet.DbFeatureClassDataTable GetFeatureClassTable() => throw null;
 internal override void UpdateFeatureClass(DbFeatureClass d, string o) => throw null;
 }
+}
