@@ -54,3 +54,24 @@ namespace ESRI.ArcGIS.ADF.CATIDs
         public static void Unregister(string regKey) { throw new NotImplementedException(); }
     }
 }
+
+namespace ESRI.ArcGIS.ADF.CATIDs
+{
+    public static class MxExtension
+    {
+        public static void Register(string regKey) { throw new NotImplementedException(); }
+        public static void Unregister(string regKey) { throw new NotImplementedException(); }
+    }
+
+    public static class GxExtension
+    {
+        public static void Register(string regKey) { throw new NotImplementedException(); }
+        public static void Unregister(string regKey) { throw new NotImplementedException(); }
+    }
+
+    public static class PlugInWorkspaceFactoryHelpers
+    {
+        public static void Register(string regKey) { throw new NotImplementedException(); }
+        public static void Unregister(string regKey) { throw new NotImplementedException(); }
+    }
+}

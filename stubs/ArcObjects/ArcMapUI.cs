@@ -16,6 +16,7 @@ namespace ESRI.ArcGIS.ArcMapUI
     {
         IContentsView CurrentContentsView { get; set; }
         IMaps Maps { get; }
+        IMap FocusMap { get; set; }
     }
 
     public interface IMaps

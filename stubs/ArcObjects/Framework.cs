@@ -32,6 +32,9 @@ namespace ESRI.ArcGIS.Framework
 
     public interface IExtension
     {
+        string Name { get; }
+        void Startup(ref object initializationData);
+        void Shutdown();
     }
 
     public interface ICommandBar

@@ -651,3 +651,20 @@ namespace ESRI.ArcGIS.Geodatabase
         public virtual void Synchronize(esriMetadataSyncAction action, int interval) { throw new NotImplementedException(); }
     }
 }
+
+namespace ESRI.ArcGIS.Geodatabase
+{
+    public interface IPlugInWorkspaceFactoryHelper
+    {
+        UID WorkspaceFactoryTypeID { get; }
+        esriWorkspaceType WorkspaceType { get; }
+        string DataSourceName { get; }
+        bool CanSupportSQL { get; }
+        string get_WorkspaceDescription(bool plural);
+        string get_DatasetDescription(esriDatasetType DatasetType);
+        bool ContainsWorkspace(string parentDirectory, IFileNames fileNames);
+        string GetWorkspaceString(string parentDirectory, IFileNames fileNames);
+        bool IsWorkspace(string wksString);
+        IPlugInWorkspaceHelper OpenWorkspace(string wksString);
+    }
+}
