@@ -43,7 +43,7 @@ namespace Seldanix.GISquirrel
             {
                 // The last used file is reused only when its type is PostGis; otherwise defaults
                 // are built.
-                connFile = new ConnectionFile(Properties.Settings.Default.LastUsedConnectionFile, readFile:false);
+                connFile = new ConnectionFile(Properties.Settings.Default.LastUsedConnectionFile, allowEmpty:false);
                 if (connFile.DatabaseType != DatabaseType.PostGis)
                     connFile = null;
                 else
