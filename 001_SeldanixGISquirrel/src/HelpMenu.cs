@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using ESRI.ArcGIS.ADF.CATIDs;
 using ESRI.ArcGIS.Framework;
 using ESRI.ArcGIS.SystemUI;
 
@@ -11,6 +12,22 @@ namespace Seldanix.GISquirrel
     [global::System.Runtime.InteropServices.Guid("A37BA271-BC8D-4320-96C7-B0819C258766")]
     public class HelpMenu : IMenuDef, IRootLevelMenu
     {
+        #region Component Category Registration
+
+        [ComRegisterFunction, ComVisible(false)]
+        private static void RegisterFunction(System.Type registerType)
+        {
+            MxCommandBars.Register(string.Format("HKEY_CLASSES_ROOT\\CLSID\\{{{0}}}", registerType.GUID));
+        }
+
+        [ComUnregisterFunction, ComVisible(false)]
+        private static void UnregisterFunction(System.Type registerType)
+        {
+            MxCommandBars.Unregister(string.Format("HKEY_CLASSES_ROOT\\CLSID\\{{{0}}}", registerType.GUID));
+        }
+
+        #endregion
+
         public string Caption
         {
             get { return "&Help"; }
