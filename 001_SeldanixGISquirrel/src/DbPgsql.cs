@@ -614,7 +614,7 @@ namespace Seldanix.GISquirrel
             }
         }
 
-        internal override string ConvertEsriToDbFieldType(ESRI.ArcGIS.Geodatabase.esriFieldType fieldType, int fieldLength)
+        internal override string ConvertEsriToDbFieldType(ESRI.ArcGIS.Geodatabase.esriFieldType fieldType, int fieldLength = 0)
         {
             try
             {
