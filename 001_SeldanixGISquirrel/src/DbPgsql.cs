@@ -225,7 +225,7 @@ namespace Seldanix.GISquirrel
                         cmd.CommandText = "UPDATE " + QualifyTableName(FeatureClassTableSchema, FeatureClassTableName) +
                                           " SET " + QuoteIdentifier(_featureClassMetadataColumn) + " = " + pMetadataName +
                                           " WHERE " + QuoteIdentifier(_featureClassNameColumn) + " = " + pNameName;
-                        cmd.Parameters.Add(new NpgsqlParameter(pMetadataName, metadata));
+                        cmd.Parameters.Add(new NpgsqlParameter(pMetadataName, NpgsqlDbType.Xml) { Value = metadata });
                         cmd.Parameters.Add(new NpgsqlParameter(pNameName, dbFeatureClassName));
 
                         cmd.ExecuteNonQuery();
