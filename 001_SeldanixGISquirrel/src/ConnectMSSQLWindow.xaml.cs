@@ -21,5 +21,18 @@ namespace Seldanix.GISquirrel
 			// radio buttons and TextBoxPassword stay null until this has run.
 			InitializeComponent();
 		}
+
+		/// <summary>
+		/// The server and database lists are loaded when their drop-downs open.
+		/// </summary>
+		private void ComboBoxServer_DropDownOpened(object sender, System.EventArgs e)
+		{
+			((ConnectMssqlViewModel)DataContext).LoadServersCommand.Execute(null);
+		}
+
+		private void ComboBoxDatabase_DropDownOpened(object sender, System.EventArgs e)
+		{
+			((ConnectMssqlViewModel)DataContext).LoadDatabasesCommand.Execute(null);
+		}
 	} // class
 } // namespace

@@ -17,5 +17,13 @@ namespace Seldanix.GISquirrel
 			// controls are null until this call returns.
 			InitializeComponent();
 		}
+
+		/// <summary>
+		/// The database list is loaded when its drop-down opens.
+		/// </summary>
+		private void ComboBoxDatabase_DropDownOpened(object sender, System.EventArgs e)
+		{
+			((ConnectPgsqlViewModel)DataContext).LoadDatabasesCommand.Execute(null);
+		}
 	} // class
 } // namespace

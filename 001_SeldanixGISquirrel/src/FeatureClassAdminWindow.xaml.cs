@@ -17,5 +17,13 @@ namespace Seldanix.GISquirrel
 			// so anything that touches them must come after it.
 			InitializeComponent();
 		}
+
+		/// <summary>
+		/// ListView.SelectedItems cannot be bound, so the selection is handed to the view model here.
+		/// </summary>
+		private void ListViewFeatureClasses_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+		{
+			((FeatureClassAdminViewModel)DataContext).SelectedFeatureClasses = ListViewFeatureClasses.SelectedItems;
+		}
 	} // class
 } // namespace
