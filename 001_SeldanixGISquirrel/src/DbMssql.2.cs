@@ -84,7 +84,7 @@ namespace Seldanix.GISquirrel
                                                                         dbFClass.DataSource, true));
                     // The spatial index hint is added only when reading a plain SQL Server table
                     // with an envelope. Views, and reads without an envelope, get NOLOCK alone.
-                    if (dbFClass.ConnectionFile.DatabaseType == DatabaseType.MssqlSpatial &&
+                    if (dbFClass.ConnectionFile.DatabaseType == Seldanix.GISquirrel.DatabaseType.MssqlSpatial &&
                         dbFClass.DataSourceType == DbFeatureClass.DataSourceTypeEnum.Table && envelope != null)
                     {
                         selectStatement.AppendSelectString(" WITH (NOLOCK");

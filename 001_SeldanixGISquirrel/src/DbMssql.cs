@@ -762,7 +762,7 @@ namespace Seldanix.GISquirrel
 
         }
 
-        internal override string ConvertEsriToDbFieldType(esriFieldType fieldType, int fieldLength)
+        internal override string ConvertEsriToDbFieldType(esriFieldType fieldType, int fieldLength = 0)
         {
             try
             {
