@@ -17,13 +17,5 @@ namespace Seldanix.GISquirrel
             // creates it.
             InitializeComponent();
         }
-
-        /// <summary>
-        /// The window has no view model; OK just closes it.
-        /// </summary>
-        private void ButtonOk_Click(object sender, RoutedEventArgs e)
-        {
-            Close();
-        }
     }
 }
