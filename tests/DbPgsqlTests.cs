@@ -1,0 +1,115 @@
+using System.Collections.Generic;
+using System.Data;
+using ESRI.ArcGIS.Geometry;
+using Npgsql;
+using Xunit;
+
+namespace Seldanix.GISquirrel.Tests
+{
+    public class DbPgsqlTests
+    {
+        private static List<int> ReadIds(DbBaseClass db, DbFeatureClass dbFClass, IEnvelope envelope, string whereClause)
+        {
+            var ids = new List<int>();
+            db.OpenConnection();
+            using (IDataReader reader = db.ReadData(dbFClass, new List<string> { db.QuoteIdentifier("gid") }, envelope, null, whereClause))
+                while (reader.Read())
+                    ids.Add(reader.GetInt32(0));
+            db.CloseConnection();
+            ids.Sort();
+            return ids;
+        }
+
+        [Fact]
+        public void RegisteredFeatureClassIsListedWithItsDetailsAndRemoved()
+        {
+            DbFeatureClass registered = PgDatabase.CreatePointFeatureClass("db_registered", 3);
+            DbBaseClass db = DbFactory.CreateDb(registered.ConnectionFile);
+
+            Assert.Equal("gid", registered.IdColumn);
+            Assert.Equal("geom", registered.GeometryColumn);
+            Assert.Equal(esriGeometryType.esriGeometryPoint, registered.GeometryType);
+            Assert.Equal(4326, registered.SpatialReference.FactoryCode);
+            Assert.Equal(DbFeatureClass.DataSourceTypeEnum.Table, registered.DataSourceType);
+            Assert.Contains("db_registered", db.DatasetNames());
+
+            db.OpenConnection();
+            Assert.Equal(3, db.FeatureCount(registered));
+            db.DeleteFeatureClass("db_registered");
+            Assert.Equal(0, db.CountFeatureClass(registered));
+            db.CloseConnection();
+            Assert.DoesNotContain("db_registered", db.DatasetNames());
+        }
+
+        [Fact]
+        public void ReadDataFiltersByWhereClauseWithDatesAndByEnvelope()
+        {
+            DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_read", 5);
+            DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+            IEnvelope envelope = new EnvelopeClass();
+            envelope.PutCoords(1.5, 0, 3.5, 100);
+
+            // The time of day counts: a plain date literal would cut it off and also match row 4.
+            Assert.Equal(new List<int> { 5 }, ReadIds(db, dbFClass, null, "created >= date '2020-01-04 12:00:00'"));
+            Assert.Equal(new List<int> { 2, 3 }, ReadIds(db, dbFClass, envelope, null));
+        }
+
+        [Fact]
+        public void EvaluationModeLimitsTheRowsRead()
+        {
+            DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_limit", Licence.Instance.EvaluationLimitRecords + 20);
+
+            Assert.Equal(0, Licence.Instance.Seats);
+            Assert.Equal(Licence.Instance.EvaluationLimitRecords, ReadIds(DbFactory.CreateDb(dbFClass.ConnectionFile), dbFClass, null, null).Count);
+        }
+
+        [Fact]
+        public void LocksSkipRowsOfOtherUsersAndUnlockFreesOnlyOwnRows()
+        {
+            DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_locks", 4);
+            PgDatabase.Execute("UPDATE public.db_locks SET \"LOCKED_BY\" = 'someone else' WHERE gid = 1");
+            DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+
+            db.OpenConnection();
+            Assert.Equal(3, db.LockAllFeatures(dbFClass));
+            Assert.Equal(1, db.LockSelectedFeatures(dbFClass, "1,2"));
+            db.UnlockUsersFeatures(dbFClass);
+            db.CloseConnection();
+
+            Assert.Equal(1L, PgDatabase.Execute("SELECT count(*) FROM public.db_locks WHERE \"LOCKED_BY\" IS NOT NULL"));
+        }
+
+        [Fact]
+        public void TableNamesAreParsedLowerCasedAndQuoted()
+        {
+            DbBaseClass db = DbFactory.CreateDb(PgDatabase.ConnectionFile());
+            string dbName, schema, table;
+
+            db.ParseTableName("gis.Public.Roads", out dbName, out schema, out table);
+
+            Assert.Equal(new[] { "gis", "Public", "Roads" }, new[] { dbName, schema, table });
+            Assert.Equal("gis.public.roads", db.FormatTableName("gis.Public.Roads"));
+            Assert.Equal("\"public\".\"roads\"", db.QualifyTableName("public", "roads"));
+            Assert.Equal("\"public\".\"roads\".\"gid\"", db.QualifyColumnName("public", "roads", "gid"));
+            Assert.Equal("roads", db.UnquoteIdentifier("\"roads\""));
+        }
+
+        [Fact]
+        public void DomainsTableAcceptsCodedAndRangeRowsOfItsOwnTypes()
+        {
+            PgDatabase.CreatePointFeatureClass("db_domains", 1);
+            DbBaseClass db = DbFactory.CreateDb(PgDatabase.ConnectionFile());
+            db.OpenConnection();
+            if (!db.HasDomainsTable())
+                db.CreateDomainsTable();
+            db.CloseConnection();
+
+            PgDatabase.Execute("DELETE FROM public.arcsquirreldomains WHERE fcname = 'db_domains'; " +
+                "INSERT INTO public.arcsquirreldomains (fcname, columnname, domaintype, lutschema, lutname, splitpolicy, mergepolicy) VALUES ('db_domains', 'name', @coded, 'public', 'lut_name', 'esriSPTDuplicate', 'esriMPTDefaultValue'); " +
+                "INSERT INTO public.arcsquirreldomains (fcname, columnname, domaintype, minvalue, maxvalue, splitpolicy, mergepolicy) VALUES ('db_domains', 'gid', @range, 1, 10, 'esriSPTDuplicate', 'esriMPTDefaultValue')",
+                new NpgsqlParameter("coded", "esriDTCodedValue"), new NpgsqlParameter("range", "esriDTRange"));
+            Assert.Throws<PostgresException>(() => PgDatabase.Execute(
+                "INSERT INTO public.arcsquirreldomains (fcname, columnname, domaintype, minvalue, maxvalue, splitpolicy, mergepolicy) VALUES ('db_domains', 'created', 'esriDTRange', 10, 1, 'esriSPTDuplicate', 'esriMPTDefaultValue')"));
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using Npgsql;
+
+namespace Seldanix.GISquirrel.Tests
+{
+    /// <summary>
+    /// The local PostgreSQL/PostGIS test database (GISQ_PG_* settings), a connection file that
+    /// points at it, and tables registered as feature classes through the add-in.
+    /// </summary>
+    internal static class PgDatabase
+    {
+        private static string Setting(string name, string fallback)
+        {
+            return Environment.GetEnvironmentVariable(name) ?? fallback;
+        }
+
+        internal static ConnectionFile ConnectionFile()
+        {
+            var connectionFile = new ConnectionFile(Setting("GISQ_PG_HOST", "127.0.0.1"), int.Parse(Setting("GISQ_PG_PORT", "5432")), SslMode.Disable, false,
+                Setting("GISQ_PG_DATABASE", "gisq_test"), Setting("GISQ_PG_USER", "postgres"), Setting("GISQ_PG_PASSWORD", "postgres"));
+            connectionFile.File = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".sdeconnect");
+            connectionFile.WriteConnectionFile();
+            return connectionFile;
+        }
+
+        internal static object Execute(string sql, params NpgsqlParameter[] parameters)
+        {
+            using (var connection = new NpgsqlConnection(ConnectionFile().ConnectionString))
+            using (var command = new NpgsqlCommand(sql, connection))
+            {
+                connection.Open();
+                command.Parameters.AddRange(parameters);
+                return command.ExecuteScalar();
+            }
+        }
+
+        /// <summary>
+        /// A point table of the given number of rows (gid 1..rows at x = gid, y = 2 * gid, created
+        /// on 2020-01-gid), registered under its own name.
+        /// </summary>
+        internal static DbFeatureClass CreatePointFeatureClass(string name, int rows)
+        {
+            Execute(string.Format("DROP TABLE IF EXISTS public.{0}; CREATE TABLE public.{0} (gid serial PRIMARY KEY, name varchar(50), created timestamp, " +
+                "\"LOCKED_BY\" varchar(50), geom geometry(Point, 4326)); INSERT INTO public.{0} (name, created, geom) " +
+                "SELECT 'p' || i, timestamp '2020-01-01' + (i - 1) * interval '1 day', ST_SetSRID(ST_MakePoint(i, 2 * i), 4326) FROM generate_series(1, @rows) i", name),
+                new NpgsqlParameter("rows", rows));
+            return Register(name, ESRI.ArcGIS.Geometry.esriGeometryType.esriGeometryPoint);
+        }
+
+        internal static DbFeatureClass Register(string name, ESRI.ArcGIS.Geometry.esriGeometryType geometryType)
+        {
+            ConnectionFile connectionFile = ConnectionFile();
+            DbBaseClass db = DbFactory.CreateDb(connectionFile);
+            db.OpenConnection();
+            if (!db.HasMetadataTable())
+                db.CreateMetadataTable();
+            var dbFClass = new DbFeatureClass(connectionFile)
+            {
+                DataSourceSchema = "public", Name = name, DataSource = name, DataSourceType = DbFeatureClass.DataSourceTypeEnum.Table,
+                IdColumn = "gid", GeometryColumn = "geom", GeometryType = geometryType, SpatialReference = ArcObjectsUtilitiesClass.CreateSpatialReference(4326)
+            };
+            if (db.CountFeatureClass(dbFClass) > 0)
+                db.DeleteFeatureClass(name);
+            db.InsertFeatureClass(dbFClass);
+            DbFeatureClass registered = db.DatasetDetails(name);
+            db.CloseConnection();
+            return registered;
+        }
+    }
+}
