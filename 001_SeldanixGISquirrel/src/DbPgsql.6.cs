@@ -140,8 +140,9 @@ namespace Seldanix.GISquirrel
 				// parsed schema is given.
 				if (!string.IsNullOrEmpty(newSchema)) viewStatementElements[1] = new SqlViewStatementElement(viewStatementElements[1].Name, newSchema);
 				else if (string.IsNullOrEmpty(viewStatementElements[1].Value)) viewStatementElements[1] = new SqlViewStatementElement(viewStatementElements[1].Name,_userDefaultSchema);
-				// A bare SELECT has no command, so CREATE is the default.
-				if (string.IsNullOrEmpty(viewStatementElements[0].Value)) viewStatementElements[0] = new SqlViewStatementElement(viewStatementElements[0].Name,"CREATE");
+				// A bare SELECT has no command, so CREATE OR REPLACE is the default: CreateView
+				// overwrites an existing view.
+				if (string.IsNullOrEmpty(viewStatementElements[0].Value)) viewStatementElements[0] = new SqlViewStatementElement(viewStatementElements[0].Name,"CREATE OR REPLACE");
 				string columnList = viewStatementElements[3].Value, viewAttributes = viewStatementElements[4].Value;
 				if (!string.IsNullOrEmpty(columnList)) columnList += Environment.NewLine;
 				if (!string.IsNullOrEmpty(viewAttributes)) viewAttributes += Environment.NewLine;
