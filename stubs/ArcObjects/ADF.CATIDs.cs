@@ -1,77 +1,25 @@
 // Stand-in for the host's ESRI.ArcGIS.ADF.CATIDs namespace (ArcObjects is not available here): only the
-// types and members the add-in uses. Members no runnable job reaches throw NotImplementedException.
-using System;
-using ESRI.ArcGIS.esriSystem;
-using ESRI.ArcGIS.Geometry;
-using ESRI.ArcGIS.Geodatabase;
-using ESRI.ArcGIS.Carto;
-using ESRI.ArcGIS.Framework;
-using ESRI.ArcGIS.SystemUI;
-using ESRI.ArcGIS.Catalog;
-using ESRI.ArcGIS.CatalogUI;
+// categories the add-in registers with. Each category keeps the registry keys registered with it
+// (such as "HKEY_CLASSES_ROOT\CLSID\{guid}") in Keys, for the host to read.
+using System.Collections.Generic;
 
 namespace ESRI.ArcGIS.ADF.CATIDs
 {
-    public static class MxCommands
+    public abstract class ComponentCategory<T>
     {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
+        public static readonly List<string> Keys = new List<string>();
+        public static void Register(string regKey) { Keys.Add(regKey); }
+        public static void Unregister(string regKey) { Keys.Remove(regKey); }
     }
 
-    public static class MxCommandBars
-    {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
-    }
-
-    public static class GxCommandBars
-    {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
-    }
-
-    public static class GMxCommandBars
-    {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
-    }
-
-    public static class GxObjectFactory
-    {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
-    }
-
-    public static class GxShortcutContextMenuCommands
-    {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
-    }
-
-    public static class NativeTypes
-    {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
-    }
-}
-
-namespace ESRI.ArcGIS.ADF.CATIDs
-{
-    public static class MxExtension
-    {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
-    }
-
-    public static class GxExtension
-    {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
-    }
-
-    public static class PlugInWorkspaceFactoryHelpers
-    {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
-    }
+    public sealed class MxCommands : ComponentCategory<MxCommands> { }
+    public sealed class MxCommandBars : ComponentCategory<MxCommandBars> { }
+    public sealed class GxCommandBars : ComponentCategory<GxCommandBars> { }
+    public sealed class GMxCommandBars : ComponentCategory<GMxCommandBars> { }
+    public sealed class GxObjectFactory : ComponentCategory<GxObjectFactory> { }
+    public sealed class GxShortcutContextMenuCommands : ComponentCategory<GxShortcutContextMenuCommands> { }
+    public sealed class NativeTypes : ComponentCategory<NativeTypes> { }
+    public sealed class MxExtension : ComponentCategory<MxExtension> { }
+    public sealed class GxExtension : ComponentCategory<GxExtension> { }
+    public sealed class PlugInWorkspaceFactoryHelpers : ComponentCategory<PlugInWorkspaceFactoryHelpers> { }
 }

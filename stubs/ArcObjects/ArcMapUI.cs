@@ -1,6 +1,7 @@
 // Stand-in for the host's ESRI.ArcGIS.ArcMapUI namespace (ArcObjects is not available here): only the
 // types and members the add-in uses. Members no runnable job reaches throw NotImplementedException.
 using System;
+using System.Collections.Generic;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.Geodatabase;
@@ -33,5 +34,52 @@ namespace ESRI.ArcGIS.ArcMapUI
     {
         void Refresh(object Item);
         object SelectedItem { get; set; }
+    }
+
+    /// <summary>
+    /// A map document with one map, the focus map, to begin with.
+    /// </summary>
+    public class MxDocumentClass : IMxDocument, IDocument, IMaps
+    {
+        private readonly List<IMap> _maps = new List<IMap>();
+        private IMap _focusMap;
+
+        public MxDocumentClass() { FocusMap = new MapClass(); }
+
+        public virtual IContentsView CurrentContentsView { get; set; } = new ContentsView();
+        public virtual IMaps Maps { get { return this; } }
+        public virtual ICommandBars CommandBars { get; } = new CommandBars();
+        int IMaps.Count { get { return _maps.Count; } }
+        IMap IMaps.get_Item(int Index) { return _maps[Index]; }
+
+        /// <summary>
+        /// A map set as focus map joins the document's maps.
+        /// </summary>
+        public virtual IMap FocusMap
+        {
+            get { return _focusMap; }
+            set
+            {
+                if (!_maps.Contains(value))
+                    _maps.Add(value);
+                _focusMap = value;
+            }
+        }
+    }
+
+    internal class ContentsView : IContentsView
+    {
+        public object SelectedItem { get; set; }
+
+        // Nothing is shown.
+        public void Refresh(object Item) { }
+    }
+
+    /// <summary>
+    /// The stand-in host has no command bars or commands of its own, so Find finds nothing.
+    /// </summary>
+    internal class CommandBars : ICommandBars
+    {
+        public ICommandItem Find(object identifier, bool noRecurse, bool noCreate) { return null; }
     }
 }

@@ -1,6 +1,9 @@
 // Stand-in for the host's ESRI.ArcGIS.Carto namespace (ArcObjects is not available here): only the
 // types and members the add-in uses. Members no runnable job reaches throw NotImplementedException.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using ESRI.ArcGIS.Stub;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.Geodatabase;
@@ -32,6 +35,10 @@ namespace ESRI.ArcGIS.Carto
     {
         ISpatialReference SpatialReference { get; set; }
         IEnumLayer get_Layers(UID uid, bool recursive);
+        int LayerCount { get; }
+        ILayer get_Layer(int Index);
+        void AddLayer(ILayer Layer);
+        void DeleteLayer(ILayer Layer);
     }
 
     public interface IMapLayers
@@ -67,12 +74,32 @@ namespace ESRI.ArcGIS.Carto
 
     public enum esriViewDrawPhase { esriViewGeography = 2 }
 
-    public class FeatureLayer : IGeoFeatureLayer
+    public class FeatureLayer : IGeoFeatureLayer, IFeatureSelection, IDataLayer2
     {
+        private ISelectionSet _selectionSet;
+        private IName _dataSourceName;
         public virtual IFeatureClass FeatureClass { get; set; }
         public virtual string Name { get; set; }
-        public virtual bool Valid { get; set; }
+        public virtual bool Valid { get { return FeatureClass != null; } }
         public virtual bool Visible { get; set; }
+
+        /// <summary>
+        /// Empty until object IDs of the feature class are added.
+        /// </summary>
+        public virtual ISelectionSet SelectionSet
+        {
+            get { return _selectionSet ?? (_selectionSet = new SelectionSet(FeatureClass)); }
+            set { _selectionSet = value; }
+        }
+
+        /// <summary>
+        /// The feature class's name; the name set here while the layer has no feature class.
+        /// </summary>
+        public virtual IName DataSourceName
+        {
+            get { return FeatureClass is IDataset ? ((IDataset)FeatureClass).FullName : _dataSourceName; }
+            set { _dataSourceName = value; }
+        }
     }
 
     public class FeatureLayerClass : FeatureLayer
@@ -83,5 +110,32 @@ namespace ESRI.ArcGIS.Carto
     {
         public virtual ILayer Layer { get; set; }
         public virtual void Open(string Filename) { throw new NotImplementedException(); }
+    }
+
+    /// <summary>
+    /// The layers of a map, top first; group layers are not kept.
+    /// </summary>
+    public class MapClass : IMap, IMapLayers, IActiveView
+    {
+        private readonly List<ILayer> _layers = new List<ILayer>();
+        public virtual ISpatialReference SpatialReference { get; set; }
+        public virtual int LayerCount { get { return _layers.Count; } }
+        public virtual ILayer get_Layer(int Index) { return _layers[Index]; }
+        public virtual void AddLayer(ILayer Layer) { _layers.Insert(0, Layer); }
+        public virtual void DeleteLayer(ILayer Layer) { _layers.Remove(Layer); }
+        public virtual void InsertLayer(ILayer Layer, bool autoArrange, int pos) { _layers.Insert(pos, Layer); }
+        public virtual void InsertLayerInGroup(IGroupLayer pGroup, ILayer pLayer, bool autoArrange, int pos) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// The layers implementing the interface whose GUID the UID holds; all layers for no UID.
+        /// </summary>
+        public virtual IEnumLayer get_Layers(UID uid, bool recursive)
+        {
+            Guid id = uid == null ? Guid.Empty : new Guid(uid.Value.ToString());
+            return new Seq(_layers.Where(l => uid == null || l.GetType().GetInterfaces().Any(i => i.GUID == id)));
+        }
+
+        // Nothing is drawn.
+        public virtual void PartialRefresh(esriViewDrawPhase phase, object data, IEnvelope envelope) { }
     }
 }

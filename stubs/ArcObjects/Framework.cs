@@ -1,6 +1,10 @@
 // Stand-in for the host's ESRI.ArcGIS.Framework namespace (ArcObjects is not available here): only the
 // types and members the add-in uses. Members no runnable job reaches throw NotImplementedException.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.Geodatabase;
@@ -72,4 +76,52 @@ namespace ESRI.ArcGIS.Framework
     }
 
     public enum esriCustomizationEvent { esriCEInvokeCommand = 0 }
+
+    /// <summary>
+    /// The application the host runs: a map document, a status bar, and the extensions the host
+    /// loaded, which it adds to Extensions.
+    /// </summary>
+    public class ApplicationClass : IApplication, IMxApplication
+    {
+        public readonly List<IExtension> Extensions = new List<IExtension>();
+        public virtual IDocument Document { get; } = new MxDocumentClass();
+        public virtual IStatusBar StatusBar { get; } = new StatusBar();
+        public virtual int hWnd { get { return 0; } }
+
+        /// <summary>
+        /// The loaded extension whose class has the GUID or ProgID the UID holds; null when none.
+        /// </summary>
+        public virtual IExtension FindExtensionByCLSID(UID extensionCLSID)
+        {
+            string id = extensionCLSID.Value.ToString();
+            Guid guid;
+            bool isGuid = Guid.TryParse(id, out guid);
+            return Extensions.FirstOrDefault(e => isGuid ? e.GetType().GUID == guid : string.Equals(Marshal.GenerateProgIdForType(e.GetType()), id, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    /// <summary>
+    /// A status bar whose progress bar keeps its settings; nothing is shown.
+    /// </summary>
+    internal class StatusBar : IStatusBar, IStepProgressor
+    {
+        public IStepProgressor ProgressBar { get { return this; } }
+        public int MinRange { get; set; }
+        public int MaxRange { get; set; }
+        public int StepValue { get; set; }
+        public string Message { get; set; }
+        public void HideProgressBar() { }
+        public void StepProgressBar() { }
+        public void Step() { }
+        public void Show() { }
+        public void Hide() { }
+
+        public void ShowProgressBar(string Message, int min, int max, int Step, bool onePanel)
+        {
+            this.Message = Message;
+            MinRange = min;
+            MaxRange = max;
+            StepValue = Step;
+        }
+    }
 }

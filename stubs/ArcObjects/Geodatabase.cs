@@ -1,6 +1,9 @@
 // Stand-in for the host's ESRI.ArcGIS.Geodatabase namespace (ArcObjects is not available here): only the
 // types and members the add-in uses. Members no runnable job reaches throw NotImplementedException.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.Geodatabase;
@@ -29,6 +32,8 @@ namespace ESRI.ArcGIS.Geodatabase
         esriGeometryType ShapeType { get; }
         bool HasOID { get; }
         string OIDFieldName { get; }
+        IFeature CreateFeature();
+        IFeature GetFeature(int ID);
     }
 
     public interface IRowBuffer
@@ -44,6 +49,8 @@ namespace ESRI.ArcGIS.Geodatabase
         bool HasOID { get; }
         int OID { get; }
         IGeometry Shape { get; set; }
+        void Store();
+        void Delete();
     }
 
     public interface IFeatureCursor
@@ -189,6 +196,16 @@ namespace ESRI.ArcGIS.Geodatabase
     public interface IFeatureWorkspace
     {
         IFeatureClass OpenFeatureClass(string Name);
+        IFeatureClass CreateFeatureClass(string Name, IFields Fields, UID CLSID, UID EXTCLSID, esriFeatureType FeatureType, string ShapeFieldName, string ConfigKeyword);
+    }
+
+    public interface IWorkspaceEdit
+    {
+        void StartEditing(bool withUndoRedo);
+        void StopEditing(bool saveEdits);
+        void StartEditOperation();
+        void StopEditOperation();
+        bool IsBeingEdited();
     }
 
     public interface IFIDSet
@@ -212,6 +229,8 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public interface IIndexes
     {
+        int IndexCount { get; }
+        IIndex get_Index(int Index);
     }
 
     public interface IIndexesEdit
@@ -482,7 +501,9 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public enum esriSplitPolicyType { esriSPTGeometryRatio = 1, esriSPTDuplicate = 2, esriSPTDefaultValue = 3 }
 
-    public enum esriDifferenceType { esriDifferenceTypeInsert = 0, esriDifferenceTypeDeleteNoChange = 1, esriDifferenceTypeUpdateNoChange = 4 }
+    public enum esriDifferenceType { esriDifferenceTypeInsert = 0, esriDifferenceTypeDeleteNoChange = 1, esriDifferenceTypeUpdateNoChange = 2 }
+
+    public enum esriFeatureType { esriFTSimple = 1 }
 
     public enum esriWorkspaceType { esriFileSystemWorkspace = 0, esriLocalDatabaseWorkspace = 1, esriRemoteDatabaseWorkspace = 2 }
 
@@ -495,6 +516,7 @@ namespace ESRI.ArcGIS.Geodatabase
     public interface ISelectionSet
     {
         int Count { get; }
+        void Add(int OID);
         void Search(IQueryFilter pQueryFilter, bool Recycling, out ICursor ppCursor);
     }
 
@@ -509,46 +531,99 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public class FieldClass : IFieldEdit2
     {
-        public virtual string AliasName { get; set; }
-        public virtual object DefaultValue { get; set; }
-        public virtual bool IsNullable { get; set; }
-        public virtual int Length { get; set; }
+        private string _aliasName;
+        private object _defaultValue;
         public virtual string Name { get; set; }
+        public virtual string AliasName { get { return _aliasName ?? Name; } set { _aliasName = value; } }
+        public virtual object DefaultValue { get { return _defaultValue ?? DBNull.Value; } set { _defaultValue = value; } }
+        public virtual bool IsNullable { get; set; } = true;
+        public virtual int Length { get; set; }
         public virtual int Precision { get; set; }
         public virtual int Scale { get; set; }
         public virtual esriFieldType Type { get; set; }
         public virtual IDomain Domain { get; set; }
         public virtual IGeometryDef GeometryDef { get; set; }
-        public virtual bool Editable { get; set; }
+
+        /// <summary>
+        /// The object ID is kept by the host, every other field is editable.
+        /// </summary>
+        public virtual bool Editable { get { return Type != esriFieldType.esriFieldTypeOID; } }
+
+        internal FieldClass Copy() { return (FieldClass)MemberwiseClone(); }
     }
 
     public class FieldsClass : IFieldsEdit
     {
-        public virtual int FieldCount { get; set; }
-        public virtual void AddField(IField Field) { throw new NotImplementedException(); }
-        public virtual void set_Field(int i, IField Field) { throw new NotImplementedException(); }
-        public virtual IField get_Field(int Index) { throw new NotImplementedException(); }
-        public virtual ESRI.ArcGIS.Stub.Indexed<IField> Field { get; set; }
-        public virtual int FindField(string Name) { throw new NotImplementedException(); }
+        private readonly List<IField> _fields = new List<IField>();
+
+        /// <summary>
+        /// Setting the count adds empty places or drops the last fields.
+        /// </summary>
+        public virtual int FieldCount
+        {
+            get { return _fields.Count; }
+            set
+            {
+                while (_fields.Count < value) _fields.Add(null);
+                _fields.RemoveRange(value, _fields.Count - value);
+            }
+        }
+
+        public virtual void AddField(IField Field) { _fields.Add(Field); }
+        public virtual void set_Field(int i, IField Field) { _fields[i] = Field; }
+        public virtual IField get_Field(int Index) { return _fields[Index]; }
+        public virtual ESRI.ArcGIS.Stub.Indexed<IField> Field { get { return new ESRI.ArcGIS.Stub.Indexed<IField>(get_Field, set_Field); } }
+
+        /// <summary>
+        /// The index of the field with this name in any case; -1 when there is none.
+        /// </summary>
+        public virtual int FindField(string Name)
+        {
+            return _fields.FindIndex(f => f != null && string.Equals(f.Name, Name, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    public class GeometryDefClass : IGeometryDefEdit
+    {
+        public virtual esriGeometryType GeometryType { get; set; }
+        public virtual ISpatialReference SpatialReference { get; set; }
+        public virtual bool HasM { get; set; }
+        public virtual bool HasZ { get; set; }
     }
 
     public class WorkspaceNameClass : IWorkspaceName, IName
     {
+        /// <summary>
+        /// The factory that opens the workspace by its path name.
+        /// </summary>
+        internal IWorkspaceFactory Factory;
+
         public virtual string BrowseName { get; set; }
         public virtual string Category { get; set; }
         public virtual IPropertySet ConnectionProperties { get; set; }
         public virtual string PathName { get; set; }
         public virtual string WorkspaceFactoryProgID { get; set; }
-        public virtual object Open() { throw new NotImplementedException(); }
+        public virtual object Open() { return Factory.OpenFromFile(PathName, 0); }
         public virtual string NameString { get; set; }
     }
 
+    /// <summary>
+    /// A set of object IDs in the order they were added; Next gives -1 after the last one.
+    /// </summary>
     public class FIDSet : IFIDSet
     {
-        public virtual void Add(int id) { throw new NotImplementedException(); }
-        public virtual int Count() { throw new NotImplementedException(); }
-        public virtual void Next(out int id) { throw new NotImplementedException(); }
-        public virtual void Reset() { throw new NotImplementedException(); }
+        private readonly List<int> _ids = new List<int>();
+        private int _next;
+
+        public virtual void Add(int id)
+        {
+            if (!_ids.Contains(id))
+                _ids.Add(id);
+        }
+
+        public virtual int Count() { return _ids.Count; }
+        public virtual void Next(out int id) { id = _next < _ids.Count ? _ids[_next++] : -1; }
+        public virtual void Reset() { _next = 0; }
     }
 
     public class FIDSetClass : FIDSet
@@ -564,18 +639,60 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public class IndexesClass : IIndexes, IIndexesEdit
     {
-        public virtual void AddIndex(IIndex Index) { throw new NotImplementedException(); }
+        private readonly List<IIndex> _indexes = new List<IIndex>();
+        public virtual void AddIndex(IIndex Index) { _indexes.Add(Index); }
+        public virtual int IndexCount { get { return _indexes.Count; } }
+        public virtual IIndex get_Index(int Index) { return _indexes[Index]; }
     }
 
     public class FieldCheckerClass
     {
         public virtual IWorkspace ValidateWorkspace { get; set; }
-        public virtual void Validate(IFields Fields, out IEnumFieldError Error, out IFields FixedFields) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// Gives the fields in the same order, a field whose name has characters other than letters,
+        /// digits and underscores as a copy with each of them replaced by an underscore.
+        /// </summary>
+        public virtual void Validate(IFields Fields, out IEnumFieldError Error, out IFields FixedFields)
+        {
+            var fixedFields = new FieldsClass();
+            for (int i = 0; i < Fields.FieldCount; i++)
+            {
+                IField field = Fields.get_Field(i);
+                string name = Regex.Replace(field.Name, @"\W", "_");
+                if (name != field.Name)
+                {
+                    FieldClass copy = ((FieldClass)field).Copy();
+                    copy.Name = name;
+                    field = copy;
+                }
+                fixedFields.AddField(field);
+            }
+            Error = null;
+            FixedFields = fixedFields;
+        }
     }
 
     public class FeatureClassDescriptionClass : IObjectClassDescription
     {
-        public virtual IFields RequiredFields { get; set; }
+        /// <summary>
+        /// New OBJECTID and Shape fields (a polygon shape in an unknown coordinate system) on each call.
+        /// </summary>
+        public virtual IFields RequiredFields
+        {
+            get
+            {
+                var fields = new FieldsClass();
+                fields.AddField(new FieldClass { Name = "OBJECTID", Type = esriFieldType.esriFieldTypeOID, IsNullable = false });
+                fields.AddField(new FieldClass
+                {
+                    Name = "Shape",
+                    Type = esriFieldType.esriFieldTypeGeometry,
+                    GeometryDef = new GeometryDefClass { GeometryType = esriGeometryType.esriGeometryPolygon, SpatialReference = new UnknownCoordinateSystemClass() }
+                });
+                return fields;
+            }
+        }
     }
 
     public class DEFeatureClass : IDataElement, IDETable, IDEObjectClass

@@ -1,6 +1,12 @@
 // Stand-in for the host (ArcObjects): COM indexed properties (row.Value[i], fields.Field[i]) as a small
-// helper with an indexer, since C# cannot declare indexed properties.
+// helper with an indexer, since C# cannot declare indexed properties; and one enumerator for the
+// host's IEnum* interfaces.
 using System;
+using System.Collections;
+using System.Linq;
+using ESRI.ArcGIS.Carto;
+using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.Geodatabase;
 
 namespace ESRI.ArcGIS.Stub
 {
@@ -21,14 +27,34 @@ namespace ESRI.ArcGIS.Stub
             set { _set(Convert.ToInt32(i), value); }
         }
     }
-}
 
-namespace ESRI.ArcGIS.Stub
-{
+    /// <summary>
+    /// Enumerates a snapshot of items; Next gives null after the last one.
+    /// </summary>
+    internal class Seq : IEnumBSTR, IEnumName, IEnumDataset, IEnumDatasetName, IEnumLayer
+    {
+        private readonly object[] _items;
+        private int _next;
 
-}
+        public Seq(IEnumerable items)
+        {
+            _items = items.Cast<object>().ToArray();
+        }
 
-namespace ESRI.ArcGIS.Stub
-{
+        private object Next()
+        {
+            return _next < _items.Length ? _items[_next++] : null;
+        }
 
+        public void Reset()
+        {
+            _next = 0;
+        }
+
+        string IEnumBSTR.Next() { return (string)Next(); }
+        IName IEnumName.Next() { return (IName)Next(); }
+        IDataset IEnumDataset.Next() { return (IDataset)Next(); }
+        IDatasetName IEnumDatasetName.Next() { return (IDatasetName)Next(); }
+        ILayer IEnumLayer.Next() { return (ILayer)Next(); }
+    }
 }

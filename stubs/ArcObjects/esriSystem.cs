@@ -1,14 +1,9 @@
 // Stand-in for the host's ESRI.ArcGIS.esriSystem namespace (ArcObjects is not available here): only the
 // types and members the add-in uses. Members no runnable job reaches throw NotImplementedException.
 using System;
-using ESRI.ArcGIS.esriSystem;
-using ESRI.ArcGIS.Geometry;
-using ESRI.ArcGIS.Geodatabase;
-using ESRI.ArcGIS.Carto;
-using ESRI.ArcGIS.Framework;
-using ESRI.ArcGIS.SystemUI;
-using ESRI.ArcGIS.Catalog;
-using ESRI.ArcGIS.CatalogUI;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 
 namespace ESRI.ArcGIS.esriSystem
 {
@@ -135,36 +130,78 @@ namespace ESRI.ArcGIS.esriSystem
 
     public class ArrayClass : IArray
     {
-        public virtual int Count { get; set; }
-        public virtual object get_Element(int index) { throw new NotImplementedException(); }
-        public virtual void Add(object unk) { throw new NotImplementedException(); }
-        public virtual void RemoveAll() { throw new NotImplementedException(); }
+        private readonly List<object> _items = new List<object>();
+        public virtual int Count { get { return _items.Count; } }
+        public virtual object get_Element(int index) { return _items[index]; }
+        public virtual void Add(object unk) { _items.Add(unk); }
+        public virtual void RemoveAll() { _items.Clear(); }
     }
 
+    /// <summary>
+    /// Properties in the order they were first set; names are matched case-insensitively.
+    /// </summary>
     public class PropertySetClass : IPropertySet
     {
-        public virtual int Count { get; set; }
-        public virtual object GetProperty(string Name) { throw new NotImplementedException(); }
-        public virtual void SetProperty(string Name, object Value) { throw new NotImplementedException(); }
-        public virtual void GetAllProperties(out object names, out object values) { throw new NotImplementedException(); }
+        private readonly List<string> _names = new List<string>();
+        private readonly List<object> _values = new List<object>();
+
+        private int IndexOf(string name)
+        {
+            return _names.FindIndex(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public virtual int Count { get { return _names.Count; } }
+
+        public virtual object GetProperty(string Name)
+        {
+            int i = IndexOf(Name);
+            if (i < 0)
+                throw new ArgumentException("The property set has no property " + Name);
+            return _values[i];
+        }
+
+        public virtual void SetProperty(string Name, object Value)
+        {
+            int i = IndexOf(Name);
+            if (i < 0)
+            {
+                _names.Add(Name);
+                _values.Add(Value);
+            }
+            else
+                _values[i] = Value;
+        }
+
+        /// <summary>
+        /// Gives a string[] of names and an object[] of values.
+        /// </summary>
+        public virtual void GetAllProperties(out object names, out object values)
+        {
+            names = _names.ToArray();
+            values = _values.ToArray();
+        }
     }
 
-    public class XmlPropertySetClass : IXmlPropertySet2, IPropertySet
+    /// <summary>
+    /// Keeps the XML document as text.
+    /// </summary>
+    public class XmlPropertySetClass : PropertySetClass, IXmlPropertySet2
     {
-        public virtual string GetXml(string propertyPath) { throw new NotImplementedException(); }
-        public virtual void SetXml(string xml) { throw new NotImplementedException(); }
-        public virtual void InitGeneric(string rootElement) { throw new NotImplementedException(); }
+        private string _xml;
+        public virtual string GetXml(string propertyPath) { return _xml; }
+        public virtual void SetXml(string xml) { _xml = xml; }
+        public virtual void InitGeneric(string rootElement) { _xml = "<" + rootElement + "/>"; }
         public virtual void SaveAsFile(string xslPath, string xslParams, bool saveAsXML, ref string FileName) { throw new NotImplementedException(); }
-        public virtual int Count { get; set; }
-        public virtual object GetProperty(string Name) { throw new NotImplementedException(); }
-        public virtual void SetProperty(string Name, object Value) { throw new NotImplementedException(); }
-        public virtual void GetAllProperties(out object names, out object values) { throw new NotImplementedException(); }
     }
 
+    /// <summary>
+    /// Value is kept as given: a GUID string in braces or a ProgID.
+    /// </summary>
     public class UID : IUID
     {
         public virtual object Value { get; set; }
         public virtual int SubType { get; set; }
+        public override string ToString() { return Convert.ToString(Value); }
     }
 
     public class UIDClass : UID
@@ -176,9 +213,15 @@ namespace ESRI.ArcGIS.esriSystem
 
     }
 
+    /// <summary>
+    /// A shallow copy: the copy shares the objects the original refers to.
+    /// </summary>
     public class ObjectCopyClass : IObjectCopy
     {
-        public virtual object Copy(object pInObject) { throw new NotImplementedException(); }
+        public virtual object Copy(object pInObject)
+        {
+            return typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(pInObject, null);
+        }
     }
 
     public class FileNameClass : IFileName, IName
@@ -188,12 +231,22 @@ namespace ESRI.ArcGIS.esriSystem
         public virtual string NameString { get; set; }
     }
 
+    /// <summary>
+    /// Next gives null after the last name; IsDirectory and Remove act on the name Next gave last.
+    /// </summary>
     public class FileNamesClass : IFileNames
     {
-        public virtual void Add(string FileName) { throw new NotImplementedException(); }
-        public virtual string Next() { throw new NotImplementedException(); }
-        public virtual void Reset() { throw new NotImplementedException(); }
-        public virtual bool IsDirectory() { throw new NotImplementedException(); }
-        public virtual void Remove() { throw new NotImplementedException(); }
+        private readonly List<string> _names = new List<string>();
+        private int _next;
+        public virtual void Add(string FileName) { _names.Add(FileName); }
+        public virtual string Next() { return _next < _names.Count ? _names[_next++] : null; }
+        public virtual void Reset() { _next = 0; }
+        public virtual bool IsDirectory() { return _next > 0 && Directory.Exists(_names[_next - 1]); }
+
+        public virtual void Remove()
+        {
+            if (_next > 0)
+                _names.RemoveAt(--_next);
+        }
     }
 }
