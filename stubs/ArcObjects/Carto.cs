@@ -1,8 +1,10 @@
 // Stand-in for the host's ESRI.ArcGIS.Carto namespace (ArcObjects is not available here): only the
 // types and members the add-in uses. Members no runnable job reaches throw NotImplementedException.
+// The layer interfaces carry GUIDs because the add-in filters a map's layers by interface GUID.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using ESRI.ArcGIS.Stub;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
@@ -15,6 +17,7 @@ using ESRI.ArcGIS.CatalogUI;
 
 namespace ESRI.ArcGIS.Carto
 {
+    [Guid("34C20002-4D3C-11D0-92D8-00805F7C28B0")]
     public interface ILayer
     {
         string Name { get; set; }
@@ -22,11 +25,13 @@ namespace ESRI.ArcGIS.Carto
         bool Visible { get; set; }
     }
 
+    [Guid("40A9E885-5533-11D0-98BE-00805F7CED21")]
     public interface IFeatureLayer : ILayer
     {
         IFeatureClass FeatureClass { get; set; }
     }
 
+    [Guid("E156D7E5-22AF-11D3-9F99-00C04F6BC78E")]
     public interface IGeoFeatureLayer : IFeatureLayer
     {
     }
@@ -68,6 +73,7 @@ namespace ESRI.ArcGIS.Carto
         void PartialRefresh(esriViewDrawPhase phase, object data, IEnvelope envelope);
     }
 
+    [Guid("EDAD6644-1810-11D1-86AE-0000F8751720")]
     public interface IGroupLayer : ILayer
     {
     }
