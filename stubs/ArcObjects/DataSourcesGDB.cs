@@ -31,6 +31,19 @@ namespace ESRI.ArcGIS.DataSourcesGDB
     }
 
     /// <summary>
+    /// A file geodatabase is kept in memory as well; Create makes its folder.
+    /// </summary>
+    public class FileGDBWorkspaceFactoryClass : InMemoryWorkspaceFactoryClass
+    {
+        public override IWorkspaceName Create(string parentDirectory, string Name, IPropertySet ConnectionProperties, int hWnd)
+        {
+            string path = System.IO.Path.Combine(parentDirectory, Name);
+            System.IO.Directory.CreateDirectory(path);
+            return base.Create(parentDirectory, path, ConnectionProperties, hWnd);
+        }
+    }
+
+    /// <summary>
     /// Edits are allowed in and out of an edit session; those within the session are recorded per
     /// feature class as inserts, updates and deletes (an insert later updated stays an insert, an
     /// insert later deleted is no change). The record stays readable after StopEditing until the next

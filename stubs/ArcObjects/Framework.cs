@@ -32,6 +32,8 @@ namespace ESRI.ArcGIS.Framework
         IExtension FindExtensionByCLSID(UID extensionCLSID);
         IStatusBar StatusBar { get; }
         int hWnd { get; }
+        void LockCustomization(string Password, ICustomizationFilter custFilter);
+        void UnlockCustomization(string Password);
     }
 
     public interface IExtension
@@ -87,6 +89,13 @@ namespace ESRI.ArcGIS.Framework
         public virtual IDocument Document { get; } = new MxDocumentClass();
         public virtual IStatusBar StatusBar { get; } = new StatusBar();
         public virtual int hWnd { get { return 0; } }
+
+        /// <summary>
+        /// The filter asked before each command runs while the customization is locked; null when unlocked.
+        /// </summary>
+        public ICustomizationFilter CustomizationFilter { get; private set; }
+        public virtual void LockCustomization(string Password, ICustomizationFilter custFilter) { CustomizationFilter = custFilter; }
+        public virtual void UnlockCustomization(string Password) { CustomizationFilter = null; }
 
         /// <summary>
         /// The loaded extension whose class has the GUID or ProgID the UID holds; null when none.
