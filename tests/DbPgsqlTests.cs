@@ -98,11 +98,6 @@ namespace Seldanix.GISquirrel.Tests
         public void DomainsTableAcceptsCodedAndRangeRowsOfItsOwnTypes()
         {
             PgDatabase.CreatePointFeatureClass("db_domains", 1);
-            DbBaseClass db = DbFactory.CreateDb(PgDatabase.ConnectionFile());
-            db.OpenConnection();
-            if (!db.HasDomainsTable())
-                db.CreateDomainsTable();
-            db.CloseConnection();
 
             PgDatabase.Execute("DELETE FROM public.arcsquirreldomains WHERE fcname = 'db_domains'; " +
                 "INSERT INTO public.arcsquirreldomains (fcname, columnname, domaintype, lutschema, lutname, splitpolicy, mergepolicy) VALUES ('db_domains', 'name', @coded, 'public', 'lut_name', 'esriSPTDuplicate', 'esriMPTDefaultValue'); " +

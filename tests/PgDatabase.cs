@@ -53,8 +53,11 @@ namespace Seldanix.GISquirrel.Tests
             ConnectionFile connectionFile = ConnectionFile();
             DbBaseClass db = DbFactory.CreateDb(connectionFile);
             db.OpenConnection();
+            // What GISquirrelUtilities.CheckMetadataTable does when a connection is made.
             if (!db.HasMetadataTable())
                 db.CreateMetadataTable();
+            if (!db.HasDomainsTable())
+                db.CreateDomainsTable();
             var dbFClass = new DbFeatureClass(connectionFile)
             {
                 DataSourceSchema = "public", Name = name, DataSource = name, DataSourceType = DbFeatureClass.DataSourceTypeEnum.Table,
