@@ -67,7 +67,7 @@ namespace Seldanix.GISquirrel.Tests
         public void LocksSkipRowsOfOtherUsersAndUnlockFreesOnlyOwnRows()
         {
             DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_locks", 4);
-            PgDatabase.Execute("UPDATE public.db_locks SET \"LOCKED_BY\" = 'someone else' WHERE gid = 1");
+            PgDatabase.Execute("UPDATE public.db_locks SET locked_by = 'someone else' WHERE gid = 1");
             DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
 
             db.OpenConnection();
@@ -76,7 +76,7 @@ namespace Seldanix.GISquirrel.Tests
             db.UnlockUsersFeatures(dbFClass);
             db.CloseConnection();
 
-            Assert.Equal(1L, PgDatabase.Execute("SELECT count(*) FROM public.db_locks WHERE \"LOCKED_BY\" IS NOT NULL"));
+            Assert.Equal(1L, PgDatabase.Execute("SELECT count(*) FROM public.db_locks WHERE locked_by IS NOT NULL"));
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace Seldanix.GISquirrel.Tests
         internal static DbFeatureClass CreatePointFeatureClass(string name, int rows)
         {
             Execute(string.Format("DROP TABLE IF EXISTS public.{0}; CREATE TABLE public.{0} (gid serial PRIMARY KEY, name varchar(50), created timestamp, " +
-                "\"LOCKED_BY\" varchar(50), geom geometry(Point, 4326)); INSERT INTO public.{0} (name, created, geom) " +
+                "locked_by varchar(50), geom geometry(Point, 4326)); INSERT INTO public.{0} (name, created, geom) " +
                 "SELECT 'p' || i, timestamp '2020-01-01' + (i - 1) * interval '1 day', ST_SetSRID(ST_MakePoint(i, 2 * i), 4326) FROM generate_series(1, @rows) i; ANALYZE public.{0}", name),
                 new NpgsqlParameter("rows", rows));
             return Register(name, ESRI.ArcGIS.Geometry.esriGeometryType.esriGeometryPoint);

@@ -423,7 +423,7 @@ namespace Seldanix.GISquirrel
 
                     var unlockField = string.Empty;
                     if (unlockFeatures)
-                        unlockField = string.Format(",{0}=NULL", QuoteIdentifier(Properties.Resources.LockedByColumn));
+                        unlockField = string.Format(",{0}=NULL", QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)));
 
                     command.CommandText = "DELETE FROM " + table + " WHERE " + QuoteIdentifier(dbFClass.IdColumn) +
                                           " IN (SELECT " + QuoteIdentifier(dbFClass.IdColumn) + " FROM " + deleteTmpTable +
@@ -437,8 +437,8 @@ namespace Seldanix.GISquirrel
                     command.CommandText = string.Format(@"UPDATE {0} SET {1} FROM {2} AS u WHERE u.{3} = {0}.{3}",
                         table,
                         (System.Text.RegularExpressions.Regex.Replace(updateSet,
-                            @",\s*" + System.Text.RegularExpressions.Regex.Escape(QuoteIdentifier(Properties.Resources.LockedByColumn)) +
-                            @"\s*=\s*\w\." + System.Text.RegularExpressions.Regex.Escape(QuoteIdentifier(Properties.Resources.LockedByColumn)),
+                            @",\s*" + System.Text.RegularExpressions.Regex.Escape(QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn))) +
+                            @"\s*=\s*\w\." + System.Text.RegularExpressions.Regex.Escape(QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn))),
                             string.Empty) + unlockField),
                         updateTmpTable,
                         QuoteIdentifier(dbFClass.IdColumn));

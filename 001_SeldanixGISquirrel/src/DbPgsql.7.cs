@@ -191,7 +191,7 @@ namespace Seldanix.GISquirrel
             // coalesce treats NULL and an empty string alike as unlocked. Rows the current user
             // already holds match again and are counted, so the result is not only the newly
             // locked rows.
-            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(Properties.Resources.LockedByColumn) + " = " + userName + " WHERE " + QuoteIdentifier(dbFClass.IdColumn) + " = ANY(" + featListParamName + ") AND (coalesce(" + QuoteIdentifier(Properties.Resources.LockedByColumn) + ",'') = '' OR " + QuoteIdentifier(Properties.Resources.LockedByColumn) + " = " + userName + ")";
+            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userName + " WHERE " + QuoteIdentifier(dbFClass.IdColumn) + " = ANY(" + featListParamName + ") AND (coalesce(" + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + ",'') = '' OR " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userName + ")";
             command.Parameters.Add(new Npgsql.NpgsqlParameter(userName, UserName));
             // The list is split on commas and empty entries are dropped, so "3,,7," becomes {3,
             // 7}. Any non-integer entry makes int.Parse throw before the query runs. An empty list
@@ -223,7 +223,7 @@ namespace Seldanix.GISquirrel
           {
             command.CommandTimeout = Properties.Settings.Default.CommandTimeout;
             string userName = ParameterName("userName");
-            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(Properties.Resources.LockedByColumn) + " = " + userName + " WHERE (coalesce(" + QuoteIdentifier(Properties.Resources.LockedByColumn) + ",'') = '' OR " + QuoteIdentifier(Properties.Resources.LockedByColumn) + " = " + userName + ")";
+            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userName + " WHERE (coalesce(" + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + ",'') = '' OR " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userName + ")";
             command.Parameters.Add(new Npgsql.NpgsqlParameter(userName, UserName));
             if (_dbTransaction != null) command.Transaction = _dbTransaction;
             return command.ExecuteNonQuery();
@@ -250,7 +250,7 @@ namespace Seldanix.GISquirrel
           {
             command.CommandTimeout = Properties.Settings.Default.CommandTimeout;
             string userName = ParameterName("userName");
-            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(Properties.Resources.LockedByColumn) + " = NULL WHERE " + QuoteIdentifier(Properties.Resources.LockedByColumn) + " = " + userName;
+            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = NULL WHERE " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userName;
             command.Parameters.Add(new Npgsql.NpgsqlParameter(userName, UserName));
             if (_dbTransaction != null) command.Transaction = _dbTransaction;
             command.ExecuteNonQuery();

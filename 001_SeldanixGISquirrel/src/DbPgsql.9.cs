@@ -404,7 +404,7 @@ namespace Seldanix.GISquirrel
             if (fields.FindField(Resources.LastEditedDateColumn) == -1)
                 createSql.Add(string.Format("{0} {1} NULL", QuoteIdentifier(FormatColumnName(Resources.LastEditedDateColumn)), DefaultDateFieldType));
             if (fields.FindField(Resources.LockedByColumn) == -1)
-                createSql.Add(string.Format("{0} {1} NULL", QuoteIdentifier(Resources.LockedByColumn), DefaultTextFieldType));
+                createSql.Add(string.Format("{0} {1} NULL", QuoteIdentifier(FormatColumnName(Resources.LockedByColumn)), DefaultTextFieldType));
 
             return createSql;
         }

@@ -247,10 +247,20 @@ namespace ESRI.ArcGIS.Geodatabase
 
         public IEnumDataset get_Datasets(esriDatasetType DatasetType)
         {
-            return new Seq(Infos(DatasetType).Select(i => OpenFeatureClass(i.LocalDatasetName)));
+            return new Seq(Infos(DatasetType).Select(i => Open(i.LocalDatasetName)));
         }
 
+        /// <summary>
+        /// Opens a dataset the workspace lists, by its local or its unqualified name.
+        /// </summary>
         public IFeatureClass OpenFeatureClass(string Name)
+        {
+            if (!Infos(esriDatasetType.esriDTAny).Any(i => i.LocalDatasetName == Name || i.LocalDatasetName.EndsWith("." + Name)))
+                throw new ArgumentException(string.Format("{0} has no dataset {1}", PathName, Name));
+            return Open(Name);
+        }
+
+        private IFeatureClass Open(string Name)
         {
             IPlugInDatasetHelper dataset = _helper.OpenDataset(Name);
             if (dataset == null)

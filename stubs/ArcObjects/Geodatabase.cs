@@ -552,9 +552,24 @@ namespace ESRI.ArcGIS.Geodatabase
         internal FieldClass Copy() { return (FieldClass)MemberwiseClone(); }
     }
 
-    public class FieldsClass : IFieldsEdit
+    public class FieldsClass : IFieldsEdit, IClone
     {
         private readonly List<IField> _fields = new List<IField>();
+
+        /// <summary>
+        /// A new field list with copies of the fields.
+        /// </summary>
+        public virtual IClone Clone()
+        {
+            var clone = new FieldsClass();
+            foreach (IField field in _fields)
+                clone.AddField(field is FieldClass ? ((FieldClass)field).Copy() : field);
+            return clone;
+        }
+
+        public virtual void Assign(IClone src) { throw new NotImplementedException(); }
+        public virtual bool IsEqual(IClone other) { throw new NotImplementedException(); }
+        public virtual bool IsIdentical(IClone other) { return ReferenceEquals(this, other); }
 
         /// <summary>
         /// Setting the count adds empty places or drops the last fields.
