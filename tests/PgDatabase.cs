@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ESRI.ArcGIS.Geodatabase;
 using Npgsql;
 
 namespace Seldanix.GISquirrel.Tests
@@ -46,6 +47,24 @@ namespace Seldanix.GISquirrel.Tests
                 "SELECT 'p' || i, timestamp '2020-01-01' + (i - 1) * interval '1 day', ST_SetSRID(ST_MakePoint(i, 2 * i), 4326) FROM generate_series(1, @rows) i; ANALYZE public.{0}", name),
                 new NpgsqlParameter("rows", rows));
             return Register(name, ESRI.ArcGIS.Geometry.esriGeometryType.esriGeometryPoint);
+        }
+
+        internal static DbFeatureClass CreatePolygonFeatureClass(string name)
+        {
+            Execute(string.Format("DROP TABLE IF EXISTS public.{0}; CREATE TABLE public.{0} (gid serial PRIMARY KEY, name varchar(50), locked_by varchar(50), " +
+                "geom geometry(MultiPolygon, 4326)); INSERT INTO public.{0} (name, geom) VALUES " +
+                "('a', ST_GeomFromText('MULTIPOLYGON(((0 0,4 0,4 3,0 3,0 0)))', 4326)), ('b', ST_GeomFromText('MULTIPOLYGON(((10 10,12 10,12 12,10 12,10 10)))', 4326)); " +
+                "ANALYZE public.{0}", name));
+            return Register(name, ESRI.ArcGIS.Geometry.esriGeometryType.esriGeometryPolygon);
+        }
+
+        /// <summary>
+        /// The feature class as the host opens it: through the add-in's factory helper.
+        /// </summary>
+        internal static IFeatureClass Open(DbFeatureClass dbFClass)
+        {
+            IWorkspace workspace = new PlugInWorkspaceFactory(new GISquirrelPgsqlWorkspaceFactory()).OpenFromFile(dbFClass.ConnectionFile.File, 0);
+            return ((IFeatureWorkspace)workspace).OpenFeatureClass(dbFClass.UnqualifiedName);
         }
 
         internal static DbFeatureClass Register(string name, ESRI.ArcGIS.Geometry.esriGeometryType geometryType)

@@ -104,7 +104,13 @@ namespace ESRI.ArcGIS.Geodatabase
         public IGeometry Shape
         {
             get { return Values[_featureClass.ShapeIndex] as IGeometry; }
-            set { Values[_featureClass.ShapeIndex] = value; }
+            set
+            {
+                // A geometry without a spatial reference is taken to be in the class's.
+                if (value != null && value.SpatialReference == null)
+                    value.SpatialReference = _featureClass.SpatialReference;
+                Values[_featureClass.ShapeIndex] = value;
+            }
         }
 
         public void Store() { _featureClass.Store(this); }
