@@ -55,15 +55,6 @@ namespace Seldanix.GISquirrel.Tests
         }
 
         [Fact]
-        public void EvaluationModeLimitsTheRowsRead()
-        {
-            DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_limit", Licence.Instance.EvaluationLimitRecords + 20);
-
-            Assert.Equal(0, Licence.Instance.Seats);
-            Assert.Equal(Licence.Instance.EvaluationLimitRecords, ReadIds(DbFactory.CreateDb(dbFClass.ConnectionFile), dbFClass, null, null).Count);
-        }
-
-        [Fact]
         public void LocksSkipRowsOfOtherUsersAndUnlockFreesOnlyOwnRows()
         {
             DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_locks", 4);

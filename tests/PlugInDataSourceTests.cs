@@ -115,6 +115,15 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal(new[] { 2, 3 }, ids.OrderBy(i => i));
         }
 
+        [Fact]
+        public void EvaluationModeLimitsTheRowsFetched()
+        {
+            IFeatureClass featureClass = PgDatabase.Open(PgDatabase.CreatePointFeatureClass("pi_limit", Licence.Instance.EvaluationLimitRecords + 20));
+
+            Assert.Equal(0, Licence.Instance.Seats);
+            Assert.Equal(Licence.Instance.EvaluationLimitRecords, Ids(featureClass.Search(null, false)).Length);
+        }
+
         private static int[] Ids(IFeatureCursor cursor)
         {
             var ids = new List<int>();
