@@ -9,6 +9,7 @@ namespace Seldanix.GISquirrel
     /// The docked message window that MessageHandler opens by this class's GUID. It shows the
     /// text MessageHandler sends.
     /// </summary>
+    [ComVisible(true)]
     [Guid("2079DF49-CBB5-45f4-A1C0-3E3AB866389A")]
     [ClassInterface(ClassInterfaceType.None)]
     [ProgId("GISquirrelPlugin.MessageDockableWindow")]
