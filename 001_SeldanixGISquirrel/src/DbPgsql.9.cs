@@ -360,7 +360,7 @@ namespace Seldanix.GISquirrel
         /// Column definitions for a new table: id, geometry (typed by the OGC type and SRID of the
         /// feature class), the editable fields of the source, shape length and area as the
         /// geometry type needs them, and the editing columns the source lacks. Names are formatted
-        /// as the inserts write them; the lock column keeps the case the lock statements quote.
+        /// as the inserts and the lock statements write them.
         /// </summary>
         protected override List<string> GetListOfDbCreateTableFields(ConnectionFile connectionFile, DbFeatureClass dbFClass, IFields fields, ref List<string> defaultCmds)
         {
