@@ -21,19 +21,11 @@ namespace Seldanix.GISquirrel
     /// </summary>
     internal class TableInfoTableEqualityComparer : IEqualityComparer<TableInfo>
     {
-        private readonly StringComparer _comparer;
+        private readonly StringComparison _comparison;
 
         internal TableInfoTableEqualityComparer(StringComparison comparisonType)
         {
-            switch (comparisonType)
-            {
-                case StringComparison.CurrentCulture: _comparer = StringComparer.CurrentCulture; break;
-                case StringComparison.CurrentCultureIgnoreCase: _comparer = StringComparer.CurrentCultureIgnoreCase; break;
-                case StringComparison.InvariantCulture: _comparer = StringComparer.InvariantCulture; break;
-                case StringComparison.InvariantCultureIgnoreCase: _comparer = StringComparer.InvariantCultureIgnoreCase; break;
-                case StringComparison.OrdinalIgnoreCase: _comparer = StringComparer.OrdinalIgnoreCase; break;
-                default: _comparer = StringComparer.Ordinal; break;
-            }
+            _comparison = comparisonType;
         }
 
         public bool Equals(TableInfo x, TableInfo y)
@@ -42,16 +34,17 @@ namespace Seldanix.GISquirrel
                 return true;
             if (x == null || y == null)
                 return false;
-            return _comparer.Equals(x.TableCatalog ?? string.Empty, y.TableCatalog ?? string.Empty)
-                && _comparer.Equals(x.TableSchema ?? string.Empty, y.TableSchema ?? string.Empty)
-                && _comparer.Equals(x.TableName ?? string.Empty, y.TableName ?? string.Empty);
+            return string.Equals(x.TableCatalog ?? string.Empty, y.TableCatalog ?? string.Empty, _comparison)
+                && string.Equals(x.TableSchema ?? string.Empty, y.TableSchema ?? string.Empty, _comparison)
+                && string.Equals(x.TableName ?? string.Empty, y.TableName ?? string.Empty, _comparison);
         }
 
+        /// <summary>
+        /// The same for names that differ in case only, so it fits every comparison.
+        /// </summary>
         public int GetHashCode(TableInfo obj)
         {
-            return _comparer.GetHashCode(obj.TableCatalog ?? string.Empty)
-                ^ _comparer.GetHashCode(obj.TableSchema ?? string.Empty)
-                ^ _comparer.GetHashCode(obj.TableName ?? string.Empty);
+            return ((obj.TableCatalog ?? string.Empty) + "." + obj.TableSchema + "." + obj.TableName).ToUpperInvariant().GetHashCode();
         }
     }
 }
