@@ -48,7 +48,7 @@ namespace GISquirrelHost
 
         private static int Main(string[] args)
         {
-            if (args.Length == 0 || (args[0] != "menus" && args.Length < 2))
+            if (args.Length == 0 || (args[0] != "menus" && args.Length < 2) || (args[0] == "edit" && args.Length < 3))
             {
                 Console.Error.WriteLine("usage: GISquirrelHost menus\n" +
                     "       GISquirrelHost read <connection file> [<feature class> [<where clause>]]\n" +
@@ -83,7 +83,7 @@ namespace GISquirrelHost
         /// Calls the registration function of each COM-visible class (found on the class or a base
         /// class), with the class or its registry key.
         /// </summary>
-        private static void Register()
+        internal static void Register()
         {
             foreach (Type type in AddInTypes.Where(t => t.IsPublic && t.IsClass && !t.IsAbstract && t.GetCustomAttribute<ComVisibleAttribute>(false)?.Value == true))
             {
@@ -114,16 +114,16 @@ namespace GISquirrelHost
         }
 
         /// <summary>
-        /// The class of a CLSID, ProgID or full name.
+        /// The class of a CLSID or full name.
         /// </summary>
         private static Type TypeOfId(string id)
         {
             Guid guid;
             return Guid.TryParse(id, out guid) ? AddInTypes.FirstOrDefault(t => t.GUID == guid && t.GetCustomAttribute<GuidAttribute>() != null)
-                : AddInTypes.FirstOrDefault(t => t.FullName == id || t.GetCustomAttribute<ProgIdAttribute>()?.Value == id);
+                : typeof(GISquirrelExtension).Assembly.GetType(id);
         }
 
-        private static ApplicationClass StartApplication()
+        internal static ApplicationClass StartApplication()
         {
             var app = new ApplicationClass();
             foreach (string key in MxExtension.Keys)

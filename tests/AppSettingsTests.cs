@@ -8,11 +8,20 @@ namespace Seldanix.GISquirrel.Tests
         [Fact]
         public void SharedFileKeepsAValue()
         {
+            AppSettings settings = AppSettings.Instance(AppSettings.Config.SharedFile);
+            string original = settings.GetSetting("LicenseeName");
             string value = Guid.NewGuid().ToString();
-            AppSettings.Instance(AppSettings.Config.SharedFile).SaveSetting("TestKey", value);
+            try
+            {
+                settings.SaveSetting("LicenseeName", value);
 
-            Assert.Equal(value, AppSettings.Instance(AppSettings.Config.SharedFile).GetSetting("TestKey"));
-            Assert.Null(AppSettings.Instance(AppSettings.Config.SharedFile).GetSetting("NoSuchKey"));
+                Assert.Equal(value, AppSettings.Instance(AppSettings.Config.SharedFile).GetSetting("LicenseeName"));
+                Assert.Null(settings.GetSetting("NoSuchKey"));
+            }
+            finally
+            {
+                settings.SaveSetting("LicenseeName", original);
+            }
         }
     }
 }

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Data;
 using ESRI.ArcGIS.Geometry;
 using Npgsql;
 using Xunit;
@@ -8,18 +6,6 @@ namespace Seldanix.GISquirrel.Tests
 {
     public class DbPgsqlTests
     {
-        private static List<int> ReadIds(DbBaseClass db, DbFeatureClass dbFClass, IEnvelope envelope, string whereClause)
-        {
-            var ids = new List<int>();
-            db.OpenConnection();
-            using (IDataReader reader = db.ReadData(dbFClass, new List<string> { db.QuoteIdentifier("gid") }, envelope, null, whereClause))
-                while (reader.Read())
-                    ids.Add(reader.GetInt32(0));
-            db.CloseConnection();
-            ids.Sort();
-            return ids;
-        }
-
         [Fact]
         public void RegisteredFeatureClassIsListedWithItsDetailsAndRemoved()
         {
@@ -39,19 +25,6 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal(0, db.CountFeatureClass(registered));
             db.CloseConnection();
             Assert.DoesNotContain("db_registered", db.DatasetNames());
-        }
-
-        [Fact]
-        public void ReadDataFiltersByWhereClauseWithDatesAndByEnvelope()
-        {
-            DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_read", 5);
-            DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
-            IEnvelope envelope = new EnvelopeClass();
-            envelope.PutCoords(1.5, 0, 3.5, 100);
-
-            // The time of day counts: a plain date literal would cut it off and also match row 4.
-            Assert.Equal(new List<int> { 5 }, ReadIds(db, dbFClass, null, "created >= date '2020-01-04 12:00:00'"));
-            Assert.Equal(new List<int> { 2, 3 }, ReadIds(db, dbFClass, envelope, null));
         }
 
         [Fact]

@@ -22,4 +22,5 @@ namespace ESRI.ArcGIS.ADF.CATIDs
     public sealed class MxExtension : ComponentCategory<MxExtension> { }
     public sealed class GxExtension : ComponentCategory<GxExtension> { }
     public sealed class PlugInWorkspaceFactoryHelpers : ComponentCategory<PlugInWorkspaceFactoryHelpers> { }
+    public sealed class MxDockableWindows : ComponentCategory<MxDockableWindows> { }
 }

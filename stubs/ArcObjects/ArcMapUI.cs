@@ -75,11 +75,8 @@ namespace ESRI.ArcGIS.ArcMapUI
         public void Refresh(object Item) { }
     }
 
-    /// <summary>
-    /// The stand-in host has no command bars or commands of its own, so Find finds nothing.
-    /// </summary>
     internal class CommandBars : ICommandBars
     {
-        public ICommandItem Find(object identifier, bool noRecurse, bool noCreate) { return null; }
+        public ICommandItem Find(object identifier, bool noRecurse, bool noCreate) { throw new NotImplementedException(); }
     }
 }

@@ -82,21 +82,13 @@ namespace ESRI.ArcGIS.Carto
 
     public class FeatureLayer : IGeoFeatureLayer, IFeatureSelection, IDataLayer2
     {
-        private ISelectionSet _selectionSet;
         private IName _dataSourceName;
         public virtual IFeatureClass FeatureClass { get; set; }
         public virtual string Name { get; set; }
         public virtual bool Valid { get { return FeatureClass != null; } }
         public virtual bool Visible { get; set; }
 
-        /// <summary>
-        /// Empty until object IDs of the feature class are added.
-        /// </summary>
-        public virtual ISelectionSet SelectionSet
-        {
-            get { return _selectionSet ?? (_selectionSet = new SelectionSet(FeatureClass)); }
-            set { _selectionSet = value; }
-        }
+        public virtual ISelectionSet SelectionSet { get; set; } = new SelectionSet();
 
         /// <summary>
         /// The feature class's name; the name set here while the layer has no feature class.

@@ -189,19 +189,9 @@ namespace ESRI.ArcGIS.Catalog
         public virtual void Reset() { throw new NotImplementedException(); }
     }
 
-    public class GxRemoteDatabaseFolderClass : IGxObject
+    public class GxRemoteDatabaseFolderClass
     {
-        public virtual string FullName { get; set; }
-        public virtual void Attach(IGxObject Parent, IGxCatalog pCatalog) { throw new NotImplementedException(); }
-        public virtual string BaseName { get; set; }
-        public virtual string Category { get; set; }
-        public virtual UID ClassID { get; set; }
-        public virtual void Detach() { throw new NotImplementedException(); }
-        public virtual IName InternalObjectName { get; set; }
-        public virtual bool IsValid { get; set; }
-        public virtual string Name { get; set; }
-        public virtual IGxObject Parent { get; set; }
-        public virtual void Refresh() { throw new NotImplementedException(); }
+        public virtual string FullName { get { throw new NotImplementedException(); } }
     }
 
     public class GxFilterFeatureClassesClass : IGxObjectFilter

@@ -41,20 +41,12 @@ namespace ESRI.ArcGIS.CatalogUI
         void ExpandSelection(IGxSelection selection);
     }
 
-    public interface IGxDialog
-    {
-        bool AllowMultiSelect { get; set; }
-        bool DoModalOpen(int parentWindow, out IEnumGxObject Selection);
-        bool RememberLocation { get; set; }
-        string Title { get; set; }
-    }
-
     public interface ISpatialReferenceDialog
     {
         ISpatialReference DoModalCreate(bool allowProjection, bool allowModification, bool allowImport, int hParentWnd);
     }
 
-    public class GxDialog : IGxDialog, IGxObjectFilterCollection
+    public class GxDialog : IGxObjectFilterCollection
     {
         public virtual bool AllowMultiSelect { get; set; }
         public virtual bool DoModalOpen(int parentWindow, out IEnumGxObject Selection) { throw new NotImplementedException(); }

@@ -100,7 +100,6 @@ namespace ESRI.ArcGIS.DataSourcesGDB
         // Edit operations only group edits for undo, which the stand-in does not keep.
         public void StartEditOperation() { }
         public void StopEditOperation() { }
-        public bool IsBeingEdited() { return _editing; }
 
         internal void Record(string className, esriDifferenceType type, int oid)
         {

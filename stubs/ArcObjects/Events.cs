@@ -1,7 +1,5 @@
 // Stand-in for host types the add-in's message window and catalog factory use (ArcObjects is not
-// available here): the dockable window definition and its category, and the catalog's events.
-using System;
-
+// available here): the dockable window definition and the catalog's events.
 namespace ESRI.ArcGIS.Framework
 {
     public interface IDockableWindowDef
@@ -12,15 +10,6 @@ namespace ESRI.ArcGIS.Framework
         void OnCreate(object hook);
         void OnDestroy();
         object UserData { get; }
-    }
-}
-
-namespace ESRI.ArcGIS.ADF.CATIDs
-{
-    public static class MxDockableWindows
-    {
-        public static void Register(string regKey) { throw new NotImplementedException(); }
-        public static void Unregister(string regKey) { throw new NotImplementedException(); }
     }
 }
 

@@ -120,17 +120,8 @@ namespace ESRI.ArcGIS.Framework
         public int StepValue { get; set; }
         public string Message { get; set; }
         public void HideProgressBar() { }
-        public void StepProgressBar() { }
         public void Step() { }
         public void Show() { }
         public void Hide() { }
-
-        public void ShowProgressBar(string Message, int min, int max, int Step, bool onePanel)
-        {
-            this.Message = Message;
-            MinRange = min;
-            MaxRange = max;
-            StepValue = Step;
-        }
     }
 }

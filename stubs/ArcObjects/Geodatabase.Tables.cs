@@ -135,31 +135,12 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>
-    /// The selection of a feature layer: object IDs of its feature class.
+    /// The selection of a feature layer: nothing selects features in the stand-in host, so it is empty.
     /// </summary>
     internal class SelectionSet : ISelectionSet
     {
-        private readonly IFeatureClass _featureClass;
-        private readonly FIDSet _ids = new FIDSet();
-
-        public SelectionSet(IFeatureClass featureClass) { _featureClass = featureClass; }
-
-        public int Count { get { return _ids.Count(); } }
-        public void Add(int OID) { _ids.Add(OID); }
-
-        /// <summary>
-        /// The selected features; a where clause is not supported.
-        /// </summary>
-        public void Search(IQueryFilter pQueryFilter, bool Recycling, out ICursor ppCursor)
-        {
-            if (pQueryFilter != null && !string.IsNullOrEmpty(pQueryFilter.WhereClause))
-                throw new NotSupportedException("The stand-in selection set does not evaluate where clauses");
-            var ids = new List<int>();
-            _ids.Reset();
-            for (_ids.Next(out int id); id != -1; _ids.Next(out id))
-                ids.Add(id);
-            ppCursor = new FeatureCursor(ids.Select(_featureClass.GetFeature));
-        }
+        public int Count { get { return 0; } }
+        public void Search(IQueryFilter pQueryFilter, bool Recycling, out ICursor ppCursor) { ppCursor = new FeatureCursor(Enumerable.Empty<IFeature>()); }
     }
 
     public class FeatureClassNameClass : IDatasetName, IName
@@ -200,14 +181,6 @@ namespace ESRI.ArcGIS.Geodatabase
         {
             throw new NotSupportedException("Plug-in workspaces are not created by the factory");
         }
-    }
-
-    /// <summary>
-    /// The plug-in workspace factory of a helper class, for creation by type.
-    /// </summary>
-    public class PlugInWorkspaceFactory<T> : PlugInWorkspaceFactory where T : IPlugInWorkspaceFactoryHelper, new()
-    {
-        public PlugInWorkspaceFactory() : base(new T()) { }
     }
 
     internal class PlugInWorkspace : IWorkspace, IFeatureWorkspace
@@ -334,7 +307,7 @@ namespace ESRI.ArcGIS.Geodatabase
 
         /// <summary>
         /// Reads the cursor helper, which stands on its first record when created: values and object
-        /// ID, then the shape into one geometry the helper fills each time. A recycling search gives
+        /// ID (-1 when finished or failed), then the shape into one geometry the helper fills each time. A recycling search gives
         /// the same feature and shape again; otherwise each feature gets a copy of the shape.
         /// </summary>
         private IEnumerable<IFeature> Fetch(IPlugInCursorHelper cursor, bool recycling)
@@ -349,6 +322,8 @@ namespace ESRI.ArcGIS.Geodatabase
                 if (row == null || !recycling)
                     row = new Row(this);
                 row.OID = cursor.QueryValues(row);
+                if (row.OID == -1)
+                    yield break;
                 cursor.QueryShape(shape);
                 row.Shape = recycling ? shape : (IGeometry)shape.Clone();
                 try

@@ -205,7 +205,6 @@ namespace ESRI.ArcGIS.Geodatabase
         void StopEditing(bool saveEdits);
         void StartEditOperation();
         void StopEditOperation();
-        bool IsBeingEdited();
     }
 
     public interface IFIDSet
@@ -229,8 +228,6 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public interface IIndexes
     {
-        int IndexCount { get; }
-        IIndex get_Index(int Index);
     }
 
     public interface IIndexesEdit
@@ -407,29 +404,6 @@ namespace ESRI.ArcGIS.Geodatabase
         string Realm { get; set; }
     }
 
-    public interface IDEDataset
-    {
-    }
-
-    public interface IDEGeoDataset
-    {
-    }
-
-    public interface IDETable
-    {
-        IFields Fields { get; set; }
-    }
-
-    public interface IDEFeatureClass
-    {
-    }
-
-    public interface IDEObjectClass
-    {
-        string AliasName { get; set; }
-        string CLSID { get; set; }
-    }
-
     public interface IGPMessage
     {
         string Description { get; set; }
@@ -505,9 +479,9 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public enum esriFeatureType { esriFTSimple = 1 }
 
-    public enum esriWorkspaceType { esriFileSystemWorkspace = 0, esriLocalDatabaseWorkspace = 1, esriRemoteDatabaseWorkspace = 2 }
+    public enum esriWorkspaceType { esriRemoteDatabaseWorkspace = 2 }
 
-    public enum esriMetadataSyncAction { esriMSAAccessed = 0 }
+    public enum esriMetadataSyncAction { }
 
     public enum esriGPMessageType { esriGPMessageTypeInformative = 0 }
 
@@ -516,7 +490,6 @@ namespace ESRI.ArcGIS.Geodatabase
     public interface ISelectionSet
     {
         int Count { get; }
-        void Add(int OID);
         void Search(IQueryFilter pQueryFilter, bool Recycling, out ICursor ppCursor);
     }
 
@@ -566,10 +539,6 @@ namespace ESRI.ArcGIS.Geodatabase
                 clone.AddField(field is FieldClass ? ((FieldClass)field).Copy() : field);
             return clone;
         }
-
-        public virtual void Assign(IClone src) { throw new NotImplementedException(); }
-        public virtual bool IsEqual(IClone other) { throw new NotImplementedException(); }
-        public virtual bool IsIdentical(IClone other) { return ReferenceEquals(this, other); }
 
         /// <summary>
         /// Setting the count adds empty places or drops the last fields.
@@ -656,8 +625,6 @@ namespace ESRI.ArcGIS.Geodatabase
     {
         private readonly List<IIndex> _indexes = new List<IIndex>();
         public virtual void AddIndex(IIndex Index) { _indexes.Add(Index); }
-        public virtual int IndexCount { get { return _indexes.Count; } }
-        public virtual IIndex get_Index(int Index) { return _indexes[Index]; }
     }
 
     public class FieldCheckerClass
@@ -710,7 +677,7 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public class DEFeatureClass : IDataElement, IDETable, IDEObjectClass
+    public class DEFeatureClass : IDataElement
     {
         public virtual string CatalogPath { get; set; }
         public virtual IArray Children { get; set; }

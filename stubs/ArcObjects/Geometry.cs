@@ -130,8 +130,6 @@ namespace ESRI.ArcGIS.Geometry
     public interface IWkb
     {
         void ImportFromWkb(ref int byteCount, ref byte FirstByte);
-        void ExportToWkb(ref int byteCount, out byte FirstByte);
-        int WkbSize { get; }
     }
 
     public interface IGeometryFactory3
@@ -169,19 +167,20 @@ namespace ESRI.ArcGIS.Geometry
 
     public enum esriGeometryType { esriGeometryNull = 0, esriGeometryPoint = 1, esriGeometryMultipoint = 2, esriGeometryPolyline = 3, esriGeometryPolygon = 4, esriGeometryEnvelope = 5, esriGeometryPath = 6, esriGeometryAny = 7, esriGeometryRing = 11, esriGeometryBag = 17 }
 
-    public enum esriSRGeoCSType { esriSRGeoCS_WGS1984 = 4326 }
+    // The add-in enumerates these and names none of their members.
+    public enum esriSRGeoCSType { }
 
-    public enum esriSRGeoCS2Type { esriSRGeoCS_X = 1 }
+    public enum esriSRGeoCS2Type { }
 
-    public enum esriSRGeoCS3Type { esriSRGeoCS_Y = 2 }
+    public enum esriSRGeoCS3Type { }
 
-    public enum esriSRProjCSType { esriSRProjCS_WGS1984UTM_33N = 32633 }
+    public enum esriSRProjCSType { }
 
-    public enum esriSRProjCS2Type { esriSRProjCS_X = 1 }
+    public enum esriSRProjCS2Type { }
 
-    public enum esriSRProjCS3Type { esriSRProjCS_Y = 2 }
+    public enum esriSRProjCS3Type { }
 
-    public enum esriSRProjCS4Type { esriSRProjCS_Z = 3 }
+    public enum esriSRProjCS4Type { }
 
     /// <summary>
     /// Shared base of the stand-in geometries. Nts (the stand-in's own member) holds the coordinates;
@@ -234,21 +233,6 @@ namespace ESRI.ArcGIS.Geometry
 
         public virtual IClone Clone() { return (IClone)MemberwiseClone(); }
 
-        public virtual void Assign(IClone src)
-        {
-            Nts = ((GeometryBase)src).Nts;
-            SpatialReference = ((GeometryBase)src).SpatialReference;
-        }
-
-        public virtual bool IsEqual(IClone other)
-        {
-            var g = other as GeometryBase;
-            return g != null && g.GeometryType == GeometryType && g.Nts.EqualsExact(Nts)
-                && (g.SpatialReference == null ? 0 : g.SpatialReference.FactoryCode) == (SpatialReference == null ? 0 : SpatialReference.FactoryCode);
-        }
-
-        public virtual bool IsIdentical(IClone other) { return ReferenceEquals(this, other); }
-
         public unsafe virtual void ImportFromWkb(ref int byteCount, ref byte FirstByte)
         {
             var wkb = new byte[byteCount];
@@ -256,17 +240,6 @@ namespace ESRI.ArcGIS.Geometry
                 Marshal.Copy((IntPtr)p, wkb, 0, byteCount);
             Nts = new WKBReader().Read(wkb);
         }
-
-        public unsafe virtual void ExportToWkb(ref int byteCount, out byte FirstByte)
-        {
-            byte[] wkb = Wkb();
-            FirstByte = 0;
-            fixed (byte* p = &FirstByte)
-                Marshal.Copy(wkb, 0, (IntPtr)p, Math.Min(byteCount, wkb.Length));
-            byteCount = wkb.Length;
-        }
-
-        public virtual int WkbSize { get { return Wkb().Length; } }
 
         /// <summary>
         /// One-part polylines and polygons are written as LineString and Polygon.
@@ -523,25 +496,21 @@ namespace ESRI.ArcGIS.Geometry
 
         public virtual void Union(IEnvelope inEnvelope)
         {
-            if (inEnvelope.IsEmpty)
-                return;
-            if (IsEmpty)
-                PutCoords(inEnvelope.XMin, inEnvelope.YMin, inEnvelope.XMax, inEnvelope.YMax);
-            else
-                PutCoords(Math.Min(XMin, inEnvelope.XMin), Math.Min(YMin, inEnvelope.YMin), Math.Max(XMax, inEnvelope.XMax), Math.Max(YMax, inEnvelope.YMax));
+            var e = new NG.Envelope(Nts.EnvelopeInternal);
+            e.ExpandToInclude(((GeometryBase)inEnvelope).Nts.EnvelopeInternal);
+            Nts = Factory.ToGeometry(e);
         }
 
         /// <summary>
-        /// As a ratio the size is scaled about the centre; otherwise dx and dy are added on each side.
+        /// Adds dx and dy on each side; the add-in does not expand by a ratio.
         /// </summary>
         public virtual void Expand(double dx, double dy, bool asRatio)
         {
             if (asRatio)
-            {
-                dx = (XMax - XMin) * (dx - 1) / 2;
-                dy = (YMax - YMin) * (dy - 1) / 2;
-            }
-            PutCoords(XMin - dx, YMin - dy, XMax + dx, YMax + dy);
+                throw new NotImplementedException();
+            var e = new NG.Envelope(Nts.EnvelopeInternal);
+            e.ExpandBy(dx, dy);
+            Nts = Factory.ToGeometry(e);
         }
     }
 
@@ -553,17 +522,13 @@ namespace ESRI.ArcGIS.Geometry
         public virtual object CreateWkbVariantFromGeometry(IGeometry inGeometry) { return ((GeometryBase)inGeometry).Wkb(); }
     }
 
-    public class GeometryEnvironmentClass : GeometryEnvironment
-    {
-    }
-
     /// <summary>
     /// A spatial reference known by its factory code only: no projection parameters are kept.
     /// </summary>
     public abstract class SpatialReferenceBase : ISpatialReference3
     {
         public virtual int FactoryCode { get; internal set; }
-        public virtual string Name { get; internal set; }
+        public virtual string Name { get { throw new NotImplementedException(); } }
         internal double[] Domain = { -1e9, 1e9, -1e9, 1e9 };
 
         public virtual void GetDomain(out double XMin, out double XMax, out double YMin, out double YMax)
@@ -590,7 +555,6 @@ namespace ESRI.ArcGIS.Geometry
 
     public class UnknownCoordinateSystemClass : SpatialReferenceBase
     {
-        public UnknownCoordinateSystemClass() { Name = "Unknown"; }
     }
 
     public class SpatialReferenceEnvironmentClass : ISpatialReferenceFactory2
@@ -607,12 +571,12 @@ namespace ESRI.ArcGIS.Geometry
 
         public virtual IGeographicCoordinateSystem CreateGeographicCoordinateSystem(int gcsType)
         {
-            return new GeographicCoordinateSystemClass { FactoryCode = Valid(gcsType), Name = "GCS_" + gcsType };
+            return new GeographicCoordinateSystemClass { FactoryCode = Valid(gcsType) };
         }
 
         public virtual IProjectedCoordinateSystem CreateProjectedCoordinateSystem(int pcsType)
         {
-            return new ProjectedCoordinateSystemClass { FactoryCode = Valid(pcsType), Name = "PCS_" + pcsType };
+            return new ProjectedCoordinateSystemClass { FactoryCode = Valid(pcsType) };
         }
 
         private static int Valid(int code)

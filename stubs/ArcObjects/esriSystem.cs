@@ -18,9 +18,6 @@ namespace ESRI.ArcGIS.esriSystem
     public interface IClone
     {
         IClone Clone();
-        void Assign(IClone src);
-        bool IsEqual(IClone other);
-        bool IsIdentical(IClone other);
     }
 
     public interface IPropertySet
@@ -84,8 +81,6 @@ namespace ESRI.ArcGIS.esriSystem
     {
         IStepProgressor ProgressBar { get; }
         void HideProgressBar();
-        void ShowProgressBar(string Message, int min, int max, int Step, bool onePanel);
-        void StepProgressBar();
     }
 
     public interface IStepProgressor
