@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Input;
 using ESRI.ArcGIS.Carto;
@@ -8,8 +7,8 @@ using ESRI.ArcGIS.Framework;
 namespace Seldanix.GISquirrel
 {
     /// <summary>
-    /// Offers the map's layers of the given kind for editing: the chosen layer, with all its
-    /// records or only the selected ones.
+    /// Offers the map's layers of the given kind for editing: the chosen layer or editing group,
+    /// with all its records or only the selected ones.
     /// </summary>
     [ComVisible(false)]
     public class StartEditingViewModel : ViewModelBase
@@ -36,7 +35,7 @@ namespace Seldanix.GISquirrel
                     Layers = GISquirrelUtilities.GetAllLayers();
                     break;
             }
-            SelectedLayer = Layers.FirstOrDefault();
+            EditLayerConverter.Layers = Layers;
         }
 
         public override string WindowTitle
@@ -46,7 +45,10 @@ namespace Seldanix.GISquirrel
 
         public List<IGeoFeatureLayer> Layers { get; private set; }
 
-        public IGeoFeatureLayer SelectedLayer { get; set; }
+        /// <summary>
+        /// The layers the chosen label stands for, set through EditLayerConverter.
+        /// </summary>
+        public List<IGeoFeatureLayer> SelectedLayers { get; set; }
 
         /// <summary>
         /// True edits only the selected records of each layer; false edits all records.
@@ -58,8 +60,8 @@ namespace Seldanix.GISquirrel
             get
             {
                 return new RelayCommand(param =>
-                    CloseSelectLayerWindowEvent?.Invoke(new List<IGeoFeatureLayer> { SelectedLayer }, EditSelected),
-                    param => SelectedLayer != null);
+                    CloseSelectLayerWindowEvent?.Invoke(SelectedLayers, EditSelected),
+                    param => SelectedLayers != null);
             }
         }
 
