@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using ESRI.ArcGIS.ADF.CATIDs;
+using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.DataSourcesGDB;
 using ESRI.ArcGIS.esriSystem;
@@ -28,6 +29,7 @@ namespace Seldanix.GISquirrel
     public class GISquirrelExtension : IExtension, IGISquirrelExtension
     {
         private static IApplication _application;
+        private static IDocumentEvents_Event _documentEvents;
 
         #region Component Category Registration
 
@@ -66,10 +68,17 @@ namespace Seldanix.GISquirrel
         {
             _application = initializationData as IApplication;
             MessageHandler.Instance.Application = _application;
+            // In ArcMap the layers of an opened document whose connection file was upgraded are repointed.
+            _documentEvents = _application is IMxApplication ? _application.Document as IDocumentEvents_Event : null;
+            if (_documentEvents != null)
+                _documentEvents.OpenDocument += GISquirrelUtilities.RepairDatasources;
         }
 
         public void Shutdown()
         {
+            if (_documentEvents != null)
+                _documentEvents.OpenDocument -= GISquirrelUtilities.RepairDatasources;
+            _documentEvents = null;
             _application = null;
             MessageHandler.Instance.Application = null;
             foreach (string path in TempFiles.FilesToDelete)

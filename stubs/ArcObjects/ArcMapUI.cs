@@ -30,6 +30,13 @@ namespace ESRI.ArcGIS.ArcMapUI
     {
     }
 
+    public delegate void IDocumentEvents_OpenDocumentEventHandler();
+
+    public interface IDocumentEvents_Event
+    {
+        event IDocumentEvents_OpenDocumentEventHandler OpenDocument;
+    }
+
     public interface IContentsView
     {
         void Refresh(object Item);
@@ -39,8 +46,13 @@ namespace ESRI.ArcGIS.ArcMapUI
     /// <summary>
     /// A map document with one map, the focus map, to begin with.
     /// </summary>
-    public class MxDocumentClass : IMxDocument, IDocument, IMaps
+    public class MxDocumentClass : IMxDocument, IDocument, IMaps, IDocumentEvents_Event
     {
+        /// <summary>
+        /// No document is opened here, so no handler is ever called or kept.
+        /// </summary>
+        public event IDocumentEvents_OpenDocumentEventHandler OpenDocument { add { } remove { } }
+
         private readonly List<IMap> _maps = new List<IMap>();
         private IMap _focusMap;
 
