@@ -93,5 +93,17 @@ namespace Seldanix.GISquirrel.Tests
             Assert.False(stopEditing.Enabled);
             Assert.False(host.Extension.StopEditing(false, ref errors));
         }
+
+        [Fact]
+        public void BlankLayerNameEditsEveryAddInLayer()
+        {
+            var host = new Host();
+            host.AddLayer(PgDatabase.Open(PgDatabase.CreatePointFeatureClass("ed_blank_a", 1)), "ed_blank_a");
+            host.AddLayer(PgDatabase.Open(PgDatabase.CreatePointFeatureClass("ed_blank_b", 1)), "ed_blank_b");
+
+            Assert.Equal(2, Start(host, "").Length);
+            string[] errors = null;
+            Assert.True(host.Extension.StopEditing(false, ref errors), string.Join("; ", errors));
+        }
     }
 }

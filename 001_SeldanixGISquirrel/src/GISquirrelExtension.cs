@@ -340,7 +340,7 @@ namespace Seldanix.GISquirrel
         public bool StartEditing(string groupName, string databaseName, ref Dictionary<IGeoFeatureLayer, IGeoFeatureLayer> editLayers, ref string[] errorMessages, bool allFeatures = false)
         {
             List<IGeoFeatureLayer> originals, edits;
-            bool started = StartEditingApi((l, fc) => fc.EditingGroup == groupName && fc.ConnectionFile.Database == databaseName, out originals, out edits, ref errorMessages, allFeatures);
+            bool started = StartEditingApi((l, fc) => fc.EditingGroup == groupName && Matches(databaseName, fc.ConnectionFile.Database), out originals, out edits, ref errorMessages, allFeatures);
             editLayers = originals.Zip(edits, (o, e) => new KeyValuePair<IGeoFeatureLayer, IGeoFeatureLayer>(o, e)).ToDictionary(kv => kv.Key, kv => kv.Value);
             return started;
         }
@@ -348,7 +348,7 @@ namespace Seldanix.GISquirrel
         public bool StartEditing(string layerName, ref Dictionary<IGeoFeatureLayer, IGeoFeatureLayer> editLayers, ref string[] errorMessages, bool allFeatures = false)
         {
             List<IGeoFeatureLayer> originals, edits;
-            bool started = StartEditingApi((l, fc) => l.Name == layerName, out originals, out edits, ref errorMessages, allFeatures);
+            bool started = StartEditingApi((l, fc) => Matches(layerName, l.Name), out originals, out edits, ref errorMessages, allFeatures);
             editLayers = originals.Zip(edits, (o, e) => new KeyValuePair<IGeoFeatureLayer, IGeoFeatureLayer>(o, e)).ToDictionary(kv => kv.Key, kv => kv.Value);
             return started;
         }
@@ -356,7 +356,7 @@ namespace Seldanix.GISquirrel
         public bool StartEditingLayerGroup(string groupName, string databaseName, ref IGeoFeatureLayer[] originalLayers, ref IGeoFeatureLayer[] editLayers, ref string[] errorMessages, bool allFeatures = false)
         {
             List<IGeoFeatureLayer> originals, edits;
-            bool started = StartEditingApi((l, fc) => fc.EditingGroup == groupName && fc.ConnectionFile.Database == databaseName, out originals, out edits, ref errorMessages, allFeatures);
+            bool started = StartEditingApi((l, fc) => fc.EditingGroup == groupName && Matches(databaseName, fc.ConnectionFile.Database), out originals, out edits, ref errorMessages, allFeatures);
             originalLayers = originals.ToArray();
             editLayers = edits.ToArray();
             return started;
@@ -365,10 +365,18 @@ namespace Seldanix.GISquirrel
         public bool StartEditingLayer(string layerName, ref IGeoFeatureLayer[] originalLayers, ref IGeoFeatureLayer[] editLayers, ref string[] errorMessages, bool allFeatures = false)
         {
             List<IGeoFeatureLayer> originals, edits;
-            bool started = StartEditingApi((l, fc) => l.Name == layerName, out originals, out edits, ref errorMessages, allFeatures);
+            bool started = StartEditingApi((l, fc) => Matches(layerName, l.Name), out originals, out edits, ref errorMessages, allFeatures);
             originalLayers = originals.ToArray();
             editLayers = edits.ToArray();
             return started;
+        }
+
+        /// <summary>
+        /// A blank name matches all.
+        /// </summary>
+        private static bool Matches(string name, string value)
+        {
+            return string.IsNullOrEmpty(name) || name == value;
         }
 
         /// <summary>
