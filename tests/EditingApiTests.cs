@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
@@ -104,6 +106,31 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal(2, Start(host, "").Length);
             string[] errors = null;
             Assert.True(host.Extension.StopEditing(false, ref errors), string.Join("; ", errors));
+        }
+
+        [Fact]
+        public void StartAfterTheEvaluationPeriodIsRefused()
+        {
+            var host = new Host();
+            host.AddLayer(PgDatabase.Open(PgDatabase.CreatePointFeatureClass("ed_expired", 1)), "ed_expired");
+            IGeoFeatureLayer[] originalLayers = null, editLayers = null;
+            string[] errors = null;
+            AppSettings settings = AppSettings.Instance(AppSettings.Config.SharedFile);
+            string start = settings.GetSetting("EvaluationStart");
+            bool started;
+            try
+            {
+                settings.SaveSetting("EvaluationStart", DateTime.Now.AddDays(-31).ToString("o", CultureInfo.InvariantCulture));
+                started = host.Extension.StartEditingLayer("ed_expired", ref originalLayers, ref editLayers, ref errors, true);
+            }
+            finally
+            {
+                settings.SaveSetting("EvaluationStart", start);
+            }
+
+            Assert.False(started);
+            Assert.Equal(new[] { "The evaluation period has elapsed." }, errors);
+            Assert.Equal(0, Count("SELECT count(*) FROM public.ed_expired WHERE locked_by IS NOT NULL"));
         }
     }
 }

@@ -371,6 +371,8 @@ namespace Seldanix.GISquirrel
             return started;
         }
 
+        private const string EvaluationElapsedMessage = "The evaluation period has elapsed.";
+
         /// <summary>
         /// A blank name matches all.
         /// </summary>
@@ -391,7 +393,9 @@ namespace Seldanix.GISquirrel
             edits = new List<IGeoFeatureLayer>();
             try
             {
-                if (EditDetails.Instance.EditLayers.Count > 0)
+                if (Licence.Instance.EvaluationTimeElapsed)
+                    errors.Add(EvaluationElapsedMessage);
+                else if (EditDetails.Instance.EditLayers.Count > 0)
                     errors.Add("An editing session is already running.");
                 else
                 {
@@ -441,7 +445,9 @@ namespace Seldanix.GISquirrel
             try
             {
                 IGeoFeatureLayer layer = GISquirrelUtilities.GetAllLayers().FirstOrDefault(l => l.Name == layerName);
-                if (layer == null)
+                if (Licence.Instance.EvaluationTimeElapsed)
+                    errors.Add(EvaluationElapsedMessage);
+                else if (layer == null)
                     errors.Add(string.Format("Layer {0} is not in the map.", layerName));
                 else
                 {
