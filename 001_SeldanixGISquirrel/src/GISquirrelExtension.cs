@@ -464,6 +464,7 @@ namespace Seldanix.GISquirrel
                     var importViewModel = new ImportViewModel(_application, dbFClass, layer, false);
                     importViewModel.ImportLayer(_application, dbFClass, layer, false, allFeatures ? ImportMethodEnum.AllFeatures : ImportMethodEnum.SelectedFeatures, true, showProgress);
                     errors.AddRange(importViewModel.ErrorList);
+                    errors.AddRange(importViewModel.ErrorMessages);
                 }
             }
             catch (Exception ex)
