@@ -479,10 +479,12 @@ namespace Seldanix.GISquirrel
         {
             try
             {
+                List<IGeoFeatureLayer> before = GISquirrelUtilities.GetAllLayers();
                 GISquirrelUtilities.AddPlugInLayerToMap(_application, new DbFeatureClass(new ConnectionFile(connectionFile), featureClassName), null);
-                if (!string.IsNullOrEmpty(layerName))
-                    ArcObjectsUtilitiesClass.Map(_application).get_Layer(0).Name = layerName;
-                return true;
+                IGeoFeatureLayer added = GISquirrelUtilities.GetAllLayers().FirstOrDefault(l => !before.Contains(l));
+                if (added != null && !string.IsNullOrEmpty(layerName))
+                    added.Name = layerName;
+                return added != null;
             }
             catch
             {
