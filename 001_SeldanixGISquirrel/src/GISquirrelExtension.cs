@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using ESRI.ArcGIS.ADF.CATIDs;
+using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.DataSourcesGDB;
 using ESRI.ArcGIS.esriSystem;
@@ -28,6 +29,7 @@ namespace Seldanix.GISquirrel
     public class GISquirrelExtension : IExtension, IGISquirrelExtension
     {
         private static IApplication _application;
+        private static IDocumentEvents_Event _documentEvents;
 
         #region Component Category Registration
 
@@ -66,10 +68,17 @@ namespace Seldanix.GISquirrel
         {
             _application = initializationData as IApplication;
             MessageHandler.Instance.Application = _application;
+            // In ArcMap the layers of an opened document whose connection file was upgraded are repointed.
+            _documentEvents = _application is IMxApplication ? _application.Document as IDocumentEvents_Event : null;
+            if (_documentEvents != null)
+                _documentEvents.OpenDocument += GISquirrelUtilities.RepairDatasources;
         }
 
         public void Shutdown()
         {
+            if (_documentEvents != null)
+                _documentEvents.OpenDocument -= GISquirrelUtilities.RepairDatasources;
+            _documentEvents = null;
             _application = null;
             MessageHandler.Instance.Application = null;
             foreach (string path in TempFiles.FilesToDelete)
@@ -331,7 +340,7 @@ namespace Seldanix.GISquirrel
         public bool StartEditing(string groupName, string databaseName, ref Dictionary<IGeoFeatureLayer, IGeoFeatureLayer> editLayers, ref string[] errorMessages, bool allFeatures = false)
         {
             List<IGeoFeatureLayer> originals, edits;
-            bool started = StartEditingApi((l, fc) => fc.EditingGroup == groupName && fc.ConnectionFile.Database == databaseName, out originals, out edits, ref errorMessages, allFeatures);
+            bool started = StartEditingApi((l, fc) => fc.EditingGroup == groupName && Matches(databaseName, fc.ConnectionFile.Database), out originals, out edits, ref errorMessages, allFeatures);
             editLayers = originals.Zip(edits, (o, e) => new KeyValuePair<IGeoFeatureLayer, IGeoFeatureLayer>(o, e)).ToDictionary(kv => kv.Key, kv => kv.Value);
             return started;
         }
@@ -339,7 +348,7 @@ namespace Seldanix.GISquirrel
         public bool StartEditing(string layerName, ref Dictionary<IGeoFeatureLayer, IGeoFeatureLayer> editLayers, ref string[] errorMessages, bool allFeatures = false)
         {
             List<IGeoFeatureLayer> originals, edits;
-            bool started = StartEditingApi((l, fc) => l.Name == layerName, out originals, out edits, ref errorMessages, allFeatures);
+            bool started = StartEditingApi((l, fc) => Matches(layerName, l.Name), out originals, out edits, ref errorMessages, allFeatures);
             editLayers = originals.Zip(edits, (o, e) => new KeyValuePair<IGeoFeatureLayer, IGeoFeatureLayer>(o, e)).ToDictionary(kv => kv.Key, kv => kv.Value);
             return started;
         }
@@ -347,7 +356,7 @@ namespace Seldanix.GISquirrel
         public bool StartEditingLayerGroup(string groupName, string databaseName, ref IGeoFeatureLayer[] originalLayers, ref IGeoFeatureLayer[] editLayers, ref string[] errorMessages, bool allFeatures = false)
         {
             List<IGeoFeatureLayer> originals, edits;
-            bool started = StartEditingApi((l, fc) => fc.EditingGroup == groupName && fc.ConnectionFile.Database == databaseName, out originals, out edits, ref errorMessages, allFeatures);
+            bool started = StartEditingApi((l, fc) => fc.EditingGroup == groupName && Matches(databaseName, fc.ConnectionFile.Database), out originals, out edits, ref errorMessages, allFeatures);
             originalLayers = originals.ToArray();
             editLayers = edits.ToArray();
             return started;
@@ -356,10 +365,20 @@ namespace Seldanix.GISquirrel
         public bool StartEditingLayer(string layerName, ref IGeoFeatureLayer[] originalLayers, ref IGeoFeatureLayer[] editLayers, ref string[] errorMessages, bool allFeatures = false)
         {
             List<IGeoFeatureLayer> originals, edits;
-            bool started = StartEditingApi((l, fc) => l.Name == layerName, out originals, out edits, ref errorMessages, allFeatures);
+            bool started = StartEditingApi((l, fc) => Matches(layerName, l.Name), out originals, out edits, ref errorMessages, allFeatures);
             originalLayers = originals.ToArray();
             editLayers = edits.ToArray();
             return started;
+        }
+
+        private const string EvaluationElapsedMessage = "The evaluation period has elapsed.";
+
+        /// <summary>
+        /// A blank name matches all.
+        /// </summary>
+        private static bool Matches(string name, string value)
+        {
+            return string.IsNullOrEmpty(name) || name == value;
         }
 
         /// <summary>
@@ -374,7 +393,9 @@ namespace Seldanix.GISquirrel
             edits = new List<IGeoFeatureLayer>();
             try
             {
-                if (EditDetails.Instance.EditLayers.Count > 0)
+                if (Licence.Instance.EvaluationTimeElapsed)
+                    errors.Add(EvaluationElapsedMessage);
+                else if (EditDetails.Instance.EditLayers.Count > 0)
                     errors.Add("An editing session is already running.");
                 else
                 {
@@ -424,7 +445,9 @@ namespace Seldanix.GISquirrel
             try
             {
                 IGeoFeatureLayer layer = GISquirrelUtilities.GetAllLayers().FirstOrDefault(l => l.Name == layerName);
-                if (layer == null)
+                if (Licence.Instance.EvaluationTimeElapsed)
+                    errors.Add(EvaluationElapsedMessage);
+                else if (layer == null)
                     errors.Add(string.Format("Layer {0} is not in the map.", layerName));
                 else
                 {
@@ -441,6 +464,7 @@ namespace Seldanix.GISquirrel
                     var importViewModel = new ImportViewModel(_application, dbFClass, layer, false);
                     importViewModel.ImportLayer(_application, dbFClass, layer, false, allFeatures ? ImportMethodEnum.AllFeatures : ImportMethodEnum.SelectedFeatures, true, showProgress);
                     errors.AddRange(importViewModel.ErrorList);
+                    errors.AddRange(importViewModel.ErrorMessages);
                 }
             }
             catch (Exception ex)
@@ -455,10 +479,12 @@ namespace Seldanix.GISquirrel
         {
             try
             {
+                List<IGeoFeatureLayer> before = GISquirrelUtilities.GetAllLayers();
                 GISquirrelUtilities.AddPlugInLayerToMap(_application, new DbFeatureClass(new ConnectionFile(connectionFile), featureClassName), null);
-                if (!string.IsNullOrEmpty(layerName))
-                    ArcObjectsUtilitiesClass.Map(_application).get_Layer(0).Name = layerName;
-                return true;
+                IGeoFeatureLayer added = GISquirrelUtilities.GetAllLayers().FirstOrDefault(l => !before.Contains(l));
+                if (added != null && !string.IsNullOrEmpty(layerName))
+                    added.Name = layerName;
+                return added != null;
             }
             catch
             {
