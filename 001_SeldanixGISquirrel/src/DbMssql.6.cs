@@ -235,10 +235,11 @@ namespace Seldanix.GISquirrel
                     cmd.Transaction = _dbTransaction;
                 }
                 cmd.CommandTimeout = Settings.Default.CommandTimeout;
-                string[] columns = { _featureClassNameColumn, _featureClassEditingGroupColumn, _featureClassDataSourceSchemaColumn, _featureClassDataSourceColumn,
+                string[] columns = { _featureClassEditingGroupColumn, _featureClassDataSourceSchemaColumn, _featureClassDataSourceColumn,
                                      _featureClassDataSourceTypeColumn, _featureClassIdColumnColumn, _featureClassGeometryColumnColumn,
                                      _featureClassGeometryTypeColumn, _featureClassSpatialReferenceColumn, _featureClassMetadataColumn };
-                cmd.CommandText = "SELECT " + string.Join(",", columns.Select(QuoteIdentifier)) +
+                // The table keys on Name; the other columns match its columns whatever their case.
+                cmd.CommandText = "SELECT " + QuoteIdentifier(_featureClassNameColumn) + " AS [Name]," + string.Join(",", columns.Select(QuoteIdentifier)) +
                                   " FROM " + QualifyTableName(FeatureClassTableSchema, FeatureClassTableName) +
                                   " ORDER BY " + QuoteIdentifier(_featureClassNameColumn);
                 // The adapter opens and closes a closed connection by itself.
