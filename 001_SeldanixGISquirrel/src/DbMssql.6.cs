@@ -19,6 +19,15 @@ namespace Seldanix.GISquirrel
         private static readonly Regex _textFieldTypeSplitRegex = new Regex(@"\s*\((?<length>[^)]*)\)", RegexOptions.Compiled);
 
         /// <summary>
+        /// Splits a view statement into an optional CREATE or ALTER VIEW header, with the groups
+        /// "schema", "name", "columns" and "attributes", and the select statement in the group
+        /// "select". A plain SELECT leaves the header groups empty.
+        /// </summary>
+        private static readonly Regex _viewDefinitionRegex = new Regex(
+            @"\A\s*(?:(?:CREATE|ALTER)\s+VIEW\s+(?:(?<schema>\[[^\]]*\]|[^\s.\[(]+)\.)?(?<name>\[[^\]]*\]|[^\s.\[(]+)\s*(?<columns>\([^)]*\))?\s*(?<attributes>WITH\s+\w+(?:\s*,\s*\w+)*)?\s*(?<=[\s\])])AS\s+)?(?<select>[\s\S]+)\z",
+            RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+        /// <summary>
         /// The OGC metadata table, kept in OgcMetadataTableSchema while the MaintainOgcMetadata
         /// setting is on.
         /// </summary>
@@ -721,6 +730,125 @@ namespace Seldanix.GISquirrel
             {
                 return string.Empty;
             }
+        }
+
+        /// <summary>
+        /// Creates the view viewSchema.viewName from a SELECT or a CREATE/ALTER VIEW statement, keeping
+        /// the statement's column list and attributes, and its schema when viewSchema is empty. An
+        /// existing view of that name is altered, so it is replaced; CREATE VIEW and ALTER VIEW stand
+        /// alone in their batch. An empty string means the view was created; outside a transaction
+        /// the error message is returned, inside one it is thrown so the caller can roll back.
+        /// </summary>
+        internal override string CreateView(string sql, string viewSchema, string viewName)
+        {
+            if (_dbConnection == null || (_dbConnection.State & ConnectionState.Open) != ConnectionState.Open)
+            {
+                return "No database connection";
+            }
+            if (string.IsNullOrEmpty(sql))
+            {
+                return "No SQL supplied";
+            }
+            if (string.IsNullOrEmpty(viewName))
+            {
+                return "No view name supplied";
+            }
+            try
+            {
+                Match m = _viewDefinitionRegex.Match(sql);
+                if (string.IsNullOrEmpty(viewSchema))
+                {
+                    viewSchema = m.Groups["schema"].Success ? UnquoteIdentifier(m.Groups["schema"].Value) : _userDefaultSchema;
+                }
+                bool exists = ObjectExistsTransaction(ObjectTypes.View, UnquoteIdentifier(viewSchema), UnquoteIdentifier(viewName));
+                using (SqlCommand cmd = _dbConnection.CreateCommand())
+                {
+                    if (_dbTransaction != null)
+                    {
+                        cmd.Transaction = _dbTransaction;
+                    }
+                    cmd.CommandTimeout = Settings.Default.CommandTimeout;
+                    cmd.CommandText = (exists ? "ALTER" : "CREATE") + " VIEW " + QualifyTableName(viewSchema, viewName, true) + " " + m.Groups["columns"].Value +
+                                      " " + m.Groups["attributes"].Value + " AS" + Environment.NewLine + m.Groups["select"].Value;
+                    cmd.ExecuteNonQuery();
+                }
+                return string.Empty;
+            }
+            catch (Exception e)
+            {
+                if (_dbTransaction != null)
+                {
+                    throw new Exception(e.Message);
+                }
+                return e.Message;
+            }
+        }
+
+        /// <summary>
+        /// Checks a view statement against the server: a test view made from it in the user's
+        /// default schema must show an integer key column and a geometry column, and is dropped
+        /// again. A transaction begun here is rolled back in any case. An empty string means the
+        /// statement passed; inside the caller's transaction an error is thrown instead.
+        /// </summary>
+        internal override string VerifySyntax(string sql)
+        {
+            if (_dbConnection == null || (_dbConnection.State & ConnectionState.Open) != ConnectionState.Open)
+            {
+                return "No database connection";
+            }
+            bool startedTransaction = _dbTransaction == null;
+            string msgStr = string.Empty;
+            try
+            {
+                if (startedTransaction)
+                {
+                    _dbTransaction = _dbConnection.BeginTransaction(IsolationLevel.Serializable, "VerifySyntax");
+                }
+                string viewName = string.Format("arcsql_temp_{0}", new Random().Next());
+                msgStr = CreateView(sql, _userDefaultSchema, viewName);
+                if (string.IsNullOrEmpty(msgStr))
+                {
+                    DataTable columns = GetColumns(_userDefaultSchema, viewName);
+                    if (columns.Select("SPECIAL_COLUMN = 'Id'").Length == 0)
+                    {
+                        throw new Exception("View has no Integer key column.");
+                    }
+                    if (columns.Select("SPECIAL_COLUMN = 'geometry'").Length == 0)
+                    {
+                        throw new Exception("View has no geometry column.");
+                    }
+                    using (SqlCommand cmd = _dbConnection.CreateCommand())
+                    {
+                        cmd.Transaction = _dbTransaction;
+                        cmd.CommandTimeout = Settings.Default.CommandTimeout;
+                        cmd.CommandText = "DROP VIEW " + QualifyTableName(_userDefaultSchema, viewName, true);
+                        cmd.ExecuteNonQuery();
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                msgStr = e.Message;
+                if (!startedTransaction)
+                {
+                    throw;
+                }
+            }
+            finally
+            {
+                if (startedTransaction && _dbTransaction != null)
+                {
+                    try
+                    {
+                        _dbTransaction.Rollback();
+                    }
+                    catch
+                    {
+                    }
+                    _dbTransaction = null;
+                }
+            }
+            return msgStr;
         }
 
         /// <summary>
