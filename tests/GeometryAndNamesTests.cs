@@ -1,3 +1,8 @@
+using System.Data.SqlClient;
+using System.Reflection;
+using ESRI.ArcGIS.DataSourcesGDB;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
 using NetTopologySuite.IO;
 using Xunit;
@@ -44,6 +49,29 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal("[dbo]..[gid]", db.QualifyColumnName("dbo", null, "gid"));
             Assert.Equal("Roads", db.UnquoteIdentifier("[Roads]"));
             Assert.Equal("@gid", db.ParameterName("gid"));
+        }
+
+        [Fact]
+        public void SqlServerWriteBackNamesTheLastEditorColumnOnce()
+        {
+            var connectionFile = new ConnectionFile("sqlhost", "gisdb", AuthenticationType.WindowsAuthentication, null, null, DatabaseType.MssqlSpatial);
+            DbBaseClass db = DbFactory.CreateDb(connectionFile);
+            var dbFClass = new DbFeatureClass(connectionFile) { IdColumn = "gid", GeometryColumn = "geom", SpatialReference = ArcObjectsUtilitiesClass.CreateSpatialReference(4326) };
+            IFieldsEdit fields = new FieldsClass();
+            foreach (var (name, type) in new[] { ("OBJECTID", esriFieldType.esriFieldTypeOID), ("SHAPE", esriFieldType.esriFieldTypeGeometry), ("LAST_EDITED_BY", esriFieldType.esriFieldTypeString) })
+                fields.AddField(new FieldClass { Name = name, Type = type, Length = 50 });
+            var workspace = (IFeatureWorkspace)((IName)new InMemoryWorkspaceFactoryClass().Create("", "mssql_writeback", null, 0)).Open();
+            IFeature feature = workspace.CreateFeatureClass("edits", fields, null, null, esriFeatureType.esriFTSimple, "SHAPE", null).CreateFeature();
+            feature.Shape = FromWkt(new PointClass(), "POINT(1 2)");
+            feature.set_Value(2, "someone");
+            var parameters = new DbParametersMssql(db, dbFClass);
+            var command = new SqlCommand();
+
+            db.GetType().GetMethod("AddParametersToFeatureCommand", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(db, new object[] { command, parameters, dbFClass, feature, false, null, null, null, true, false });
+
+            Assert.Equal("[geom],[LAST_EDITED_BY]", parameters.Fields());
+            Assert.Equal(2, command.Parameters.Count);
         }
     }
 }

@@ -1113,7 +1113,7 @@ namespace Seldanix.GISquirrel
                     if (!string.IsNullOrEmpty(ConvertEsriToDbFieldType(field.Type, field.Length)) &&
                         field.Editable && field.Type != esriFieldType.esriFieldTypeGeometry &&
                         field.Type != esriFieldType.esriFieldTypeOID && !field.Name.Equals(esriLengthField) &&
-                        !field.Name.Equals(esriAreaField) && !dbParameters.FieldList().Contains(fieldName))
+                        !field.Name.Equals(esriAreaField) && !dbParameters.FieldList().Contains(UnquoteIdentifier(fieldName)))
                     {
                         dbParameters.AddParameter(fieldName, feature.get_Value(o), string.Empty);
                     }
