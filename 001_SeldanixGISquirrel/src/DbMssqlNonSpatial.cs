@@ -524,6 +524,11 @@ namespace Seldanix.GISquirrel
 
         protected override string GetBoundingQuery(IEnvelope envelope, DbFeatureClass dbFClass)
         {
+            // Without an envelope no spatial filter applies.
+            if (envelope == null)
+            {
+                return null;
+            }
             // Overlap test in the form NOT a > b, so a row matches when its box touches or
             // overlaps the query box. Arguments 4 to 7 are the query XMin, XMax, YMin, YMax. A row
             // with xmin 5 matches a query with XMax 5, because NOT 5 > 5 is true. Rows whose bound
