@@ -432,8 +432,6 @@ namespace Seldanix.GISquirrel
                         cmd.CommandTimeout = Settings.Default.CommandTimeout;
                         try
                         {
-                            // Runs before the catalogue insert and inside the same transaction.
-                            InsertFeatureClassOgc(dbFClass);
                             string paramName = ParameterName(_featureClassNameColumn);
                             string paramEditGroup = ParameterName(_featureClassEditingGroupColumn);
                             string paramSchema = ParameterName(_featureClassDataSourceSchemaColumn);
@@ -477,6 +475,9 @@ namespace Seldanix.GISquirrel
                             // SpatialReference throws here and rolls back the local transaction.
                             cmd.Parameters.Add(new SqlParameter(paramSrs, dbFClass.SpatialReference.FactoryCode));
                             cmd.ExecuteNonQuery();
+                            // Runs after the catalogue insert, whose row it reads, and inside the same
+                            // transaction.
+                            InsertFeatureClassOgc(dbFClass);
                             if (localTransaction)
                             {
                                 _dbTransaction.Commit();

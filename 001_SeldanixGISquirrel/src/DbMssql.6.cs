@@ -261,39 +261,15 @@ namespace Seldanix.GISquirrel
         }
 
         /// <summary>
-        /// Registers the feature class in the OGC metadata table, or brings its row up to date, when
-        /// the MaintainOgcMetadata setting is on and the table exists. Runs in the caller's
-        /// transaction.
+        /// Registers the feature classes of the metadata table, this one among them, in the OGC
+        /// metadata table, or brings their rows up to date, when the MaintainOgcMetadata setting is
+        /// on and the table exists. Runs in the caller's transaction.
         /// </summary>
         private void InsertFeatureClassOgc(DbFeatureClass dbFClass)
         {
-            if (!Settings.Default.MaintainOgcMetadata || !ObjectExistsTransaction(ObjectTypes.Table, OgcMetadataTableSchema, _ogcMetadataTable))
+            if (Settings.Default.MaintainOgcMetadata && ObjectExistsTransaction(ObjectTypes.Table, OgcMetadataTableSchema, _ogcMetadataTable))
             {
-                return;
-            }
-            // The first four columns are the table's key, as in SynchronizeFeatureClassesOgc.
-            string[] columns = { "f_table_catalog", "f_table_schema", "f_table_name", "f_geometry_column", "coord_dimension", _featureClassSpatialReferenceColumn, "geometry_type" };
-            object[] values = { _dbConnection.Database, dbFClass.DataSourceSchema, dbFClass.DataSource, dbFClass.GeometryColumn,
-                                dbFClass.CoordDimension, dbFClass.SpatialReference.FactoryCode, dbFClass.GeometryTypeStringOgc };
-            using (SqlCommand cmd = _dbConnection.CreateCommand())
-            {
-                if (_dbTransaction != null)
-                {
-                    cmd.Transaction = _dbTransaction;
-                }
-                cmd.CommandTimeout = Settings.Default.CommandTimeout;
-                string table = QualifyTableName(OgcMetadataTableSchema, _ogcMetadataTable, true);
-                string key = string.Join(" AND ", columns.Take(4).Select(c => QuoteIdentifier(c) + " = " + ParameterName(c)));
-                cmd.CommandText = string.Format("IF EXISTS (SELECT * FROM {0} WHERE {1}) UPDATE {0} SET {2} WHERE {1} ELSE INSERT INTO {0} ({3}) VALUES ({4})",
-                    table, key,
-                    string.Join(",", columns.Skip(4).Select(c => QuoteIdentifier(c) + " = " + ParameterName(c))),
-                    string.Join(",", columns.Select(QuoteIdentifier)),
-                    string.Join(",", columns.Select(ParameterName)));
-                for (int i = 0; i < columns.Length; i++)
-                {
-                    cmd.Parameters.Add(CreateParameter(columns[i], values[i]));
-                }
-                cmd.ExecuteNonQuery();
+                SynchronizeFeatureClassesOgc();
             }
         }
 
