@@ -252,9 +252,15 @@ namespace Seldanix.GISquirrel
             throw new NotSupportedException();
         }
 
+        /// <summary>
+        /// Returns the lut table name for a domain name
+        /// </summary>
         internal virtual string LutNameFromDomainName(string domainName)
         {
-            throw new NotSupportedException();
+            // Spaces become underscores after the prefix is added; a null or empty domain name is
+            // passed on to FormatTableName unchanged, without the prefix.
+            string lutName = !string.IsNullOrEmpty(domainName) ? _lutNamePrefix + domainName.Replace(' ', '_') : domainName;
+            return FormatTableName(lutName, true);
         }
 
         #endregion

@@ -1104,16 +1104,6 @@ namespace Seldanix.GISquirrel
             return System.Windows.MessageBox.Show(question, Resources.ApplicationName, System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question, System.Windows.MessageBoxResult.No) == System.Windows.MessageBoxResult.Yes;
         }
 
-        /// <summary>
-        /// The lookup table name for a domain name: the prefix, with spaces made underscores, then
-        /// formatted as a table name. A null or empty domain name is formatted as it is.
-        /// </summary>
-        internal override string LutNameFromDomainName(string domainName)
-        {
-            string lutName = !string.IsNullOrEmpty(domainName) ? _lutNamePrefix + domainName.Replace(' ', '_') : domainName;
-            return FormatTableName(lutName, true);
-        }
-
         #endregion
     }
 }

@@ -454,18 +454,6 @@ namespace Seldanix.GISquirrel
 
         #region Internal methods
         /// <summary>
-        /// Returns the lut table name for a domain name
-        /// </summary>
-        /// <param name="domainName">See definition in DbBaseClass class</param>
-        internal override string LutNameFromDomainName(string domainName)
-        {
-            // Spaces become underscores after the prefix is added; a null or empty domain name is
-            // passed on to FormatTableName unchanged, without the prefix.
-            string lutName = !string.IsNullOrEmpty(domainName) ? _lutNamePrefix + domainName.Replace(' ', '_') : domainName;
-            return FormatTableName(lutName, true);
-        }
-
-        /// <summary>
         /// Checks the syntax of an SQL statement. If a live database connection exists, the SQL syntax is verified against the data source,
         /// otherwise simple syntax structure verifications are performed.
         /// </summary>
