@@ -55,6 +55,21 @@ namespace Seldanix.GISquirrel.Tests
         }
 
         [Fact]
+        public void DataSourceTypeIsReadAsTableOrView()
+        {
+            PgDatabase.Execute("DROP VIEW IF EXISTS public.db_kind_view");
+            DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_kind", 1);
+            PgDatabase.Execute("CREATE VIEW public.db_kind_view AS SELECT * FROM public.db_kind");
+            DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+
+            db.OpenConnection();
+            Assert.Equal(DbFeatureClass.DataSourceTypeEnum.Table, db.GetDataSourceType(dbFClass));
+            dbFClass.DataSource = "db_kind_view";
+            Assert.Equal(DbFeatureClass.DataSourceTypeEnum.View, db.GetDataSourceType(dbFClass));
+            db.CloseConnection();
+        }
+
+        [Fact]
         public void LocksSkipRowsOfOtherUsersAndUnlockFreesOnlyOwnRows()
         {
             DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_locks", 4);

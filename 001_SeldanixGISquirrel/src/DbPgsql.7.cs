@@ -283,7 +283,8 @@ namespace Seldanix.GISquirrel
 
             command.CommandText = "SELECT c.relkind FROM pg_class c JOIN pg_namespace nsp ON c.relnamespace = nsp.oid WHERE nsp.nspname = " + pSchemaName.ParameterName + " AND c.relname = " + pTableName.ParameterName;
 
-            switch (command.ExecuteScalar() as string)
+            // relkind is of type "char", which Npgsql reads as a System.Char.
+            switch (Convert.ToString(command.ExecuteScalar()))
             {
               case "r":
               {
