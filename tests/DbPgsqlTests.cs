@@ -70,6 +70,22 @@ namespace Seldanix.GISquirrel.Tests
         }
 
         [Fact]
+        public void UserDefaultSchemaIsAskedOfTheDatabase()
+        {
+            // The default search path starts with "$user": a schema named after the user comes first.
+            string user = PgDatabase.ConnectionFile().Username;
+            PgDatabase.Execute(string.Format("CREATE SCHEMA IF NOT EXISTS \"{0}\"", user));
+            try
+            {
+                Assert.Equal(user, DbFactory.CreateDb(PgDatabase.ConnectionFile()).UserDefaultSchema);
+            }
+            finally
+            {
+                PgDatabase.Execute(string.Format("DROP SCHEMA \"{0}\"", user));
+            }
+        }
+
+        [Fact]
         public void LocksSkipRowsOfOtherUsersAndUnlockFreesOnlyOwnRows()
         {
             DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_locks", 4);

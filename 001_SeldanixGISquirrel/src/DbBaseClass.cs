@@ -112,12 +112,20 @@ namespace Seldanix.GISquirrel
         protected List<string> _userGroups = new List<string>();
 
         /// <summary>
-        /// The schema a user's unqualified names fall in; the global default when none is known.
+        /// The schema a user's unqualified names fall in, asked of the database when none is known
+        /// yet; the global default when the database gives none.
         /// </summary>
         internal string GetUserDefaultSchema(string currentSchema)
         {
+            if (string.IsNullOrEmpty(currentSchema))
+                currentSchema = ReadUserDefaultSchema();
             return string.IsNullOrEmpty(currentSchema) ? GlobalDefaultSchema : currentSchema;
         }
+
+        /// <summary>
+        /// The database's default schema for the connection's user, or null when it gives none.
+        /// </summary>
+        protected abstract string ReadUserDefaultSchema();
 
         /// <summary>
         /// Keeps the names of the Windows groups of the identity.

@@ -59,6 +59,39 @@ namespace Seldanix.GISquirrel
         }
 
         /// <summary>
+        /// The default schema of the connection's user. A connection that was closed is closed
+        /// again.
+        /// </summary>
+        protected override string ReadUserDefaultSchema()
+        {
+            ConnectionState priorState = _dbConnection.State;
+            try
+            {
+                if ((priorState & ConnectionState.Open) != ConnectionState.Open)
+                {
+                    _dbConnection.Open();
+                }
+                using (SqlCommand cmd = _dbConnection.CreateCommand())
+                {
+                    if (_dbTransaction != null)
+                    {
+                        cmd.Transaction = _dbTransaction;
+                    }
+                    cmd.CommandTimeout = Settings.Default.CommandTimeout;
+                    cmd.CommandText = "SELECT SCHEMA_NAME()";
+                    return cmd.ExecuteScalar() as string;
+                }
+            }
+            finally
+            {
+                if (priorState == ConnectionState.Closed && _dbConnection.State != ConnectionState.Closed)
+                {
+                    _dbConnection.Close();
+                }
+            }
+        }
+
+        /// <summary>
         /// The geometry type came with SQL Server 2008; older servers store shapes as WKB, the
         /// non-spatial way.
         /// </summary>

@@ -49,6 +49,35 @@ namespace Seldanix.GISquirrel
                     _dbConnection.Close();
             }
         }
+        /// <summary>
+        /// The first schema of the search path that exists. A connection that was closed is
+        /// closed again.
+        /// </summary>
+        protected override string ReadUserDefaultSchema()
+        {
+            var priorState = _dbConnection.State;
+            try
+            {
+                if ((_dbConnection.State & ConnectionState.Open) != ConnectionState.Open)
+                    _dbConnection.Open();
+
+                using (var cmd = _dbConnection.CreateCommand())
+                {
+                    if (_dbTransaction != null)
+                        cmd.Transaction = _dbTransaction;
+
+                    cmd.CommandTimeout = Settings.Default.CommandTimeout;
+                    cmd.CommandText = "SELECT current_schema()";
+                    return cmd.ExecuteScalar() as string;
+                }
+            }
+            finally
+            {
+                if (priorState == ConnectionState.Closed && _dbConnection.State != ConnectionState.Closed)
+                    _dbConnection.Close();
+            }
+        }
+
         #endregion
 
         #region Feature class metadata
