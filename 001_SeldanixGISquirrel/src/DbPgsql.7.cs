@@ -364,10 +364,11 @@ namespace Seldanix.GISquirrel
                 {
                   using (var rd = command.ExecuteReader())
                   {
-                    // The lookup ignores case, so "Integer" and "integer" both resolve. Columns
+                    // The lookup ignores case, so "Integer" and "integer" both resolve; names that
+                    // differ only in case (TimestampTZ, TimestampTz) are one entry. Columns
                     // whose type name matches no NpgsqlDbType member are skipped, and those
                     // columns are never filled.
-                    var dbType = Enum.GetNames(typeof(NpgsqlDbType)).ToDictionary(tn => tn, tn => (NpgsqlDbType)Enum.Parse(typeof(NpgsqlDbType), tn), StringComparer.InvariantCultureIgnoreCase);
+                    var dbType = Enum.GetNames(typeof(NpgsqlDbType)).Distinct(StringComparer.InvariantCultureIgnoreCase).ToDictionary(tn => tn, tn => (NpgsqlDbType)Enum.Parse(typeof(NpgsqlDbType), tn), StringComparer.InvariantCultureIgnoreCase);
                     while (rd.Read())
                     {
                       NpgsqlDbType pType;
@@ -488,9 +489,9 @@ namespace Seldanix.GISquirrel
               {
                 dbParams.AddParameter(fldInf.TargetFieldName, fldInf.TargetFieldType, fldInf.TargetFieldName.Equals(dbFClass.GeometryColumn) ? GeometryFieldType : null);
               }
-              // Adds the geometry column when the catalog query did not return it (for example,
-              // when its type name matched no NpgsqlDbType), so every insert still writes a shape.
-              if (!destColTypes.ContainsKey(dbFClass.GeometryColumn))
+              // Adds the geometry column when the field map does not give it, so every insert
+              // still writes a shape.
+              if (!inputInfo.Any(fm => fm.TargetFieldName.Equals(dbFClass.GeometryColumn, StringComparison.CurrentCultureIgnoreCase)))
               {
                 dbParams.AddParameter(dbFClass.GeometryColumn, System.Data.DbType.Binary, GeometryFieldType);
               }
