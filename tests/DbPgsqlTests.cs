@@ -1,5 +1,8 @@
 using System.Collections.Generic;
 using System.Data;
+using ESRI.ArcGIS.DataSourcesGDB;
+using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
 using Npgsql;
 using Xunit;
@@ -83,6 +86,37 @@ namespace Seldanix.GISquirrel.Tests
             {
                 PgDatabase.Execute(string.Format("DROP SCHEMA \"{0}\"", user));
             }
+        }
+
+        [Fact]
+        public void ImportInsertsSourceFieldsUnderTheirNamesNotTheirAliases()
+        {
+            IFieldsEdit fields = new FieldsClass();
+            fields.AddField(new FieldClass { Name = "OBJECTID", Type = esriFieldType.esriFieldTypeOID });
+            fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass
+                { GeometryType = esriGeometryType.esriGeometryPoint, SpatialReference = ArcObjectsUtilitiesClass.CreateSpatialReference(4326) } });
+            fields.AddField(new FieldClass { Name = "place_name", AliasName = "Place Name", Type = esriFieldType.esriFieldTypeString, Length = 50 });
+            var workspace = (IFeatureWorkspace)((IName)new InMemoryWorkspaceFactoryClass().Create("", "db_import_source", null, 0)).Open();
+            IFeatureClass source = workspace.CreateFeatureClass("places", (IFields)fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
+            IFeature feature = source.CreateFeature();
+            feature.Shape = new PointClass { X = 5, Y = 6 };
+            feature.set_Value(source.FindField("place_name"), "Main Square");
+            feature.Store();
+            // The table as the import creates it from the source's field names.
+            PgDatabase.Execute("DROP TABLE IF EXISTS public.db_import; CREATE TABLE public.db_import (gid serial PRIMARY KEY, geom geometry(Point, 4326), place_name varchar(50))");
+            var dbFClass = new DbFeatureClass(PgDatabase.ConnectionFile())
+            {
+                DataSourceSchema = "public", Name = "db_import", DataSource = "db_import", IdColumn = "gid", GeometryColumn = "geom",
+                GeometryType = esriGeometryType.esriGeometryPoint, SpatialReference = ArcObjectsUtilitiesClass.CreateSpatialReference(4326)
+            };
+            DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+
+            // As ImportViewModel.ImportLayer inserts each feature.
+            db.OpenConnection();
+            db.InsertFeature(dbFClass, null, source.GetFeature(1), source.HasOID, null, null, null, false, false);
+            db.CloseConnection();
+
+            Assert.Equal(1L, PgDatabase.Execute("SELECT count(*) FROM public.db_import WHERE gid = 1 AND place_name = 'Main Square' AND ST_Equals(geom, ST_SetSRID(ST_MakePoint(5, 6), 4326))"));
         }
 
         [Fact]

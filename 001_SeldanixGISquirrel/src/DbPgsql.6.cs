@@ -517,8 +517,9 @@ namespace Seldanix.GISquirrel
                     if (_dbTransaction != null) command.Transaction = _dbTransaction;
                     command.CommandTimeout = Properties.Settings.Default.CommandTimeout;
                     var dbParams = new DbParametersPgsql(this, dbFClass);
-                    // When no key value is given, the feature's OID is used.
-                    AddParametersToFeatureCommand(command, dbParams, dbFClass, feature, insertPk, pkVal ?? feature.OID, 
+                    // When no key value is given, the feature's OID is used (by the helper when a
+                    // key is to be inserted, so that it also names the attributes by field Name).
+                    AddParametersToFeatureCommand(command, dbParams, dbFClass, feature, insertPk, insertPk ? pkVal : pkVal ?? feature.OID, 
                         esriLengthField, esriAreaField, insertLastEdeditedBy, insertLastEditedDate);
                     if (string.IsNullOrEmpty(tableName))
                         tableName = QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true);

@@ -415,7 +415,12 @@ namespace Seldanix.GISquirrel
                 {
                     createSql.Add(string.Format("{0} {1} NULL", QuoteIdentifier(FormatColumnName(field.Name)), fieldType));
 
-                    string defaultCmd = SetColumnDefault(dbFClass.DataSourceSchema, dbFClass.DataSource, field);
+                    // The default is set on the column under the name it was created with.
+                    IFieldEdit column = new FieldClass();
+                    column.Name = FormatColumnName(field.Name);
+                    column.Type = field.Type;
+                    column.DefaultValue = field.DefaultValue;
+                    string defaultCmd = SetColumnDefault(dbFClass.DataSourceSchema, dbFClass.DataSource, column);
                     if (!string.IsNullOrEmpty(defaultCmd))
                         defaultCmds.Add(defaultCmd);
                 }
