@@ -685,7 +685,7 @@ ORDER BY
                   }
 
                   altWhereClause = sql.ToString();
-                  sql.AppendWhereClause(GetBoundingQuery(envelope, dbFClass));
+                  sql.AppendWhereClause(GetBoundingQuery(envelope, dbFClass, cmd));
                   cmd.CommandText = sql.ToString()
 //if the license is an EVAL license, we'll limit the maximum number of records that can be returned
                   + (Licence.Instance.Seats == 0 ? string.Format(" LIMIT {0}", Licence.Instance.EvaluationLimitRecords) : string.Empty);

@@ -49,6 +49,7 @@ namespace Seldanix.GISquirrel
                     _dbConnection.Close();
             }
         }
+
         /// <summary>
         /// The first schema of the search path that exists. A connection that was closed is
         /// closed again.
@@ -77,7 +78,6 @@ namespace Seldanix.GISquirrel
                     _dbConnection.Close();
             }
         }
-
         #endregion
 
         #region Feature class metadata
@@ -510,17 +510,20 @@ namespace Seldanix.GISquirrel
         }
 
         /// <summary>
-        /// The filter on rows whose geometry box overlaps the envelope, or null without an
-        /// envelope or spatial reference.
+        /// The filter on rows whose geometry box overlaps the envelope, with the envelope and SRID
+        /// added to the command as parameters, or null without an envelope or spatial reference.
         /// </summary>
-        private string GetBoundingQuery(IEnvelope envelope, DbFeatureClass dbFClass)
+        private string GetBoundingQuery(IEnvelope envelope, DbFeatureClass dbFClass, NpgsqlCommand cmd)
         {
             if (dbFClass != null && dbFClass.SpatialReference != null && envelope != null && !envelope.IsEmpty)
             {
-                return string.Format(_ciUS, "{0} && ST_MakeEnvelope({1:R},{2:R},{3:R},{4:R},{5})",
-                    QuoteIdentifier(dbFClass.GeometryColumn),
-                    envelope.XMin, envelope.YMin, envelope.XMax, envelope.YMax,
-                    dbFClass.SpatialReference.FactoryCode);
+                string[] names = { ParameterName("xmin"), ParameterName("ymin"), ParameterName("xmax"), ParameterName("ymax"), ParameterName("srid") };
+                cmd.Parameters.Add(new NpgsqlParameter(names[0], envelope.XMin));
+                cmd.Parameters.Add(new NpgsqlParameter(names[1], envelope.YMin));
+                cmd.Parameters.Add(new NpgsqlParameter(names[2], envelope.XMax));
+                cmd.Parameters.Add(new NpgsqlParameter(names[3], envelope.YMax));
+                cmd.Parameters.Add(new NpgsqlParameter(names[4], dbFClass.SpatialReference.FactoryCode));
+                return string.Format("{0} && ST_MakeEnvelope({1})", QuoteIdentifier(dbFClass.GeometryColumn), string.Join(",", names));
             }
             return null;
         }
