@@ -1260,9 +1260,8 @@ namespace Seldanix.GISquirrel
                 switch (_windowType)
                 {
                     case WindowType.EditFeatureClass:
-                        // In edit mode an unchanged name also exists in the database, so this
-                        // blocks OK unless the name check finds no match.
-                        if (FeatureClassNameExists(this.FeatureClassName))
+                        // The original name counts as free, as in the indexer below.
+                        if (FeatureClassNameExists(this.FeatureClassName) && _dbFeatureClass.UnqualifiedName != this._originalFeatureClassName)
                             return "Featureclass name already exists.";
                         break;
                     case WindowType.ImportLayer:
