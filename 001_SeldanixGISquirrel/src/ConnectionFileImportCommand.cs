@@ -81,7 +81,7 @@ namespace Seldanix.GISquirrel
                 var featureClassImportWindow = new FeatureClassImportWindow();
 
                 var featureClassViewModel = new FeatureClassEditViewModel(this._app,
-                    WindowType.ImportLayer, null);
+                    WindowType.ImportLayer, (_arcCatApp.Catalog.SelectedObject as GxGisqConnectionFileClass)?.FullName);
                 featureClassImportWindow.DataContext = featureClassViewModel;
 
                 // The view model raises this when the picker finishes; a null feature class or
