@@ -1,3 +1,6 @@
+using ESRI.ArcGIS.DataSourcesGDB;
+using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
 using Npgsql;
 using Xunit;
@@ -25,6 +28,68 @@ namespace Seldanix.GISquirrel.Tests
             Assert.Equal(0, db.CountFeatureClass(registered));
             db.CloseConnection();
             Assert.DoesNotContain("db_registered", db.DatasetNames());
+        }
+
+        [Fact]
+        public void DataSourceTypeIsReadAsTableOrView()
+        {
+            PgDatabase.Execute("DROP VIEW IF EXISTS public.db_kind_view");
+            DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("db_kind", 1);
+            PgDatabase.Execute("CREATE VIEW public.db_kind_view AS SELECT * FROM public.db_kind");
+            DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+
+            db.OpenConnection();
+            Assert.Equal(DbFeatureClass.DataSourceTypeEnum.Table, db.GetDataSourceType(dbFClass));
+            dbFClass.DataSource = "db_kind_view";
+            Assert.Equal(DbFeatureClass.DataSourceTypeEnum.View, db.GetDataSourceType(dbFClass));
+            db.CloseConnection();
+        }
+
+        [Fact]
+        public void UserDefaultSchemaIsAskedOfTheDatabase()
+        {
+            // The default search path starts with "$user": a schema named after the user comes first.
+            string user = PgDatabase.ConnectionFile().Username;
+            PgDatabase.Execute(string.Format("CREATE SCHEMA IF NOT EXISTS \"{0}\"", user));
+            try
+            {
+                Assert.Equal(user, DbFactory.CreateDb(PgDatabase.ConnectionFile()).UserDefaultSchema);
+            }
+            finally
+            {
+                PgDatabase.Execute(string.Format("DROP SCHEMA \"{0}\"", user));
+            }
+        }
+
+        [Fact]
+        public void ImportInsertsSourceFieldsUnderTheirNamesNotTheirAliases()
+        {
+            IFieldsEdit fields = new FieldsClass();
+            fields.AddField(new FieldClass { Name = "OBJECTID", Type = esriFieldType.esriFieldTypeOID });
+            fields.AddField(new FieldClass { Name = "Shape", Type = esriFieldType.esriFieldTypeGeometry, GeometryDef = new GeometryDefClass
+                { GeometryType = esriGeometryType.esriGeometryPoint, SpatialReference = ArcObjectsUtilitiesClass.CreateSpatialReference(4326) } });
+            fields.AddField(new FieldClass { Name = "place_name", AliasName = "Place Name", Type = esriFieldType.esriFieldTypeString, Length = 50 });
+            var workspace = (IFeatureWorkspace)((IName)new InMemoryWorkspaceFactoryClass().Create("", "db_import_source", null, 0)).Open();
+            IFeatureClass source = workspace.CreateFeatureClass("places", (IFields)fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
+            IFeature feature = source.CreateFeature();
+            feature.Shape = new PointClass { X = 5, Y = 6 };
+            feature.set_Value(source.FindField("place_name"), "Main Square");
+            feature.Store();
+            // The table as the import creates it from the source's field names.
+            PgDatabase.Execute("DROP TABLE IF EXISTS public.db_import; CREATE TABLE public.db_import (gid serial PRIMARY KEY, geom geometry(Point, 4326), place_name varchar(50))");
+            var dbFClass = new DbFeatureClass(PgDatabase.ConnectionFile())
+            {
+                DataSourceSchema = "public", Name = "db_import", DataSource = "db_import", IdColumn = "gid", GeometryColumn = "geom",
+                GeometryType = esriGeometryType.esriGeometryPoint, SpatialReference = ArcObjectsUtilitiesClass.CreateSpatialReference(4326)
+            };
+            DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+
+            // As ImportViewModel.ImportLayer inserts each feature.
+            db.OpenConnection();
+            db.InsertFeature(dbFClass, null, source.GetFeature(1), source.HasOID, null, null, null, false, false);
+            db.CloseConnection();
+
+            Assert.Equal(1L, PgDatabase.Execute("SELECT count(*) FROM public.db_import WHERE gid = 1 AND place_name = 'Main Square' AND ST_Equals(geom, ST_SetSRID(ST_MakePoint(5, 6), 4326))"));
         }
 
         [Fact]

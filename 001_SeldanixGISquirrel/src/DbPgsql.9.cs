@@ -49,6 +49,35 @@ namespace Seldanix.GISquirrel
                     _dbConnection.Close();
             }
         }
+
+        /// <summary>
+        /// The first schema of the search path that exists. A connection that was closed is
+        /// closed again.
+        /// </summary>
+        protected override string ReadUserDefaultSchema()
+        {
+            var priorState = _dbConnection.State;
+            try
+            {
+                if ((_dbConnection.State & ConnectionState.Open) != ConnectionState.Open)
+                    _dbConnection.Open();
+
+                using (var cmd = _dbConnection.CreateCommand())
+                {
+                    if (_dbTransaction != null)
+                        cmd.Transaction = _dbTransaction;
+
+                    cmd.CommandTimeout = Settings.Default.CommandTimeout;
+                    cmd.CommandText = "SELECT current_schema()";
+                    return cmd.ExecuteScalar() as string;
+                }
+            }
+            finally
+            {
+                if (priorState == ConnectionState.Closed && _dbConnection.State != ConnectionState.Closed)
+                    _dbConnection.Close();
+            }
+        }
         #endregion
 
         #region Feature class metadata
@@ -386,7 +415,12 @@ namespace Seldanix.GISquirrel
                 {
                     createSql.Add(string.Format("{0} {1} NULL", QuoteIdentifier(FormatColumnName(field.Name)), fieldType));
 
-                    string defaultCmd = SetColumnDefault(dbFClass.DataSourceSchema, dbFClass.DataSource, field);
+                    // The default is set on the column under the name it was created with.
+                    IFieldEdit column = new FieldClass();
+                    column.Name = FormatColumnName(field.Name);
+                    column.Type = field.Type;
+                    column.DefaultValue = field.DefaultValue;
+                    string defaultCmd = SetColumnDefault(dbFClass.DataSourceSchema, dbFClass.DataSource, column);
                     if (!string.IsNullOrEmpty(defaultCmd))
                         defaultCmds.Add(defaultCmd);
                 }
@@ -476,17 +510,20 @@ namespace Seldanix.GISquirrel
         }
 
         /// <summary>
-        /// The filter on rows whose geometry box overlaps the envelope, or null without an
-        /// envelope or spatial reference.
+        /// The filter on rows whose geometry box overlaps the envelope, with the envelope and SRID
+        /// added to the command as parameters, or null without an envelope or spatial reference.
         /// </summary>
-        private string GetBoundingQuery(IEnvelope envelope, DbFeatureClass dbFClass)
+        private string GetBoundingQuery(IEnvelope envelope, DbFeatureClass dbFClass, NpgsqlCommand cmd)
         {
             if (dbFClass != null && dbFClass.SpatialReference != null && envelope != null && !envelope.IsEmpty)
             {
-                return string.Format(_ciUS, "{0} && ST_MakeEnvelope({1:R},{2:R},{3:R},{4:R},{5})",
-                    QuoteIdentifier(dbFClass.GeometryColumn),
-                    envelope.XMin, envelope.YMin, envelope.XMax, envelope.YMax,
-                    dbFClass.SpatialReference.FactoryCode);
+                string[] names = { ParameterName("xmin"), ParameterName("ymin"), ParameterName("xmax"), ParameterName("ymax"), ParameterName("srid") };
+                cmd.Parameters.Add(new NpgsqlParameter(names[0], envelope.XMin));
+                cmd.Parameters.Add(new NpgsqlParameter(names[1], envelope.YMin));
+                cmd.Parameters.Add(new NpgsqlParameter(names[2], envelope.XMax));
+                cmd.Parameters.Add(new NpgsqlParameter(names[3], envelope.YMax));
+                cmd.Parameters.Add(new NpgsqlParameter(names[4], dbFClass.SpatialReference.FactoryCode));
+                return string.Format("{0} && ST_MakeEnvelope({1})", QuoteIdentifier(dbFClass.GeometryColumn), string.Join(",", names));
             }
             return null;
         }
