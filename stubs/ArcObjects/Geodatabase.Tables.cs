@@ -307,8 +307,9 @@ namespace ESRI.ArcGIS.Geodatabase
 
         /// <summary>
         /// Reads the cursor helper, which stands on its first record when created: values and object
-        /// ID (-1 when finished or failed), then the shape into one geometry the helper fills each time. A recycling search gives
-        /// the same feature and shape again; otherwise each feature gets a copy of the shape.
+        /// ID (-1 when finished or failed), then the shape into one geometry the helper fills each
+        /// time. A recycling search gives the same feature and shape again; otherwise each feature
+        /// gets a copy of the shape.
         /// </summary>
         private IEnumerable<IFeature> Fetch(IPlugInCursorHelper cursor, bool recycling)
         {
