@@ -265,7 +265,8 @@ namespace Seldanix.GISquirrel
 
         /// <summary>
         /// The name EditLayerConverter gives an edit layer: prefix, database, editing group and
-        /// layer name, joined by the delimiter.
+        /// layer name, joined by the delimiter. Written here because EditLayerConverter is a WPF type,
+        /// which the COM API path does not name (WPF does not load under Mono, where this path runs).
         /// </summary>
         private static string EditLayerName(IGeoFeatureLayer layer, DbFeatureClass dbFClass)
         {
