@@ -191,9 +191,15 @@ namespace Seldanix.GISquirrel
 				_layerName = StripLayerNameSuffix(layerName, out suffixNum);
 
 				List<IGeoFeatureLayer> featLayerList = Layers.FindAll(MatchLayerName);
-				if (suffixNum != -1)
+				if (suffixNum != -1 && suffixNum < featLayerList.Count)
 				{
 					return new List<IGeoFeatureLayer>() { featLayerList[suffixNum] };
+				}
+				else if (suffixNum != -1)
+				{
+					// No such duplicate: the " (N)" is part of the layer's own name.
+					_layerName = layerName;
+					featLayerList = Layers.FindAll(MatchLayerName);
 				}
 
 				return featLayerList;
