@@ -42,6 +42,8 @@ namespace Seldanix.GISquirrel
       //Enable the window's Close button and Alt+F4
       WinApi.ToggleWindowCloseButtonState(new IntPtr(_app.hWnd), false);
       WinApi.EnableAltF4();
+      // Already restored: the finalizer must not restore them later, under a newer filter.
+      GC.SuppressFinalize(this);
     }
     
     /// <summary>
