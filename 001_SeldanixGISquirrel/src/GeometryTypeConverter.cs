@@ -40,8 +40,9 @@ namespace Seldanix.GISquirrel
 			// The list branch runs only when the binding target type is exactly IEnumerable.
 			if (targetType.Equals(typeof(System.Collections.IEnumerable)) && value is IEnumerable<esriGeometryType>)
 			{
-				List<esriGeometryType> geomTypeListValue = value as List<esriGeometryType>;
-				// Sort works in place, so the source list is also reordered by enum value.
+				List<esriGeometryType> geomTypeListValue = value as List<esriGeometryType> ?? ((IEnumerable<esriGeometryType>)value).ToList();
+				// Sort works in place, so a source List is also reordered by enum value; other
+				// sequences are copied first.
 				geomTypeListValue.Sort();
 				return geomTypeListValue.Select(gt => esriGeometryTypeToString(gt)).ToList();
 			}
