@@ -111,15 +111,18 @@ namespace Seldanix.GISquirrel
             if (dpo != null)
             {
                 string keyword = FindKeyWord(dpo);
+                // An element in a popup may not reach the window; CanExecute found the URL from the
+                // sender.
+                string helpUrl = FindHelpUrl(dpo) ?? FindHelpUrl(sender as DependencyObject);
 
                 if (string.IsNullOrEmpty(keyword))
                 {
-                    System.Diagnostics.Process.Start(FindHelpUrl(dpo));
+                    System.Diagnostics.Process.Start(helpUrl);
                 }
                 else
                 {
                     // The keyword becomes the URL fragment, pointing at a section of the page.
-                    System.Diagnostics.Process.Start(string.Format("{0}#{1}", FindHelpUrl(dpo), keyword));
+                    System.Diagnostics.Process.Start(string.Format("{0}#{1}", helpUrl, keyword));
                 }
             }
         }
