@@ -139,9 +139,8 @@ namespace Seldanix.GISquirrel
         {
             if (_lastHeaderClicked != null)
             {
-                // Unlike the click handler, this has no null guard, so a sorted column without
-                // DisplayMemberBinding throws here.
-                Sort(((Binding)_lastHeaderClicked.Column.DisplayMemberBinding).Path.Path, _lastDirection);
+                // As in the click handler, a sorted column without DisplayMemberBinding gives null.
+                Sort(((Binding)_lastHeaderClicked.Column.DisplayMemberBinding)?.Path?.Path, _lastDirection);
             }
         }
 
