@@ -149,6 +149,9 @@ namespace Seldanix.GISquirrel
             // Sorting goes through the default view shared by every control bound to the same
             // ItemsSource, so they all see the new order.
             ICollectionView dataView = CollectionViewSource.GetDefaultView(AssociatedObject.ItemsSource);
+            // No ItemsSource, no view: nothing to sort.
+            if (dataView == null)
+                return;
 
             // The sort is replaced, not stacked, so only one column is sorted at a time.
             dataView.SortDescriptions.Clear();
