@@ -76,7 +76,10 @@ namespace Seldanix.GISquirrel
                     // mode.
                     if(btn.Command != null && btn.Command.CanExecute(btn.DataContext))
                     {
-                        btn.Command.Execute(btn.DataContext);
+                        // A click on the button itself is left to the button's own Click, which
+                        // runs the command once.
+                        if (WpfHelpers.TryFindParent<Button>(e.OriginalSource as DependencyObject) != btn)
+                            btn.Command.Execute(btn.DataContext);
                         return;
                     }
                 }
