@@ -85,9 +85,11 @@ namespace Seldanix.GISquirrel
                 }
                 // One-shot handler: it is hooked just before BeginEdit and unhooks itself on its
                 // first call. It must be attached first, because BeginEdit raises
-                // PreparingCellForEdit.
+                // PreparingCellForEdit. An edit that is cancelled or fails never raises it, so
+                // the handler is unhooked here then.
                 dg.PreparingCellForEdit += OnPreparingCellForEdit;
-                dg.BeginEdit();
+                if (!dg.BeginEdit())
+                    dg.PreparingCellForEdit -= OnPreparingCellForEdit;
             }
         }
 
