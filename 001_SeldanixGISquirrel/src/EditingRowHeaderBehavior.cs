@@ -85,7 +85,10 @@ namespace Seldanix.GISquirrel
                     //Modify the original value on CellEditEnding to the DataTemplate is cleared
                     //once editing is finished.  Without this the edit icon will stay in the row
                     //even when it's no longer in edit mode
-                    grid.CellEditEnding += (s, e2) => row.HeaderTemplate = null;
+                    //The handler removes itself, so one is added and dropped per edit.
+                    System.EventHandler<DataGridCellEditEndingEventArgs> clearHeader = null;
+                    clearHeader = (s, e2) => { row.HeaderTemplate = null; grid.CellEditEnding -= clearHeader; };
+                    grid.CellEditEnding += clearHeader;
 
                     e.Row.HeaderTemplate = EditingRowHeaderTemplate;
                 }
