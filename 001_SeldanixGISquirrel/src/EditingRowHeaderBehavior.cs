@@ -24,10 +24,8 @@ namespace Seldanix.GISquirrel
                     if (re.AssociatedObject != null)
                     {
                         // Unsubscribing first keeps one handler per grid when the template is
-                        // replaced. If OldValue was null, the handler added in OnAttached is not
-                        // removed here, so setting the template on an attached behaviour adds a
-                        // second subscription.
-                        if (e.OldValue != null)
+                        // replaced, also the one added in OnAttached when OldValue was null.
+                        if (e.OldValue != null || e.NewValue is DataTemplate)
                         {
                             re.AssociatedObject.BeginningEdit -= re.OnBeginningEdit;
                         }
