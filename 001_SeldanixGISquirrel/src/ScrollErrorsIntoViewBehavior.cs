@@ -41,7 +41,7 @@ namespace Seldanix.GISquirrel
                 HandleErrorsInCollection(dg, dg.ItemsSource as IList);
                 // Only for BulkInsertObservableCollection, a Reset notification re-runs the check.
                 // Other collection changes do not.
-                if (typeof(BulkInsertObservableCollection<>).Equals(dg.ItemsSource?.GetType()?.GetGenericTypeDefinition()))
+                if (dg.ItemsSource?.GetType().IsGenericType == true && typeof(BulkInsertObservableCollection<>).Equals(dg.ItemsSource.GetType().GetGenericTypeDefinition()))
                     (dg.ItemsSource as INotifyCollectionChanged).CollectionChanged += (sc, ec) => { if (ec.Action == NotifyCollectionChangedAction.Reset) HandleErrorsInCollection(dg, dg.ItemsSource as IList); };
             }
         }
