@@ -17,6 +17,9 @@ namespace Seldanix.GISquirrel
     [System.Runtime.InteropServices.ComVisible(false)]
     public class ScrollErrorsIntoViewBehavior : Behavior<DataGrid>
     {
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DataGrid, NotifyCollectionChangedEventHandler> _resetHandlers =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<DataGrid, NotifyCollectionChangedEventHandler>();
+
         protected override void OnAttached()
         {
             base.OnAttached();
@@ -40,9 +43,14 @@ namespace Seldanix.GISquirrel
             {
                 HandleErrorsInCollection(dg, dg.ItemsSource as IList);
                 // Only for BulkInsertObservableCollection, a Reset notification re-runs the check.
-                // Other collection changes do not.
+                // Other collection changes do not. The grid's one handler is removed before it is
+                // added, so repeated updates do not pile handlers up.
                 if (dg.ItemsSource?.GetType().IsGenericType == true && typeof(BulkInsertObservableCollection<>).Equals(dg.ItemsSource.GetType().GetGenericTypeDefinition()))
-                    (dg.ItemsSource as INotifyCollectionChanged).CollectionChanged += (sc, ec) => { if (ec.Action == NotifyCollectionChangedAction.Reset) HandleErrorsInCollection(dg, dg.ItemsSource as IList); };
+                {
+                    NotifyCollectionChangedEventHandler onReset = _resetHandlers.GetValue(dg, g => (sc, ec) => { if (ec.Action == NotifyCollectionChangedAction.Reset) HandleErrorsInCollection(g, g.ItemsSource as IList); });
+                    (dg.ItemsSource as INotifyCollectionChanged).CollectionChanged -= onReset;
+                    (dg.ItemsSource as INotifyCollectionChanged).CollectionChanged += onReset;
+                }
             }
         }
 
