@@ -8,8 +8,8 @@ namespace Seldanix.GISquirrel
 	public class LongFileNameConverter : MarkupExtension, IValueConverter
 	{
 		/// <summary>
-		/// Static and shared by all instances. A numeric converter parameter overwrites it for
-		/// later calls as well.
+		/// Static and shared by all instances. A numeric converter parameter replaces it for that
+		/// conversion only.
 		/// </summary>
 		public static int MaxLength = 60;
 
@@ -23,16 +23,16 @@ namespace Seldanix.GISquirrel
 			if (!string.IsNullOrEmpty(val))
 			{
 				int maxFileNameLength;
-				if (parameter != null && int.TryParse(parameter.ToString(), out maxFileNameLength))
+				if (parameter == null || !int.TryParse(parameter.ToString(), out maxFileNameLength))
 				{
-					MaxLength = maxFileNameLength;
+					maxFileNameLength = MaxLength;
 				}
 
-				if (val.Length > MaxLength)
+				if (val.Length > maxFileNameLength)
 				{
-					// Keeps MaxLength / 2 - 2 characters at each end. With 60 and a 100-character
-					// name, the result is 28 + 5 + 28 = 61 characters.
-					int substrLen = MaxLength / 2 - 2;
+					// Keeps maxFileNameLength / 2 - 2 characters at each end. With 60 and a
+					// 100-character name, the result is 28 + 5 + 28 = 61 characters.
+					int substrLen = maxFileNameLength / 2 - 2;
 					return val.Substring(0, substrLen) + " ... " + val.Substring(val.Length - substrLen, substrLen);
 				}
 			}
