@@ -24,10 +24,8 @@ namespace Seldanix.GISquirrel
                     if (re.AssociatedObject != null)
                     {
                         // Unsubscribing first keeps one handler per grid when the template is
-                        // replaced. If OldValue was null, the handler added in OnAttached is not
-                        // removed here, so setting the template on an attached behaviour adds a
-                        // second subscription.
-                        if (e.OldValue != null)
+                        // replaced, also the one added in OnAttached when OldValue was null.
+                        if (e.OldValue != null || e.NewValue is DataTemplate)
                         {
                             re.AssociatedObject.BeginningEdit -= re.OnBeginningEdit;
                         }
@@ -85,7 +83,10 @@ namespace Seldanix.GISquirrel
                     //Modify the original value on CellEditEnding to the DataTemplate is cleared
                     //once editing is finished.  Without this the edit icon will stay in the row
                     //even when it's no longer in edit mode
-                    grid.CellEditEnding += (s, e2) => row.HeaderTemplate = null;
+                    //The handler removes itself, so one is added and dropped per edit.
+                    System.EventHandler<DataGridCellEditEndingEventArgs> clearHeader = null;
+                    clearHeader = (s, e2) => { row.HeaderTemplate = null; grid.CellEditEnding -= clearHeader; };
+                    grid.CellEditEnding += clearHeader;
 
                     e.Row.HeaderTemplate = EditingRowHeaderTemplate;
                 }

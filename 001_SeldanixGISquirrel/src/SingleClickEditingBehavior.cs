@@ -76,15 +76,20 @@ namespace Seldanix.GISquirrel
                     // mode.
                     if(btn.Command != null && btn.Command.CanExecute(btn.DataContext))
                     {
-                        btn.Command.Execute(btn.DataContext);
+                        // A click on the button itself is left to the button's own Click, which
+                        // runs the command once.
+                        if (WpfHelpers.TryFindParent<Button>(e.OriginalSource as DependencyObject) != btn)
+                            btn.Command.Execute(btn.DataContext);
                         return;
                     }
                 }
                 // One-shot handler: it is hooked just before BeginEdit and unhooks itself on its
                 // first call. It must be attached first, because BeginEdit raises
-                // PreparingCellForEdit.
+                // PreparingCellForEdit. An edit that is cancelled or fails never raises it, so
+                // the handler is unhooked here then.
                 dg.PreparingCellForEdit += OnPreparingCellForEdit;
-                dg.BeginEdit();
+                if (!dg.BeginEdit())
+                    dg.PreparingCellForEdit -= OnPreparingCellForEdit;
             }
         }
 
