@@ -334,14 +334,12 @@ namespace Seldanix.GISquirrel
                         else if (!DataSources.Contains(InputData))
                         {
                             List<IField> inFields = GetFields(inFClass);
-                            // A candidate is accepted only if every pair in the map finds a source
-                            // field with the same name and type here; the left join leaves t null
-                            // for any pair it cannot match. The match is case-sensitive and
-                            // includes pairs with no source field, so those still need a field
-                            // with a null name.
-                            if ((from a in (from fm in _fieldMap
+                            // A candidate is accepted only if every pair in the map that has a
+                            // source field finds a field with the same name (ignoring case) and
+                            // type here; the left join leaves t null for any pair it cannot match.
+                            if ((from a in (from fm in _fieldMap.Where(f => !string.IsNullOrEmpty(f.SourceField))
                                             join fd in inFields
-                                              on new { SOURCE_FIELD = fm.SourceField, TYPE = fm.SourceFieldType } equals new { SOURCE_FIELD = fd.Name, TYPE = fd.Type } into temp
+                                              on new { SOURCE_FIELD = fm.SourceField.ToLower(), TYPE = fm.SourceFieldType } equals new { SOURCE_FIELD = fd.Name.ToLower(), TYPE = fd.Type } into temp
                                             from t in temp.DefaultIfEmpty()
                                             select new { fm, t })
                                  where a.t == null
