@@ -816,8 +816,9 @@ namespace Seldanix.GISquirrel
             else if (QueryActivated)
             {
                 // Pairs with no source field are passed on with a null value. Target field names
-                // must be unique or ToDictionary throws.
-                CloseLoadDataWindowEvent?.Invoke(DataSources.ToList(), FieldMap.ToDictionary(fm => fm.TargetField, fm => fm.SourceField), QueryText);
+                // must be unique or ToDictionary throws. The query is passed only when chosen and
+                // allowed for the sources.
+                CloseLoadDataWindowEvent?.Invoke(DataSources.ToList(), FieldMap.ToDictionary(fm => fm.TargetField, fm => fm.SourceField), LoadQuery && CanLoadQuery ? QueryText : null);
             }
             
         }
