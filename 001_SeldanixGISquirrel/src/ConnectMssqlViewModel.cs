@@ -327,7 +327,8 @@ namespace Seldanix.GISquirrel
                                 _servers = new List<string>();
                                 foreach (DataRow row in data.Rows)
                                 {
-                                    _servers.Add(row["ServerName"].ToString() + @"\" + row["InstanceName"].ToString());
+                                    string instance = row["InstanceName"].ToString();
+                                    _servers.Add(row["ServerName"].ToString() + (string.IsNullOrEmpty(instance) ? "" : @"\" + instance));
                                 }
                             }
                         }
