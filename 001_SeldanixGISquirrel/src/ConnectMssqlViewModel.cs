@@ -643,7 +643,7 @@ namespace Seldanix.GISquirrel
             }
             else if (string.IsNullOrEmpty(_connection.File))
             {
-                dlg.InitialDirectory = Path.GetDirectoryName(_connection.File);
+                dlg.InitialDirectory = string.Empty;
             }
             else
             {

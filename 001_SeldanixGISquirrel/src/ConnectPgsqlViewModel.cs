@@ -254,7 +254,7 @@ namespace Seldanix.GISquirrel
                         // one was given.
                         if (string.IsNullOrEmpty(_connection.File))
                             if (string.IsNullOrEmpty(_parentDirectory))
-                                dlg.InitialDirectory = Path.GetDirectoryName(_connection.File);
+                                dlg.InitialDirectory = string.Empty;
                             else
                                 dlg.InitialDirectory = _parentDirectory;
                         else
