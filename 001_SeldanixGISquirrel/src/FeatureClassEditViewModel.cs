@@ -501,11 +501,16 @@ namespace Seldanix.GISquirrel
                 else
                 {
                     // Selected features is offered only when the layer has a selection, and is
-                    // then made the default.
+                    // then made the default; otherwise all features is chosen.
                     if(((IFeatureSelection)_layer).SelectionSet.Count > 0)
                     {
                         methods.Add("Selected features");
                         _importMethod = ImportMethodEnum.SelectedFeatures;
+                        OnPropertyChanged("ImportMethod");
+                    }
+                    else
+                    {
+                        _importMethod = ImportMethodEnum.AllFeatures;
                         OnPropertyChanged("ImportMethod");
                     }
                 }
