@@ -303,14 +303,15 @@ namespace Seldanix.GISquirrel
                 return new RelayCommand(param =>
                 {
                     var integrityChecker = new Seldanix.GISquirrel.IntegrityCheck();
-                    // With no selection, every loaded feature class is checked.
+                    // With no selection, every loaded feature class is checked; nothing when the
+                    // list did not load.
                     if (_selectedFeatureClasses != null && _selectedFeatureClasses.Count > 0)
                     {
                         integrityChecker.PerformIntegrityCheck(_connectionFile,
                             _selectedFeatureClasses.Select(drv => new DbFeatureClass(_connectionFile, drv.Row.Field<string>("Name"))).ToList(),
                             _app);
                     }
-                    else
+                    else if (_featureClasses != null)
                     {
                         integrityChecker.PerformIntegrityCheck(_connectionFile,
                             _featureClasses.Table.AsEnumerable().Select(drv => new DbFeatureClass(_connectionFile, drv.Field<string>("Name"))).ToList(),
@@ -439,8 +440,8 @@ namespace Seldanix.GISquirrel
             // Every read reloads the table from the database, and the result is stored in
             // _featureClasses. To refresh the list, code elsewhere sets the field to null and
             // raises PropertyChanged, which makes the binding call this getter again.
-            // IntegrityCheck falls back to the stored view, so the list must have been loaded at
-            // least once before it runs with no selection.
+            // IntegrityCheck falls back to the stored view when nothing is selected, and checks
+            // nothing while it is null.
             get { return _featureClasses = LoadFeatureClasses(); }
         }
         public IList SelectedFeatureClasses
