@@ -169,6 +169,7 @@ namespace Seldanix.GISquirrel
             {
                 return new RelayCommand(param =>
                 {
+                    DbBaseClass _db = null;
                     try
                     {
                         string dbFeatureClassName = _selectedFeatureClass["Name"].ToString();
@@ -194,10 +195,9 @@ namespace Seldanix.GISquirrel
                                             "Only details of the feature class will be deleted and not the data" +
                                             (string.IsNullOrEmpty(sb) ? string.Empty : "\n\n" + sb), Properties.Resources.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
                         {
-                            DbBaseClass _db = DbFactory.CreateDb(_connectionFile);
+                            _db = DbFactory.CreateDb(_connectionFile);
                             _db.OpenConnection();
                             _db.DeleteFeatureClass(_selectedFeatureClass["Name"].ToString());
-                            _db.CloseConnection();
                             // This flags that the catalog view may need a refresh when OK is
                             // pressed.
                             _editsMade = true;
@@ -209,8 +209,9 @@ namespace Seldanix.GISquirrel
                     }
                     finally
                     {
-                        // This runs in finally, so the list reloads after a cancelled or failed
-                        // delete as well as a successful one.
+                        // This runs in finally, so the connection is closed and the list reloads
+                        // after a cancelled or failed delete as well as a successful one.
+                        if (_db != null) _db.CloseConnection();
                         _featureClasses = null;
                         OnPropertyChanged("FeatureClasses");
                     }
