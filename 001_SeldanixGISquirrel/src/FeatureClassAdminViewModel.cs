@@ -540,11 +540,12 @@ namespace Seldanix.GISquirrel
         }
         private void CloseFeatureClassNewWindow(DbFeatureClass dbFClass, string originalFeatureClassName, ESRI.ArcGIS.Carto.IGeoFeatureLayer geoFeatureLayer, bool addLayerToMap, ImportMethodEnum importmethod)
         {
+            DbBaseClass _db = null;
             try
             {
                 if (dbFClass != null)
                 {
-                    DbBaseClass _db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                    _db = DbFactory.CreateDb(dbFClass.ConnectionFile);
                     _db.OpenConnection();
 
                     //Check whether feature class already exisits
@@ -556,7 +557,6 @@ namespace Seldanix.GISquirrel
                     {
                         _db.InsertFeatureClass(dbFClass);
                     }
-                    _db.CloseConnection();
                 }
                 // Unlike the edit path, the new window closes even when the name already exists,
                 // and _editsMade is not set here.
@@ -572,6 +572,10 @@ namespace Seldanix.GISquirrel
             catch
             {
                 throw;
+            }
+            finally
+            {
+                if (_db != null) _db.CloseConnection();
             }
             // The list is reloaded after every close of the new window, including a cancel, where
             // dbFClass is null.
