@@ -584,11 +584,12 @@ namespace Seldanix.GISquirrel
         }
         private void CloseFeatureClassEditWindow(DbFeatureClass dbFClass, string originalFeatureClassName, ESRI.ArcGIS.Carto.IGeoFeatureLayer geoFeatureLayer, bool addLayerToMap, ImportMethodEnum importMethod)
         {
+            DbBaseClass _db = null;
             try
             {
                 if (dbFClass != null)
                 {
-                    DbBaseClass _db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                    _db = DbFactory.CreateDb(dbFClass.ConnectionFile);
                     _db.OpenConnection();
 
                     //Check whether feature class already exisits
@@ -606,7 +607,6 @@ namespace Seldanix.GISquirrel
                         _featureClassEditWindow.Close();
                         _editsMade = true;
                     }
-                    _db.CloseConnection();
                 }
                 else
                 {
@@ -617,6 +617,10 @@ namespace Seldanix.GISquirrel
             catch
             {
                 throw;
+            }
+            finally
+            {
+                if (_db != null) _db.CloseConnection();
             }
             // The list is reloaded after an edit window closes and also after a rejected rename.
             _featureClasses = null;
