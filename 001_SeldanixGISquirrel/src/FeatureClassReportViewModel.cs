@@ -70,6 +70,8 @@ namespace Seldanix.GISquirrel {
 		/// </summary>
 		private string GetReportText() {
 			var message = new StringBuilder();
+            IDataReader dr = null;
+            DbBaseClass dbp = null;
 
             try {
                 message.AppendLine("Feature Class definition");
@@ -88,10 +90,8 @@ namespace Seldanix.GISquirrel {
                 message.AppendLine();
                 message.AppendLine("Features stored in feature class");
 
-                IDataReader dr = null;
-                var dbp = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
-                // The connection is closed only on the success path; when an exception is caught
-                // below, CloseConnection is not reached.
+                dbp = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
+                // The reader and the connection are closed in finally, also after an error.
                 dbp.OpenConnection();
 
                 var fCount = dbp.FeatureCount(_dbFeatureClass);
@@ -134,13 +134,16 @@ namespace Seldanix.GISquirrel {
                     message.AppendLine(string.Format("\tXMax: {0}", env.XMax));
                     message.AppendLine(string.Format("\tYMax: {0}", env.YMax));
                 }
-                dbp.CloseConnection();
                 return message.ToString();
             }
             catch (Exception ex) {
                 message.Append(Environment.NewLine);
                 message.Append(ex.Message);
                 return message.ToString();
+            }
+            finally {
+                dr?.Close();
+                dbp?.CloseConnection();
             }
 		}
 
