@@ -223,14 +223,14 @@ namespace Seldanix.GISquirrel
         }
 
         /// <summary>
-        /// Every subclass shares this one name. Override it where distinct menus need distinct
-        /// names.
+        /// The application name followed by the class name, e.g. "GISquirrelConnectionFileNewMenu",
+        /// so each menu has its own name.
         /// </summary>
         public override string Name
         {
             get
             {
-                return String.Format("{0}ConnectionFileNewMenu", Properties.Resources.ApplicationName);
+                return String.Format("{0}{1}", Properties.Resources.ApplicationName, GetType().Name);
             }
         }
 
