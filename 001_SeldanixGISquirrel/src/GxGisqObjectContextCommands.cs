@@ -33,7 +33,7 @@ namespace Seldanix.GISquirrel
 
         protected int _bitmap;
         protected string _message;
-        protected string _caption;
+        protected string _caption = String.Empty;
         protected string _tooltip;
 
         [ComRegisterFunction()]
@@ -104,7 +104,7 @@ namespace Seldanix.GISquirrel
             get
             {
                 // Example: category "GISquirrel" with caption "Connect Database" gives
-                // "GISquirrel_ConnectDatabase". Caption must be non-null, or Replace throws.
+                // "GISquirrel_ConnectDatabase". Caption is empty until a template gives one.
                 return Category + "_" + Caption.Replace(" ", String.Empty);
             }
         }
