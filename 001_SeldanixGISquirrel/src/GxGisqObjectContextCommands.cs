@@ -499,11 +499,12 @@ namespace Seldanix.GISquirrel
                         vm.CloseFeatureClassWindowEvent += new FeatureClassEditViewModel.CloseFeatureClassWindowEventEventHandler(
                             (dbFClass, originalFeatureClassName, geoFeatureLayer, addLayerToMap, importmethod) =>
                             {
+                                DbBaseClass connDb = null;
                                 try
                                 {
                                     if (dbFClass != null)
                                     {
-                                        DbBaseClass connDb = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                                        connDb = DbFactory.CreateDb(dbFClass.ConnectionFile);
                                         connDb.OpenConnection();
 
                                         // Inserts only when no class of that name exists.
@@ -512,11 +513,7 @@ namespace Seldanix.GISquirrel
                                             MessageBox.Show(String.Format("Feature class '{0}' already exists.", dbFClass.Name), Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Information);
                                         else
                                             connDb.InsertFeatureClass(dbFClass);
-
-                                        // Not reached when the count or insert throws. The
-                                        // connection then stays open, and the window stays open as
-                                        // well.
-                                        connDb.CloseConnection();
+                                        // When the count or insert throws, the window stays open.
                                     }
                                     gxObjConnFile.Refresh();
                                     newWin.Close();
@@ -524,6 +521,10 @@ namespace Seldanix.GISquirrel
                                 catch (Exception ex)
                                 {
                                     MessageBox.Show(ex.Message, Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Stop);
+                                }
+                                finally
+                                {
+                                    if (connDb != null) connDb.CloseConnection();
                                 }
                             }
                         );
