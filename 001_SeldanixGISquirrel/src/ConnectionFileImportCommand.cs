@@ -285,6 +285,10 @@ namespace Seldanix.GISquirrel
                         if (ex.Source != "PresentationFramework")
                             MessageBox.Show(ex.Message, Seldanix.GISquirrel.Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
                     }
+                    finally
+                    {
+                        ArcObjectsUtilitiesClass.ShowDefaultCursor();
+                    }
                 }
             }
         }
