@@ -102,9 +102,10 @@ namespace Seldanix.GISquirrel
                 MessageBox.Show("There are no editable layers.\n" + message, Seldanix.GISquirrel.Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 break;
               case 1:
-                // The prompt uses the name of the only editable layer.
+                // The prompt uses the name of the only editable layer; No takes it out of the
+                // list the dialog offers.
                 if (MessageBox.Show(message + String.Format("\n{0} is the only editable layer. Do you want to edit layer {0}?", geoFeatureLayers[0].Name), Seldanix.GISquirrel.Properties.Resources.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
-                  geoFeatureLayers.RemoveAt(0);
+                  _selectLayerWindowViewModel.Layers.RemoveAt(0);
                 break;
             }
           }
