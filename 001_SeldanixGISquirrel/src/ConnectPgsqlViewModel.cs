@@ -393,8 +393,9 @@ namespace Seldanix.GISquirrel
             if (connFile != null)
             {
                 // resetDatabase clears the database name, so the connection string has no
-                // database. It is cleared again in finally, so after the call connFile.Database is
-                // null.
+                // database. It is restored in finally, so after the call connFile.Database is as
+                // before.
+                var database = connFile.Database;
                 if (resetDatabase)
                     connFile.Database = null;
                 try
@@ -413,7 +414,7 @@ namespace Seldanix.GISquirrel
                 finally
                 {
                     if (resetDatabase)
-                        connFile.Database = null;
+                        connFile.Database = database;
                 }
             }
             return null;
