@@ -562,6 +562,7 @@ namespace Seldanix.GISquirrel
                 finally
                 {
                     ArcObjectsUtilitiesClass.ShowDefaultCursor();
+                    conn.Close();
                 }
             }
         }
