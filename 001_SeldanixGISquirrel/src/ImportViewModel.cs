@@ -71,6 +71,7 @@ namespace Seldanix.GISquirrel {
         /// </summary>
         internal void ImportLayer(IApplication application, DbFeatureClass dbFClass, IGeoFeatureLayer geoFeatureLayer, bool addLayerToMap, ImportMethodEnum importMethod, bool batchMode = false, bool showProgress = true) {
             if (application != null && dbFClass != null && geoFeatureLayer != null) {
+                DbBaseClass db = null;
                 try {
                     // Interactive imports are bound by the evaluation rules and report progress
                     // through this view model; batch imports use the status bar progressor.
@@ -87,7 +88,7 @@ namespace Seldanix.GISquirrel {
 
                     ProgressText = string.Format("Importing {0}...", geoFeatureLayer.Name);
 
-                    var db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                    db = DbFactory.CreateDb(dbFClass.ConnectionFile);
 
                     // When the metadata table check fails, nothing is imported and no error is
                     // recorded.
@@ -340,7 +341,6 @@ namespace Seldanix.GISquirrel {
                             }
                         }
                     }
-                    db.CloseConnection();
                 }
                 catch (Exception ex) {
                     // The outer handler catches the rethrows from the transaction steps, so
@@ -351,6 +351,7 @@ namespace Seldanix.GISquirrel {
                     ProgressText = string.Format("{0}\n\nImport completed with the following error:\n{1}", ProgressText, ex.Message);
                 }
                 finally {
+                    if (db != null) db.CloseConnection();
                     _importing = false;
                     // The status bar progressor is hidden on every path, even if it was never
                     // shown.
