@@ -82,7 +82,8 @@ namespace Seldanix.GISquirrel {
                         showProgress = false;
                     }
 
-                    ErrorList = new List<string>();
+                    // A list set by the caller is kept, so a batch collects the errors of every layer.
+                    ErrorList = ErrorList ?? new List<string>();
                     _importing = true;
                     _stopped = false;
 
