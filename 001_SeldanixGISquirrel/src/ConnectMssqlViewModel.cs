@@ -327,7 +327,8 @@ namespace Seldanix.GISquirrel
                                 _servers = new List<string>();
                                 foreach (DataRow row in data.Rows)
                                 {
-                                    _servers.Add(row["ServerName"].ToString() + @"\" + row["InstanceName"].ToString());
+                                    string instance = row["InstanceName"].ToString();
+                                    _servers.Add(row["ServerName"].ToString() + (string.IsNullOrEmpty(instance) ? "" : @"\" + instance));
                                 }
                             }
                         }
@@ -561,6 +562,7 @@ namespace Seldanix.GISquirrel
                 finally
                 {
                     ArcObjectsUtilitiesClass.ShowDefaultCursor();
+                    conn.Close();
                 }
             }
         }
@@ -642,7 +644,7 @@ namespace Seldanix.GISquirrel
             }
             else if (string.IsNullOrEmpty(_connection.File))
             {
-                dlg.InitialDirectory = Path.GetDirectoryName(_connection.File);
+                dlg.InitialDirectory = string.Empty;
             }
             else
             {

@@ -169,6 +169,7 @@ namespace Seldanix.GISquirrel
             {
                 return new RelayCommand(param =>
                 {
+                    DbBaseClass _db = null;
                     try
                     {
                         string dbFeatureClassName = _selectedFeatureClass["Name"].ToString();
@@ -194,10 +195,9 @@ namespace Seldanix.GISquirrel
                                             "Only details of the feature class will be deleted and not the data" +
                                             (string.IsNullOrEmpty(sb) ? string.Empty : "\n\n" + sb), Properties.Resources.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
                         {
-                            DbBaseClass _db = DbFactory.CreateDb(_connectionFile);
+                            _db = DbFactory.CreateDb(_connectionFile);
                             _db.OpenConnection();
                             _db.DeleteFeatureClass(_selectedFeatureClass["Name"].ToString());
-                            _db.CloseConnection();
                             // This flags that the catalog view may need a refresh when OK is
                             // pressed.
                             _editsMade = true;
@@ -209,8 +209,9 @@ namespace Seldanix.GISquirrel
                     }
                     finally
                     {
-                        // This runs in finally, so the list reloads after a cancelled or failed
-                        // delete as well as a successful one.
+                        // This runs in finally, so the connection is closed and the list reloads
+                        // after a cancelled or failed delete as well as a successful one.
+                        if (_db != null) _db.CloseConnection();
                         _featureClasses = null;
                         OnPropertyChanged("FeatureClasses");
                     }
@@ -303,14 +304,15 @@ namespace Seldanix.GISquirrel
                 return new RelayCommand(param =>
                 {
                     var integrityChecker = new Seldanix.GISquirrel.IntegrityCheck();
-                    // With no selection, every loaded feature class is checked.
+                    // With no selection, every loaded feature class is checked; nothing when the
+                    // list did not load.
                     if (_selectedFeatureClasses != null && _selectedFeatureClasses.Count > 0)
                     {
                         integrityChecker.PerformIntegrityCheck(_connectionFile,
                             _selectedFeatureClasses.Select(drv => new DbFeatureClass(_connectionFile, drv.Row.Field<string>("Name"))).ToList(),
                             _app);
                     }
-                    else
+                    else if (_featureClasses != null)
                     {
                         integrityChecker.PerformIntegrityCheck(_connectionFile,
                             _featureClasses.Table.AsEnumerable().Select(drv => new DbFeatureClass(_connectionFile, drv.Field<string>("Name"))).ToList(),
@@ -439,8 +441,8 @@ namespace Seldanix.GISquirrel
             // Every read reloads the table from the database, and the result is stored in
             // _featureClasses. To refresh the list, code elsewhere sets the field to null and
             // raises PropertyChanged, which makes the binding call this getter again.
-            // IntegrityCheck falls back to the stored view, so the list must have been loaded at
-            // least once before it runs with no selection.
+            // IntegrityCheck falls back to the stored view when nothing is selected, and checks
+            // nothing while it is null.
             get { return _featureClasses = LoadFeatureClasses(); }
         }
         public IList SelectedFeatureClasses
@@ -538,11 +540,12 @@ namespace Seldanix.GISquirrel
         }
         private void CloseFeatureClassNewWindow(DbFeatureClass dbFClass, string originalFeatureClassName, ESRI.ArcGIS.Carto.IGeoFeatureLayer geoFeatureLayer, bool addLayerToMap, ImportMethodEnum importmethod)
         {
+            DbBaseClass _db = null;
             try
             {
                 if (dbFClass != null)
                 {
-                    DbBaseClass _db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                    _db = DbFactory.CreateDb(dbFClass.ConnectionFile);
                     _db.OpenConnection();
 
                     //Check whether feature class already exisits
@@ -554,7 +557,6 @@ namespace Seldanix.GISquirrel
                     {
                         _db.InsertFeatureClass(dbFClass);
                     }
-                    _db.CloseConnection();
                 }
                 // Unlike the edit path, the new window closes even when the name already exists,
                 // and _editsMade is not set here.
@@ -571,6 +573,10 @@ namespace Seldanix.GISquirrel
             {
                 throw;
             }
+            finally
+            {
+                if (_db != null) _db.CloseConnection();
+            }
             // The list is reloaded after every close of the new window, including a cancel, where
             // dbFClass is null.
             _featureClasses = null;
@@ -578,11 +584,12 @@ namespace Seldanix.GISquirrel
         }
         private void CloseFeatureClassEditWindow(DbFeatureClass dbFClass, string originalFeatureClassName, ESRI.ArcGIS.Carto.IGeoFeatureLayer geoFeatureLayer, bool addLayerToMap, ImportMethodEnum importMethod)
         {
+            DbBaseClass _db = null;
             try
             {
                 if (dbFClass != null)
                 {
-                    DbBaseClass _db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                    _db = DbFactory.CreateDb(dbFClass.ConnectionFile);
                     _db.OpenConnection();
 
                     //Check whether feature class already exisits
@@ -600,7 +607,6 @@ namespace Seldanix.GISquirrel
                         _featureClassEditWindow.Close();
                         _editsMade = true;
                     }
-                    _db.CloseConnection();
                 }
                 else
                 {
@@ -611,6 +617,10 @@ namespace Seldanix.GISquirrel
             catch
             {
                 throw;
+            }
+            finally
+            {
+                if (_db != null) _db.CloseConnection();
             }
             // The list is reloaded after an edit window closes and also after a rejected rename.
             _featureClasses = null;

@@ -33,7 +33,7 @@ namespace Seldanix.GISquirrel
 
         protected int _bitmap;
         protected string _message;
-        protected string _caption;
+        protected string _caption = String.Empty;
         protected string _tooltip;
 
         [ComRegisterFunction()]
@@ -104,7 +104,7 @@ namespace Seldanix.GISquirrel
             get
             {
                 // Example: category "GISquirrel" with caption "Connect Database" gives
-                // "GISquirrel_ConnectDatabase". Caption must be non-null, or Replace throws.
+                // "GISquirrel_ConnectDatabase". Caption is empty until a template gives one.
                 return Category + "_" + Caption.Replace(" ", String.Empty);
             }
         }
@@ -223,14 +223,14 @@ namespace Seldanix.GISquirrel
         }
 
         /// <summary>
-        /// Every subclass shares this one name. Override it where distinct menus need distinct
-        /// names.
+        /// The application name followed by the class name, e.g. "GISquirrelConnectionFileNewMenu",
+        /// so each menu has its own name.
         /// </summary>
         public override string Name
         {
             get
             {
-                return String.Format("{0}ConnectionFileNewMenu", Properties.Resources.ApplicationName);
+                return String.Format("{0}{1}", Properties.Resources.ApplicationName, GetType().Name);
             }
         }
 
@@ -499,11 +499,12 @@ namespace Seldanix.GISquirrel
                         vm.CloseFeatureClassWindowEvent += new FeatureClassEditViewModel.CloseFeatureClassWindowEventEventHandler(
                             (dbFClass, originalFeatureClassName, geoFeatureLayer, addLayerToMap, importmethod) =>
                             {
+                                DbBaseClass connDb = null;
                                 try
                                 {
                                     if (dbFClass != null)
                                     {
-                                        DbBaseClass connDb = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                                        connDb = DbFactory.CreateDb(dbFClass.ConnectionFile);
                                         connDb.OpenConnection();
 
                                         // Inserts only when no class of that name exists.
@@ -512,11 +513,7 @@ namespace Seldanix.GISquirrel
                                             MessageBox.Show(String.Format("Feature class '{0}' already exists.", dbFClass.Name), Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Information);
                                         else
                                             connDb.InsertFeatureClass(dbFClass);
-
-                                        // Not reached when the count or insert throws. The
-                                        // connection then stays open, and the window stays open as
-                                        // well.
-                                        connDb.CloseConnection();
+                                        // When the count or insert throws, the window stays open.
                                     }
                                     gxObjConnFile.Refresh();
                                     newWin.Close();
@@ -524,6 +521,10 @@ namespace Seldanix.GISquirrel
                                 catch (Exception ex)
                                 {
                                     MessageBox.Show(ex.Message, Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Stop);
+                                }
+                                finally
+                                {
+                                    if (connDb != null) connDb.CloseConnection();
                                 }
                             }
                         );
