@@ -418,8 +418,8 @@ namespace Seldanix.GISquirrel
             }
         }
         /// <summary>
-        /// If no transaction exists, one is started here, and any failure then rolls it back and
-        /// returns without an error. Inside a caller's transaction, errors are rethrown carrying
+        /// If no transaction exists, one is started here and committed on success; any failure then
+        /// rolls it back and is rethrown. Inside a caller's transaction, errors are rethrown carrying
         /// only the message.
         /// </summary>
         internal override void UpdateFeature(DbFeatureClass dbFClass, string tableName, int id, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
@@ -470,6 +470,11 @@ namespace Seldanix.GISquirrel
                             cmd.Parameters.Add(new SqlParameter(ParameterName(dbFClass.IdColumn), id));
                             cmd.ExecuteNonQuery();
                         }
+                        if (beginTransaction)
+                        {
+                            _dbTransaction.Commit();
+                            _dbTransaction = null;
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -482,6 +487,7 @@ namespace Seldanix.GISquirrel
                             }
                             catch { }
                             _dbTransaction = null;
+                            throw;
                         }
                         else
                         {
