@@ -131,10 +131,12 @@ namespace Seldanix.GISquirrel
                                     {
                                         // SqlDbType names are matched to SQL type names without
                                         // regard to case, so "int" maps to Int and "nvarchar" to
-                                        // NVarChar. Columns whose type has no SqlDbType name, such
-                                        // as geometry, are left out of targetFields.
+                                        // NVarChar; "numeric" has no such name and maps to Decimal.
+                                        // Columns whose type has no SqlDbType name, such as
+                                        // geometry, are left out of targetFields.
                                         var qualifiedSqlDbTypes = (from tn in Enum.GetNames(typeof(SqlDbType))
                                                                    select tn).ToDictionary(tn => tn, tn => (SqlDbType)Enum.Parse(typeof(SqlDbType), tn), StringComparer.InvariantCultureIgnoreCase);
+                                        qualifiedSqlDbTypes.Add("numeric", SqlDbType.Decimal);
                                         while (rdr.Read())
                                         {
                                             SqlDbType type;
