@@ -248,9 +248,9 @@ namespace Seldanix.GISquirrel
                                 statusBar_UpdateProgressText(sourceFeatureClass.AliasName);
                                 // Keeps map entries whose target name matches a target column,
                                 // comparing without regard to case. FindField gives -1 when the
-                                // source has no such field.
+                                // source has no such field, and that entry is skipped.
                                 var fieldsPropertyJoin = targetFields.Join(
-                                    fieldMap.Select(kv => new { TargetFieldName = kv.Key, TargetFieldType = kv.Value, SourceFieldOrdinal = sourceFeatureClass.FindField(kv.Value) }),
+                                    fieldMap.Select(kv => new { TargetFieldName = kv.Key, TargetFieldType = kv.Value, SourceFieldOrdinal = sourceFeatureClass.FindField(kv.Value) }).Where(fm => fm.SourceFieldOrdinal != -1),
                                     ts => ts.Key.ToLower(),
                                     fm => fm.TargetFieldName.ToLower(),
                                     (ts, fm) => fm);
@@ -267,9 +267,8 @@ namespace Seldanix.GISquirrel
                                 }
                                 var parameters = dbParameters.Parameters();
                                 // Keyed by source field ordinal. If two targets use the same
-                                // source field, or two fields are missing (both -1), ToDictionary
-                                // throws. That exception is caught below and the transaction is
-                                // rolled back.
+                                // source field, ToDictionary throws. That exception is caught
+                                // below and the transaction is rolled back.
                                 var parametersIndexed = parameters.
                                     Join(
                                         fieldsPropertyJoin,
