@@ -152,6 +152,7 @@ namespace Seldanix.GISquirrel
                                     if (_dbTransaction != null)
                                     {
                                         _dbTransaction.Rollback();
+                                        _dbTransaction = null;
                                         throw;
                                     }
                                 }
@@ -350,6 +351,7 @@ namespace Seldanix.GISquirrel
                             if (_dbTransaction != null)
                             {
                                 _dbTransaction.Rollback();
+                                _dbTransaction = null;
                                 MessageBox.Show(string.Format("SQL Server error:\n{0}\n\nDatabase transaction has been rolled back.", ex.Message), Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
                             }
                             else
@@ -362,6 +364,7 @@ namespace Seldanix.GISquirrel
                             if (_dbTransaction != null)
 	                        {
                                 _dbTransaction.Rollback();
+                                _dbTransaction = null;
                                 MessageBox.Show(string.Format("{0}\n\nDatabase transaction has been rolled back.", ex.Message), Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
 	                        }
                             else
@@ -371,6 +374,13 @@ namespace Seldanix.GISquirrel
                         }
                         finally
                         {
+                            // A transaction begun here is still open only after an early return,
+                            // when nothing has been inserted.
+                            if (localTransaction && _dbTransaction != null)
+                            {
+                                _dbTransaction.Rollback();
+                                _dbTransaction = null;
+                            }
                             // Every opened source feature class is released, whether the load
                             // succeeded, failed or returned early.
                             if (sourceFeatureClasses != null)
