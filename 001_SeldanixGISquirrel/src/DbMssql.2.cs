@@ -150,9 +150,14 @@ namespace Seldanix.GISquirrel
                         }
                     }
 
-                    // Reached for any SqlException, including after a failed index-hint retry. The
-                    // retry runs without the bounding query, so the reader can then return
-                    // features outside the requested envelope.
+                    // Reached for any SqlException but a timeout, including after a failed
+                    // index-hint retry. The retry runs without the bounding query, so the reader can
+                    // then return features outside the requested envelope. A timeout shows no fault
+                    // in the statement, and an unfiltered read would hand back the whole table.
+                    if (x.Number == -2)
+                    {
+                        throw;
+                    }
                     try
                     {
                         //maybe the spatial filtering wasn't the problem, try without it
