@@ -151,7 +151,9 @@ namespace Seldanix.GISquirrel
                 }
                 catch (InvalidOperationException)
                 {
-
+                    // Ignored only when the connection did open; a failed open is passed on.
+                    if ((_dbConnection.State & System.Data.ConnectionState.Open) != System.Data.ConnectionState.Open)
+                        throw;
                 }
                 catch (DbException)
                 {
