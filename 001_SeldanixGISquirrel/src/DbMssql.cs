@@ -724,9 +724,9 @@ namespace Seldanix.GISquirrel
                         //Do not set default values for these field types.
                         break;
                     case "bigint":
-                        // bigint becomes a Single field with a precision of 19 and a scale of 0,
+                        // bigint becomes a Double field with a precision of 19 and a scale of 0,
                         // while its default is kept as a long.
-                        tmpField.Type = esriFieldType.esriFieldTypeSingle;
+                        tmpField.Type = esriFieldType.esriFieldTypeDouble;
                         tmpField.Precision = 19;
                         tmpField.Scale = 0;
                         if (!(string.IsNullOrEmpty(strDefault)))
