@@ -899,7 +899,8 @@ namespace Seldanix.GISquirrel
                     string nameParam = ParameterName("tableName");
                     // SQL Server 2000 is answered from the system tables, with aliases that match
                     // the INFORMATION_SCHEMA column names so GetField reads both the same way. The
-                    // char length there is the stored byte length divided by 2.
+                    // char length there is the stored byte length, divided by 2 for nchar and
+                    // nvarchar.
                     if (this._databaseVersion == MssqlVersion.Sql2000)
                     {
                         cmd.CommandText = "SELECT u.[name] AS [TABLE_SCHEMA],"
@@ -909,7 +910,7 @@ namespace Seldanix.GISquirrel
                             + "m.[text] AS [COLUMN_DEFAULT],"
                             + "CASE WHEN c.[isnullable] = 0 THEN 'NO' ELSE 'YES' END AS [IS_NULLABLE],"
                             + "t.[name] AS [DATA_TYPE],"
-                            + "CASE WHEN t.[name] LIKE '%char%' THEN c.[length] / 2 ELSE NULL END AS [CHARACTER_MAXIMUM_LENGTH],"
+                            + "CASE WHEN t.[name] LIKE 'n%char%' THEN c.[length] / 2 WHEN t.[name] LIKE '%char%' THEN c.[length] ELSE NULL END AS [CHARACTER_MAXIMUM_LENGTH],"
                             + "CASE WHEN t.[name] LIKE '%char%' THEN c.[length] ELSE NULL END AS [CHARACTER_OCTET_LENGTH],"
                             + "c.[prec] AS [NUMERIC_PRECISION] "
                             + "FROM [dbo].[syscolumns] c "
