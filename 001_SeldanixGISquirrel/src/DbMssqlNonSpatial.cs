@@ -441,7 +441,8 @@ namespace Seldanix.GISquirrel
         {
             try
             {
-                dbParameters.AddParameter(dbFClass.GeometryColumn, ShapeConversions.ConvertEsriGeometryToWkb(feature.Shape, dbFClass.SpatialReference));
+                // A feature without a shape gets NULL in the nullable geometry and bound columns.
+                dbParameters.AddParameter(dbFClass.GeometryColumn, feature.Shape == null ? (object)System.Data.SqlTypes.SqlBinary.Null : ShapeConversions.ConvertEsriGeometryToWkb(feature.Shape, dbFClass.SpatialReference));
 
                 // Add user name and date/time...
                 if (insertLastEdeditedBy) dbParameters.AddParameter(Properties.Resources.LastEditedByColumn, UserName);
@@ -465,10 +466,10 @@ namespace Seldanix.GISquirrel
 
                 // Add envelope values since the envelopes may have already been calculated,
                 // but in case they haven't just use the (potentially slower) Esri Shape.Extent value if necessary...
-                if (esriFields.FindField(Properties.Resources.XMinColumn) == -1) dbParameters.AddParameter(Properties.Resources.XMinColumn, feature.Shape.Envelope.XMin);
-                if (esriFields.FindField(Properties.Resources.YMinColumn) == -1) dbParameters.AddParameter(Properties.Resources.YMinColumn, feature.Shape.Envelope.YMin);
-                if (esriFields.FindField(Properties.Resources.XMaxColumn) == -1) dbParameters.AddParameter(Properties.Resources.XMaxColumn, feature.Shape.Envelope.XMax);
-                if (esriFields.FindField(Properties.Resources.YMaxColumn) == -1) dbParameters.AddParameter(Properties.Resources.YMaxColumn, feature.Shape.Envelope.YMax);
+                if (esriFields.FindField(Properties.Resources.XMinColumn) == -1) dbParameters.AddParameter(Properties.Resources.XMinColumn, feature.Shape?.Envelope.XMin);
+                if (esriFields.FindField(Properties.Resources.YMinColumn) == -1) dbParameters.AddParameter(Properties.Resources.YMinColumn, feature.Shape?.Envelope.YMin);
+                if (esriFields.FindField(Properties.Resources.XMaxColumn) == -1) dbParameters.AddParameter(Properties.Resources.XMaxColumn, feature.Shape?.Envelope.XMax);
+                if (esriFields.FindField(Properties.Resources.YMaxColumn) == -1) dbParameters.AddParameter(Properties.Resources.YMaxColumn, feature.Shape?.Envelope.YMax);
 
                 // Add attribute fields...
                 string fieldName = null;
@@ -493,19 +494,19 @@ namespace Seldanix.GISquirrel
                         // to the bound column name from resources.
                         if (fieldName.Equals(Properties.Resources.XMinColumn, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            dbParameters.AddParameter(Properties.Resources.XMinColumn, feature.Shape.Envelope.XMin);
+                            dbParameters.AddParameter(Properties.Resources.XMinColumn, feature.Shape?.Envelope.XMin);
                         }
                         else if (fieldName.Equals(Properties.Resources.YMinColumn, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            dbParameters.AddParameter(Properties.Resources.YMinColumn, feature.Shape.Envelope.YMin);
+                            dbParameters.AddParameter(Properties.Resources.YMinColumn, feature.Shape?.Envelope.YMin);
                         }
                         else if (fieldName.Equals(Properties.Resources.XMaxColumn, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            dbParameters.AddParameter(Properties.Resources.XMaxColumn, feature.Shape.Envelope.XMax);
+                            dbParameters.AddParameter(Properties.Resources.XMaxColumn, feature.Shape?.Envelope.XMax);
                         }
                         else if (fieldName.Equals(Properties.Resources.YMaxColumn, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            dbParameters.AddParameter(Properties.Resources.YMaxColumn, feature.Shape.Envelope.YMax);
+                            dbParameters.AddParameter(Properties.Resources.YMaxColumn, feature.Shape?.Envelope.YMax);
                         }
                         else
                         {

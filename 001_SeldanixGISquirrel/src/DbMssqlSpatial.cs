@@ -1072,8 +1072,9 @@ namespace Seldanix.GISquirrel
             try
             {
                 // The geometry parameter goes first. Because FieldList() is checked in the loop
-                // below, later fields with the same name are not added twice.
-                dbParameters.AddParameter(dbFClass.GeometryColumn, ShapeConversions.ConvertEsriGeometryToSqlGeometry(feature.Shape, dbFClass.SpatialReference), "GEOMETRY");
+                // below, later fields with the same name are not added twice. A feature without a
+                // shape gets NULL in the nullable geometry column.
+                dbParameters.AddParameter(dbFClass.GeometryColumn, feature.Shape == null ? Microsoft.SqlServer.Types.SqlGeometry.Null : ShapeConversions.ConvertEsriGeometryToSqlGeometry(feature.Shape, dbFClass.SpatialReference), "GEOMETRY");
 
                 // When a key is to be inserted and no value is given, the feature's own OID
                 // becomes the key. In that mode field parameters are named by field Name rather
