@@ -336,9 +336,9 @@ namespace Seldanix.GISquirrel
                         }
 
                         string qgc = QuoteIdentifier(dbFClass.GeometryColumn) + ".STEnvelope().STPointN(";
-                        // qgc ends in "STPointN(", so {0}1) and {0}2) become STPointN(1) and
-                        // STPointN(2), the first two corners of each envelope.
-                        cmd.CommandText = string.Format("SELECT MIN({0}1).STX),MIN({0}1).STY),MAX({0}2).STX),MAX({0}2).STY) FROM {1}",
+                        // qgc ends in "STPointN(", so {0}1) and {0}3) become STPointN(1) and
+                        // STPointN(3), the lower-left and upper-right corners of each envelope.
+                        cmd.CommandText = string.Format("SELECT MIN({0}1).STX),MIN({0}1).STY),MAX({0}3).STX),MAX({0}3).STY) FROM {1}",
                             qgc,
                             QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true)
                         );
@@ -1238,7 +1238,7 @@ namespace Seldanix.GISquirrel
                                         // The timeout is at least 1800 seconds, or the configured
                                         // value if that is larger.
                                         cmd.CommandTimeout = Seldanix.GISquirrel.Properties.Settings.Default.CommandTimeout > 1800 ? Seldanix.GISquirrel.Properties.Settings.Default.CommandTimeout : 1800;
-                                        cmd.CommandText = string.Format("SELECT MIN({0}.STEnvelope().STPointN(1).STX),MIN({0}.STEnvelope().STPointN(1).STY),MAX({0}.STEnvelope().STPointN(2).STX),MAX({0}.STEnvelope().STPointN(2).STY) FROM {1}{2}",
+                                        cmd.CommandText = string.Format("SELECT MIN({0}.STEnvelope().STPointN(1).STX),MIN({0}.STEnvelope().STPointN(1).STY),MAX({0}.STEnvelope().STPointN(3).STX),MAX({0}.STEnvelope().STPointN(3).STY) FROM {1}{2}",
                                             QuoteIdentifier(geometryColumn),
                                             (string.IsNullOrEmpty(dbName) ? string.Empty : QuoteIdentifier(dbName) + "."),
                                             QualifyTableName(schemaName, tableName, true));
