@@ -349,7 +349,12 @@ namespace Seldanix.GISquirrel
                             {
                                 envelope = new EnvelopeClass();
                                 envelope.SpatialReference = dbFClass.SpatialReference;
-                                envelope.PutCoords(reader.GetDouble(0), reader.GetDouble(1), reader.GetDouble(2), reader.GetDouble(3));
+                                // A table without shapes gives NULLs; the spatial reference
+                                // domain, the extent of last resort, then bounds the index.
+                                if (reader.IsDBNull(0))
+                                    GetBoundingBoxOfSpatialReference(ref envelope, dbFClass.SpatialReference);
+                                else
+                                    envelope.PutCoords(reader.GetDouble(0), reader.GetDouble(1), reader.GetDouble(2), reader.GetDouble(3));
                                 reader.Close();
                             }
                             else
