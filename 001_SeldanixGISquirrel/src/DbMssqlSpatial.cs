@@ -812,6 +812,10 @@ namespace Seldanix.GISquirrel
                         {
                             type = rdr.GetString(0);
                         }
+                        if (rdr != null && !rdr.IsClosed)
+                        {
+                            rdr.Close();
+                        }
 
                         switch (dbrow)
                         {
@@ -966,6 +970,10 @@ namespace Seldanix.GISquirrel
                         while (rdr.Read() && dbrow++ == 0)
                         {
                             srid = rdr.GetInt32(0);
+                        }
+                        if (rdr != null && !rdr.IsClosed)
+                        {
+                            rdr.Close();
                         }
 
                         switch (dbrow)
