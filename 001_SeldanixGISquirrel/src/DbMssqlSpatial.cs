@@ -643,6 +643,10 @@ namespace Seldanix.GISquirrel
                 {
                     using (SqlCommand cmd = _dbConnection.CreateCommand())
                     {
+                        if (_dbTransaction != null)
+                        {
+                            cmd.Transaction = _dbTransaction;
+                        }
                         cmd.CommandTimeout = Settings.Default.CommandTimeout;
                         cmd.CommandText = string.Format("SELECT {0}.STSrid AS STSrid,COUNT(*) AS count FROM {1} GROUP BY {0}.STSrid",
                             QuoteIdentifier(dbFClass.GeometryColumn),
@@ -673,6 +677,10 @@ namespace Seldanix.GISquirrel
             {
                 using (SqlCommand cmd = _dbConnection.CreateCommand())
                 {
+                    if (_dbTransaction != null)
+                    {
+                        cmd.Transaction = _dbTransaction;
+                    }
                     if ((_dbConnection.State & ConnectionState.Open) != ConnectionState.Open)
                     {
                         _dbConnection.Open();
@@ -767,6 +775,10 @@ namespace Seldanix.GISquirrel
 
                 using (SqlCommand cmd = _dbConnection.CreateCommand())
                 {
+                    if (_dbTransaction != null)
+                    {
+                        cmd.Transaction = _dbTransaction;
+                    }
                     cmd.CommandText = sql;
                     if (string.IsNullOrEmpty(geometryColumn))
                     {
@@ -851,6 +863,10 @@ namespace Seldanix.GISquirrel
             {
                 using (SqlCommand cmd = _dbConnection.CreateCommand())
                 {
+                    if (_dbTransaction != null)
+                    {
+                        cmd.Transaction = _dbTransaction;
+                    }
                     if ((_dbConnection.State & ConnectionState.Open) != ConnectionState.Open)
                     {
                         _dbConnection.Open();
@@ -934,6 +950,10 @@ namespace Seldanix.GISquirrel
 
                 using (SqlCommand cmd = _dbConnection.CreateCommand())
                 {
+                    if (_dbTransaction != null)
+                    {
+                        cmd.Transaction = _dbTransaction;
+                    }
                     cmd.CommandText = sql;
                     if (string.IsNullOrEmpty(geometryColumn))
                     {
@@ -1508,6 +1528,10 @@ namespace Seldanix.GISquirrel
                         string existsBBoxScript = string.Format("SELECT count(*) AS N FROM {{0}}.[sys].[tables] t INNER JOIN {{0}}.[sys].[spatial_index_tessellations] sit ON t.[object_id] = sit.[object_id] INNER JOIN {{0}}.[sys].[objects] o ON t.[object_id] = o.[object_id] INNER JOIN {{0}}.[sys].[schemas] s ON t.[schema_id] = s.[schema_id] WHERE s.[name] = {0} AND o.[name] = {1}", schemaParamName, tableParamName);
                         using (SqlCommand existsBBoxCommand = _dbConnection.CreateCommand())
                         {
+                            if (_dbTransaction != null)
+                            {
+                                existsBBoxCommand.Transaction = _dbTransaction;
+                            }
                             existsBBoxCommand.Parameters.Add(new SqlParameter(schemaParamName, DbType.String));
                             existsBBoxCommand.Parameters.Add(new SqlParameter(tableParamName, DbType.String));
 
