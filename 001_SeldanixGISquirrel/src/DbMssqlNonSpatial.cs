@@ -257,9 +257,9 @@ namespace Seldanix.GISquirrel
 
         internal override esriGeom.esriGeometryType TableGeometryType(string tableName, ref string geometryColumn, string tableSchema = null, bool fromConstraintOnly = false)
         {
-            // tableSchema is ignored, so the table name resolves against the connection's default
+            // Without a tableSchema the table name resolves against the connection's default
             // schema.
-            string sql = string.Format("SELECT * FROM {0}", QuoteIdentifier(tableName));
+            string sql = string.Format("SELECT * FROM {0}", QualifyTableName(tableSchema, tableName, true));
 
             return RowSetGeometryType(sql, ref geometryColumn);
         }
@@ -267,9 +267,11 @@ namespace Seldanix.GISquirrel
         internal override esriGeom.esriGeometryType RowSetGeometryType(string sql, ref string geometryColumn)
         {
             esriGeom.esriGeometryType geomType;
+            string column = FindGeometryColumn(sql, out geomType);
 
-            if (FindGeometryColumn(sql, out geomType) != null)
+            if (column != null)
             {
+                geometryColumn = column;
                 return geomType;
             }
             else
@@ -292,6 +294,7 @@ namespace Seldanix.GISquirrel
         {
             using (SqlCommand cmd = _dbConnection.CreateCommand())
             {
+                if (_dbTransaction != null) cmd.Transaction = _dbTransaction;
                 // Wrapping the query in a CTE limits the probe to one row, whatever the caller's
                 // SQL is. A query that cannot legally sit inside a CTE, such as one with ORDER BY
                 // and no TOP, will fail here.
