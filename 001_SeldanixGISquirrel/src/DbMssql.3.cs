@@ -652,7 +652,7 @@ namespace Seldanix.GISquirrel
                 // This two-argument SqlParameter overload treats the converted type string as the
                 // parameter's value, not its type; the real value is assigned inside the loop.
                 cmd.Parameters.Add(new SqlParameter(forValue, ConvertEsriToDbFieldType(field.Type)));
-                cmd.Parameters.Add(new SqlParameter(forName, SqlDbType.VarChar));
+                cmd.Parameters.Add(new SqlParameter(forName, SqlDbType.NVarChar));
                 cmd.Parameters.Add(new SqlParameter(forSortOrder, SqlDbType.Int));
 
                 object value;
