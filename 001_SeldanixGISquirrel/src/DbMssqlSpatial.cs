@@ -481,7 +481,7 @@ namespace Seldanix.GISquirrel
                                     // least minChangeFraction (15%). Small edits therefore never
                                     // trigger a slow index rebuild.
                                     if (EditingUtilities.ExtentsChanged(oldBounds, newFeaturesBbox, minChangeFraction))
-                                        updatedSpatialIndex = new List<KeyValuePair<TableInfo, IEnvelope>>() { new KeyValuePair<TableInfo, IEnvelope>(sti, oldBounds) };
+                                        updatedSpatialIndex = new List<KeyValuePair<TableInfo, IEnvelope>>() { new KeyValuePair<TableInfo, IEnvelope>(sti, newFeaturesBbox) };
                                 }
                             }
                         }
@@ -553,9 +553,10 @@ namespace Seldanix.GISquirrel
                                     try
                                     {
                                         tableToUpdate.Value.Union(newFeaturesBbox);
-                                        // The stored index bounds are first grown to cover the new
-                                        // features. An extent smaller than one square unit is then
-                                        // padded by 0.5 on each side, exactly as at creation.
+                                        // The stored index bounds of a view's table are first grown
+                                        // to cover the new features; a table's entry already holds
+                                        // its new extent. An extent smaller than one square unit is
+                                        // then padded by 0.5 on each side, exactly as at creation.
                                         if (((IArea)tableToUpdate.Value).Area < 1.0)
                                         {
                                             tableToUpdate.Value.Expand(0.5, 0.5, false);
