@@ -311,7 +311,7 @@ namespace Seldanix.GISquirrel
                                                 {
                                                     a.Value.Value = sourceFeature.get_Value(a.Key);
                                                 }
-                                                parameterGeometry.Value = GetGeometry(sourceFeature.Shape);
+                                                parameterGeometry.Value = GetGeometry(sourceFeature.Shape) ?? DBNull.Value;
                                                 // Adds the rows the INSERT reports as affected,
                                                 // normally 1 per feature.
                                                 loadedRows += cmd.ExecuteNonQuery();
