@@ -66,7 +66,7 @@ namespace Seldanix.GISquirrel
                     // permission_name.
                     if (_databaseVersion == MssqlVersion.Version2000)
                     {
-                        cmd.CommandText = string.Format("SELECT {0} AS [entity_name],'' AS [subentity_name],'UPDATE' AS [permission_name] WHERE PERMISSIONS(OBJECT_ID({0}))&2 = 2 UNION SELECT {0} AS [entity_name],'' AS [subentity_name],'INSERT' AS [permission_name] WHERE PERMISSIONS(OBJECT_ID({0}))&8 = 8 UNION SELECT {0} AS [entity_name],'' AS [subentity_name],'DELETE' AS [permission_name] WHERE PERMISSIONS(OBJECT_ID({0}))&10 = 10 UNION SELECT TOP 100 PERCENT col.[TABLE_SCHEMA] + '.' + col.[TABLE_NAME] AS [entity_name],col.[COLUMN_NAME] AS [subentity_name],'UPDATE' AS [permission_name] FROM [INFORMATION_SCHEMA].[COLUMNS] col WHERE PERMISSIONS(OBJECT_ID([TABLE_SCHEMA] + '.' + [TABLE_NAME]), col.[COLUMN_NAME]) &2 <> 2 AND col.[TABLE_SCHEMA] = {1} AND col.[TABLE_NAME] = {2}", ParameterName("entity"), ParameterName("schemaName"), ParameterName("objectName"));
+                        cmd.CommandText = string.Format("SELECT {0} AS [entity_name],'' AS [subentity_name],'UPDATE' AS [permission_name] WHERE PERMISSIONS(OBJECT_ID({0}))&2 = 2 UNION SELECT {0} AS [entity_name],'' AS [subentity_name],'INSERT' AS [permission_name] WHERE PERMISSIONS(OBJECT_ID({0}))&8 = 8 UNION SELECT {0} AS [entity_name],'' AS [subentity_name],'DELETE' AS [permission_name] WHERE PERMISSIONS(OBJECT_ID({0}))&16 = 16 UNION SELECT TOP 100 PERCENT col.[TABLE_SCHEMA] + '.' + col.[TABLE_NAME] AS [entity_name],col.[COLUMN_NAME] AS [subentity_name],'UPDATE' AS [permission_name] FROM [INFORMATION_SCHEMA].[COLUMNS] col WHERE PERMISSIONS(OBJECT_ID([TABLE_SCHEMA] + '.' + [TABLE_NAME]), col.[COLUMN_NAME]) &2 <> 2 AND col.[TABLE_SCHEMA] = {1} AND col.[TABLE_NAME] = {2}", ParameterName("entity"), ParameterName("schemaName"), ParameterName("objectName"));
                     }
                     else if (IsAzure)
                     {
@@ -302,7 +302,7 @@ namespace Seldanix.GISquirrel
                     // left out of insert and update column lists because their values cannot or
                     // must not be written.
                     command.CommandText = _databaseVersion == MssqlVersion.Version2000
-                        ? "SELECT c.[name] AS [COLUMN_NAME] FROM [sysindexes] i INNER JOIN [sysindexkeys] ik on i.[id] = ik.[id] AND i.[indid] = ik.[indid] INNER JOIN [sys].[sysobjects] o on i.[id] = o.[id] INNER JOIN [sys].[sysusers] u on o.[uid] = u.[uid] INNER JOIN [sys].[syscolumns] c on ik.[id] = c.[id] AND ik.[colid] = c.[colid] INNER JOIN (SELECT ik.[id],ik.[indid],COUNT(*) AS N FROM [sysindexkeys] ik GROUP BY ik.[id],ik.[indid] HAVING COUNT(*) = 1 ) AS ikc ON i.[id] = ikc.[id] AND i.[indid] = ikc.[indid] LEFT JOIN [sysobjects] op ON op.[name] = i.[name] AND op.[parent_obj] = o.[id] WHERE (c.[iscomputed] = 0 OR COLUMNPROPERTY(c.[id],c.[name],'IsIdentity') = 0 OR COLUMNPROPERTY(c.[id],c.[name],'IsRowGuidCol') = 0 OR ((INDEXPROPERTY(i.[id],i.[name],'IsHypothetical') = 0 AND INDEXPROPERTY(i.[id],i.[name],'IsStatistics') = 0 AND INDEXPROPERTY(i.[id],i.[name],'IsAutoStatistics') = 0) AND (c.[colstat] & 1 = 1 OR INDEXPROPERTY(o.[id], i.[name],'IsUnique') = 1 OR op.[xtype] IN ('PK','UQ')))) AND u.[name] = @tableSchema AND o.[name] = @tableName ORDER BY c.[colorder]"
+                        ? "SELECT c.[name] AS [COLUMN_NAME] FROM [sysindexes] i INNER JOIN [sysindexkeys] ik on i.[id] = ik.[id] AND i.[indid] = ik.[indid] INNER JOIN [sys].[sysobjects] o on i.[id] = o.[id] INNER JOIN [sys].[sysusers] u on o.[uid] = u.[uid] INNER JOIN [sys].[syscolumns] c on ik.[id] = c.[id] AND ik.[colid] = c.[colid] INNER JOIN (SELECT ik.[id],ik.[indid],COUNT(*) AS N FROM [sysindexkeys] ik GROUP BY ik.[id],ik.[indid] HAVING COUNT(*) = 1 ) AS ikc ON i.[id] = ikc.[id] AND i.[indid] = ikc.[indid] LEFT JOIN [sysobjects] op ON op.[name] = i.[name] AND op.[parent_obj] = o.[id] WHERE (c.[iscomputed] = 1 OR COLUMNPROPERTY(c.[id],c.[name],'IsIdentity') = 1 OR COLUMNPROPERTY(c.[id],c.[name],'IsRowGuidCol') = 1 OR ((INDEXPROPERTY(i.[id],i.[name],'IsHypothetical') = 0 AND INDEXPROPERTY(i.[id],i.[name],'IsStatistics') = 0 AND INDEXPROPERTY(i.[id],i.[name],'IsAutoStatistics') = 0) AND (c.[colstat] & 1 = 1 OR INDEXPROPERTY(o.[id], i.[name],'IsUnique') = 1 OR op.[xtype] IN ('PK','UQ')))) AND u.[name] = @tableSchema AND o.[name] = @tableName ORDER BY c.[colorder]"
                         : "SELECT c.COLUMN_NAME FROM [INFORMATION_SCHEMA].[COLUMNS] c WHERE (COLUMNPROPERTY(OBJECT_ID(QUOTENAME(c.[TABLE_SCHEMA]) + '.' + QUOTENAME(c.[TABLE_NAME])),c.[COLUMN_NAME],'IsIdentity') = 1 OR COLUMNPROPERTY(OBJECT_ID(QUOTENAME(c.[TABLE_SCHEMA]) + '.' + QUOTENAME(c.[TABLE_NAME])),c.[COLUMN_NAME],'IsComputed') = 1 OR COLUMNPROPERTY(OBJECT_ID(QUOTENAME(c.[TABLE_SCHEMA]) + '.' + QUOTENAME(c.[TABLE_NAME])),c.[COLUMN_NAME],'IsRowGuidCol') = 1) AND c.[TABLE_SCHEMA] = @tableSchema AND c.[TABLE_NAME] = @tableName UNION SELECT c.[COLUMN_NAME] FROM [INFORMATION_SCHEMA].[KEY_COLUMN_USAGE] c INNER JOIN [INFORMATION_SCHEMA].[TABLE_CONSTRAINTS] t ON c.[TABLE_SCHEMA] = t.[TABLE_SCHEMA] AND c.[TABLE_NAME] = t.[TABLE_NAME] AND t.[CONSTRAINT_NAME] = c.[CONSTRAINT_NAME] WHERE t.[CONSTRAINT_TYPE] = 'PRIMARY KEY' AND (c.[TABLE_SCHEMA] = @tableSchema AND c.[TABLE_NAME] = @tableName OR c.[TABLE_SCHEMA] + '.' + c.[TABLE_NAME] IN (SELECT [TABLE_SCHEMA] + '.' + [TABLE_NAME] FROM [INFORMATION_SCHEMA].[VIEW_TABLE_USAGE] vtu WHERE vtu.[VIEW_SCHEMA] = @tableSchema AND vtu.[VIEW_NAME] = @tableName))";
                     command.Parameters.AddWithValue("@tableSchema", dbFClass.DataSourceSchema);
                     command.Parameters.AddWithValue("@tableName", dbFClass.DataSource);
@@ -418,8 +418,8 @@ namespace Seldanix.GISquirrel
             }
         }
         /// <summary>
-        /// If no transaction exists, one is started here, and any failure then rolls it back and
-        /// returns without an error. Inside a caller's transaction, errors are rethrown carrying
+        /// If no transaction exists, one is started here and committed on success; any failure then
+        /// rolls it back and is rethrown. Inside a caller's transaction, errors are rethrown carrying
         /// only the message.
         /// </summary>
         internal override void UpdateFeature(DbFeatureClass dbFClass, string tableName, int id, IFeature feature, string esriLengthField, string esriAreaField, bool insertLastEdeditedBy, bool insertLastEditedDate)
@@ -470,6 +470,11 @@ namespace Seldanix.GISquirrel
                             cmd.Parameters.Add(new SqlParameter(ParameterName(dbFClass.IdColumn), id));
                             cmd.ExecuteNonQuery();
                         }
+                        if (beginTransaction)
+                        {
+                            _dbTransaction.Commit();
+                            _dbTransaction = null;
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -482,6 +487,7 @@ namespace Seldanix.GISquirrel
                             }
                             catch { }
                             _dbTransaction = null;
+                            throw;
                         }
                         else
                         {

@@ -131,10 +131,12 @@ namespace Seldanix.GISquirrel
                                     {
                                         // SqlDbType names are matched to SQL type names without
                                         // regard to case, so "int" maps to Int and "nvarchar" to
-                                        // NVarChar. Columns whose type has no SqlDbType name, such
-                                        // as geometry, are left out of targetFields.
+                                        // NVarChar; "numeric" has no such name and maps to Decimal.
+                                        // Columns whose type has no SqlDbType name, such as
+                                        // geometry, are left out of targetFields.
                                         var qualifiedSqlDbTypes = (from tn in Enum.GetNames(typeof(SqlDbType))
                                                                    select tn).ToDictionary(tn => tn, tn => (SqlDbType)Enum.Parse(typeof(SqlDbType), tn), StringComparer.InvariantCultureIgnoreCase);
+                                        qualifiedSqlDbTypes.Add("numeric", SqlDbType.Decimal);
                                         while (rdr.Read())
                                         {
                                             SqlDbType type;
@@ -150,6 +152,7 @@ namespace Seldanix.GISquirrel
                                     if (_dbTransaction != null)
                                     {
                                         _dbTransaction.Rollback();
+                                        _dbTransaction = null;
                                         throw;
                                     }
                                 }
@@ -246,9 +249,9 @@ namespace Seldanix.GISquirrel
                                 statusBar_UpdateProgressText(sourceFeatureClass.AliasName);
                                 // Keeps map entries whose target name matches a target column,
                                 // comparing without regard to case. FindField gives -1 when the
-                                // source has no such field.
+                                // source has no such field, and that entry is skipped.
                                 var fieldsPropertyJoin = targetFields.Join(
-                                    fieldMap.Select(kv => new { TargetFieldName = kv.Key, TargetFieldType = kv.Value, SourceFieldOrdinal = sourceFeatureClass.FindField(kv.Value) }),
+                                    fieldMap.Select(kv => new { TargetFieldName = kv.Key, TargetFieldType = kv.Value, SourceFieldOrdinal = sourceFeatureClass.FindField(kv.Value) }).Where(fm => fm.SourceFieldOrdinal != -1),
                                     ts => ts.Key.ToLower(),
                                     fm => fm.TargetFieldName.ToLower(),
                                     (ts, fm) => fm);
@@ -265,9 +268,8 @@ namespace Seldanix.GISquirrel
                                 }
                                 var parameters = dbParameters.Parameters();
                                 // Keyed by source field ordinal. If two targets use the same
-                                // source field, or two fields are missing (both -1), ToDictionary
-                                // throws. That exception is caught below and the transaction is
-                                // rolled back.
+                                // source field, ToDictionary throws. That exception is caught
+                                // below and the transaction is rolled back.
                                 var parametersIndexed = parameters.
                                     Join(
                                         fieldsPropertyJoin,
@@ -309,7 +311,7 @@ namespace Seldanix.GISquirrel
                                                 {
                                                     a.Value.Value = sourceFeature.get_Value(a.Key);
                                                 }
-                                                parameterGeometry.Value = GetGeometry(sourceFeature.Shape);
+                                                parameterGeometry.Value = GetGeometry(sourceFeature.Shape) ?? DBNull.Value;
                                                 // Adds the rows the INSERT reports as affected,
                                                 // normally 1 per feature.
                                                 loadedRows += cmd.ExecuteNonQuery();
@@ -349,6 +351,7 @@ namespace Seldanix.GISquirrel
                             if (_dbTransaction != null)
                             {
                                 _dbTransaction.Rollback();
+                                _dbTransaction = null;
                                 MessageBox.Show(string.Format("SQL Server error:\n{0}\n\nDatabase transaction has been rolled back.", ex.Message), Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
                             }
                             else
@@ -361,6 +364,7 @@ namespace Seldanix.GISquirrel
                             if (_dbTransaction != null)
 	                        {
                                 _dbTransaction.Rollback();
+                                _dbTransaction = null;
                                 MessageBox.Show(string.Format("{0}\n\nDatabase transaction has been rolled back.", ex.Message), Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
 	                        }
                             else
@@ -370,6 +374,13 @@ namespace Seldanix.GISquirrel
                         }
                         finally
                         {
+                            // A transaction begun here is still open only after an early return,
+                            // when nothing has been inserted.
+                            if (localTransaction && _dbTransaction != null)
+                            {
+                                _dbTransaction.Rollback();
+                                _dbTransaction = null;
+                            }
                             // Every opened source feature class is released, whether the load
                             // succeeded, failed or returned early.
                             if (sourceFeatureClasses != null)

@@ -151,7 +151,9 @@ namespace Seldanix.GISquirrel
                 }
                 catch (InvalidOperationException)
                 {
-
+                    // Ignored only when the connection did open; a failed open is passed on.
+                    if ((_dbConnection.State & System.Data.ConnectionState.Open) != System.Data.ConnectionState.Open)
+                        throw;
                 }
                 catch (DbException)
                 {
@@ -722,9 +724,9 @@ namespace Seldanix.GISquirrel
                         //Do not set default values for these field types.
                         break;
                     case "bigint":
-                        // bigint becomes a Single field with a precision of 19 and a scale of 0,
+                        // bigint becomes a Double field with a precision of 19 and a scale of 0,
                         // while its default is kept as a long.
-                        tmpField.Type = esriFieldType.esriFieldTypeSingle;
+                        tmpField.Type = esriFieldType.esriFieldTypeDouble;
                         tmpField.Precision = 19;
                         tmpField.Scale = 0;
                         if (!(string.IsNullOrEmpty(strDefault)))
@@ -897,7 +899,8 @@ namespace Seldanix.GISquirrel
                     string nameParam = ParameterName("tableName");
                     // SQL Server 2000 is answered from the system tables, with aliases that match
                     // the INFORMATION_SCHEMA column names so GetField reads both the same way. The
-                    // char length there is the stored byte length divided by 2.
+                    // char length there is the stored byte length, divided by 2 for nchar and
+                    // nvarchar.
                     if (this._databaseVersion == MssqlVersion.Sql2000)
                     {
                         cmd.CommandText = "SELECT u.[name] AS [TABLE_SCHEMA],"
@@ -907,7 +910,7 @@ namespace Seldanix.GISquirrel
                             + "m.[text] AS [COLUMN_DEFAULT],"
                             + "CASE WHEN c.[isnullable] = 0 THEN 'NO' ELSE 'YES' END AS [IS_NULLABLE],"
                             + "t.[name] AS [DATA_TYPE],"
-                            + "CASE WHEN t.[name] LIKE '%char%' THEN c.[length] / 2 ELSE NULL END AS [CHARACTER_MAXIMUM_LENGTH],"
+                            + "CASE WHEN t.[name] LIKE 'n%char%' THEN c.[length] / 2 WHEN t.[name] LIKE '%char%' THEN c.[length] ELSE NULL END AS [CHARACTER_MAXIMUM_LENGTH],"
                             + "CASE WHEN t.[name] LIKE '%char%' THEN c.[length] ELSE NULL END AS [CHARACTER_OCTET_LENGTH],"
                             + "c.[prec] AS [NUMERIC_PRECISION] "
                             + "FROM [dbo].[syscolumns] c "

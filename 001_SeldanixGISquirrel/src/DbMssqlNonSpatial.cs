@@ -257,9 +257,9 @@ namespace Seldanix.GISquirrel
 
         internal override esriGeom.esriGeometryType TableGeometryType(string tableName, ref string geometryColumn, string tableSchema = null, bool fromConstraintOnly = false)
         {
-            // tableSchema is ignored, so the table name resolves against the connection's default
+            // Without a tableSchema the table name resolves against the connection's default
             // schema.
-            string sql = string.Format("SELECT * FROM {0}", QuoteIdentifier(tableName));
+            string sql = string.Format("SELECT * FROM {0}", QualifyTableName(tableSchema, tableName, true));
 
             return RowSetGeometryType(sql, ref geometryColumn);
         }
@@ -267,9 +267,11 @@ namespace Seldanix.GISquirrel
         internal override esriGeom.esriGeometryType RowSetGeometryType(string sql, ref string geometryColumn)
         {
             esriGeom.esriGeometryType geomType;
+            string column = FindGeometryColumn(sql, out geomType);
 
-            if (FindGeometryColumn(sql, out geomType) != null)
+            if (column != null)
             {
+                geometryColumn = column;
                 return geomType;
             }
             else
@@ -292,6 +294,7 @@ namespace Seldanix.GISquirrel
         {
             using (SqlCommand cmd = _dbConnection.CreateCommand())
             {
+                if (_dbTransaction != null) cmd.Transaction = _dbTransaction;
                 // Wrapping the query in a CTE limits the probe to one row, whatever the caller's
                 // SQL is. A query that cannot legally sit inside a CTE, such as one with ORDER BY
                 // and no TOP, will fail here.
@@ -441,7 +444,8 @@ namespace Seldanix.GISquirrel
         {
             try
             {
-                dbParameters.AddParameter(dbFClass.GeometryColumn, ShapeConversions.ConvertEsriGeometryToWkb(feature.Shape, dbFClass.SpatialReference));
+                // A feature without a shape gets NULL in the nullable geometry and bound columns.
+                dbParameters.AddParameter(dbFClass.GeometryColumn, feature.Shape == null ? (object)System.Data.SqlTypes.SqlBinary.Null : ShapeConversions.ConvertEsriGeometryToWkb(feature.Shape, dbFClass.SpatialReference));
 
                 // Add user name and date/time...
                 if (insertLastEdeditedBy) dbParameters.AddParameter(Properties.Resources.LastEditedByColumn, UserName);
@@ -465,10 +469,10 @@ namespace Seldanix.GISquirrel
 
                 // Add envelope values since the envelopes may have already been calculated,
                 // but in case they haven't just use the (potentially slower) Esri Shape.Extent value if necessary...
-                if (esriFields.FindField(Properties.Resources.XMinColumn) == -1) dbParameters.AddParameter(Properties.Resources.XMinColumn, feature.Shape.Envelope.XMin);
-                if (esriFields.FindField(Properties.Resources.YMinColumn) == -1) dbParameters.AddParameter(Properties.Resources.YMinColumn, feature.Shape.Envelope.YMin);
-                if (esriFields.FindField(Properties.Resources.XMaxColumn) == -1) dbParameters.AddParameter(Properties.Resources.XMaxColumn, feature.Shape.Envelope.XMax);
-                if (esriFields.FindField(Properties.Resources.YMaxColumn) == -1) dbParameters.AddParameter(Properties.Resources.YMaxColumn, feature.Shape.Envelope.YMax);
+                if (esriFields.FindField(Properties.Resources.XMinColumn) == -1) dbParameters.AddParameter(Properties.Resources.XMinColumn, feature.Shape?.Envelope.XMin);
+                if (esriFields.FindField(Properties.Resources.YMinColumn) == -1) dbParameters.AddParameter(Properties.Resources.YMinColumn, feature.Shape?.Envelope.YMin);
+                if (esriFields.FindField(Properties.Resources.XMaxColumn) == -1) dbParameters.AddParameter(Properties.Resources.XMaxColumn, feature.Shape?.Envelope.XMax);
+                if (esriFields.FindField(Properties.Resources.YMaxColumn) == -1) dbParameters.AddParameter(Properties.Resources.YMaxColumn, feature.Shape?.Envelope.YMax);
 
                 // Add attribute fields...
                 string fieldName = null;
@@ -493,19 +497,19 @@ namespace Seldanix.GISquirrel
                         // to the bound column name from resources.
                         if (fieldName.Equals(Properties.Resources.XMinColumn, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            dbParameters.AddParameter(Properties.Resources.XMinColumn, feature.Shape.Envelope.XMin);
+                            dbParameters.AddParameter(Properties.Resources.XMinColumn, feature.Shape?.Envelope.XMin);
                         }
                         else if (fieldName.Equals(Properties.Resources.YMinColumn, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            dbParameters.AddParameter(Properties.Resources.YMinColumn, feature.Shape.Envelope.YMin);
+                            dbParameters.AddParameter(Properties.Resources.YMinColumn, feature.Shape?.Envelope.YMin);
                         }
                         else if (fieldName.Equals(Properties.Resources.XMaxColumn, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            dbParameters.AddParameter(Properties.Resources.XMaxColumn, feature.Shape.Envelope.XMax);
+                            dbParameters.AddParameter(Properties.Resources.XMaxColumn, feature.Shape?.Envelope.XMax);
                         }
                         else if (fieldName.Equals(Properties.Resources.YMaxColumn, StringComparison.CurrentCultureIgnoreCase))
                         {
-                            dbParameters.AddParameter(Properties.Resources.YMaxColumn, feature.Shape.Envelope.YMax);
+                            dbParameters.AddParameter(Properties.Resources.YMaxColumn, feature.Shape?.Envelope.YMax);
                         }
                         else
                         {

@@ -336,9 +336,9 @@ namespace Seldanix.GISquirrel
                         }
 
                         string qgc = QuoteIdentifier(dbFClass.GeometryColumn) + ".STEnvelope().STPointN(";
-                        // qgc ends in "STPointN(", so {0}1) and {0}2) become STPointN(1) and
-                        // STPointN(2), the first two corners of each envelope.
-                        cmd.CommandText = string.Format("SELECT MIN({0}1).STX),MIN({0}1).STY),MAX({0}2).STX),MAX({0}2).STY) FROM {1}",
+                        // qgc ends in "STPointN(", so {0}1) and {0}3) become STPointN(1) and
+                        // STPointN(3), the lower-left and upper-right corners of each envelope.
+                        cmd.CommandText = string.Format("SELECT MIN({0}1).STX),MIN({0}1).STY),MAX({0}3).STX),MAX({0}3).STY) FROM {1}",
                             qgc,
                             QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true)
                         );
@@ -349,7 +349,12 @@ namespace Seldanix.GISquirrel
                             {
                                 envelope = new EnvelopeClass();
                                 envelope.SpatialReference = dbFClass.SpatialReference;
-                                envelope.PutCoords(reader.GetDouble(0), reader.GetDouble(1), reader.GetDouble(2), reader.GetDouble(3));
+                                // A table without shapes gives NULLs; the spatial reference
+                                // domain, the extent of last resort, then bounds the index.
+                                if (reader.IsDBNull(0))
+                                    GetBoundingBoxOfSpatialReference(ref envelope, dbFClass.SpatialReference);
+                                else
+                                    envelope.PutCoords(reader.GetDouble(0), reader.GetDouble(1), reader.GetDouble(2), reader.GetDouble(3));
                                 reader.Close();
                             }
                             else
@@ -476,7 +481,7 @@ namespace Seldanix.GISquirrel
                                     // least minChangeFraction (15%). Small edits therefore never
                                     // trigger a slow index rebuild.
                                     if (EditingUtilities.ExtentsChanged(oldBounds, newFeaturesBbox, minChangeFraction))
-                                        updatedSpatialIndex = new List<KeyValuePair<TableInfo, IEnvelope>>() { new KeyValuePair<TableInfo, IEnvelope>(sti, oldBounds) };
+                                        updatedSpatialIndex = new List<KeyValuePair<TableInfo, IEnvelope>>() { new KeyValuePair<TableInfo, IEnvelope>(sti, newFeaturesBbox) };
                                 }
                             }
                         }
@@ -548,9 +553,10 @@ namespace Seldanix.GISquirrel
                                     try
                                     {
                                         tableToUpdate.Value.Union(newFeaturesBbox);
-                                        // The stored index bounds are first grown to cover the new
-                                        // features. An extent smaller than one square unit is then
-                                        // padded by 0.5 on each side, exactly as at creation.
+                                        // The stored index bounds of a view's table are first grown
+                                        // to cover the new features; a table's entry already holds
+                                        // its new extent. An extent smaller than one square unit is
+                                        // then padded by 0.5 on each side, exactly as at creation.
                                         if (((IArea)tableToUpdate.Value).Area < 1.0)
                                         {
                                             tableToUpdate.Value.Expand(0.5, 0.5, false);
@@ -638,6 +644,10 @@ namespace Seldanix.GISquirrel
                 {
                     using (SqlCommand cmd = _dbConnection.CreateCommand())
                     {
+                        if (_dbTransaction != null)
+                        {
+                            cmd.Transaction = _dbTransaction;
+                        }
                         cmd.CommandTimeout = Settings.Default.CommandTimeout;
                         cmd.CommandText = string.Format("SELECT {0}.STSrid AS STSrid,COUNT(*) AS count FROM {1} GROUP BY {0}.STSrid",
                             QuoteIdentifier(dbFClass.GeometryColumn),
@@ -668,6 +678,10 @@ namespace Seldanix.GISquirrel
             {
                 using (SqlCommand cmd = _dbConnection.CreateCommand())
                 {
+                    if (_dbTransaction != null)
+                    {
+                        cmd.Transaction = _dbTransaction;
+                    }
                     if ((_dbConnection.State & ConnectionState.Open) != ConnectionState.Open)
                     {
                         _dbConnection.Open();
@@ -762,6 +776,10 @@ namespace Seldanix.GISquirrel
 
                 using (SqlCommand cmd = _dbConnection.CreateCommand())
                 {
+                    if (_dbTransaction != null)
+                    {
+                        cmd.Transaction = _dbTransaction;
+                    }
                     cmd.CommandText = sql;
                     if (string.IsNullOrEmpty(geometryColumn))
                     {
@@ -807,6 +825,10 @@ namespace Seldanix.GISquirrel
                         {
                             type = rdr.GetString(0);
                         }
+                        if (rdr != null && !rdr.IsClosed)
+                        {
+                            rdr.Close();
+                        }
 
                         switch (dbrow)
                         {
@@ -842,6 +864,10 @@ namespace Seldanix.GISquirrel
             {
                 using (SqlCommand cmd = _dbConnection.CreateCommand())
                 {
+                    if (_dbTransaction != null)
+                    {
+                        cmd.Transaction = _dbTransaction;
+                    }
                     if ((_dbConnection.State & ConnectionState.Open) != ConnectionState.Open)
                     {
                         _dbConnection.Open();
@@ -925,6 +951,10 @@ namespace Seldanix.GISquirrel
 
                 using (SqlCommand cmd = _dbConnection.CreateCommand())
                 {
+                    if (_dbTransaction != null)
+                    {
+                        cmd.Transaction = _dbTransaction;
+                    }
                     cmd.CommandText = sql;
                     if (string.IsNullOrEmpty(geometryColumn))
                     {
@@ -961,6 +991,10 @@ namespace Seldanix.GISquirrel
                         while (rdr.Read() && dbrow++ == 0)
                         {
                             srid = rdr.GetInt32(0);
+                        }
+                        if (rdr != null && !rdr.IsClosed)
+                        {
+                            rdr.Close();
                         }
 
                         switch (dbrow)
@@ -1072,8 +1106,9 @@ namespace Seldanix.GISquirrel
             try
             {
                 // The geometry parameter goes first. Because FieldList() is checked in the loop
-                // below, later fields with the same name are not added twice.
-                dbParameters.AddParameter(dbFClass.GeometryColumn, ShapeConversions.ConvertEsriGeometryToSqlGeometry(feature.Shape, dbFClass.SpatialReference), "GEOMETRY");
+                // below, later fields with the same name are not added twice. A feature without a
+                // shape gets NULL in the nullable geometry column.
+                dbParameters.AddParameter(dbFClass.GeometryColumn, feature.Shape == null ? Microsoft.SqlServer.Types.SqlGeometry.Null : ShapeConversions.ConvertEsriGeometryToSqlGeometry(feature.Shape, dbFClass.SpatialReference), "GEOMETRY");
 
                 // When a key is to be inserted and no value is given, the feature's own OID
                 // becomes the key. In that mode field parameters are named by field Name rather
@@ -1237,7 +1272,7 @@ namespace Seldanix.GISquirrel
                                         // The timeout is at least 1800 seconds, or the configured
                                         // value if that is larger.
                                         cmd.CommandTimeout = Seldanix.GISquirrel.Properties.Settings.Default.CommandTimeout > 1800 ? Seldanix.GISquirrel.Properties.Settings.Default.CommandTimeout : 1800;
-                                        cmd.CommandText = string.Format("SELECT MIN({0}.STEnvelope().STPointN(1).STX),MIN({0}.STEnvelope().STPointN(1).STY),MAX({0}.STEnvelope().STPointN(2).STX),MAX({0}.STEnvelope().STPointN(2).STY) FROM {1}{2}",
+                                        cmd.CommandText = string.Format("SELECT MIN({0}.STEnvelope().STPointN(1).STX),MIN({0}.STEnvelope().STPointN(1).STY),MAX({0}.STEnvelope().STPointN(3).STX),MAX({0}.STEnvelope().STPointN(3).STY) FROM {1}{2}",
                                             QuoteIdentifier(geometryColumn),
                                             (string.IsNullOrEmpty(dbName) ? string.Empty : QuoteIdentifier(dbName) + "."),
                                             QualifyTableName(schemaName, tableName, true));
@@ -1494,6 +1529,10 @@ namespace Seldanix.GISquirrel
                         string existsBBoxScript = string.Format("SELECT count(*) AS N FROM {{0}}.[sys].[tables] t INNER JOIN {{0}}.[sys].[spatial_index_tessellations] sit ON t.[object_id] = sit.[object_id] INNER JOIN {{0}}.[sys].[objects] o ON t.[object_id] = o.[object_id] INNER JOIN {{0}}.[sys].[schemas] s ON t.[schema_id] = s.[schema_id] WHERE s.[name] = {0} AND o.[name] = {1}", schemaParamName, tableParamName);
                         using (SqlCommand existsBBoxCommand = _dbConnection.CreateCommand())
                         {
+                            if (_dbTransaction != null)
+                            {
+                                existsBBoxCommand.Transaction = _dbTransaction;
+                            }
                             existsBBoxCommand.Parameters.Add(new SqlParameter(schemaParamName, DbType.String));
                             existsBBoxCommand.Parameters.Add(new SqlParameter(tableParamName, DbType.String));
 
