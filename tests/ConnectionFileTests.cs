@@ -29,6 +29,29 @@ namespace Seldanix.GISquirrel.Tests
         }
 
         [Fact]
+        public void NonAsciiValuesAreWrittenAndReadBack()
+        {
+            var written = new ConnectionFile("localhost", 5432, SslMode.Disable, false, "gisdb", "jürgen", "pässwort", DatabaseType.PostGis);
+            written.File = TempFile();
+            written.WriteConnectionFile();
+
+            var read = new ConnectionFile(written.File);
+
+            Assert.Equal("jürgen", read.Username);
+            Assert.Equal("pässwort", read.Password);
+        }
+
+        [Fact]
+        public void ToStringGivesTheFileTextUnchanged()
+        {
+            var connectionFile = new ConnectionFile("localhost", 5432, SslMode.Disable, false, "gisdb", "jürgen", "secret", DatabaseType.PostGis);
+
+            string text = connectionFile.ToString();
+
+            Assert.Contains("<Username>jürgen</Username>", text);
+        }
+
+        [Fact]
         public void WindowsAuthenticationDropsUserAndPassword()
         {
             var written = new ConnectionFile("sqlhost", "gisdb", AuthenticationType.WindowsAuthentication, "gis", "secret", DatabaseType.MssqlSpatial);

@@ -180,7 +180,8 @@ namespace Seldanix.GISquirrel
             using (var stream = new MemoryStream())
             {
                 ds.WriteXml(stream);
-                xmlDoc.LoadXml(new String(Encoding.ASCII.GetChars(stream.GetBuffer())));
+                stream.Position = 0;
+                xmlDoc.Load(stream);
             }
 
             // add domain to xml
@@ -206,7 +207,8 @@ namespace Seldanix.GISquirrel
             using (var stream = new MemoryStream())
             {
                 WriteConnectionFile(stream);
-                return new String(Encoding.ASCII.GetChars(stream.GetBuffer()));
+                stream.Position = 0;
+                return new StreamReader(stream).ReadToEnd();
             }
         }
 
@@ -673,7 +675,7 @@ namespace Seldanix.GISquirrel
                     if (!string.Equals(propNames[i], "PASSWORD", StringComparison.OrdinalIgnoreCase))
                     {
                         string propValue = (propValues[i] ?? string.Empty).ToString();
-                        if (!string.Equals(propertySet.GetProperty(propNames[i] ?? string.Empty).ToString(), propValue))
+                        if (!string.Equals((propertySet.GetProperty(propNames[i] ?? string.Empty) ?? string.Empty).ToString(), propValue))
                         {
                             return false;
                         }
