@@ -52,6 +52,16 @@ namespace Seldanix.GISquirrel.Tests
         }
 
         [Fact]
+        public void QuotedCatalogAndSchemaPrefixesAreStrippedWhole()
+        {
+            ConnectionFile connectionFile = PgDatabase.ConnectionFile();
+            var dbFClass = new DbFeatureClass(connectionFile) { DataSourceSchema = "public", Name = "\"" + connectionFile.Database + "\".parks", DataSource = "\"public\".parks" };
+
+            Assert.Equal("parks", dbFClass.UnqualifiedName);
+            Assert.Equal("parks", dbFClass.DataSource);
+        }
+
+        [Fact]
         public void SqlServerWriteBackNamesTheLastEditorColumnOnce()
         {
             var connectionFile = new ConnectionFile("sqlhost", "gisdb", AuthenticationType.WindowsAuthentication, null, null, DatabaseType.MssqlSpatial);

@@ -207,7 +207,7 @@ namespace Seldanix.GISquirrel
                         DataSourceType = fClass.DataSourceType;
                         IdColumn = fClass.IdColumn;
                         GeometryColumn = fClass.GeometryColumn;
-                        SpatialReference = fClass.SpatialReference != null ? fClass.SpatialReference : ArcObjectsUtilitiesClass.CreateSpatialReference(fClass.SpatialReference.FactoryCode);
+                        SpatialReference = fClass.SpatialReference != null ? fClass.SpatialReference : ArcObjectsUtilitiesClass.CreateSpatialReference(0);
                         GeometryType = fClass.GeometryType;
                         SpatialIndexName = fClass.SpatialIndexName;
                         LutSchema = fClass.LutSchema;
@@ -269,7 +269,7 @@ namespace Seldanix.GISquirrel
                     // only when the name does not start with the quoted one.
                     if (dbFClassName.StartsWith(quoteDatabase + _db.SchemaSeparator))
                     {
-                        dbFClassName = dbFClassName.Remove(0, quoteDatabase.Length + _db.QuotePrefix.Length + _db.QuoteSuffix.Length + _db.SchemaSeparator.Length);
+                        dbFClassName = dbFClassName.Remove(0, quoteDatabase.Length + _db.SchemaSeparator.Length);
                     }
                     else
                     {
@@ -287,7 +287,7 @@ namespace Seldanix.GISquirrel
                     string quoteSchema = _db.QuoteIdentifier(DataSourceSchema);
                     if (dbFClassName.StartsWith(quoteSchema + _db.SchemaSeparator))
                     {
-                        dbFClassName = dbFClassName.Remove(0, quoteSchema.Length + _db.QuotePrefix.Length + _db.QuoteSuffix.Length + _db.SchemaSeparator.Length);
+                        dbFClassName = dbFClassName.Remove(0, quoteSchema.Length + _db.SchemaSeparator.Length);
                     }
                     else
                     {
@@ -336,11 +336,10 @@ namespace Seldanix.GISquirrel
         internal bool CheckFeatureClass(bool showMsg = true)
         {
             bool retVal = false;
+            DbBaseClass Db = DbFactory.CreateDb(_connectionFile);
 
             try
             {
-                DbBaseClass Db = DbFactory.CreateDb(_connectionFile);
-
                 Db.OpenConnection();
 
                 // Schema and table are unquoted before the existence check and the drop, so quoted
@@ -376,6 +375,10 @@ namespace Seldanix.GISquirrel
             catch
             {
                 throw;
+            }
+            finally
+            {
+                Db.CloseConnection();
             }
         }
 
