@@ -3,6 +3,7 @@ using System.Linq;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
+using Npgsql;
 using Xunit;
 
 namespace Seldanix.GISquirrel.Tests
@@ -94,6 +95,55 @@ namespace Seldanix.GISquirrel.Tests
                 }
             }
             Assert.Equal(new[] { 2, 3 }, ids.OrderBy(i => i));
+        }
+
+        [Fact]
+        public void EachShapeIsReadIntoTheGeometryPassed()
+        {
+            DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("pi_shapes", 2);
+            IPlugInDatasetHelper dataset = new GISquirrelPgsqlWorkspaceFactory().OpenWorkspace(dbFClass.ConnectionFile.File).OpenDataset(dbFClass.UnqualifiedName);
+            IPlugInCursorHelper cursor = dataset.FetchAll(0, null, Enumerable.Range(0, dataset.get_Fields(0).FieldCount).ToArray());
+            IPoint first = new PointClass(), second = new PointClass();
+
+            cursor.QueryShape(first);
+            cursor.NextRecord();
+            cursor.QueryShape(second);
+
+            Assert.Equal(new[] { 1.0, 2 }, new[] { first.X, second.X }.OrderBy(x => x));
+        }
+
+        [Fact]
+        public void AFailingQueryIsReportedAndItsConnectionClosed()
+        {
+            IFeatureClass featureClass = PgDatabase.Open(PgDatabase.CreatePointFeatureClass("pi_failing", 1));
+            IQueryFilter filter = new QueryFilterClass();
+            filter.WhereClause = "nosuchcolumn = 1";
+            NpgsqlConnection.ClearAllPools();
+            object sessions = Sessions();
+
+            Assert.Throws<PostgresException>(() => featureClass.Search(filter, false));
+            NpgsqlConnection.ClearAllPools();
+            Assert.Equal(sessions, Sessions());
+        }
+
+        private static object Sessions()
+        {
+            return PgDatabase.Execute("SELECT count(*) FROM pg_stat_activity WHERE datname = current_database()");
+        }
+
+        [Fact]
+        public void ExtentIsReadAgainAfterAFailedRead()
+        {
+            DbFeatureClass dbFClass = PgDatabase.CreatePointFeatureClass("pi_extent", 3);
+            IPlugInDatasetHelper dataset = new GISquirrelDataset(dbFClass);
+            int port = dbFClass.ConnectionFile.Port;
+            dbFClass.ConnectionFile.Port = 1;
+            Assert.ThrowsAny<System.Exception>(() => dataset.Bounds);
+            dbFClass.ConnectionFile.Port = port;
+
+            IEnvelope extent = dataset.Bounds;
+
+            Assert.Equal(new[] { 1.0, 2, 3, 6 }, new[] { extent.XMin, extent.YMin, extent.XMax, extent.YMax });
         }
 
         [Fact]

@@ -58,8 +58,21 @@ namespace Seldanix.GISquirrel
                 // result raises CursorEndException, which is swallowed here.
                 NextRecord();
             }
+            catch (CursorEndException)
+            {
+            }
             catch (Exception)
             {
+                // A failed query is reported to the caller, after closing what was opened for it.
+                if (_dataReader != null)
+                {
+                    _dataReader.Close();
+                }
+                if (_db != null)
+                {
+                    _db.CloseConnection();
+                }
+                throw;
             }
         }
 
@@ -238,10 +251,10 @@ namespace Seldanix.GISquirrel
 
                 _dataReader.GetBytes(GEOM_COLUMN_ORDINAL, 0, buffer, 0, size);
 
-                if (_wkb == null)
+                if (_wkb != geometry)
                 {
-                    // The first geometry passed in is cached as the WKB importer, and later calls
-                    // import through that same object.
+                    // The geometry passed in is the WKB importer; it is cached until a call passes
+                    // another geometry.
                     _wkb = (IWkb)geometry;
                 }
 

@@ -102,13 +102,14 @@ namespace Seldanix.GISquirrel
           // the table are not reflected.
           if (_bounds == null)
           {
-            _bounds = new EnvelopeClass();
-            _bounds.SpatialReference = _dbFeatureClass.SpatialReference;
+            IEnvelope bounds = new EnvelopeClass();
+            bounds.SpatialReference = _dbFeatureClass.SpatialReference;
             DbBaseClass db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
             db.OpenConnection();
             var envelope = db.Envelope(_dbFeatureClass);
             db.CloseConnection();
-            _bounds.PutCoords(envelope.XMin, envelope.YMin, envelope.XMax, envelope.YMax);
+            bounds.PutCoords(envelope.XMin, envelope.YMin, envelope.XMax, envelope.YMax);
+            _bounds = bounds;
           }
           // A clone is returned because callers such as FetchByEnvelope project the envelope in
           // place; handing out the cached one would corrupt later reads.
@@ -228,7 +229,7 @@ namespace Seldanix.GISquirrel
       }
       catch (Exception)
       {
-        // Any failure is reported as null fields, which also makes the fetch methods return null.
+        // Any failure is reported as null fields, which also makes the fetch methods fail.
         return null;
       }
     }
@@ -297,7 +298,7 @@ namespace Seldanix.GISquirrel
       }
       catch (Exception)
       {
-        return null;
+        throw;
       }
     }
 
@@ -319,7 +320,7 @@ namespace Seldanix.GISquirrel
       }
       catch (Exception)
       {
-        return null;
+        throw;
       }
     }
 
@@ -338,7 +339,7 @@ namespace Seldanix.GISquirrel
       }
       catch (Exception)
       {
-        return null;
+        throw;
       }
     }
 
@@ -358,7 +359,7 @@ namespace Seldanix.GISquirrel
       }
       catch
       {
-        return null;
+        throw;
       }
     }
 
@@ -407,12 +408,12 @@ namespace Seldanix.GISquirrel
         {
           outFc.Db.OpenConnection();
           int i = 0;
-          string name = _dbFeatureClass.UnqualifiedName;
+          string name = copyName;
           List<string> names = outFc.Db.DatasetNames();
           // The layer name gets a numeric suffix until it is unused in the target, e.g. roads,
           // roads_1, roads_2.
           while (names.Contains(name))
-            name = string.Format("{0}_{1}", _dbFeatureClass.UnqualifiedName, ++i);
+            name = string.Format("{0}_{1}", copyName, ++i);
           outFc.Name = name;
           outFc.DataSourceSchema = outFc.Db != null ? outFc.Db.UserDefaultSchema : null;       
           outFc.DataSource = _dbFeatureClass.DataSource;
