@@ -295,40 +295,45 @@ namespace Seldanix.GISquirrel
                 errors = new List<string>();
                 DbFeatureClass dbFeatureClass;
                 ESRI.ArcGIS.Carto.ILayer pLayer;
-                while ((pLayer = enumLayers.Next()) != null)
+                try
                 {
-                    if (pLayer.Valid && pLayer is IGeoFeatureLayer && IsGISquirrelLayer((IGeoFeatureLayer)pLayer))
+                    while ((pLayer = enumLayers.Next()) != null)
                     {
-                        dbFeatureClass = new DbFeatureClass((IGeoFeatureLayer)pLayer);
-                        // One connection is held at a time and reopened only when the connection
-                        // string changes, so layers grouped by database reuse a connection while
-                        // interleaved ones reconnect each time.
-                        if (dbFeatureClass.ConnectionFile.ConnectionString != currentConnectionString)
+                        if (pLayer.Valid && pLayer is IGeoFeatureLayer && IsGISquirrelLayer((IGeoFeatureLayer)pLayer))
                         {
-                            if (currDB != null)
+                            dbFeatureClass = new DbFeatureClass((IGeoFeatureLayer)pLayer);
+                            // One connection is held at a time and reopened only when the connection
+                            // string changes, so layers grouped by database reuse a connection while
+                            // interleaved ones reconnect each time.
+                            if (dbFeatureClass.ConnectionFile.ConnectionString != currentConnectionString)
                             {
-                                currDB.CloseConnection();
+                                if (currDB != null)
+                                {
+                                    currDB.CloseConnection();
+                                }
+                                currDB = DbFactory.CreateDb(dbFeatureClass.ConnectionFile);
+                                currDB.OpenConnection();
+                                currentConnectionString = dbFeatureClass.ConnectionFile.ConnectionString;
                             }
-                            currDB = DbFactory.CreateDb(dbFeatureClass.ConnectionFile);
-                            currDB.OpenConnection();
-                            currentConnectionString = dbFeatureClass.ConnectionFile.ConnectionString;
-                        }
 
-                        string reason = string.Empty;
-                        if (!currDB.IsUpdatable(dbFeatureClass.DataSourceSchema, dbFeatureClass.DataSource, ref reason))
-                        {
-                            errors.Add(string.Format("\n'{0}' is not editable.\nReason: {1}", pLayer.Name, reason));
-                        }
-                        else
-                        {
-                            layers.Add((IGeoFeatureLayer)pLayer);
+                            string reason = string.Empty;
+                            if (!currDB.IsUpdatable(dbFeatureClass.DataSourceSchema, dbFeatureClass.DataSource, ref reason))
+                            {
+                                errors.Add(string.Format("\n'{0}' is not editable.\nReason: {1}", pLayer.Name, reason));
+                            }
+                            else
+                            {
+                                layers.Add((IGeoFeatureLayer)pLayer);
+                            }
                         }
                     }
                 }
-
-                if (currDB != null)
+                finally
                 {
-                    currDB.CloseConnection();
+                    if (currDB != null)
+                    {
+                        currDB.CloseConnection();
+                    }
                 }
             }
 

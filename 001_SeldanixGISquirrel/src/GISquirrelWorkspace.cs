@@ -40,10 +40,10 @@ namespace Seldanix.GISquirrel
         }
         public IArray get_DatasetNames(esriDatasetType DatasetType)
         {
+            DbBaseClass db = null;
             try
             {
                 if (_connectionFile == null) return null;
-                DbBaseClass db;
                 IArray res;
                 switch (DatasetType)
                 {
@@ -78,6 +78,8 @@ namespace Seldanix.GISquirrel
             }
             catch
             {
+                if (db != null)
+                    db.CloseConnection();
                 throw;
             }
             return null;
@@ -105,8 +107,14 @@ namespace Seldanix.GISquirrel
             xmlPropStde.GetXml(string.Empty);
             var db = DbFactory.CreateDb(_connectionFile);
             db.OpenConnection();
-            db.set_Metadata(fc.UnqualifiedName, xmlPropStde.GetXml(string.Empty));
-            db.CloseConnection();
+            try
+            {
+                db.set_Metadata(fc.UnqualifiedName, xmlPropStde.GetXml(string.Empty));
+            }
+            finally
+            {
+                db.CloseConnection();
+            }
         }
         public bool CanAddIndex
         {
