@@ -69,10 +69,8 @@ namespace Seldanix.GISquirrel
                 if (value != null)
                 {
                     _catalogPath = _connFileObject.FullName;
-                    // Children are only rebuilt when an array already exists; on a fresh instance
-                    // _children is null, so nothing is enumerated and ChildrenExpanded stays
-                    // false.
-                    if (_children != null)
+                    // Children are rebuilt whenever the catalog object has a child list.
+                    if (_connFileObject.Children != null)
                     {
                         _children = new ArrayClass();
                         IGxObject gxObject;

@@ -198,11 +198,12 @@ namespace Seldanix.GISquirrel
                 catch (DbException ex)
                 {
                     // A database error only records the message and keeps the item valid, so a
-                    // later Connect can retry. Any other exception marks the item invalid.
+                    // later Connect can retry. Any other exception also marks the item invalid.
                     m_ConnectionErrorMessage = ex.Message;
                 }
-                catch
+                catch (Exception ex)
                 {
+                    m_ConnectionErrorMessage = ex.Message;
                     m_IsValid = false;
                 }
                 finally
@@ -953,10 +954,18 @@ namespace Seldanix.GISquirrel
             if (ext.Equals("." + Resources.FileExtension, StringComparison.CurrentCultureIgnoreCase))
                 newShortName = newShortName.Substring(0, newShortName.Length - ext.Length);
             String newName = Path.Combine(Path.GetDirectoryName(m_Names[0]), newShortName + "." + Resources.FileExtension);
-            // File.Move throws if the target already exists. The names are updated only after the
-            // move succeeds, and the workspace is not reopened.
+            // File.Move throws if the target already exists. The names, the connection file and
+            // the workspace name are updated only after the move succeeds, and the workspace is
+            // not reopened.
             File.Move(m_Names[0], newName);
             SetConnectionFileName(newName);
+            if (m_ConnFile != null)
+                m_ConnFile.File = newName;
+            if (m_WorkspaceName != null)
+            {
+                m_WorkspaceName.PathName = newName;
+                m_WorkspaceName.BrowseName = m_Names[2];
+            }
             m_Parent.Refresh();
         }
         #endregion IGxObjectEdit methods
