@@ -92,11 +92,11 @@ namespace Seldanix.GISquirrel
                 // same parameter name as the existence check.
                 command.Parameters.Add(new Npgsql.NpgsqlParameter(ParameterName(dbFClass.IdColumn), id));
                 command.ExecuteNonQuery();
-                if (beginTransaction)
-                {
-                  _dbTransaction.Commit();
-                  _dbTransaction = null;
-                }
+              }
+              if (beginTransaction)
+              {
+                _dbTransaction.Commit();
+                _dbTransaction = null;
               }
               #endregion
               #endregion
@@ -105,7 +105,7 @@ namespace Seldanix.GISquirrel
           }
           catch (Exception ex)
           {
-            // When this method owns the transaction, an error is rolled back and swallowed.
+            // When this method owns the transaction, an error is rolled back and rethrown.
             // Otherwise it is rethrown as a plain Exception that carries only the message, so the
             // original type and stack trace are lost.
             if (beginTransaction && _dbTransaction != null)
@@ -121,6 +121,7 @@ namespace Seldanix.GISquirrel
                 _dbTransaction = null;
               }
               #endregion
+              throw;
             }
             else
             {
@@ -385,6 +386,7 @@ namespace Seldanix.GISquirrel
                   if (_dbTransaction != null)
                   {
                     _dbTransaction.Rollback();
+                    _dbTransaction = null;
                     throw;
                   }
                   #endregion
@@ -477,11 +479,12 @@ namespace Seldanix.GISquirrel
               loadingFrom(fc.AliasName);
               
               // Keeps only mapped targets that exist in the table, matching names without regard
-              // to case. FindField returns -1 when the source field is absent in this feature
-              // class.
+              // to case, and whose source field exists in this feature class (FindField returns
+              // -1 when it is absent).
               var inputInfo = from ts in destColTypes
                               join fm in fieldMap.Select(kv => new { TargetFieldName = kv.Key, TargetFieldType = kv.Value, SourceFieldOrdinal = fc.FindField(kv.Value) })
                               on ts.Key.ToLower() equals fm.TargetFieldName.ToLower()
+                              where fm.SourceFieldOrdinal != -1
                               select fm;
 
               var dbParams = new DbParametersPgsql(this, dbFClass);
@@ -498,8 +501,7 @@ namespace Seldanix.GISquirrel
 
               var insertPrms = dbParams.Parameters();
               // Keys parameters by source field ordinal. Two targets read from the same source
-              // field, or two absent fields that both give -1, collide and make ToDictionary
-              // throw.
+              // field collide and make ToDictionary throw.
               var ordPrms = insertPrms.Join(inputInfo, 
                 p => p.SourceColumn.ToLower(), 
                 fm => fm.TargetFieldName.ToLower(), 
@@ -568,6 +570,7 @@ namespace Seldanix.GISquirrel
             if (_dbTransaction != null)
             {
               _dbTransaction.Rollback();
+              _dbTransaction = null;
               MessageBox.Show("SQL Server error:\n" + npgsqlEx.Message + "\n\nDatabase transaction has been rolled back.", Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             else
@@ -580,6 +583,7 @@ namespace Seldanix.GISquirrel
             if (_dbTransaction != null)
             {
               _dbTransaction.Rollback();
+              _dbTransaction = null;
               MessageBox.Show(ex.Message + "\n\nDatabase transaction has been rolled back.", Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             else
@@ -589,6 +593,13 @@ namespace Seldanix.GISquirrel
           }
           finally
           {
+            // A transaction begun here and still open (an early return) is ended here.
+            if (beginTransaction && _dbTransaction != null)
+            {
+              _dbTransaction.Rollback();
+              _dbTransaction = null;
+            }
+
             #region Release input feature classes
 
             // Each input feature class is a COM object and is released explicitly, in every
