@@ -90,7 +90,7 @@ namespace Seldanix.GISquirrel
             if (string.IsNullOrEmpty(tableSchema)) tableSchema = _userDefaultSchema;
 			string fieldName = field.Name,
 				sqlDefault = string.Empty,
-				defaultValue = field.DefaultValue.ToString();
+				defaultValue = Convert.ToString(field.DefaultValue, System.Globalization.CultureInfo.InvariantCulture);
 			// When _removeDefaultValueFunctions is set, defaults that look like function calls
 			// (ending in "()") are left out, so sqlDefault stays empty and no statement is
 			// produced.
@@ -104,8 +104,8 @@ namespace Seldanix.GISquirrel
 						break;
 					case esriFieldType.esriFieldTypeDate:
 						// The date default is converted to a .NET DateTime and written as a quoted
-						// literal.
-						sqlDefault = $"'{ArcObjectsUtilitiesClass.EsriDateTimeDefaultToDotNetDateTime(field.DefaultValue)}'";
+						// ISO literal.
+						sqlDefault = $"'{ArcObjectsUtilitiesClass.EsriDateTimeDefaultToDotNetDateTime(field.DefaultValue):s}'";
 						break;
 					default:
 						// Every other type is written as it is, without quotes.
@@ -166,7 +166,7 @@ namespace Seldanix.GISquirrel
             try
             {
                 var m = System.Text.RegularExpressions.Regex.Match(sql,
-                    @"\A\s*((?<command>(CREATE|ALTER))\s+VIEW\s+(?<view_schema_dot>(\S+|\[(.|\n)+\])\.)*(?<view_name>(\S+|\[(.|\n)+\]))\s*(?<columns>\((\S+|\[(.|\n)+\])(\s*,\s*(\S+|\[(.|\n)+\]))*\))*\s*(?<view_attributes>WITH\s+(security_barrier)(\s*,\s*(security_barrier))*)*\s+AS\s+)*(?<sql>(.|\n)+)\z",
+                    @"\A\s*((?<command>(CREATE\s+OR\s+REPLACE|CREATE|ALTER))\s+VIEW\s+(?<view_schema_dot>(""(""""|[^""])+""|\S+|\[(.|\n)+\])\.)*(?<view_name>(""(""""|[^""])+""|\S+|\[(.|\n)+\]))\s*(?<columns>\((\S+|\[(.|\n)+\])(\s*,\s*(\S+|\[(.|\n)+\]))*\))*\s*(?<view_attributes>WITH\s+(security_barrier)(\s*,\s*(security_barrier))*)*\s+AS\s+)*(?<sql>(.|\n)+)\z",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 if (m.Success)
                 {

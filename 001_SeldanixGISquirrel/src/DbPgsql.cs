@@ -556,7 +556,7 @@ namespace Seldanix.GISquirrel
                         tryDouble = 0;
                         if (!string.IsNullOrEmpty(DefaultValue))
                         {
-                            if (double.TryParse(DefaultValue, out tryDouble))
+                            if (double.TryParse(DefaultValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out tryDouble))
                                 fldEdit.DefaultValue = tryDouble;
                         }
                         break;
@@ -576,7 +576,7 @@ namespace Seldanix.GISquirrel
                         break;
                     case "int8":
                     case "bigint":
-                        fldEdit.Type = ESRI.ArcGIS.Geodatabase.esriFieldType.esriFieldTypeSingle;
+                        fldEdit.Type = ESRI.ArcGIS.Geodatabase.esriFieldType.esriFieldTypeDouble;
                         fldEdit.Precision = 19;
                         fldEdit.Scale = 0;
                         if (!string.IsNullOrEmpty(DefaultValue))
