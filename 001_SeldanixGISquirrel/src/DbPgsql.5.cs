@@ -396,6 +396,7 @@ namespace Seldanix.GISquirrel
                                  where t == null
                                  select er).Any())
                             {
+                                lutName = GetUniqueTableName(lutSchema, lutName);
                                 return false;
                             }
                             msg = "The lookup table " + QualifyTableName(lutSchema, lutName, true) + " in the database contains all the value-name pairs of the domain " + QuoteIdentifier(newDomain.Name) + " of feature class " + QuoteIdentifier(fClass.AliasName) + ".";
@@ -410,6 +411,7 @@ namespace Seldanix.GISquirrel
                             {
                                 if (table.Rows.Find(new object[] { newCodedDomain.get_Value(codeIndex), newCodedDomain.get_Name(codeIndex) }) == null)
                                 {
+                                    lutName = GetUniqueTableName(lutSchema, lutName);
                                     return false;
                                 }
                             }
@@ -512,6 +514,12 @@ namespace Seldanix.GISquirrel
                         if (ObjectExistsTransaction(ObjectTypes.View, viewSchema, viewName))
                         {
                             throw new Exception(string.Format("Cannot create view {0}.{1}.{2}An object named {0}.{1} already exists.", QuoteIdentifier(viewSchema), QuoteIdentifier(viewName), Environment.NewLine));
+                        }
+                        break;
+                    case "CREATE OR REPLACE":
+                        if (string.IsNullOrEmpty(viewName))
+                        {
+                            throw new Exception("No view name supplied.");
                         }
                         break;
                     case "ALTER":
