@@ -661,7 +661,7 @@ ORDER BY
                            sql.AppendWhereClause(
                               string.Format(
                                  @"{0} = {1}",
-                                 dbFClass.IdColumn,
+                                 QuoteIdentifier(dbFClass.IdColumn),
                                  oidParam));
                            cmd.Parameters.Add(new NpgsqlParameter(oidParam, iOid));
                         }
@@ -677,7 +677,7 @@ ORDER BY
                            sql.AppendWhereClause(
                               string.Format(
                                  @"{0} = ANY({1})",
-                                 dbFClass.IdColumn,
+                                 QuoteIdentifier(dbFClass.IdColumn),
                                  oidParam));
                            cmd.Parameters.Add(new NpgsqlParameter(oidParam, oidArray));
                         }

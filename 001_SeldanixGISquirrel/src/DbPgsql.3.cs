@@ -66,7 +66,7 @@ namespace Seldanix.GISquirrel
                                 cmd.Parameters.Clear();
                                 cmd.CommandText = string.Format(
                                     "SELECT max({0}) AS maxKey,count(*) AS rowCount FROM {1}",
-                                    dbFClass.IdColumn,
+                                    QuoteIdentifier(dbFClass.IdColumn),
                                     QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true)
                                     );
                                 long value2 = 0;
@@ -109,9 +109,9 @@ namespace Seldanix.GISquirrel
                         }
                         catch
                         {
-                            // Only a transaction opened here is rolled back. A caller's
-                            // transaction is left for the caller to end.
-                            if (bTransLocal)
+                            // Only a transaction opened here and not yet committed is rolled
+                            // back. A caller's transaction is left for the caller to end.
+                            if (bTransLocal && _dbTransaction != null)
                             {
                                 _dbTransaction.Rollback();
                                 _dbTransaction = null;
@@ -388,15 +388,15 @@ namespace Seldanix.GISquirrel
                                           @"SELECT DISTINCT CASE WHEN geometryType LIKE '%LineString' THEN 'Polyline' WHEN geometryType LIKE '%Polygon' " +
                                           @"THEN 'Polygon' ELSE geometryType END AS geometryType FROM cte1";
                         // read data
-                        NpgsqlDataReader r = cmd.ExecuteReader();
                         int rowCount = 0;
                         string geomType = null;
-                        while (r.Read())
-                        {
-                            if (rowCount++ != 0)
-                                break;
-                            geomType = r.GetString(0);
-                        }
+                        using (NpgsqlDataReader r = cmd.ExecuteReader())
+                            while (r.Read())
+                            {
+                                if (rowCount++ != 0)
+                                    break;
+                                geomType = r.GetString(0);
+                            }
                         switch (rowCount)
                         {
                             case 0:
@@ -575,9 +575,9 @@ namespace Seldanix.GISquirrel
                 // create command
                 using (var cmd = _dbConnection.CreateCommand())
                 {
-                    // When the column is unknown, the raw query runs as is. FindGeometryColumn
-                    // then needs it to return exactly one row, or null comes back.
-                    cmd.CommandText = sql;
+                    // When the column is unknown, the first row of the query is read, as for
+                    // the geometry type, and FindGeometryColumn takes the srid from it.
+                    cmd.CommandText = @"WITH cte AS (" + sql + @") SELECT * FROM cte LIMIT 1";
                     if (string.IsNullOrEmpty(geometryColumn))
                     {
                         // geometry column not known
@@ -596,15 +596,15 @@ namespace Seldanix.GISquirrel
                             "SELECT DISTINCT ST_Srid(" + QuoteIdentifier(geometryColumn) + @") FROM cte " +
                             "WHERE " + QuoteIdentifier(geometryColumn) + @" IS NOT NULL";
                         // read data
-                        NpgsqlDataReader r = cmd.ExecuteReader();
                         int rowCount = 0;
                         int srid = -1;
-                        while (r.Read())
-                        {
-                            if (rowCount++ != 0)
-                                break;
-                            srid = r.GetInt32(0);
-                        }
+                        using (NpgsqlDataReader r = cmd.ExecuteReader())
+                            while (r.Read())
+                            {
+                                if (rowCount++ != 0)
+                                    break;
+                                srid = r.GetInt32(0);
+                            }
                         switch (rowCount)
                         {
                             case 0:
@@ -834,7 +834,7 @@ namespace Seldanix.GISquirrel
                         if (viewTables.Contains(tableSchemaAndName))
                             continue;
                         viewTables.Add(tableSchemaAndName);
-                        sb.AppendFormat(" UNION {0}", string.Format(tableInfoSql,
+                        sb.AppendFormat(" UNION ({0})", string.Format(tableInfoSql,
                             EscapeSqlLiteral(tableSchemaAndName.Key), EscapeSqlLiteral(tableSchemaAndName.Value)));
                     }
                 }
