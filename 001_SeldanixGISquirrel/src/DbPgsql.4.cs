@@ -79,6 +79,11 @@ namespace Seldanix.GISquirrel
                     // Rows read before the failure are discarded, so a partial result is never
                     // returned.
                     ti?.Clear();
+                } finally {
+                    // Only a connection opened here is closed again.
+                    if((cnInitialState & ConnectionState.Open) != ConnectionState.Open && cmd.Connection.State == ConnectionState.Open) {
+                        cmd.Connection.Close();
+                    }
                 }
 
             }
@@ -152,7 +157,12 @@ namespace Seldanix.GISquirrel
 
                     }
 
-                } catch { }
+                } catch { } finally {
+                    // Only a connection opened here is closed again.
+                    if((cnInitialState & ConnectionState.Open) != ConnectionState.Open && cmd.Connection.State == ConnectionState.Open) {
+                        cmd.Connection.Close();
+                    }
+                }
 
             }
 
@@ -426,11 +436,14 @@ namespace Seldanix.GISquirrel
                 DomainsTableTriggerName(out string trName, out string trFunction);
                 // The trigger is dropped before the function because the trigger depends on the
                 // function.
-                cmd.CommandText = $"DROP TRIGGER IF EXISTS {trName} ON {QualifyTableName(DomainsTableSchema, DomainsTableName, true)}";
-                cmd.ExecuteNonQuery();
+                // The function alone is replaced in place, so the trigger that uses it stays.
+                if(!functionOnly) {
+                    cmd.CommandText = $"DROP TRIGGER IF EXISTS {trName} ON {QualifyTableName(DomainsTableSchema, DomainsTableName, true)}";
+                    cmd.ExecuteNonQuery();
 
-                cmd.CommandText = $"DROP FUNCTION IF EXISTS {trFunction}()";
-                cmd.ExecuteNonQuery();
+                    cmd.CommandText = $"DROP FUNCTION IF EXISTS {trFunction}()";
+                    cmd.ExecuteNonQuery();
+                }
 
                 // Create trigger function
                 cmd.CommandText = $@"CREATE OR REPLACE FUNCTION {trFunction}()
@@ -496,7 +509,7 @@ COST 100;
 
         /// <summary>
         /// Looks up this table's triggers and counts those whose function body has no "RETURN OLD;"
-        /// or "RETURN NULL;". The function alone is recreated only when that count is zero.
+        /// or "RETURN NULL;". The function alone is recreated only when that count is above zero.
         /// </summary>
         private void FixDomainsTableTrigger(NpgsqlCommand cmd = null) {
 
@@ -529,7 +542,7 @@ COST 100;
                     $@"WITH cte AS (SELECT pg_get_functiondef(trg.tgfoid) AS tr_function_def FROM pg_trigger trg,pg_namespace nsp,pg_class tbl WHERE trg.tgrelid = tbl.oid AND nsp.oid = tbl.relnamespace AND nsp.nspname = {schemaParam} AND tbl.relname = {tableParam} AND trg.tgtype & cast(2 as int2) = 0 AND trg.tgtype & cast(28 as int2) = 8)" + $"SELECT count(*) AS n FROM cte WHERE tr_function_def !~* 'RETURN\\s+(OLD|NULL)\\s*;'";
                 cmd.Parameters.Add(new NpgsqlParameter(schemaParam, DomainsTableSchema));
                 cmd.Parameters.Add(new NpgsqlParameter(tableParam, _domainsTableName));
-                if((long)cmd.ExecuteScalar() <= 0) {
+                if((long)cmd.ExecuteScalar() > 0) {
                     CreateDomainsTableTrigger(true, cmd);
                 }
 
