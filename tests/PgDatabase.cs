@@ -67,7 +67,7 @@ namespace Seldanix.GISquirrel.Tests
             return ((IFeatureWorkspace)workspace).OpenFeatureClass(dbFClass.UnqualifiedName);
         }
 
-        internal static DbFeatureClass Register(string name, ESRI.ArcGIS.Geometry.esriGeometryType geometryType)
+        internal static DbFeatureClass Register(string name, ESRI.ArcGIS.Geometry.esriGeometryType geometryType, string idColumn = "gid")
         {
             ConnectionFile connectionFile = ConnectionFile();
             DbBaseClass db = DbFactory.CreateDb(connectionFile);
@@ -80,7 +80,7 @@ namespace Seldanix.GISquirrel.Tests
             var dbFClass = new DbFeatureClass(connectionFile)
             {
                 DataSourceSchema = "public", Name = name, DataSource = name, DataSourceType = DbFeatureClass.DataSourceTypeEnum.Table,
-                IdColumn = "gid", GeometryColumn = "geom", GeometryType = geometryType, SpatialReference = ArcObjectsUtilitiesClass.CreateSpatialReference(4326)
+                IdColumn = idColumn, GeometryColumn = "geom", GeometryType = geometryType, SpatialReference = ArcObjectsUtilitiesClass.CreateSpatialReference(4326)
             };
             if (db.CountFeatureClass(dbFClass) > 0)
                 db.DeleteFeatureClass(name);
