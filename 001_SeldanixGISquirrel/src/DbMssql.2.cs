@@ -120,7 +120,7 @@ namespace Seldanix.GISquirrel
 
                     // basicSelect is captured before the bounding filter is added, so the
                     // last-resort retry below keeps the caller's WHERE and OID filters but drops
-                    // the spatial filter.
+                    // the spatial filter; it drops the index hint as well.
                     basicSelect = selectStatement.ToString();
                     selectStatement.AppendWhereClause(GetBoundingQuery(envelope, dbFClass));
                     dbCommand.CommandText = selectStatement.ToString();
@@ -150,18 +150,20 @@ namespace Seldanix.GISquirrel
                         }
                     }
 
-                    // Reached for any SqlException but a timeout, including after a failed
-                    // index-hint retry. The retry runs without the bounding query, so the reader can
-                    // then return features outside the requested envelope. A timeout shows no fault
-                    // in the statement, and an unfiltered read would hand back the whole table.
-                    if (x.Number == -2)
+                    // Only an error that the bounding query or the index hint can give (a type
+                    // clash, a missing bound column, an error in a spatial method, an unusable
+                    // index hint) is retried without them, including after a failed index-hint
+                    // retry; the reader can then return features outside the requested envelope.
+                    // Any other error, such as a timeout, is passed on.
+                    if (x.Number != 206 && x.Number != 207 && x.Number != 308 && x.Number != 6522 && x.Number != 8635)
                     {
                         throw;
                     }
                     try
                     {
                         //maybe the spatial filtering wasn't the problem, try without it
-                        dbCommand.CommandText = basicSelect;
+                        dbCommand.CommandText = basicSelect.Replace(
+                            String.Format(",INDEX({0})", QuoteIdentifier(dbFClass.SpatialIndexName)), String.Empty);
                         return dbCommand.ExecuteReader();
                     }
                     catch

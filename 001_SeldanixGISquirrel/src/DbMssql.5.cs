@@ -149,12 +149,12 @@ namespace Seldanix.GISquirrel
                                 }
                                 catch
                                 {
-                                    if (_dbTransaction != null)
+                                    if (localTransaction && _dbTransaction != null)
                                     {
                                         _dbTransaction.Rollback();
                                         _dbTransaction = null;
-                                        throw;
                                     }
+                                    throw;
                                 }
                             }
                             // No usable target columns means there is nothing to insert.
@@ -347,8 +347,9 @@ namespace Seldanix.GISquirrel
                         catch (SqlException ex)
                         {
                             // After this handler or the next one runs, execution continues to the
-                            // final return of -1.
-                            if (_dbTransaction != null)
+                            // final return of -1. Only a transaction begun here is rolled back; a
+                            // caller's transaction is left for the caller to end.
+                            if (localTransaction && _dbTransaction != null)
                             {
                                 _dbTransaction.Rollback();
                                 _dbTransaction = null;
@@ -361,7 +362,7 @@ namespace Seldanix.GISquirrel
                         }
                         catch (Exception ex)
                         {
-                            if (_dbTransaction != null)
+                            if (localTransaction && _dbTransaction != null)
 	                        {
                                 _dbTransaction.Rollback();
                                 _dbTransaction = null;

@@ -691,8 +691,14 @@ ORDER BY
                   + (Licence.Instance.Seats == 0 ? string.Format(" LIMIT {0}", Licence.Instance.EvaluationLimitRecords) : string.Empty);
                   return cmd.ExecuteReader();
                }
-               catch
+               catch (Exception ex)
                {
+                  //Only an error the bounding filter can give (a data, operator or PostGIS error) is retried without it; any other, such as a timeout, is passed on
+                  var pgEx = ex as PostgresException;
+                  if (pgEx == null || !(pgEx.SqlState.StartsWith("22") || pgEx.SqlState.StartsWith("42") || pgEx.SqlState.StartsWith("XX")))
+                  {
+                     throw;
+                  }
                   //If the previous query failed, try the query without the bounding filter
                   try
                   {

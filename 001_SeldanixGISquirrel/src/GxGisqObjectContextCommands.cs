@@ -340,9 +340,10 @@ namespace Seldanix.GISquirrel
                 {
                     gxGisqConnectionFile.Connect();
 
-                    // Connect reports failure through IsConnected and ConnectionErrorMessage
-                    // rather than by throwing. An empty message means nothing is shown.
-                    if (!gxGisqConnectionFile.IsConnected && !String.IsNullOrEmpty(gxGisqConnectionFile.ConnectionErrorMessage))
+                    // Connect reports failure through ConnectionErrorMessage rather than by
+                    // throwing, also when it fails after the connection is open. An empty message
+                    // means nothing is shown.
+                    if (!String.IsNullOrEmpty(gxGisqConnectionFile.ConnectionErrorMessage))
                     {
                         MessageBox.Show(gxGisqConnectionFile.ConnectionErrorMessage, Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Stop);
                     }

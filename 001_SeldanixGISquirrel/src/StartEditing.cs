@@ -102,10 +102,10 @@ namespace Seldanix.GISquirrel
                 MessageBox.Show("There are no editable layers.\n" + message, Seldanix.GISquirrel.Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 break;
               case 1:
-                // The prompt uses the name of the only editable layer; No takes it out of the
-                // list the dialog offers.
+                // The prompt uses the name of the only editable layer; No leaves editing
+                // unstarted, as the dialog, already bound to the layers, would still offer it.
                 if (MessageBox.Show(message + String.Format("\n{0} is the only editable layer. Do you want to edit layer {0}?", geoFeatureLayers[0].Name), Seldanix.GISquirrel.Properties.Resources.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
-                  _selectLayerWindowViewModel.Layers.RemoveAt(0);
+                  return;
                 break;
             }
           }
