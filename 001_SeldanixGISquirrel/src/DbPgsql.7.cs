@@ -383,12 +383,12 @@ namespace Seldanix.GISquirrel
                 catch
                 {
                   #region Rollback transaction
-                  if (_dbTransaction != null)
+                  if (beginTransaction && _dbTransaction != null)
                   {
                     _dbTransaction.Rollback();
                     _dbTransaction = null;
-                    throw;
                   }
+                  throw;
                   #endregion
                 }
               }
@@ -565,9 +565,9 @@ namespace Seldanix.GISquirrel
           }
           catch (Npgsql.NpgsqlException npgsqlEx)
           {
-            // Any error rolls back whatever transaction is current, including one begun by the
-            // caller. The method then returns -1 instead of rethrowing.
-            if (_dbTransaction != null)
+            // Any error rolls back a transaction begun here; a caller's transaction is left for
+            // the caller to end. The method then returns -1 instead of rethrowing.
+            if (beginTransaction && _dbTransaction != null)
             {
               _dbTransaction.Rollback();
               _dbTransaction = null;
@@ -580,7 +580,7 @@ namespace Seldanix.GISquirrel
           }
           catch (Exception ex)
           {
-            if (_dbTransaction != null)
+            if (beginTransaction && _dbTransaction != null)
             {
               _dbTransaction.Rollback();
               _dbTransaction = null;
