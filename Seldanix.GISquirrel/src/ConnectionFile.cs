@@ -439,7 +439,7 @@ namespace Seldanix.GISquirrel
         internal string File { get { return _file; } set { _file = value; } }
 
         /// <summary>
-        /// Returns the SQL server connection string for this connection file. This is suitable for use with a Open-Cursor based connection
+        /// Returns the SQL server connection string for this connection file. This is suitable for use with an ADO.NET based connection
         /// </summary>
         internal string ConnectionString
         {

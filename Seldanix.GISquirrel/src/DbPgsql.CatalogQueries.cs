@@ -9,7 +9,6 @@ using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.ADF.CATIDs;
 using NetTopologySuite.IO;
 using NpgsqlTypes;
-using WkbReader = NetTopologySuite.IO.WKBReader;
 using Npgsql;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.SystemUI;
@@ -53,6 +52,6 @@ namespace Seldanix.GISquirrel
         /// <summary>
         /// One shared reader for all instances; it is not used behind a lock in the shown code.
         /// </summary>
-        private static WkbReader _wkbReader = new WkbReader();
+        private static WKBReader _wkbReader = new WKBReader();
     }
 }
