@@ -282,7 +282,7 @@ namespace Seldanix.GISquirrel
         internal abstract void DeleteTable(string schemaName, string tableName, bool cleanMetadata);
         internal abstract void AutoIncrementPk(DbFeatureClass dbFClass, bool value);
         internal abstract bool IsUpdatable(string schemaName, string objectName, ref string reason);
-        internal abstract string GetColumnDefault(string getSchemaDefault);
+        internal abstract string GetColumnDefault(string columnDefault);
         internal abstract string SetColumnDefault(string tableSchema, string tableName, IField field);
         internal abstract void CreateNewSpatialTable(DbFeatureClass dbFClass, IGeoFeatureLayer geoFeatureLayer, bool createSpatialIndex, bool showMsg = true);
         internal abstract bool CreateSpatialIndex(DbFeatureClass dbFClass, ref IEnvelope envelope, bool showMsg = true);

@@ -198,30 +198,30 @@ namespace Seldanix.GISquirrel
                 //Insert each domain value
                 for (int valueIndex = 0; valueIndex < codedDomain.CodeCount; valueIndex++)
                 {
-                    object objValue = codedDomain.get_Value(valueIndex);
-                    if (objValue is string)
+                    object codeValue = codedDomain.get_Value(valueIndex);
+                    if (codeValue is string)
                     {
-                        string columnValue = objValue.ToString();
+                        string columnValue = codeValue.ToString();
                         // String codes longer than 128 characters are cut to the first 128 before
                         // insertion; two codes that differ only after character 128 become the
                         // same value.
                         if (columnValue.Length > 128)
                         {
                             columnValue = columnValue.Substring(0, 128);
-                            objValue = columnValue;
+                            codeValue = columnValue;
                         }
                     }
 
-                    tableInsertCommand.Parameters[columnValueParameter].Value = objValue;
+                    tableInsertCommand.Parameters[columnValueParameter].Value = codeValue;
 
-                    string columnName = codedDomain.get_Name(valueIndex).ToString();
+                    string codeName = codedDomain.get_Name(valueIndex);
                     // Names are cut to 128 characters the same way; the duplicate check in the
                     // INSERT compares the cut value, not the original name.
-                    if (columnName.Length > 128)
+                    if (codeName.Length > 128)
                     {
-                        columnName = columnName.Substring(0, 128);
+                        codeName = codeName.Substring(0, 128);
                     }
-                    tableInsertCommand.Parameters[columnNameParameter].Value = columnName;
+                    tableInsertCommand.Parameters[columnNameParameter].Value = codeName;
 
                     // Sort numbers follow the domain's code order and continue from sortOrder; a
                     // pair skipped as a duplicate still uses up its number, so the stored sort
@@ -321,7 +321,7 @@ namespace Seldanix.GISquirrel
                             cmd.Transaction = _dbTransaction;
                         }
                         cmd.CommandTimeout = Properties.Settings.Default.CommandTimeout;
-                        string coordSysIdParameter = ParameterName(_lutSchemaColumn);
+                        string lutSchemaParameter = ParameterName(_lutSchemaColumn);
                         string lutNameParameter = ParameterName("lutName");
                         string columNameParameter = ParameterName("columName");
                         // The split and merge policy columns are put into the SQL without quoting,
@@ -329,8 +329,8 @@ namespace Seldanix.GISquirrel
                         // have to resolve to the same column.
                         cmd.CommandText =
                             "SELECT DISTINCT d." + DomainSplitPolicyColumn + ",d." + DomainMergePolicyColumn + ",t.typname AS " + QuoteIdentifier("DATA_TYPE") +
-                            "FROM pg_namespace n JOIN pg_class c ON n.oid = c.relnamespace JOIN pg_attribute a ON c.oid = a.attrelid JOIN pg_type t ON a.atttypid = t.oid JOIN " + QualifyTableName(DomainsTableSchema, DomainsTableName, true) + " d ON n.nspname = d.lutschema AND c.relname = d.lutname WHERE a.attname = " + columNameParameter + " AND d.lutschema = " + coordSysIdParameter + " AND d.lutname = " + lutNameParameter;
-                        cmd.Parameters.Add(new NpgsqlParameter(coordSysIdParameter, UnquoteIdentifier(lutSchema)));
+                            "FROM pg_namespace n JOIN pg_class c ON n.oid = c.relnamespace JOIN pg_attribute a ON c.oid = a.attrelid JOIN pg_type t ON a.atttypid = t.oid JOIN " + QualifyTableName(DomainsTableSchema, DomainsTableName, true) + " d ON n.nspname = d.lutschema AND c.relname = d.lutname WHERE a.attname = " + columNameParameter + " AND d.lutschema = " + lutSchemaParameter + " AND d.lutname = " + lutNameParameter;
+                        cmd.Parameters.Add(new NpgsqlParameter(lutSchemaParameter, UnquoteIdentifier(lutSchema)));
                         cmd.Parameters.Add(new NpgsqlParameter(lutNameParameter, UnquoteIdentifier(lutName)));
                         cmd.Parameters.Add(new NpgsqlParameter(columNameParameter, UnquoteIdentifier(_codedDomainValueColumn)));
 

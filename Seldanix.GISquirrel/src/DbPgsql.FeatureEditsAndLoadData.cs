@@ -186,14 +186,14 @@ namespace Seldanix.GISquirrel
         {
           using (var command = _dbConnection.CreateCommand())
           {
-            string userName = ParameterName("userName");
+            string userNameParamName = ParameterName("userName");
             string featListParamName = ParameterName("featureList");
             command.CommandTimeout = Properties.Settings.Default.CommandTimeout;
             // coalesce treats NULL and an empty string alike as unlocked. Rows the current user
             // already holds match again and are counted, so the result is not only the newly
             // locked rows.
-            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userName + " WHERE " + QuoteIdentifier(dbFClass.IdColumn) + " = ANY(" + featListParamName + ") AND (coalesce(" + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + ",'') = '' OR " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userName + ")";
-            command.Parameters.Add(new Npgsql.NpgsqlParameter(userName, UserName));
+            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userNameParamName + " WHERE " + QuoteIdentifier(dbFClass.IdColumn) + " = ANY(" + featListParamName + ") AND (coalesce(" + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + ",'') = '' OR " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userNameParamName + ")";
+            command.Parameters.Add(new Npgsql.NpgsqlParameter(userNameParamName, UserName));
             // The list is split on commas and empty entries are dropped, so "3,,7," becomes {3,
             // 7}. Any non-integer entry makes int.Parse throw before the query runs. An empty list
             // matches no rows and returns 0.
@@ -223,9 +223,9 @@ namespace Seldanix.GISquirrel
           using (var command = _dbConnection.CreateCommand())
           {
             command.CommandTimeout = Properties.Settings.Default.CommandTimeout;
-            string userName = ParameterName("userName");
-            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userName + " WHERE (coalesce(" + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + ",'') = '' OR " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userName + ")";
-            command.Parameters.Add(new Npgsql.NpgsqlParameter(userName, UserName));
+            string userNameParamName = ParameterName("userName");
+            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userNameParamName + " WHERE (coalesce(" + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + ",'') = '' OR " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userNameParamName + ")";
+            command.Parameters.Add(new Npgsql.NpgsqlParameter(userNameParamName, UserName));
             if (_dbTransaction != null) command.Transaction = _dbTransaction;
             return command.ExecuteNonQuery();
           }
@@ -250,9 +250,9 @@ namespace Seldanix.GISquirrel
           using (var command = _dbConnection.CreateCommand())
           {
             command.CommandTimeout = Properties.Settings.Default.CommandTimeout;
-            string userName = ParameterName("userName");
-            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = NULL WHERE " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userName;
-            command.Parameters.Add(new Npgsql.NpgsqlParameter(userName, UserName));
+            string userNameParamName = ParameterName("userName");
+            command.CommandText = "UPDATE " + QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource) + " SET " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = NULL WHERE " + QuoteIdentifier(FormatColumnName(Properties.Resources.LockedByColumn)) + " = " + userNameParamName;
+            command.Parameters.Add(new Npgsql.NpgsqlParameter(userNameParamName, UserName));
             if (_dbTransaction != null) command.Transaction = _dbTransaction;
             command.ExecuteNonQuery();
           }
@@ -351,15 +351,15 @@ namespace Seldanix.GISquirrel
               using (var command = _dbConnection.CreateCommand())
               {
                 command.Transaction = _dbTransaction;
-                string qDataSourceSchema = ParameterName("dataSourceSchema");
-                string qDataSource = ParameterName("dataSource");
+                string pDataSourceSchema = ParameterName("dataSourceSchema");
+                string pDataSource = ParameterName("dataSource");
                 // Lists the table's user columns in order. It leaves out system columns (attnum >
                 // 0), dropped columns, and columns whose default is nextval, so serial keys are
                 // generated by the database rather than copied. Type names are rewritten to
                 // NpgsqlDbType member names.
-                command.CommandText = "SELECT a.attname AS \"COLUMN_NAME\",CASE WHEN t.typname IN ('int8','bigint','bigserial') THEN 'Bigint' WHEN t.typname IN ('bool','yes_or_no') THEN 'Boolean' WHEN t.typname IN ('bytea','varbit') THEN 'Bytea' WHEN t.typname IN ('char') THEN 'Char' WHEN t.typname IN ('date') THEN 'Date' WHEN t.typname IN ('float8') THEN 'Double' WHEN t.typname IN ('int4','integer','serial') THEN 'Integer' WHEN t.typname IN ('float4') THEN 'Real' WHEN t.typname IN ('int2') THEN 'Smallint' ELSE t.typname END AS \"DATA_TYPE\" FROM pg_attribute a JOIN pg_class c ON a.attrelid = c.oid JOIN pg_namespace n ON c.relnamespace = n.oid JOIN pg_type t ON a.atttypid = t.oid LEFT JOIN pg_attrdef ad ON a.attrelid = ad.adrelid AND a.attnum = ad.adnum WHERE a.attnum > 0 AND NOT a.attisdropped AND NOT coalesce(pg_get_expr(ad.adbin, ad.adrelid),'') ilike 'nextval%' AND n.nspname = " + qDataSourceSchema + " AND c.relname = " + qDataSource + " ORDER BY a.attnum";
-                command.Parameters.AddWithValue(qDataSourceSchema, dbFClass.DataSourceSchema);
-                command.Parameters.AddWithValue(qDataSource, dbFClass.DataSource);
+                command.CommandText = "SELECT a.attname AS \"COLUMN_NAME\",CASE WHEN t.typname IN ('int8','bigint','bigserial') THEN 'Bigint' WHEN t.typname IN ('bool','yes_or_no') THEN 'Boolean' WHEN t.typname IN ('bytea','varbit') THEN 'Bytea' WHEN t.typname IN ('char') THEN 'Char' WHEN t.typname IN ('date') THEN 'Date' WHEN t.typname IN ('float8') THEN 'Double' WHEN t.typname IN ('int4','integer','serial') THEN 'Integer' WHEN t.typname IN ('float4') THEN 'Real' WHEN t.typname IN ('int2') THEN 'Smallint' ELSE t.typname END AS \"DATA_TYPE\" FROM pg_attribute a JOIN pg_class c ON a.attrelid = c.oid JOIN pg_namespace n ON c.relnamespace = n.oid JOIN pg_type t ON a.atttypid = t.oid LEFT JOIN pg_attrdef ad ON a.attrelid = ad.adrelid AND a.attnum = ad.adnum WHERE a.attnum > 0 AND NOT a.attisdropped AND NOT coalesce(pg_get_expr(ad.adbin, ad.adrelid),'') ilike 'nextval%' AND n.nspname = " + pDataSourceSchema + " AND c.relname = " + pDataSource + " ORDER BY a.attnum";
+                command.Parameters.AddWithValue(pDataSourceSchema, dbFClass.DataSourceSchema);
+                command.Parameters.AddWithValue(pDataSource, dbFClass.DataSource);
                 
                 try
                 {
@@ -482,7 +482,7 @@ namespace Seldanix.GISquirrel
               // to case, and whose source field exists in this feature class (FindField returns
               // -1 when it is absent).
               var inputInfo = from ts in destColTypes
-                              join fm in fieldMap.Select(kv => new { TargetFieldName = kv.Key, TargetFieldType = kv.Value, SourceFieldOrdinal = fc.FindField(kv.Value) })
+                              join fm in fieldMap.Select(kv => new { TargetFieldName = kv.Key, SourceFieldName = kv.Value, SourceFieldOrdinal = fc.FindField(kv.Value) })
                               on ts.Key.ToLower() equals fm.TargetFieldName.ToLower()
                               where fm.SourceFieldOrdinal != -1
                               select fm;
@@ -490,7 +490,7 @@ namespace Seldanix.GISquirrel
               var dbParams = new DbParametersPgsql(this, dbFClass);
               foreach (var fldInf in inputInfo)
               {
-                dbParams.AddParameter(fldInf.TargetFieldName, fldInf.TargetFieldType, fldInf.TargetFieldName.Equals(dbFClass.GeometryColumn) ? GeometryFieldType : null);
+                dbParams.AddParameter(fldInf.TargetFieldName, fldInf.SourceFieldName, fldInf.TargetFieldName.Equals(dbFClass.GeometryColumn) ? GeometryFieldType : null);
               }
               // Adds the geometry column when the field map does not give it, so every insert
               // still writes a shape.

@@ -69,30 +69,30 @@ namespace Seldanix.GISquirrel
                                     QuoteIdentifier(dbFClass.IdColumn),
                                     QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true)
                                     );
-                                long value2 = 0;
+                                long sequenceValue = 0;
                                 using (NpgsqlDataReader r = cmd.ExecuteReader())
                                 {
                                     if (r.Read())
                                     {
                                         if (!r.IsDBNull(0))
-                                            value2 = Convert.ToInt64(r[0]);
+                                            sequenceValue = Convert.ToInt64(r[0]);
                                         var rows = Convert.ToInt64(r[1]);
                                         // The sequence is set to the larger of the highest key and
                                         // the row count. For example, keys 1..5 with 8 rows (some
                                         // keys null or non-numeric gaps aside) gives 8. Keys up to
                                         // 20 with 8 rows gives 20. The next value handed out is
                                         // then one above that.
-                                        if (rows > value2)
-                                            value2 = rows;
+                                        if (rows > sequenceValue)
+                                            sequenceValue = rows;
                                     }
                                 }
                                 // An empty table gives 0 and the sequence is left alone, because
                                 // setval rejects values below the sequence minimum.
-                                if (value2 > 0)
+                                if (sequenceValue > 0)
                                 {
                                     // Passing true as is_called makes the next nextval return
-                                    // value2 + 1, not value2 itself.
-                                    cmd.CommandText = string.Format("SELECT setval({0}::regclass,{1},true)", ParameterName("sequence"), value2);
+                                    // sequenceValue + 1, not sequenceValue itself.
+                                    cmd.CommandText = string.Format("SELECT setval({0}::regclass,{1},true)", ParameterName("sequence"), sequenceValue);
                                     cmd.Parameters.Add(new NpgsqlParameter(ParameterName("sequence"), seq));
                                     cmd.ExecuteNonQuery();
                                 }

@@ -58,25 +58,25 @@ namespace Seldanix.GISquirrel
         /// "('abc'::text)" loses its outer parentheses, then its cast, then its quotes, giving abc.
         /// Null or empty input gives an empty string.
         /// </summary>
-        internal override string GetColumnDefault(string getSchemaDefault)
+        internal override string GetColumnDefault(string columnDefault)
 		{
-			if (string.IsNullOrEmpty(getSchemaDefault)) return string.Empty;
+			if (string.IsNullOrEmpty(columnDefault)) return string.Empty;
 			// Strips one pair of enclosing parentheses per pass, so nested pairs like "((0))" come
 			// down to 0.
-			while(getSchemaDefault[0] == '(' && getSchemaDefault[getSchemaDefault.Length - 1] == ')')
-				getSchemaDefault = getSchemaDefault.Substring(1,getSchemaDefault.Length - 2);
+			while(columnDefault[0] == '(' && columnDefault[columnDefault.Length - 1] == ')')
+				columnDefault = columnDefault.Substring(1,columnDefault.Length - 2);
 			// Keeps only the text before the first "::" cast. With RemoveEmptyEntries, an input
 			// that starts with "::" keeps the part after it.
-			getSchemaDefault = getSchemaDefault.Split(new[] { "::" }, StringSplitOptions.RemoveEmptyEntries).First();
+			columnDefault = columnDefault.Split(new[] { "::" }, StringSplitOptions.RemoveEmptyEntries).First();
 			// Prefixes N' and E' take two characters, so Substring(2, Length - 3) removes the
 			// prefix and the closing quote. For example E'x' gives x.
-			if (getSchemaDefault.StartsWith("N'") && getSchemaDefault[getSchemaDefault.Length - 1] == '\'')
-				getSchemaDefault = getSchemaDefault.Substring(2,getSchemaDefault.Length - 3);
-			else if (getSchemaDefault.StartsWith("E'") && getSchemaDefault[getSchemaDefault.Length - 1] == '\'')
-				getSchemaDefault = getSchemaDefault.Substring(2,getSchemaDefault.Length - 3);
-			else if (getSchemaDefault[0] == '\'' && getSchemaDefault[getSchemaDefault.Length - 1] == '\'')
-				getSchemaDefault = getSchemaDefault.Substring(1,getSchemaDefault.Length - 2);
-			return getSchemaDefault;
+			if (columnDefault.StartsWith("N'") && columnDefault[columnDefault.Length - 1] == '\'')
+				columnDefault = columnDefault.Substring(2,columnDefault.Length - 3);
+			else if (columnDefault.StartsWith("E'") && columnDefault[columnDefault.Length - 1] == '\'')
+				columnDefault = columnDefault.Substring(2,columnDefault.Length - 3);
+			else if (columnDefault[0] == '\'' && columnDefault[columnDefault.Length - 1] == '\'')
+				columnDefault = columnDefault.Substring(1,columnDefault.Length - 2);
+			return columnDefault;
 		}
 
 		/// <summary>
@@ -171,21 +171,19 @@ namespace Seldanix.GISquirrel
                 if (m.Success)
                 {
                     var r = new List<SqlViewStatementElement>(6);
-                    var command = m.Groups["command"].Value;
-                    r.Add(new SqlViewStatementElement("Command",command));
-                    var viewSchemaDot = m.Groups["view_schema_dot"].Value;
+                    r.Add(new SqlViewStatementElement("Command", m.Groups["command"].Value));
+                    string viewSchema;
                     // The schema group keeps its trailing dot, which is removed before unquoting.
                     // With no schema, the user's default schema is used.
                     if (!string.IsNullOrEmpty(m.Groups["view_schema_dot"].Value))
-                        viewSchemaDot = UnquoteIdentifier(System.Text.RegularExpressions.Regex.Replace(m.Groups["view_schema_dot"].Value, @"\.\z", ""));
+                        viewSchema = UnquoteIdentifier(System.Text.RegularExpressions.Regex.Replace(m.Groups["view_schema_dot"].Value, @"\.\z", ""));
                     else
-                        viewSchemaDot = _userDefaultSchema;
-                    r.Add(new SqlViewStatementElement("ViewSchema", viewSchemaDot));
+                        viewSchema = _userDefaultSchema;
+                    r.Add(new SqlViewStatementElement("ViewSchema", viewSchema));
                     r.Add(new SqlViewStatementElement("ViewName", UnquoteIdentifier(m.Groups["view_name"].Value)));
                     r.Add(new SqlViewStatementElement("ColumnList", m.Groups["columns"].Value));
                     r.Add(new SqlViewStatementElement("ViewAttributes", m.Groups["view_attributes"].Value));
-                    var selectStatement = m.Groups["sql"].Value;
-                    r.Add(new SqlViewStatementElement("SelectStatement", selectStatement));
+                    r.Add(new SqlViewStatementElement("SelectStatement", m.Groups["sql"].Value));
                     return r;
                 }
                 return null;

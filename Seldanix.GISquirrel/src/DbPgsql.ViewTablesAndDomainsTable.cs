@@ -51,17 +51,17 @@ namespace Seldanix.GISquirrel
 
                     if(cmd.Connection.State == ConnectionState.Open) {
 
-                        var schema1Param = new NpgsqlParameter(ParameterName("Schema"), dbFClass.DataSourceSchema);
-                        var table1Param = new NpgsqlParameter(ParameterName("table"), dbFClass.DataSource);
+                        var viewSchemaParam = new NpgsqlParameter(ParameterName("Schema"), dbFClass.DataSourceSchema);
+                        var viewNameParam = new NpgsqlParameter(ParameterName("table"), dbFClass.DataSource);
                         // The view schema and name are passed as parameters. The CTE and the
                         // parameter names come from class helpers.
-                        cmd.CommandText = $@"WITH {InformationSchemaViewTableUsageCte} SELECT vtu.table_catalog,vtu.table_schema,vtu.table_name FROM vtu WHERE view_schema = {schema1Param.ParameterName} AND view_name = {table1Param.ParameterName}";
+                        cmd.CommandText = $@"WITH {InformationSchemaViewTableUsageCte} SELECT vtu.table_catalog,vtu.table_schema,vtu.table_name FROM vtu WHERE view_schema = {viewSchemaParam.ParameterName} AND view_name = {viewNameParam.ParameterName}";
 
                         // Parameters left on a reused command would be sent along with this query,
                         // so they are cleared first.
                         cmd.Parameters.Clear();
-                        cmd.Parameters.Add(schema1Param);
-                        cmd.Parameters.Add(table1Param);
+                        cmd.Parameters.Add(viewSchemaParam);
+                        cmd.Parameters.Add(viewNameParam);
 
                         using(var reader = cmd.ExecuteReader()) {
                             while(reader.Read()) {
@@ -704,16 +704,14 @@ COST 100;
 
                             try {
 
-                                var pkName = string.Empty;
+                                var schemaPrefix = string.Empty;
                                 if(!string.IsNullOrEmpty(schemaName)) {
                                     // Schema-qualified names get a prefix, for example schema "s"
                                     // and table "lut" give constraint pk_s_lut.
-                                    pkName = $@"{schemaName}_";
+                                    schemaPrefix = $@"{schemaName}_";
                                 }
 
-                                string nLutValueType;
-
-                                nLutValueType = ConvertEsriToDbFieldType(fieldType, -1);
+                                string nLutValueType = ConvertEsriToDbFieldType(fieldType, -1);
 
                                 // Types ending in CHAR are given a length of 128. Other types,
                                 // such as integers, take no length.
@@ -723,13 +721,13 @@ COST 100;
 
                                 // The key is value plus name, so a value may appear again under a
                                 // different name.
-                                cmd.CommandText = $@"CREATE TABLE {QualifyTableName(schemaName, lutName, true)} ({QuoteIdentifier(_codedDomainValueColumn)} {nLutValueType} NOT NULL," + $@"{QuoteIdentifier(_codedDomainNameColumn)} {_textFieldTypeReplaceLengthRegex.Replace(TextFieldType, string.Empty)}(128) NOT NULL," + $@"{QuoteIdentifier(_codedDomainSortOrderColumn)} integer NOT NULL," + $@"CONSTRAINT {QuoteIdentifier("pk_" + pkName + lutName)} PRIMARY KEY ({QuoteIdentifier(_codedDomainValueColumn)},{QuoteIdentifier(_codedDomainNameColumn)}))";
+                                cmd.CommandText = $@"CREATE TABLE {QualifyTableName(schemaName, lutName, true)} ({QuoteIdentifier(_codedDomainValueColumn)} {nLutValueType} NOT NULL," + $@"{QuoteIdentifier(_codedDomainNameColumn)} {_textFieldTypeReplaceLengthRegex.Replace(TextFieldType, string.Empty)}(128) NOT NULL," + $@"{QuoteIdentifier(_codedDomainSortOrderColumn)} integer NOT NULL," + $@"CONSTRAINT {QuoteIdentifier("pk_" + schemaPrefix + lutName)} PRIMARY KEY ({QuoteIdentifier(_codedDomainValueColumn)},{QuoteIdentifier(_codedDomainNameColumn)}))";
 
                                 cmd.ExecuteNonQuery();
 
                                 // The unique index on sort order allows only one entry at each
                                 // position.
-                                cmd.CommandText = $@"CREATE UNIQUE INDEX {QuoteIdentifier("ix_" + pkName + lutName)} " + $@"ON {QualifyTableName(schemaName, lutName, true)}({QuoteIdentifier(_codedDomainSortOrderColumn)})";
+                                cmd.CommandText = $@"CREATE UNIQUE INDEX {QuoteIdentifier("ix_" + schemaPrefix + lutName)} " + $@"ON {QualifyTableName(schemaName, lutName, true)}({QuoteIdentifier(_codedDomainSortOrderColumn)})";
 
                                 cmd.ExecuteNonQuery();
 
