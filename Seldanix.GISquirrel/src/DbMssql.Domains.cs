@@ -251,10 +251,6 @@ namespace Seldanix.GISquirrel
                     _dbConnection.Open();
                 }
 
-                string nspnameC = ParameterName("nspname");
-                string relnameC = ParameterName("relname");
-                string attnameC = ParameterName("attname");
-
                 // With checkDomainsTableExists false the caller guarantees the domains table
                 // exists; TableColumns would otherwise see no columns and an ALTER on a missing
                 // table would be attempted.
@@ -382,16 +378,16 @@ namespace Seldanix.GISquirrel
 
                         try
                         {
-                            string qualifiedSchemaName = string.Empty;
-                            string unqualifiedTableName = string.Empty;
+                            string schemaPrefix = string.Empty;
+                            string constraintNamePrefix = string.Empty;
 
                             if (!string.IsNullOrEmpty(schemaName))
                             {
-                                qualifiedSchemaName = QuoteIdentifier(schemaName) + ".";
+                                schemaPrefix = QuoteIdentifier(schemaName) + ".";
                                 // The schema name is folded into the constraint and index names
                                 // because those names must be unique within a schema, e.g. schema
                                 // "dbo" with table "lut" gives "PK_dbo_lut".
-                                unqualifiedTableName = schemaName + "_";
+                                constraintNamePrefix = schemaName + "_";
                             }
 
                             string valueDbType = ConvertEsriToDbFieldType(fieldType);
@@ -407,11 +403,11 @@ namespace Seldanix.GISquirrel
                             // The primary key covers value and name together, so the same code may
                             // appear with different names but no exact pair repeats.
                             cmd.CommandText =
-                                @"CREATE TABLE " + qualifiedSchemaName + QuoteIdentifier(lutName) + @" ("
+                                @"CREATE TABLE " + schemaPrefix + QuoteIdentifier(lutName) + @" ("
                                 + QuoteIdentifier(_codedDomainValueColumn) + @" " + valueDbType + @" NOT NULL,"
                                 + string.Format(@"{0} {1}({2}) NOT NULL,", QuoteIdentifier(_codedDomainNameColumn), QuoteIdentifier(_textFieldTypeSplitRegex.Split(TextFieldType).First()), 128)
                                 + QuoteIdentifier(_codedDomainSortOrderColumn) + @" " + QuoteIdentifier(@"INT") + " NOT NULL,"
-                                + @"CONSTRAINT " + QuoteIdentifier(string.Format(@"PK_{0}{1}", unqualifiedTableName, lutName))
+                                + @"CONSTRAINT " + QuoteIdentifier(string.Format(@"PK_{0}{1}", constraintNamePrefix, lutName))
                                 + @" PRIMARY KEY CLUSTERED ("
                                 + QuoteIdentifier(_codedDomainValueColumn) + @" ASC,"
                                 + QuoteIdentifier(_codedDomainNameColumn) + @" ASC))";
@@ -420,8 +416,8 @@ namespace Seldanix.GISquirrel
                             // order, which is why inserts continue after the current maximum.
                             cmd.CommandText =
                                 @"CREATE UNIQUE NONCLUSTERED INDEX "
-                                + QuoteIdentifier(@"IX_" + unqualifiedTableName + lutName)
-                                + @" ON " + qualifiedSchemaName + @" " + QuoteIdentifier(lutName)
+                                + QuoteIdentifier(@"IX_" + constraintNamePrefix + lutName)
+                                + @" ON " + schemaPrefix + @" " + QuoteIdentifier(lutName)
                                 + @"(" + QuoteIdentifier(_codedDomainSortOrderColumn) + @" ASC)";
                             cmd.ExecuteNonQuery();
 
@@ -490,8 +486,6 @@ namespace Seldanix.GISquirrel
 
             try
             {
-                string domainTableSchema = string.IsNullOrEmpty(dbFClass.DataSourceSchema) ? _userDefaultSchema : dbFClass.DataSourceSchema;
-
                 IFields fields = fClass.Fields;
 
                 for (int iField = 0; iField < fields.FieldCount; iField++)

@@ -251,14 +251,14 @@ namespace Seldanix.GISquirrel
                                 // comparing without regard to case. FindField gives -1 when the
                                 // source has no such field, and that entry is skipped.
                                 var fieldsPropertyJoin = targetFields.Join(
-                                    fieldMap.Select(kv => new { TargetFieldName = kv.Key, TargetFieldType = kv.Value, SourceFieldOrdinal = sourceFeatureClass.FindField(kv.Value) }).Where(fm => fm.SourceFieldOrdinal != -1),
+                                    fieldMap.Select(kv => new { TargetFieldName = kv.Key, SourceFieldName = kv.Value, SourceFieldOrdinal = sourceFeatureClass.FindField(kv.Value) }).Where(fm => fm.SourceFieldOrdinal != -1),
                                     ts => ts.Key.ToLower(),
                                     fm => fm.TargetFieldName.ToLower(),
                                     (ts, fm) => fm);
                                 var dbParameters = new DbParametersMssql(this, dbFClass);
                                 foreach (var fm in fieldsPropertyJoin)
                                 {
-                                    dbParameters.AddParameter(fm.TargetFieldName, fm.TargetFieldType, fm.TargetFieldName.Equals(dbFClass.GeometryColumn) ? GeometryFieldType : null);
+                                    dbParameters.AddParameter(fm.TargetFieldName, fm.SourceFieldName, fm.TargetFieldName.Equals(dbFClass.GeometryColumn) ? GeometryFieldType : null);
                                 }
                                 // Geometry columns are not in targetFields because of the type
                                 // filter above, so the geometry parameter is added here instead.

@@ -36,7 +36,7 @@ namespace Seldanix.GISquirrel
                     schemaName = _userDefaultSchema;
                 // If the name is not found as a table, it is handled as a view and must pass the
                 // updatable-view check before the permission check runs.
-                bool objectExists = ObjectExistsTransaction(ObjectTypes.Table, schemaName, objectName);
+                bool isTable = ObjectExistsTransaction(ObjectTypes.Table, schemaName, objectName);
                 using (SqlCommand cmd = _dbConnection.CreateCommand())
                 {
                     if (_dbTransaction != null)
@@ -44,7 +44,7 @@ namespace Seldanix.GISquirrel
                     cmd.CommandTimeout = Properties.Settings.Default.CommandTimeout;
                     // The same command is reused for the permission query, so the parameters must
                     // be cleared before that query adds its own under the same names.
-                    if (!objectExists)
+                    if (!isTable)
                     {
                         //Must be updatable view - can contain 1 base table, 2 base tables if one is using an instead of UPDATE, INSERT or DELETE trigger
                         cmd.CommandText = string.Format("WITH cte1 AS (SELECT COUNT(*) AS n FROM [INFORMATION_SCHEMA].[VIEW_TABLE_USAGE] WHERE [VIEW_SCHEMA] = {0} AND [VIEW_NAME] = {1} ),cte2 AS (SELECT COUNT(*) AS n FROM [sys].[triggers] t INNER JOIN [sys].[objects] o ON t.[parent_id] = o.[object_id] INNER JOIN [sys].[schemas] s ON o.[schema_id] = s.[schema_id] INNER JOIN [sys].[sql_modules] m ON t.[object_id] = m.[object_id] WHERE s.[name] = {0} AND o.[name] = {1} AND (PATINDEX('%INSTEAD OF INSERT%', m.definition) > 0 OR PATINDEX('%INSTEAD OF UPDATE%', m.definition) > 0 OR PATINDEX('%INSTEAD OF DELETE%', m.definition) > 0))SELECT CASE WHEN cte1.[n] <> 1 AND cte2.[n] < 3 THEN 'NO' ELSE 'YES' END AS [IS_UPDATABLE] FROM cte1,cte2", ParameterName("schemaName"), ParameterName("objectName"));
@@ -88,8 +88,8 @@ namespace Seldanix.GISquirrel
                     // granted right found below removes its own entry, so whatever is left is
                     // exactly what is missing. For example, granting UPDATE and INSERT leaves ",
                     // DELETE".
-                    StringBuilder sbx = new StringBuilder(", UPDATE, DELETE, INSERT");
-                    StringBuilder sbc = new StringBuilder();
+                    StringBuilder missingRights = new StringBuilder(", UPDATE, DELETE, INSERT");
+                    StringBuilder deniedColumns = new StringBuilder();
                     foreach (DataRow dr in dt.Rows)
                     {
                         // Rows with no subentity describe object-level rights. Rows with a
@@ -97,30 +97,30 @@ namespace Seldanix.GISquirrel
                         if (dr["subentity_name"].ToString().Length == 0)
                         {
                             string right = dr["permission_name"].ToString();
-                            sbx = sbx.Replace(", " + right, "");
+                            missingRights = missingRights.Replace(", " + right, "");
                         }
                         else
                         {
-                            sbc.Append(", ").Append(dr["subentity_name"]);
+                            deniedColumns.Append(", ").Append(dr["subentity_name"]);
                         }
                     }
                     da.Dispose();
-                    // Anything left in sbx means at least one object-level right is missing. That
+                    // Anything left in missingRights means at least one object-level right is missing. That
                     // message takes priority, and the column list is only reported when all object
                     // rights are present.
-                    if (sbx.Length > 0)
+                    if (missingRights.Length > 0)
                     {
                         reason = "You do not have the following permission";
-                        if (sbx.Length > 1) reason += "s"; //plural
+                        if (missingRights.Length > 1) reason += "s"; //plural
                         // Each ", " turns into a line break, so every missing right is printed on
                         // its own line.
-                        reason += string.Format(" on {0}.{1}:{2}.", QuoteIdentifier(schemaName), QuoteIdentifier(objectName), sbx.Replace(", ", Environment.NewLine).ToString());
+                        reason += string.Format(" on {0}.{1}:{2}.", QuoteIdentifier(schemaName), QuoteIdentifier(objectName), missingRights.Replace(", ", Environment.NewLine).ToString());
                     }
-                    if (sbx.Length == 0 && sbc.Length > 0)
+                    if (missingRights.Length == 0 && deniedColumns.Length > 0)
                     {
                         reason = "You do not have UPDATE permissions on the following column";
-                        if (sbc.Length > 1) reason += "s"; //plural
-                        reason += string.Format(" of {0}.{1}:{2}", QuoteIdentifier(schemaName), QuoteIdentifier(objectName), sbc.Replace(", ", Environment.NewLine));
+                        if (deniedColumns.Length > 1) reason += "s"; //plural
+                        reason += string.Format(" of {0}.{1}:{2}", QuoteIdentifier(schemaName), QuoteIdentifier(objectName), deniedColumns.Replace(", ", Environment.NewLine));
                     }
                 }
                 return string.IsNullOrEmpty(reason);
@@ -174,17 +174,17 @@ namespace Seldanix.GISquirrel
         /// enclosing parentheses and then one pair of string quotes. For example, "((0))" becomes
         /// "0" and "(N'abc')" becomes "abc".
         /// </summary>
-        internal override string GetColumnDefault(string getSchemaDefault)
+        internal override string GetColumnDefault(string columnDefault)
         {
-            if (string.IsNullOrEmpty(getSchemaDefault)) return string.Empty;
-            while (getSchemaDefault[0] == '(' && getSchemaDefault[getSchemaDefault.Length - 1] == ')')
-                getSchemaDefault = getSchemaDefault.Substring(1, getSchemaDefault.Length - 2);
+            if (string.IsNullOrEmpty(columnDefault)) return string.Empty;
+            while (columnDefault[0] == '(' && columnDefault[columnDefault.Length - 1] == ')')
+                columnDefault = columnDefault.Substring(1, columnDefault.Length - 2);
             // The Unicode prefix is checked first so that N'...' loses both the N and the quotes.
-            if (getSchemaDefault.StartsWith("N'") && getSchemaDefault[getSchemaDefault.Length - 1] == '\'')
-                getSchemaDefault = getSchemaDefault.Substring(2, getSchemaDefault.Length - 3);
-            else if (getSchemaDefault[0] == '\'' && getSchemaDefault[getSchemaDefault.Length - 1] == '\'')
-                getSchemaDefault = getSchemaDefault.Substring(1, getSchemaDefault.Length - 2);
-            return getSchemaDefault;
+            if (columnDefault.StartsWith("N'") && columnDefault[columnDefault.Length - 1] == '\'')
+                columnDefault = columnDefault.Substring(2, columnDefault.Length - 3);
+            else if (columnDefault[0] == '\'' && columnDefault[columnDefault.Length - 1] == '\'')
+                columnDefault = columnDefault.Substring(1, columnDefault.Length - 2);
+            return columnDefault;
         }
         /// <summary>
         /// Only builds the ALTER TABLE statement and never runs it. It returns empty when there is
@@ -260,10 +260,10 @@ namespace Seldanix.GISquirrel
                             // A single GUID shared by all three names ties the set together. The
                             // "#" makes the tables local to this connection's session, so
                             // BulkUpdate must run on the same open connection.
-                            string tmpNum = Guid.NewGuid().ToString("N");
-                            insertTmpTable = QuoteIdentifier(string.Format("#temp_{0}_ins", tmpNum));
-                            updateTmpTable = QuoteIdentifier(string.Format("#temp_{0}_upd", tmpNum));
-                            deleteTmpTable = QuoteIdentifier(string.Format("#temp_{0}_del", tmpNum));
+                            string tempTableId = Guid.NewGuid().ToString("N");
+                            insertTmpTable = QuoteIdentifier(string.Format("#temp_{0}_ins", tempTableId));
+                            updateTmpTable = QuoteIdentifier(string.Format("#temp_{0}_upd", tempTableId));
+                            deleteTmpTable = QuoteIdentifier(string.Format("#temp_{0}_del", tempTableId));
                             cmd.CommandText = string.Format(createTableTemplate, insertTmpTable);
                             cmd.ExecuteNonQuery();
                             cmd.CommandText = string.Format(createTableTemplate, updateTmpTable);
@@ -306,7 +306,7 @@ namespace Seldanix.GISquirrel
                         : "SELECT c.COLUMN_NAME FROM [INFORMATION_SCHEMA].[COLUMNS] c WHERE (COLUMNPROPERTY(OBJECT_ID(QUOTENAME(c.[TABLE_SCHEMA]) + '.' + QUOTENAME(c.[TABLE_NAME])),c.[COLUMN_NAME],'IsIdentity') = 1 OR COLUMNPROPERTY(OBJECT_ID(QUOTENAME(c.[TABLE_SCHEMA]) + '.' + QUOTENAME(c.[TABLE_NAME])),c.[COLUMN_NAME],'IsComputed') = 1 OR COLUMNPROPERTY(OBJECT_ID(QUOTENAME(c.[TABLE_SCHEMA]) + '.' + QUOTENAME(c.[TABLE_NAME])),c.[COLUMN_NAME],'IsRowGuidCol') = 1) AND c.[TABLE_SCHEMA] = @tableSchema AND c.[TABLE_NAME] = @tableName UNION SELECT c.[COLUMN_NAME] FROM [INFORMATION_SCHEMA].[KEY_COLUMN_USAGE] c INNER JOIN [INFORMATION_SCHEMA].[TABLE_CONSTRAINTS] t ON c.[TABLE_SCHEMA] = t.[TABLE_SCHEMA] AND c.[TABLE_NAME] = t.[TABLE_NAME] AND t.[CONSTRAINT_NAME] = c.[CONSTRAINT_NAME] WHERE t.[CONSTRAINT_TYPE] = 'PRIMARY KEY' AND (c.[TABLE_SCHEMA] = @tableSchema AND c.[TABLE_NAME] = @tableName OR c.[TABLE_SCHEMA] + '.' + c.[TABLE_NAME] IN (SELECT [TABLE_SCHEMA] + '.' + [TABLE_NAME] FROM [INFORMATION_SCHEMA].[VIEW_TABLE_USAGE] vtu WHERE vtu.[VIEW_SCHEMA] = @tableSchema AND vtu.[VIEW_NAME] = @tableName))";
                     command.Parameters.AddWithValue("@tableSchema", dbFClass.DataSourceSchema);
                     command.Parameters.AddWithValue("@tableName", dbFClass.DataSource);
-                    string[] identityColumns = null;
+                    string[] excludedColumns = null;
                     using (SqlDataReader reader = command.ExecuteReader())
                     {
                         List<string> cols = new List<string>();
@@ -314,7 +314,7 @@ namespace Seldanix.GISquirrel
                         {
                             cols.Add(reader.GetString(0));
                         }
-                        identityColumns = cols.ToArray();
+                        excludedColumns = cols.ToArray();
                     }
                     DbParametersMssql dbParameters = new DbParametersMssql(this, dbFClass);
                     // This call fills dbParameters with the feature's column list. The parameter
@@ -323,7 +323,7 @@ namespace Seldanix.GISquirrel
                     AddParametersToFeatureCommand(command, dbParameters, dbFClass, feature, false, null, esriLengthField, esriAreaField, insertLastEditedBy, insertLastEditedDate);
                     command.Parameters.Clear();
                     string quotedName = QuoteIdentifier(dbFClass.DataSourceSchema) + "." + QuoteIdentifier(dbFClass.DataSource);
-                    string insertCols = dbParameters.Fields(identityColumns);
+                    string insertCols = dbParameters.Fields(excludedColumns);
                     string unlockColumn = string.Empty;
                     if (unlockFeatures)
                         unlockColumn = string.Format(",{0}=NULL", QuoteIdentifier(Properties.Resources.LockedByColumn));
@@ -335,7 +335,7 @@ namespace Seldanix.GISquirrel
                     // example, "[A]=u.[A], [B]=u.[B]" becomes "t.[A]=u.[A],t.[B]=u.[B]".
                     command.CommandText = string.Format("MERGE {0} AS t USING {1} AS u ON t.{2} = u.{2} WHEN MATCHED THEN UPDATE SET {3};",
                         quotedName, updateTmpTable, QuoteIdentifier(dbFClass.IdColumn),
-                        "t." + Regex.Replace(Regex.Replace(dbParameters.BulkUpdateFields(identityColumns), ",\\s*" + Regex.Escape(QuoteIdentifier(Properties.Resources.LockedByColumn)) + "\\s*=\\s*\\w\\." + Regex.Escape(QuoteIdentifier(Properties.Resources.LockedByColumn)), string.Empty) + unlockColumn, ",\\s*", ",t.")
+                        "t." + Regex.Replace(Regex.Replace(dbParameters.BulkUpdateFields(excludedColumns), ",\\s*" + Regex.Escape(QuoteIdentifier(Properties.Resources.LockedByColumn)) + "\\s*=\\s*\\w\\." + Regex.Escape(QuoteIdentifier(Properties.Resources.LockedByColumn)), string.Empty) + unlockColumn, ",\\s*", ",t.")
                         );
                     command.ExecuteNonQuery();
                     command.CommandText = string.Format("INSERT INTO {0} ({1}) SELECT {1} FROM {2}", quotedName, insertCols, insertTmpTable);

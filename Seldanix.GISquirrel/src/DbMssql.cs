@@ -619,7 +619,7 @@ namespace Seldanix.GISquirrel
         {
             // The name is sanitized so that the parameter is a valid identifier, since parameter
             // names cannot be bracket quoted.
-            return @"@" + SanitizeObjectName(name, false);
+            return _parameterPrefix + SanitizeObjectName(name, false);
         }
 
         internal override IField GetField(DataRow dr)
@@ -868,7 +868,7 @@ namespace Seldanix.GISquirrel
             {
                 // A command made here is disposed here; a command passed in by the caller is
                 // reused but never disposed.
-                bool fetchNow = cmd == null;
+                bool localCommand = cmd == null;
                 // The starting state is saved so that a connection opened only for this query is
                 // closed again afterwards.
                 ConnectionState connState = this._dbConnection.State;
@@ -948,7 +948,7 @@ namespace Seldanix.GISquirrel
                 }
                 finally
                 {
-                    if (fetchNow && cmd != null)
+                    if (localCommand && cmd != null)
                     {
                         cmd.Dispose();
                     }

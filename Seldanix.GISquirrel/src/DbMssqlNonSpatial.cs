@@ -457,8 +457,8 @@ namespace Seldanix.GISquirrel
                 // When a key is to be inserted but none is given, the feature's own OID is used.
                 // The same flag switches the attribute names from alias to name, as explained
                 // below.
-                bool useSubtypeFieldName = insertPK && pkVal == null;
-                if (useSubtypeFieldName && feature.HasOID)
+                bool usePrimaryKeyName = insertPK && pkVal == null;
+                if (usePrimaryKeyName && feature.HasOID)
                 {
                     dbParameters.AddParameter(dbFClass.IdColumn, feature.OID);
                 }
@@ -483,7 +483,7 @@ namespace Seldanix.GISquirrel
                     // driver translates that as "OID". When intializing the DB field names, we use the field's name property. 
                     // However, feature fields for OID fields are named "OID". Hence, to be able to look up OID values via the field name,
                     // we need to use the field name instead of the field alias as we do for other fields. 
-                    fieldName = (useSubtypeFieldName) ? field.Name : field.AliasName;
+                    fieldName = (usePrimaryKeyName) ? field.Name : field.AliasName;
                     if (ConvertEsriToDbFieldType(field.Type, field.Length) != null
                         && field.Editable == true
                         && field.Type != esriFieldType.esriFieldTypeGeometry

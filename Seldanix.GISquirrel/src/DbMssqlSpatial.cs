@@ -195,8 +195,8 @@ namespace Seldanix.GISquirrel
                             cmd.ExecuteNonQuery();
                         }
 
-                        string esriTableName = UnquoteIdentifier(dbFClass.DataSource);
-                        string esriSchemaName = UnquoteIdentifier(dbFClass.DataSourceSchema);
+                        string unquotedTableName = UnquoteIdentifier(dbFClass.DataSource);
+                        string unquotedSchemaName = UnquoteIdentifier(dbFClass.DataSourceSchema);
                         // This is the shared prefix of every check constraint. Each name is
                         // completed as QuotePrefix + CK_<schema>_<table>_enforce_<kind>_<column> +
                         // QuoteSuffix by the text that follows, and the closing parenthesis is
@@ -204,8 +204,8 @@ namespace Seldanix.GISquirrel
                         string stcheckname = string.Format("ALTER TABLE {0} WITH CHECK ADD CONSTRAINT {1}CK_{2}_{3}_enforce_",
                             QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true),
                             QuotePrefix,
-                            esriSchemaName,
-                            esriTableName
+                            unquotedSchemaName,
+                            unquotedTableName
                         );
                         string stcheckconstraint = string.Empty;
 
@@ -335,11 +335,11 @@ namespace Seldanix.GISquirrel
                             return false;
                         }
 
-                        string qgc = QuoteIdentifier(dbFClass.GeometryColumn) + ".STEnvelope().STPointN(";
-                        // qgc ends in "STPointN(", so {0}1) and {0}3) become STPointN(1) and
+                        string envelopePointPrefix = QuoteIdentifier(dbFClass.GeometryColumn) + ".STEnvelope().STPointN(";
+                        // envelopePointPrefix ends in "STPointN(", so {0}1) and {0}3) become STPointN(1) and
                         // STPointN(3), the lower-left and upper-right corners of each envelope.
                         cmd.CommandText = string.Format("SELECT MIN({0}1).STX),MIN({0}1).STY),MAX({0}3).STX),MAX({0}3).STY) FROM {1}",
-                            qgc,
+                            envelopePointPrefix,
                             QualifyTableName(dbFClass.DataSourceSchema, dbFClass.DataSource, true)
                         );
 
@@ -722,12 +722,12 @@ namespace Seldanix.GISquirrel
                     cmd.Parameters.AddWithValue("@tableName", tableName);
                     cmd.Parameters.AddWithValue("@columnName", geometryColumn);
                     var rdr = cmd.ExecuteReader();
-                    int dbrow = 0;
+                    int rowCount = 0;
                     string type = null;
                     // The condition reads only the first row into type, and a second row stops the
-                    // loop with dbrow at 2, so dbrow ends as 0, 1 or 2. 0 means no type constraint
+                    // loop with rowCount at 2, so rowCount ends as 0, 1 or 2. 0 means no type constraint
                     // was found, 1 means exactly one, and 2 means several.
-                    while (rdr.Read() && dbrow++ == 0)
+                    while (rdr.Read() && rowCount++ == 0)
                     {
                         type = rdr.GetString(0);
                     }
@@ -736,7 +736,7 @@ namespace Seldanix.GISquirrel
                         rdr.Close();
                     }
                     // no constraint found, so check for geometries
-                    if (dbrow == 0 || type == "Mixed")
+                    if (rowCount == 0 || type == "Mixed")
                     {
                         // find the type from the geometries - if fromConstraintOnly just return unknown.
                         return fromConstraintOnly ? esriGeometryType.esriGeometryAny : RowSetGeometryType(string.Format("SELECT {0} FROM {1}.{2}", QuoteIdentifier(geometryColumn), QuoteIdentifier(tableSchema), QuoteIdentifier(tableName)), ref geometryColumn);
@@ -816,12 +816,12 @@ namespace Seldanix.GISquirrel
                         );
                         var rdr = cmd.ExecuteReader();
 
-                        int dbrow = 0;
+                        int rowCount = 0;
                         string type = null;
-                        // The loop keeps only the first row and stops on the second with dbrow at
+                        // The loop keeps only the first row and stops on the second with rowCount at
                         // 2. The switch below then tells apart no geometries (0), a single type
                         // (1) and mixed types (2).
-                        while (rdr.Read() && dbrow++ == 0)
+                        while (rdr.Read() && rowCount++ == 0)
                         {
                             type = rdr.GetString(0);
                         }
@@ -830,7 +830,7 @@ namespace Seldanix.GISquirrel
                             rdr.Close();
                         }
 
-                        switch (dbrow)
+                        switch (rowCount)
                         {
                             case 0:
                                 return esriGeometryType.esriGeometryNull;
@@ -906,9 +906,9 @@ namespace Seldanix.GISquirrel
                     cmd.Parameters.AddWithValue("@tableName", tableName);
                     cmd.Parameters.AddWithValue("@columnName", geometryColumn);
                     var rdr = cmd.ExecuteReader();
-                    int dbrow = 0;
+                    int rowCount = 0;
                     int? srid = null;
-                    while (rdr.Read() && dbrow++ == 0)
+                    while (rdr.Read() && rowCount++ == 0)
                     {
                         srid = rdr.GetInt32(0);
                     }
@@ -917,7 +917,7 @@ namespace Seldanix.GISquirrel
                         rdr.Close();
                     }
                     // no usable constraint found, so check the geometries
-                    if (dbrow == 0 || !srid.HasValue || srid.Value <= 0)
+                    if (rowCount == 0 || !srid.HasValue || srid.Value <= 0)
                     {
                         return fromConstraintOnly ? null : RowSetSrid(string.Format("SELECT {0} FROM {1}.{2}", QuoteIdentifier(geometryColumn), QuoteIdentifier(tableSchema), QuoteIdentifier(tableName)), ref geometryColumn);
                     }
@@ -983,12 +983,12 @@ namespace Seldanix.GISquirrel
                         cmd.CommandText = string.Format("WITH cte AS ({0}) SELECT DISTINCT {1}.[STSrid] FROM cte WHERE {1} IS NOT NULL", sql, QuoteIdentifier(geometryColumn));
                         var rdr = cmd.ExecuteReader();
 
-                        int dbrow = 0;
+                        int rowCount = 0;
                         int srid = -1;
-                        // The loop keeps only the first SRID and stops on the second with dbrow at
+                        // The loop keeps only the first SRID and stops on the second with rowCount at
                         // 2. Any table whose geometries carry more than one SRID therefore falls
                         // to the default branch and returns null.
-                        while (rdr.Read() && dbrow++ == 0)
+                        while (rdr.Read() && rowCount++ == 0)
                         {
                             srid = rdr.GetInt32(0);
                         }
@@ -997,7 +997,7 @@ namespace Seldanix.GISquirrel
                             rdr.Close();
                         }
 
-                        switch (dbrow)
+                        switch (rowCount)
                         {
                             case 0:
                                 return null;
