@@ -18,8 +18,7 @@ namespace Seldanix.GISquirrel
                 // Created once on first read, so every binding gets the same command instance.
                 if (_okCommand == null)
                 {
-                    Action<object> execute = this.Ok;
-                    _okCommand = new RelayCommand(execute);
+                    _okCommand = new RelayCommand(this.Ok);
                 }
                 return _okCommand;
             }

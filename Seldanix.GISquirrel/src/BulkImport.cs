@@ -67,7 +67,7 @@ namespace Seldanix.GISquirrel
 
 
           _bulkImportViewModel.CloseBulkImportWindowEvent += 
-            new BulkImportViewModel.CloseBulkImportWindowEventEventHandler(CloseBulkImportWindow);
+            new BulkImportViewModel.CloseBulkImportWindowEventHandler(CloseBulkImportWindow);
 
           _bulkImportWindow.DataContext = _bulkImportViewModel;
 
@@ -97,7 +97,7 @@ namespace Seldanix.GISquirrel
       //Close the Bulk Import Window
       if (_bulkImportViewModel != null)
         _bulkImportViewModel.CloseBulkImportWindowEvent -= 
-          new BulkImportViewModel.CloseBulkImportWindowEventEventHandler(CloseBulkImportWindow);
+          new BulkImportViewModel.CloseBulkImportWindowEventHandler(CloseBulkImportWindow);
       
       if (_bulkImportWindow != null)
         _bulkImportWindow.Close();

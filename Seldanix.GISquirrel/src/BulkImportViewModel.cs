@@ -19,8 +19,8 @@ namespace Seldanix.GISquirrel
     [ComVisible(false)]
     public class BulkImportViewModel : ViewModelBase
     {
-        internal delegate void CloseBulkImportWindowEventEventHandler(List<ImportDataset> importLayers);
-        internal event CloseBulkImportWindowEventEventHandler CloseBulkImportWindowEvent;
+        internal delegate void CloseBulkImportWindowEventHandler(List<ImportDataset> importLayers);
+        internal event CloseBulkImportWindowEventHandler CloseBulkImportWindowEvent;
 
         /// <summary>
         /// The connection imported into. It is shared with ImportDataset, which reads it when its

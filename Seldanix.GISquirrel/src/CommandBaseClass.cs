@@ -104,8 +104,7 @@ public abstract class CommandBaseClass : ICommand
       addinUID.Value = "GISquirrelPlugin.GISquirrelExtension";
 
       //Getting the GISquirrel extension
-      object o = _app.FindExtensionByCLSID(addinUID);
-      _gisqExtension = o as GISquirrelExtension;
+      _gisqExtension = _app.FindExtensionByCLSID(addinUID) as GISquirrelExtension;
     }
   }
 

@@ -117,10 +117,9 @@ namespace Seldanix.GISquirrel
             {
                 if (_okCommand == null)
                 {
-                    Action<object> executeMethod = new Action<object>(OkCommandClick);
                     // WPF re-evaluates CanOk whenever commands are re-queried, for example from
                     // the indexer below.
-                    _okCommand = new RelayCommand(executeMethod, (param) => (CanOk));
+                    _okCommand = new RelayCommand(OkCommandClick, (param) => (CanOk));
                 }
 
                 return _okCommand;
@@ -216,8 +215,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_cancelCommand == null)
                 {
-                    Action<object> executeMethod = new Action<object>(CancelCommandClick);
-                    _cancelCommand = new RelayCommand(executeMethod);
+                    _cancelCommand = new RelayCommand(CancelCommandClick);
                 }
 
                 return _cancelCommand;
@@ -608,8 +606,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_fileCommand == null)
                 {
-                    Action<object> executeMethod = new Action<object>(FileCommandClicked);
-                    _fileCommand = new RelayCommand(executeMethod, (param) => (CanBrowseFile));
+                    _fileCommand = new RelayCommand(FileCommandClicked, (param) => (CanBrowseFile));
                 }
 
                 return _fileCommand;

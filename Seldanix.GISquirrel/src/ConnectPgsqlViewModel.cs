@@ -443,7 +443,7 @@ namespace Seldanix.GISquirrel
                         sb.Append(", database name");
                     if (string.IsNullOrEmpty(_connection.Username))
                         sb.Append(", user name");
-                    return sb.Length == 0 ? (string)null : sb.Remove(0, 1).Insert(0, "Please provide").ToString();
+                    return sb.Length == 0 ? null : sb.Remove(0, 1).Insert(0, "Please provide").ToString();
                 }
                 catch (Exception e)
                 {

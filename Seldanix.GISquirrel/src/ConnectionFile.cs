@@ -82,18 +82,18 @@ namespace Seldanix.GISquirrel
         /// </summary>
         /// <param name="server">The server hosting the database</param>
         /// <param name="port">The port number (default PostGIS port number is 5432 or 5433 if PostgreSQL is also installed)</param>
-        /// <param name="sslm">SSL connection mode</param>
+        /// <param name="sslMode">SSL connection mode</param>
         /// <param name="trustServerCertificate">True if we don't verify the server's certificate for our connections, false to verify.</param>
         /// <param name="database">The name of the database</param>
         /// <param name="username">The user name to use</param>
         /// <param name="password">The password to use</param>
         /// <param name="databaseType">The type of database for the connection (PostGIS by default)</param>
-        public ConnectionFile(string server, int port, SslMode sslm, bool trustServerCertificate,
+        public ConnectionFile(string server, int port, SslMode sslMode, bool trustServerCertificate,
                 string database, string username, string password, DatabaseType databaseType = DatabaseType.PostGis)
         {
             _server = server;
             _port = port;
-            _sslMode = sslm;
+            _sslMode = sslMode;
             _trustServerCertificate = trustServerCertificate;
             _database = database;
             _authentication = AuthenticationType.DatabaseAuthentication;
@@ -149,9 +149,9 @@ namespace Seldanix.GISquirrel
             }
 
             // Write data to connection file
-            var ds = new ConnectionFileDataSet.ConnectionFileDataTable();  // naming convention ConnectionFile meant we can't write xml from the ConnectionFile datasource
+            var table = new ConnectionFileDataSet.ConnectionFileDataTable();  // naming convention ConnectionFile meant we can't write xml from the ConnectionFile datasource
 
-            var row = (ConnectionFileDataSet.ConnectionFileRow)ds.Rows.Add();
+            var row = (ConnectionFileDataSet.ConnectionFileRow)table.Rows.Add();
             row.Server = _server;
             row.Port = _port.ToString();
             row.SSLMode = _sslMode.ToString();
@@ -179,7 +179,7 @@ namespace Seldanix.GISquirrel
             var xmlDoc = new XmlDocument();
             using (var stream = new MemoryStream())
             {
-                ds.WriteXml(stream);
+                table.WriteXml(stream);
                 stream.Position = 0;
                 xmlDoc.Load(stream);
             }
@@ -307,28 +307,28 @@ namespace Seldanix.GISquirrel
                 Upgrade(_file, out _upgradeConnectionFile);
 
                 // read connections file
-                var ds = new ConnectionFileDataSet.ConnectionFileDataTable();
+                var table = new ConnectionFileDataSet.ConnectionFileDataTable();
                 var xmlDoc = new XmlDocument();
                 xmlDoc.Load(_file);
                 var nodes = xmlDoc.GetElementsByTagName("ConnectionFile");
                 if (nodes.Count > 0)
                 {
                     var childNodes = nodes.Item(0).ChildNodes;
-                    if (childNodes.Count == ds.Columns.Count)
+                    if (childNodes.Count == table.Columns.Count)
                     {
-                        var items = new object[ds.Columns.Count];
+                        var items = new object[table.Columns.Count];
                         for (int i = 0; i < childNodes.Count; i++)
                         {
                             var childNode = childNodes.Item(i);
-                            items[ds.Columns[childNode.Name].Ordinal] = childNode.InnerText;
+                            items[table.Columns[childNode.Name].Ordinal] = childNode.InnerText;
                         }
-                        ds.Rows.Add(items);
+                        table.Rows.Add(items);
                     }
                 }
 
-                if (ds.Rows.Count == 1)
+                if (table.Rows.Count == 1)
                 {
-                    var cfrow = (ConnectionFileDataSet.ConnectionFileRow)ds.Rows[0];
+                    var cfrow = (ConnectionFileDataSet.ConnectionFileRow)table.Rows[0];
                     _server = cfrow.Server;
                     _database = cfrow.Database;
                     _authentication = ConvertStringToAuthenticationType(cfrow.Authentication);

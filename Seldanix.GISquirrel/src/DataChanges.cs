@@ -67,7 +67,7 @@ namespace Seldanix.GISquirrel
                 // The class-name enumerator ends with null or an empty string.
                 while (!string.IsNullOrEmpty(changedClass = dataChangesClasses.Next()))
                 {
-                    FeatureClassChanges cc = ChangedClasses.FirstOrDefault(features => features.ClassName == changedClass);
+                    FeatureClassChanges cc = ChangedClasses.FirstOrDefault(changes => changes.ClassName == changedClass);
                     if (cc == null)
                     {
                         cc = new FeatureClassChanges(changedClass);
@@ -79,62 +79,62 @@ namespace Seldanix.GISquirrel
                         ChangedClasses.Remove(cc);
                     }
 
-                    IFIDSet fIDSet = dataChanges.get_ChangedIDs(changedClass, esriDifferenceType.esriDifferenceTypeInsert);
-                    fIDSet.Reset();
-                    int keyChanged = -1;
-                    fIDSet.Next(out keyChanged);
+                    IFIDSet insertedIds = dataChanges.get_ChangedIDs(changedClass, esriDifferenceType.esriDifferenceTypeInsert);
+                    insertedIds.Reset();
+                    int changedId = -1;
+                    insertedIds.Next(out changedId);
                     // Next returns -1 once the set is exhausted, so an empty set never enters the
                     // loop.
-                    while (!keyChanged.Equals(-1))
+                    while (!changedId.Equals(-1))
                     {
                         // Ids collected on earlier calls are kept, and the guard stops Add from
                         // throwing on an id seen before.
-                        if (!cc.InsertedIds.ContainsKey(keyChanged))
+                        if (!cc.InsertedIds.ContainsKey(changedId))
                         {
-                            cc.InsertedIds.Add(keyChanged, keyChanged);
+                            cc.InsertedIds.Add(changedId, changedId);
                         }
-                        fIDSet.Next(out keyChanged);
+                        insertedIds.Next(out changedId);
                     }
 
-                    IFIDSet fIDSet2 = dataChanges.get_ChangedIDs(changedClass, esriDifferenceType.esriDifferenceTypeUpdateNoChange);
-                    fIDSet2.Reset();
-                    fIDSet2.Next(out keyChanged);
-                    while (!keyChanged.Equals(-1))
+                    IFIDSet updatedIds = dataChanges.get_ChangedIDs(changedClass, esriDifferenceType.esriDifferenceTypeUpdateNoChange);
+                    updatedIds.Reset();
+                    updatedIds.Next(out changedId);
+                    while (!changedId.Equals(-1))
                     {
                         // An inserted feature that is later edited still counts only as an insert,
                         // so NumAffectedFeatures does not count it twice.
-                        if (!cc.UpdatedIds.ContainsKey(keyChanged) && !cc.InsertedIds.ContainsKey(keyChanged))
+                        if (!cc.UpdatedIds.ContainsKey(changedId) && !cc.InsertedIds.ContainsKey(changedId))
                         {
-                            cc.UpdatedIds.Add(keyChanged, keyChanged);
+                            cc.UpdatedIds.Add(changedId, changedId);
                         }
-                        fIDSet2.Next(out keyChanged);
+                        updatedIds.Next(out changedId);
                     }
 
-                    IFIDSet fIDSet3 = dataChanges.get_ChangedIDs(changedClass, esriDifferenceType.esriDifferenceTypeDeleteNoChange);
-                    fIDSet3.Reset();
-                    fIDSet3.Next(out keyChanged);
-                    while (!keyChanged.Equals(-1))
+                    IFIDSet deletedIds = dataChanges.get_ChangedIDs(changedClass, esriDifferenceType.esriDifferenceTypeDeleteNoChange);
+                    deletedIds.Reset();
+                    deletedIds.Next(out changedId);
+                    while (!changedId.Equals(-1))
                     {
                         // A feature inserted and then deleted within the same session nets out to
                         // no change, so it leaves InsertedIds and is never counted as deleted.
-                        if (cc.InsertedIds.ContainsKey(keyChanged))
+                        if (cc.InsertedIds.ContainsKey(changedId))
                         {
-                            cc.InsertedIds.Remove(keyChanged);
+                            cc.InsertedIds.Remove(changedId);
                         }
                         else
                         {
-                            if (!cc.DeletedIds.ContainsKey(keyChanged))
+                            if (!cc.DeletedIds.ContainsKey(changedId))
                             {
-                                cc.DeletedIds.Add(keyChanged, keyChanged);
+                                cc.DeletedIds.Add(changedId, changedId);
                             }
                             // A deleted feature counts once, as a deletion, even if it was also
                             // updated earlier.
-                            if (cc.UpdatedIds.ContainsKey(keyChanged))
+                            if (cc.UpdatedIds.ContainsKey(changedId))
                             {
-                                cc.UpdatedIds.Remove(keyChanged);
+                                cc.UpdatedIds.Remove(changedId);
                             }
                         }
-                        fIDSet3.Next(out keyChanged);
+                        deletedIds.Next(out changedId);
                     }
                     ChangedClasses.Add(cc);
                 }

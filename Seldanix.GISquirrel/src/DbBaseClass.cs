@@ -247,8 +247,8 @@ namespace Seldanix.GISquirrel
         internal abstract bool CreateDomains(DbFeatureClass dbFClass, IGeoFeatureLayer fLayer, bool showMsg = true);
         internal abstract bool CreateLookupTable(string schemaName, string lutName, esriFieldType fieldType);
         internal abstract string GetUniqueTableName(string schemaName, string tableName);
-        internal abstract string get_Metadata(string dbFeatureClassName);
-        internal abstract void set_Metadata(string dbFeatureClassName, string metadata);
+        internal abstract string GetMetadata(string dbFeatureClassName);
+        internal abstract void SetMetadata(string dbFeatureClassName, string metadata);
         internal abstract void InsertFeatureClass(DbFeatureClass dbFClass);
         internal abstract void UpdateFeatureClass(DbFeatureClass dbFClass, string originalName);
         internal abstract void DeleteFeatureClass(string dbFeatureClassName);

@@ -311,7 +311,7 @@ namespace Seldanix.GISquirrel
         /// </summary>
         /// <param name="columnName"></param>
         /// <returns></returns>
-        private bool GetSchemaRow(string columnName)
+        private bool HasDoubleColumn(string columnName)
         {
             // The column list is read once per instance and reused for every later column lookup.
             if (_schemaRows == null)
@@ -336,27 +336,27 @@ namespace Seldanix.GISquirrel
         internal bool CheckFeatureClass(bool showMsg = true)
         {
             bool retVal = false;
-            DbBaseClass Db = DbFactory.CreateDb(_connectionFile);
+            DbBaseClass db = DbFactory.CreateDb(_connectionFile);
 
             try
             {
-                Db.OpenConnection();
+                db.OpenConnection();
 
                 // Schema and table are unquoted before the existence check and the drop, so quoted
                 // and plain values behave the same.
-                if (Db.ObjectExistsTransaction(DbBaseClass.ObjectTypes.Table,
-                    Db.UnquoteIdentifier(DataSourceSchema),
-                    Db.UnquoteIdentifier(_dataSource)))
+                if (db.ObjectExistsTransaction(DbBaseClass.ObjectTypes.Table,
+                    db.UnquoteIdentifier(DataSourceSchema),
+                    db.UnquoteIdentifier(_dataSource)))
                 {
                     // When showMsg is false the condition short-circuits and an existing table is
                     // dropped without asking.
-                    if (!showMsg || MessageBox.Show("Table " + Db.QualifyTableName(DataSourceSchema, _dataSource, true)
+                    if (!showMsg || MessageBox.Show("Table " + db.QualifyTableName(DataSourceSchema, _dataSource, true)
                         + " already exists. If you import to this table the original version will be deleted.\n\nDo you wish to continue?"
                         , Seldanix.GISquirrel.Properties.Resources.ApplicationName
                         , MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                     {
                         // Drop the target table
-                        Db.DeleteTable(Db.UnquoteIdentifier(DataSourceSchema), Db.UnquoteIdentifier(_dataSource), true);
+                        db.DeleteTable(db.UnquoteIdentifier(DataSourceSchema), db.UnquoteIdentifier(_dataSource), true);
 
                         retVal = true;
                     }
@@ -378,7 +378,7 @@ namespace Seldanix.GISquirrel
             }
             finally
             {
-                Db.CloseConnection();
+                db.CloseConnection();
             }
         }
 
@@ -396,7 +396,7 @@ namespace Seldanix.GISquirrel
                 if (!_hasShapeLengthColumn.HasValue)
                 {
                     // Looked up on first use and cached for the life of the instance.
-                    _hasShapeLengthColumn = GetSchemaRow(Properties.Resources.ShapeLengthColumn);
+                    _hasShapeLengthColumn = HasDoubleColumn(Properties.Resources.ShapeLengthColumn);
                 }
                 return _hasShapeLengthColumn.Value;
             }
@@ -408,7 +408,7 @@ namespace Seldanix.GISquirrel
             {
                 if (!_hasShapeAreaColumn.HasValue)
                 {
-                    _hasShapeAreaColumn = GetSchemaRow(Properties.Resources.ShapeAreaColumn);
+                    _hasShapeAreaColumn = HasDoubleColumn(Properties.Resources.ShapeAreaColumn);
                 }
                 return _hasShapeAreaColumn.Value;
             }

@@ -251,7 +251,7 @@ namespace Seldanix.GISquirrel
 
         internal override string GeometryColumnName => "geom";
 
-        internal override String get_Metadata(string dbFeatureClassName)
+        internal override String GetMetadata(string dbFeatureClassName)
         {
             try
             {
@@ -294,7 +294,7 @@ namespace Seldanix.GISquirrel
             }
         }
 
-        internal override void set_Metadata(string dbFeatureClassName, string metadata)
+        internal override void SetMetadata(string dbFeatureClassName, string metadata)
         {
             try
             {

@@ -176,7 +176,7 @@ namespace Seldanix.GISquirrel
 
         internal override string GeometryColumnName { get { return "the_geom"; } } // pgsql is "the_geom" + 1
 
-        internal override string get_Metadata(string dbFeatureClassName)
+        internal override string GetMetadata(string dbFeatureClassName)
         {
             try
             {
@@ -208,7 +208,7 @@ namespace Seldanix.GISquirrel
             }
         }
 
-        internal override void set_Metadata(string dbFeatureClassName, string metadata)
+        internal override void SetMetadata(string dbFeatureClassName, string metadata)
         {
             try
             {

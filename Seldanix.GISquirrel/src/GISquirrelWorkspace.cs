@@ -109,7 +109,7 @@ namespace Seldanix.GISquirrel
             db.OpenConnection();
             try
             {
-                db.set_Metadata(fc.UnqualifiedName, xmlPropStde.GetXml(string.Empty));
+                db.SetMetadata(fc.UnqualifiedName, xmlPropStde.GetXml(string.Empty));
             }
             finally
             {

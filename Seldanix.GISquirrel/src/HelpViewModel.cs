@@ -28,8 +28,7 @@ namespace Seldanix.GISquirrel {
 				// The command is created once and reused, so bindings always get the same
 				// instance.
 				if (_okCommand == null) {
-					Action<object> action = Ok;
-					_okCommand = new RelayCommand(action);
+					_okCommand = new RelayCommand(Ok);
 				}
 				return _okCommand;
 			}
@@ -45,8 +44,7 @@ namespace Seldanix.GISquirrel {
             {
                 if (_onlineHelpCommand == null)
                 {
-                    Action<object> action = OnlineHelp;
-                    _onlineHelpCommand = new RelayCommand(action);
+                    _onlineHelpCommand = new RelayCommand(OnlineHelp);
                 }
                 return _onlineHelpCommand;
             }

@@ -391,8 +391,7 @@ namespace Seldanix.GISquirrel {
 		public ICommand CloseCommand {
 			get {
 				if (_closeCommand == null) {
-					Action<object> action = CloseCommandClick;
-					_closeCommand = new RelayCommand(action,
+					_closeCommand = new RelayCommand(CloseCommandClick,
 						param => CanClose);
 				}
 				return _closeCommand;
@@ -412,8 +411,7 @@ namespace Seldanix.GISquirrel {
 		public ICommand StopCommand {
 			get {
 				if (_stopCommand == null) {
-					Action<object> action = StopCommandClick;
-					_stopCommand = new RelayCommand(action,
+					_stopCommand = new RelayCommand(StopCommandClick,
 						param => CanStop);
 				}
 				return _stopCommand;

@@ -183,8 +183,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_browseInputDataCommand == null)
                 {
-                    Action<object> action = new Action<object>(BrowseInputData);
-                    _browseInputDataCommand = new RelayCommand(action);
+                    _browseInputDataCommand = new RelayCommand(BrowseInputData);
                 }
                 return _browseInputDataCommand;
             }
@@ -285,8 +284,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_addDataSourceCommand == null)
                 {
-                    Action<object> action = new Action<object>(AddDataSource);
-                    _addDataSourceCommand = new RelayCommand(action, param => CanAddDataSource);
+                    _addDataSourceCommand = new RelayCommand(AddDataSource, param => CanAddDataSource);
                 }
                 return _addDataSourceCommand;
             }
@@ -418,8 +416,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_removeDataSourceCommand == null)
                 {
-                    Action<object> action = new Action<object>(RemoveDataSource);
-                    _removeDataSourceCommand = new RelayCommand(action, param => CanRemoveDataSource);
+                    _removeDataSourceCommand = new RelayCommand(RemoveDataSource, param => CanRemoveDataSource);
                 }
                 return _removeDataSourceCommand;
             }
@@ -486,8 +483,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_fieldMapResetCommand == null)
                 {
-                    Action<object> action = new Action<object>(FieldMapReset);
-                    _fieldMapResetCommand = new RelayCommand(action, param => CanFieldMapReset);
+                    _fieldMapResetCommand = new RelayCommand(FieldMapReset, param => CanFieldMapReset);
                 }
                 return _fieldMapResetCommand;
             }
@@ -673,8 +669,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_queryBuilderCommand == null)
                 {
-                    Action<object> action = new Action<object>(QueryBuilder);
-                    _queryBuilderCommand = new RelayCommand(action, param => CanQueryBuilder);
+                    _queryBuilderCommand = new RelayCommand(QueryBuilder, param => CanQueryBuilder);
                 }
                 return _queryBuilderCommand;
             }
@@ -743,8 +738,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_backCommand == null)
                 {
-                    Action<object> action = new Action<object>(Back);
-                    _backCommand = new RelayCommand(action, param => CanBack);
+                    _backCommand = new RelayCommand(Back, param => CanBack);
                 }
                 return _backCommand;
             }
@@ -775,8 +769,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_nextCommand == null)
                 {
-                    Action<object> action = new Action<object>(Next);
-                    _nextCommand = new RelayCommand(action, param => CanNext);
+                    _nextCommand = new RelayCommand(Next, param => CanNext);
                 }
                 return _nextCommand;
             }
@@ -829,8 +822,7 @@ namespace Seldanix.GISquirrel
             {
                 if (_cancelCommand == null)
                 {
-                    Action<object> action = new Action<object>(Cancel);
-                    _cancelCommand = new RelayCommand(action);
+                    _cancelCommand = new RelayCommand(Cancel);
                 }
                 return _cancelCommand;
             }

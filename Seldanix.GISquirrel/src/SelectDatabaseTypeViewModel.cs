@@ -79,8 +79,7 @@ namespace Seldanix.GISquirrel
             {
                 if (this._okCommand == null)
                 {
-                    Action<object> action = OkCommandClick;
-                    this._okCommand = new RelayCommand(action, param => CanOk);
+                    this._okCommand = new RelayCommand(OkCommandClick, param => CanOk);
                 }
                 return this._okCommand;
             }
@@ -115,8 +114,7 @@ namespace Seldanix.GISquirrel
             {
                 if (this._cancelCommand == null)
                 {
-                    Action<object> action = CancelCommandClick;
-                    this._cancelCommand = new RelayCommand(action);
+                    this._cancelCommand = new RelayCommand(CancelCommandClick);
                 }
                 return this._cancelCommand;
             }
