@@ -335,9 +335,9 @@ namespace Seldanix.GISquirrel
 			if (editLayerName.StartsWith(Resources.EditingLayerPrefix))
 				editLayerName = editLayerName.Remove(0, Resources.EditingLayerPrefix.Length);
 
-			string[] splitChar = new string[] { Properties.Resources.EditingLayerDelimiter };
-			string[] x = editLayerName.Split(splitChar, StringSplitOptions.None);
-			return x[x.Length - 1];
+			string[] delimiters = new string[] { Properties.Resources.EditingLayerDelimiter };
+			string[] parts = editLayerName.Split(delimiters, StringSplitOptions.None);
+			return parts[parts.Length - 1];
 		}
 
 		private static string EditingGroupName(DbFeatureClass layerDbFeatClass)
@@ -374,9 +374,9 @@ namespace Seldanix.GISquirrel
 			int suffixNum;
 			name = StripLayerNameSuffix(name, out suffixNum);
 
-			string[] splitChar = new string[] { Properties.Resources.EditingLayerDelimiter };
-			string[] x = name.Remove(0, Properties.Resources.EditingGroupPrefix.Length).Split(splitChar, StringSplitOptions.None);
-			return x.Length == 2;
+			string[] delimiters = new string[] { Properties.Resources.EditingLayerDelimiter };
+			string[] parts = name.Remove(0, Properties.Resources.EditingGroupPrefix.Length).Split(delimiters, StringSplitOptions.None);
+			return parts.Length == 2;
 		}
 
 		private static bool FindLayerGroupCountPredicate(LayerGroupCount lgc)

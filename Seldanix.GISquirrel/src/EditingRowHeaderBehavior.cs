@@ -18,22 +18,22 @@ namespace Seldanix.GISquirrel
                 {
                     // The callback runs before and after attach; while AssociatedObject is null
                     // nothing is hooked, and OnAttached adds the handler on its own.
-                    var re = d as EditingRowHeaderBehavior;
+                    var behavior = d as EditingRowHeaderBehavior;
 
                     // Remove the BeginningEdit handler for the old template
-                    if (re.AssociatedObject != null)
+                    if (behavior.AssociatedObject != null)
                     {
                         // Unsubscribing first keeps one handler per grid when the template is
                         // replaced, also the one added in OnAttached when OldValue was null.
                         if (e.OldValue != null || e.NewValue is DataTemplate)
                         {
-                            re.AssociatedObject.BeginningEdit -= re.OnBeginningEdit;
+                            behavior.AssociatedObject.BeginningEdit -= behavior.OnBeginningEdit;
                         }
 
                         // Add the BeginningEdit handler for the new template
                         if (e.NewValue is DataTemplate)
                         {
-                            re.AssociatedObject.BeginningEdit += re.OnBeginningEdit;
+                            behavior.AssociatedObject.BeginningEdit += behavior.OnBeginningEdit;
                         }
                     }
                 }));

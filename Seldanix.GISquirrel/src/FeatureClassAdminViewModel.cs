@@ -169,35 +169,35 @@ namespace Seldanix.GISquirrel
             {
                 return new RelayCommand(param =>
                 {
-                    DbBaseClass _db = null;
+                    DbBaseClass db = null;
                     try
                     {
                         string dbFeatureClassName = _selectedFeatureClass["Name"].ToString();
                         string[] mapLayers = MapLayers(dbFeatureClassName);
 
-                        var sb = String.Empty;
+                        var layerWarning = String.Empty;
                         switch (mapLayers.Length)
                         {
                             case 0:
                                 break;
                             case 1:
-                                // Zero matching layers leaves sb empty, and no warning paragraph
+                                // Zero matching layers leaves layerWarning empty, and no warning paragraph
                                 // is appended to the prompt.
-                                sb = string.Format("This will invalidate the data source of layer '{0}', which is in the current map. You will not be able to save edits to it, and it will come up as an invalid layer when you re-open the map document.", mapLayers.First());
+                                layerWarning = string.Format("This will invalidate the data source of layer '{0}', which is in the current map. You will not be able to save edits to it, and it will come up as an invalid layer when you re-open the map document.", mapLayers.First());
                                 break;
                             default:
-                                sb = string.Format("This will invalidate the data sources of layers '{0}', which are in the current map. You will not be able to save edits to them, and they will come up as invalid layers when you re-open the map document.", string.Join(", ", mapLayers));
+                                layerWarning = string.Format("This will invalidate the data sources of layers '{0}', which are in the current map. You will not be able to save edits to them, and they will come up as invalid layers when you re-open the map document.", string.Join(", ", mapLayers));
                                 break;
                         }
 
                         if (MessageBox.Show("Do you really want to delete feature class '" + dbFeatureClassName + "'?" + "\n" +
                                             "\n" + 
                                             "Only details of the feature class will be deleted and not the data" +
-                                            (string.IsNullOrEmpty(sb) ? string.Empty : "\n\n" + sb), Properties.Resources.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
+                                            (string.IsNullOrEmpty(layerWarning) ? string.Empty : "\n\n" + layerWarning), Properties.Resources.ApplicationName, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
                         {
-                            _db = DbFactory.CreateDb(_connectionFile);
-                            _db.OpenConnection();
-                            _db.DeleteFeatureClass(_selectedFeatureClass["Name"].ToString());
+                            db = DbFactory.CreateDb(_connectionFile);
+                            db.OpenConnection();
+                            db.DeleteFeatureClass(_selectedFeatureClass["Name"].ToString());
                             // This flags that the catalog view may need a refresh when OK is
                             // pressed.
                             _editsMade = true;
@@ -211,7 +211,7 @@ namespace Seldanix.GISquirrel
                     {
                         // This runs in finally, so the connection is closed and the list reloads
                         // after a cancelled or failed delete as well as a successful one.
-                        if (_db != null) _db.CloseConnection();
+                        if (db != null) db.CloseConnection();
                         _featureClasses = null;
                         OnPropertyChanged("FeatureClasses");
                     }
@@ -273,20 +273,20 @@ namespace Seldanix.GISquirrel
 
                         for (int i = _selectedFeatureClasses.Count - 1, j = 0; j <= i; j++)
                         {
-                            var _selectedFeatureClass = _selectedFeatureClasses[j];
-                            DbFeatureClass _featureClass = new DbFeatureClass(_connectionFile, _selectedFeatureClass.Row.Field<string>("Name"));
+                            var selectedRow = _selectedFeatureClasses[j];
+                            DbFeatureClass featureClass = new DbFeatureClass(_connectionFile, selectedRow.Row.Field<string>("Name"));
 
-                            string sourceRow;
+                            string sourceFile;
                             // The layer is recorded in the map-layer lookup, so a later Edit on
                             // the same feature class in this session warns that the class is in
                             // the map.
-                            if (!_gisqlMapLayers.TryGetValue(_featureClass.UnqualifiedName, out sourceRow) || !sourceRow.Equals(_connectionFile.File))
+                            if (!_gisqlMapLayers.TryGetValue(featureClass.UnqualifiedName, out sourceFile) || !sourceFile.Equals(_connectionFile.File))
                             {
-                                _gisqlMapLayers.Add(_featureClass.UnqualifiedName, _connectionFile.File);
+                                _gisqlMapLayers.Add(featureClass.UnqualifiedName, _connectionFile.File);
                             }
                             // The final argument is true only for the last item of the selection
                             // (j == i). The loop walks forwards even though i starts at the end.
-                            GISquirrelUtilities.AddPlugInLayerToMap(_app, _featureClass, null, j == i);
+                            GISquirrelUtilities.AddPlugInLayerToMap(_app, featureClass, null, j == i);
                         }
                     }
                     finally
@@ -481,20 +481,20 @@ namespace Seldanix.GISquirrel
         #region Methods
         private DataView LoadFeatureClasses()
         {
-            DbBaseClass _db = null;
+            DbBaseClass db = null;
             try
             {
-                DbFeatureClassDataSet.DbFeatureClassDataTable _table = new DbFeatureClassDataSet.DbFeatureClassDataTable();
+                DbFeatureClassDataSet.DbFeatureClassDataTable table = new DbFeatureClassDataSet.DbFeatureClassDataTable();
                 // A null from the factory makes the method return null, and the list shows
                 // nothing.
-                if ((_db = DbFactory.CreateDb(_connectionFile)) != null)
+                if ((db = DbFactory.CreateDb(_connectionFile)) != null)
                 {
-                    _db = DbFactory.CreateDb(_connectionFile);
-                    _db.OpenConnection();
-                    _table = _db.GetFeatureClassTable();
+                    db = DbFactory.CreateDb(_connectionFile);
+                    db.OpenConnection();
+                    table = db.GetFeatureClassTable();
                     // Any exception is swallowed and null is returned, which leaves the grid
                     // empty. The connection is closed in finally in every case.
-                    return _table.DefaultView;
+                    return table.DefaultView;
                 }
             }
             catch (Exception)
@@ -503,7 +503,7 @@ namespace Seldanix.GISquirrel
             finally
             {
                 // The connection is closed even when loading fails partway.
-                if (_db != null) _db.CloseConnection();
+                if (db != null) db.CloseConnection();
             }
 
             return null;
@@ -540,22 +540,22 @@ namespace Seldanix.GISquirrel
         }
         private void CloseFeatureClassNewWindow(DbFeatureClass dbFClass, string originalFeatureClassName, ESRI.ArcGIS.Carto.IGeoFeatureLayer geoFeatureLayer, bool addLayerToMap, ImportMethodEnum importmethod)
         {
-            DbBaseClass _db = null;
+            DbBaseClass db = null;
             try
             {
                 if (dbFClass != null)
                 {
-                    _db = DbFactory.CreateDb(dbFClass.ConnectionFile);
-                    _db.OpenConnection();
+                    db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                    db.OpenConnection();
 
                     //Check whether feature class already exisits
-                    if (_db.CountFeatureClass(dbFClass) > 0)
+                    if (db.CountFeatureClass(dbFClass) > 0)
                     {
                         MessageBox.Show(string.Format("Feature class '{0}' already exists.", dbFClass.Name), Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                     else
                     {
-                        _db.InsertFeatureClass(dbFClass);
+                        db.InsertFeatureClass(dbFClass);
                     }
                 }
                 // Unlike the edit path, the new window closes even when the name already exists,
@@ -575,7 +575,7 @@ namespace Seldanix.GISquirrel
             }
             finally
             {
-                if (_db != null) _db.CloseConnection();
+                if (db != null) db.CloseConnection();
             }
             // The list is reloaded after every close of the new window, including a cancel, where
             // dbFClass is null.
@@ -584,16 +584,16 @@ namespace Seldanix.GISquirrel
         }
         private void CloseFeatureClassEditWindow(DbFeatureClass dbFClass, string originalFeatureClassName, ESRI.ArcGIS.Carto.IGeoFeatureLayer geoFeatureLayer, bool addLayerToMap, ImportMethodEnum importMethod)
         {
-            DbBaseClass _db = null;
+            DbBaseClass db = null;
             try
             {
                 if (dbFClass != null)
                 {
-                    _db = DbFactory.CreateDb(dbFClass.ConnectionFile);
-                    _db.OpenConnection();
+                    db = DbFactory.CreateDb(dbFClass.ConnectionFile);
+                    db.OpenConnection();
 
                     //Check whether feature class already exisits
-                    if (_db.CountFeatureClass(dbFClass) > 0 && dbFClass.UnqualifiedName != originalFeatureClassName)
+                    if (db.CountFeatureClass(dbFClass) > 0 && dbFClass.UnqualifiedName != originalFeatureClassName)
                     {
                         MessageBox.Show(string.Format("A feature class named '{0}' already exists.", dbFClass.Name), Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Information);
                     }
@@ -602,7 +602,7 @@ namespace Seldanix.GISquirrel
                         // The window closes, and edits are flagged, only after a successful
                         // update. When the name conflicts, the window stays open so the user can
                         // correct it.
-                        _db.UpdateFeatureClass(dbFClass, originalFeatureClassName);
+                        db.UpdateFeatureClass(dbFClass, originalFeatureClassName);
                         _featureClassEditWindowViewModel.CloseFeatureClassWindowEvent -= CloseFeatureClassEditWindow;
                         _featureClassEditWindow.Close();
                         _editsMade = true;
@@ -620,7 +620,7 @@ namespace Seldanix.GISquirrel
             }
             finally
             {
-                if (_db != null) _db.CloseConnection();
+                if (db != null) db.CloseConnection();
             }
             // The list is reloaded after an edit window closes and also after a rejected rename.
             _featureClasses = null;

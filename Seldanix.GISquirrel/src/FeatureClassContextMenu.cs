@@ -139,18 +139,18 @@ namespace Seldanix.GISquirrel
 
                 if (fc != null)
                 {
-                    var importWindow = new LoadDataWindow();
-                    importWindow.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
+                    var loadDataWindow = new LoadDataWindow();
+                    loadDataWindow.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
 
-                    var importWindowViewModel = new LoadDataViewModel(this._app, fc.Dataset);
-                    importWindow.DataContext = importWindowViewModel;
+                    var loadDataViewModel = new LoadDataViewModel(this._app, fc.Dataset);
+                    loadDataWindow.DataContext = loadDataViewModel;
 
                     // Raised with the chosen sources, field map and where clause; null or empty
                     // sources mean nothing is loaded.
-                    importWindowViewModel.CloseLoadDataWindowEvent +=
+                    loadDataViewModel.CloseLoadDataWindowEvent +=
                         ((List<string> dataSources, Dictionary<string, string> fieldMap, string whereClause) =>
                         {
-                            importWindow.Close();
+                            loadDataWindow.Close();
 
                             if (fc.DbFeatureClass != null && dataSources != null && dataSources.Any())
                             {
@@ -159,10 +159,10 @@ namespace Seldanix.GISquirrel
                             }
                         });
 
-                    WindowInteropHelper windowInteropHelper = new WindowInteropHelper(importWindow);
+                    WindowInteropHelper windowInteropHelper = new WindowInteropHelper(loadDataWindow);
                     windowInteropHelper.Owner = new IntPtr(_app.hWnd);
                     // Modal, so the catalog stays blocked until loading ends.
-                    importWindow.ShowDialog();
+                    loadDataWindow.ShowDialog();
                 }
             }
         }
@@ -251,17 +251,17 @@ namespace Seldanix.GISquirrel
                         // Read from the application selection, while the count comes from the
                         // catalog selection.
                         var enumGxObject = this._arcCatApp.Selection.SelectedObjects;
-                        GxGisqDatasetClass datasetClass2 = enumGxObject.Next() as GxGisqDatasetClass;
-                        if (datasetClass2 != null)
+                        GxGisqDatasetClass selectedDatasetClass = enumGxObject.Next() as GxGisqDatasetClass;
+                        if (selectedDatasetClass != null)
                         {
-                            datasetClass2.ContextMenuCall = true;
+                            selectedDatasetClass.ContextMenuCall = true;
                         }
                         IGxObject gxObject;
                         while ((gxObject = enumGxObject.Next()) != null)
                         {
-                            if ((datasetClass2 = (gxObject as GxGisqDatasetClass)) != null)
+                            if ((selectedDatasetClass = (gxObject as GxGisqDatasetClass)) != null)
                             {
-                                datasetClass2.ContextMenuCall = true;
+                                selectedDatasetClass.ContextMenuCall = true;
                             }
                         }
                         break;

@@ -580,14 +580,14 @@ namespace Seldanix.GISquirrel
                     {
                         ISpatialReferenceDialog spatialReferenceDialog = new SpatialReferenceDialogClass();
                         // Returns null when the dialog yields no spatial reference.
-                        ISpatialReference3 srid = spatialReferenceDialog.DoModalCreate(true, false, false, _app.hWnd) as ISpatialReference3;
-                        if (srid != null)
+                        ISpatialReference3 spatialReference = spatialReferenceDialog.DoModalCreate(true, false, false, _app.hWnd) as ISpatialReference3;
+                        if (spatialReference != null)
                         {
                             // A factory code of 0 means a custom system that cannot be rebuilt by
                             // code, so the choice falls back to unknown.
-                            if (srid.FactoryCode == 0)
+                            if (spatialReference.FactoryCode == 0)
                             {
-                                MessageBox.Show(string.Format("'{0}' is not a built-in ArcGIS coordinate system.", srid.Name),
+                                MessageBox.Show(string.Format("'{0}' is not a built-in ArcGIS coordinate system.", spatialReference.Name),
                                     Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);
                                 // No property change is raised on this path, so the view may keep
                                 // showing the old value.
@@ -595,7 +595,7 @@ namespace Seldanix.GISquirrel
                             }
                             else
                             {
-                                this.SpatialReference = srid;
+                                this.SpatialReference = spatialReference;
                                 OnPropertyChanged("SpatialReference");
                             }
                         }

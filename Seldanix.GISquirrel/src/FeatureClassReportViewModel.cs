@@ -60,7 +60,7 @@ namespace Seldanix.GISquirrel {
                 if (string.IsNullOrEmpty(_reportText)) {
                     _reportText = GetReportText();
                 }
-                return _reportText.ToString();
+                return _reportText;
             }
         }
 
@@ -71,7 +71,7 @@ namespace Seldanix.GISquirrel {
 		private string GetReportText() {
 			var message = new StringBuilder();
             IDataReader dr = null;
-            DbBaseClass dbp = null;
+            DbBaseClass db = null;
 
             try {
                 message.AppendLine("Feature Class definition");
@@ -90,18 +90,18 @@ namespace Seldanix.GISquirrel {
                 message.AppendLine();
                 message.AppendLine("Features stored in feature class");
 
-                dbp = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
+                db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
                 // The reader and the connection are closed in finally, also after an error.
-                dbp.OpenConnection();
+                db.OpenConnection();
 
-                var fCount = dbp.FeatureCount(_dbFeatureClass);
+                var fCount = db.FeatureCount(_dbFeatureClass);
                 // FeatureCount signals failure with -1 rather than throwing, so the report states
                 // the error and carries on.
                 message.AppendLine("\tTotal number of features: " + (fCount != -1 ? fCount.ToString() : "(Error counting features.)"));
                 
                 // A null reader means the grouped count is not available, and the section is
                 // skipped without a heading.
-                dr = dbp.FeatureCountByGeometryType(_dbFeatureClass);
+                dr = db.FeatureCountByGeometryType(_dbFeatureClass);
                 if (dr != null) {
                     message.AppendLine("\tBy geometry type...");
                     while (dr.Read()) {
@@ -112,7 +112,7 @@ namespace Seldanix.GISquirrel {
                     dr.Close();
                 }
 
-                dr = dbp.FeatureCountBySrid(_dbFeatureClass);
+                dr = db.FeatureCountBySrid(_dbFeatureClass);
                 if (dr != null) {
                     message.AppendLine("\tBy spatial reference...");
                     while (dr.Read()) {
@@ -122,7 +122,7 @@ namespace Seldanix.GISquirrel {
                     dr.Close();
                 }
 
-                var env = dbp.Envelope(_dbFeatureClass);
+                var env = db.Envelope(_dbFeatureClass);
                 // An empty envelope is reported as an extent error instead of printing undefined
                 // bounds.
                 if (env.IsEmpty) {
@@ -143,7 +143,7 @@ namespace Seldanix.GISquirrel {
             }
             finally {
                 dr?.Close();
-                dbp?.CloseConnection();
+                db?.CloseConnection();
             }
 		}
 

@@ -30,14 +30,14 @@ namespace Seldanix.GISquirrel
 
         private IWkb _wkb;
 
-        public GISquirrelCursor(IFields fields, IFIDSet oids, Array fieldMap, IEnvelope queryEnv, DbFeatureClass dataset, string whereClause)
+        public GISquirrelCursor(IFields fields, IFIDSet oids, Array fieldMap, IEnvelope queryEnv, DbFeatureClass dbFeatureClass, string whereClause)
         {
             try
             {
                 _isFinished = false;
                 _fields = fields;
                 _fieldMap = fieldMap;
-                _dbFeatureClass = dataset;
+                _dbFeatureClass = dbFeatureClass;
 
                 // Must run before the database is opened below, because it is the call that
                 // creates _db.
@@ -51,7 +51,7 @@ namespace Seldanix.GISquirrel
 
                     _db.OpenConnection();
 
-                    _dataReader = _db.ReadData(dataset, fieldsToSelect, queryEnv, oids, whereClause);
+                    _dataReader = _db.ReadData(dbFeatureClass, fieldsToSelect, queryEnv, oids, whereClause);
                 }
 
                 // Moves to the first record so QueryValues and QueryShape can read it; an empty

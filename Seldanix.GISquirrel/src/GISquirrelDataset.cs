@@ -139,10 +139,10 @@ namespace Seldanix.GISquirrel
     {
       try
       {
-        IObjectClassDescription instance = new FeatureClassDescriptionClass();
+        IObjectClassDescription classDescription = new FeatureClassDescriptionClass();
         // Starts from the standard OID and Shape fields so they sit at indexes 0 and 1, as
         // get_OIDFieldIndex and get_ShapeFieldIndex assume.
-        _fields = instance.RequiredFields;
+        _fields = classDescription.RequiredFields;
         IFieldsEdit editFields = _fields as IFieldsEdit;
 
         DbBaseClass db = DbFactory.CreateDb(_dbFeatureClass.ConnectionFile);
@@ -195,9 +195,9 @@ namespace Seldanix.GISquirrel
           // The shape field is looked up by the fixed name returned by ShapeFieldName, so the
           // required-fields template must keep that name; a -1 from FindField would make get_Field
           // fail and the whole call returns null.
-          IField editField = _fields.get_Field(_fields.FindField(ShapeFieldName));
-          IFieldEdit fieldEdit = (IFieldEdit)editField;
-          IGeometryDefEdit geomDefEdit = editField.GeometryDef as IGeometryDefEdit;
+          IField shapeField = _fields.get_Field(_fields.FindField(ShapeFieldName));
+          IFieldEdit fieldEdit = (IFieldEdit)shapeField;
+          IGeometryDefEdit geomDefEdit = shapeField.GeometryDef as IGeometryDefEdit;
           geomDefEdit.GeometryType = _dbFeatureClass.GeometryType;
           // get the SpatialReference of the feature class
           ISpatialReference spatialRef = _dbFeatureClass.SpatialReference;
@@ -250,12 +250,12 @@ namespace Seldanix.GISquirrel
         // OID and Shape; otherwise the collection is returned unvalidated.
         if (fields.FieldCount != columnNames.Count + 2 /*OID & Shape*/)
           return fields;
-        FieldCheckerClass fc = new FieldCheckerClass();
-        IWorkspace mWorkspace = (IWorkspace)((IName)((IWorkspaceFactory)new InMemoryWorkspaceFactoryClass()).Create("", "FieldTestWS", null, 0)).Open();
-        fc.ValidateWorkspace = mWorkspace;
+        FieldCheckerClass fieldChecker = new FieldCheckerClass();
+        IWorkspace memoryWorkspace = (IWorkspace)((IName)((IWorkspaceFactory)new InMemoryWorkspaceFactoryClass()).Create("", "FieldTestWS", null, 0)).Open();
+        fieldChecker.ValidateWorkspace = memoryWorkspace;
         IEnumFieldError enumFieldError = null;
         IFields outFields = null;
-        fc.Validate(fields, out enumFieldError, out outFields);
+        fieldChecker.Validate(fields, out enumFieldError, out outFields);
         // Field checker output keeps the input order, so output field i corresponds to
         // columnNames[i - 2] after the OID and Shape fields; the alias keeps the original column
         // name when validation renamed the field.
@@ -333,7 +333,7 @@ namespace Seldanix.GISquirrel
         if (id > -1)
         {
           fidSet = new FIDSetClass();
-          ((IFIDSet)fidSet).Add(id);
+          fidSet.Add(id);
         }
         return new GISquirrelCursor(get_Fields(classIndex), fidSet, (Array)fieldMap, null, _dbFeatureClass, null);
       }
@@ -493,15 +493,15 @@ namespace Seldanix.GISquirrel
           IFieldsEdit fields = new FieldsClass();
           fields.FieldCount = item.Value.Value.Length;
           int count = 0;
-          foreach (var field in item.Value.Value)
+          foreach (var columnName in item.Value.Value)
           {
             // _fields is only set by get_Fields, so index lookup requires get_Fields to have run
             // first on this instance.
-            int findIndex = _fields.FindField(field);
-            if ((findIndex != -1) && (field != _dbFeatureClass.GeometryColumn))
+            int findIndex = _fields.FindField(columnName);
+            if ((findIndex != -1) && (columnName != _dbFeatureClass.GeometryColumn))
             {
-              IField field1 = _fields.get_Field(findIndex);
-              fields.set_Field(count++, field1);
+              IField field = _fields.get_Field(findIndex);
+              fields.set_Field(count++, field);
             }
             else
               fields.FieldCount = fields.FieldCount - 1;

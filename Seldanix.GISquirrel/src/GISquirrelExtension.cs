@@ -229,12 +229,12 @@ namespace Seldanix.GISquirrel
                     dbFClass.UnqualifiedName.Replace(".", "_") + "_" + Resources.EditLayerSuffix, fields, null, null,
                     esriFeatureType.esriFTSimple, source.ShapeFieldName, string.Empty);
                 var ids = new Dictionary<int, int>();
-                int lockedBy = source.FindField(Resources.LockedByColumn);
+                int lockedByIndex = source.FindField(Resources.LockedByColumn);
                 IFeatureCursor cursor = source.Search(null, false);
                 for (IFeature feature = cursor.NextFeature(); feature != null; feature = cursor.NextFeature())
                 {
                     // Only the rows this user holds are edited.
-                    if ((selection != null && !selectedIds.Contains(feature.OID)) || !db.UserName.Equals(feature.get_Value(lockedBy) as string))
+                    if ((selection != null && !selectedIds.Contains(feature.OID)) || !db.UserName.Equals(feature.get_Value(lockedByIndex) as string))
                         continue;
                     IFeature copy = editFClass.CreateFeature();
                     for (int i = 0; i < fields.FieldCount; i++)
@@ -282,7 +282,7 @@ namespace Seldanix.GISquirrel
             DbBaseClass db = DbFactory.CreateDb(dbFClass.ConnectionFile);
             string lengthField = editFClass.LengthField == null ? null : editFClass.LengthField.Name;
             string areaField = editFClass.AreaField == null ? null : editFClass.AreaField.Name;
-            bool editedBy = editFClass.FindField(Resources.LastEditedByColumn) != -1, editedDate = editFClass.FindField(Resources.LastEditedDateColumn) != -1;
+            bool insertLastEditedBy = editFClass.FindField(Resources.LastEditedByColumn) != -1, insertLastEditedDate = editFClass.FindField(Resources.LastEditedDateColumn) != -1;
             db.OpenConnection();
             try
             {
@@ -297,21 +297,21 @@ namespace Seldanix.GISquirrel
                             IFeature feature = null;
                             db.CreateBulkUpdateTables(dbFClass, out insertTable, out updateTable, out deleteTable);
                             foreach (int id in changes.InsertedIds.Keys)
-                                db.InsertFeature(dbFClass, insertTable, feature = editFClass.GetFeature(id), true, null, lengthField, areaField, editedBy, editedDate);
+                                db.InsertFeature(dbFClass, insertTable, feature = editFClass.GetFeature(id), true, null, lengthField, areaField, insertLastEditedBy, insertLastEditedDate);
                             foreach (int id in changes.UpdatedIds.Keys)
-                                db.InsertFeature(dbFClass, updateTable, feature = editFClass.GetFeature(id), true, ids[id], lengthField, areaField, editedBy, editedDate);
+                                db.InsertFeature(dbFClass, updateTable, feature = editFClass.GetFeature(id), true, ids[id], lengthField, areaField, insertLastEditedBy, insertLastEditedDate);
                             foreach (int id in changes.DeletedIds.Keys)
                                 db.InsertFeature(dbFClass, deleteTable, feature = original.FeatureClass.GetFeature(ids[id]), true, ids[id], lengthField, areaField, false, false);
-                            db.BulkUpdate(dbFClass, insertTable, updateTable, deleteTable, feature, lengthField, areaField, true, editedBy, editedDate);
+                            db.BulkUpdate(dbFClass, insertTable, updateTable, deleteTable, feature, lengthField, areaField, true, insertLastEditedBy, insertLastEditedDate);
                         }
                         else
                         {
                             foreach (int id in changes.DeletedIds.Keys)
                                 db.DeleteFeature(dbFClass, ids[id]);
                             foreach (int id in changes.UpdatedIds.Keys)
-                                db.UpdateFeature(dbFClass, null, ids[id], editFClass.GetFeature(id), lengthField, areaField, editedBy, editedDate);
+                                db.UpdateFeature(dbFClass, null, ids[id], editFClass.GetFeature(id), lengthField, areaField, insertLastEditedBy, insertLastEditedDate);
                             foreach (int id in changes.InsertedIds.Keys)
-                                db.InsertFeature(dbFClass, null, editFClass.GetFeature(id), false, null, lengthField, areaField, editedBy, editedDate);
+                                db.InsertFeature(dbFClass, null, editFClass.GetFeature(id), false, null, lengthField, areaField, insertLastEditedBy, insertLastEditedDate);
                         }
                         db.CommitTransaction();
                     }

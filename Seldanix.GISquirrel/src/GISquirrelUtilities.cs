@@ -148,7 +148,7 @@ namespace Seldanix.GISquirrel
                     {
                         // A copy is made so the source layer's renderer and settings are reused
                         // without changing the layer already in the map.
-                        featureLayer = fLayer == null ? featureLayer = new FeatureLayerClass() : (IGeoFeatureLayer)((IObjectCopy)new ObjectCopyClass()).Copy(fLayer);
+                        featureLayer = fLayer == null ? new FeatureLayerClass() : (IGeoFeatureLayer)((IObjectCopy)new ObjectCopyClass()).Copy(fLayer);
                         featureLayer.Name = dbFClass.Name;
                         featureLayer.FeatureClass = (IFeatureClass)dataset;
                         featureLayer.Visible = true;
@@ -216,7 +216,7 @@ namespace Seldanix.GISquirrel
                 // subclasses are not matched.
                 Type workspaceFactoryType = _assemblyTypes
                     .Where(t => t.BaseType == typeof(GISquirrelWorkspaceFactory))
-                    .Where(t2 => t2.GetCustomAttributes(typeof(DatabaseTypeAttribute), true).Any(a =>
+                    .Where(t => t.GetCustomAttributes(typeof(DatabaseTypeAttribute), true).Any(a =>
                             ((DatabaseTypeAttribute)a).DbType == connFile.DatabaseType
                         )
                     )
@@ -226,7 +226,7 @@ namespace Seldanix.GISquirrel
                 {
                     UID uid = ((GISquirrelWorkspaceFactory)Activator.CreateInstance(workspaceFactoryType)).WorkspaceFactoryTypeID;
                     // The UID value is a braced GUID string, which the Guid constructor accepts.
-                    Guid guid = new Guid(((System.Object)((IUID)uid).Value).ToString());
+                    Guid guid = new Guid(uid.Value.ToString());
                     string progId;
                     GISquirrelUtilities.ProgIDFromCLSID(ref guid, out progId);
 

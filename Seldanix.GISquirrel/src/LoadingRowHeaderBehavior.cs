@@ -18,10 +18,10 @@ namespace Seldanix.GISquirrel
                 {
                     // While the behaviour is detached, nothing is hooked here; OnAttached
                     // subscribes on its own.
-                    var re = d as LoadingRowHeaderBehavior;
+                    var behavior = d as LoadingRowHeaderBehavior;
 
                     // Remove the LoadingRow handler for the old template
-                    if (re.AssociatedObject != null)
+                    if (behavior.AssociatedObject != null)
                     {
                         // Removing the old handler before adding the new one keeps a single
                         // subscription when the template changes. If OldValue was null, the
@@ -29,13 +29,13 @@ namespace Seldanix.GISquirrel
                         // makes it fire twice.
                         if (e.OldValue != null)
                         {
-                            re.AssociatedObject.LoadingRow -= re.OnLoadingRow;
+                            behavior.AssociatedObject.LoadingRow -= behavior.OnLoadingRow;
                         }
 
                         // Add the LoadingRow handler for the new template
                         if (e.NewValue is DataTemplate)
                         {
-                            re.AssociatedObject.LoadingRow += re.OnLoadingRow;
+                            behavior.AssociatedObject.LoadingRow += behavior.OnLoadingRow;
                         }
                     }
                 }));
