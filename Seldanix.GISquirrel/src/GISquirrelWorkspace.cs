@@ -97,19 +97,19 @@ namespace Seldanix.GISquirrel
         }
         public void set_Metadata(string localName, IPropertySet Metadata)
         {
-            IXmlPropertySet2 xmlPropStde = null;
+            IXmlPropertySet2 xmlMetadata = null;
             // Builds a feature class only to get the unqualified table name used as the metadata
             // key.
             var fc = new DbFeatureClass(_connectionFile, localName);
             // Assumes the incoming property set also implements IXmlPropertySet2; otherwise this
             // cast throws InvalidCastException.
-            xmlPropStde = (IXmlPropertySet2)Metadata;
-            xmlPropStde.GetXml(string.Empty);
+            xmlMetadata = (IXmlPropertySet2)Metadata;
+            xmlMetadata.GetXml(string.Empty);
             var db = DbFactory.CreateDb(_connectionFile);
             db.OpenConnection();
             try
             {
-                db.SetMetadata(fc.UnqualifiedName, xmlPropStde.GetXml(string.Empty));
+                db.SetMetadata(fc.UnqualifiedName, xmlMetadata.GetXml(string.Empty));
             }
             finally
             {

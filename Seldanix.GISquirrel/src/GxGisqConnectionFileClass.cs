@@ -48,7 +48,7 @@ namespace Seldanix.GISquirrel
         private UID m_CtxMenu = null;
         private bool m_IsValid = false;
         private IXmlPropertySet2 m_XmlPropSet = null;
-        private bool m_CallerIsAfxWindow;
+        private bool m_CallerIsNotAfxWindow;
         /// <summary>
         /// Holds the message from the last failed SetNames. Connect reports it as the connection
         /// error when the item is not valid.
@@ -383,9 +383,9 @@ namespace Seldanix.GISquirrel
                         // Check if Metadata Import or Find... windows are activated
                         if (!lpClassName.ToString().StartsWith("Afx:", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            m_CallerIsAfxWindow = true;
+                            m_CallerIsNotAfxWindow = true;
                             Connect();
-                            m_CallerIsAfxWindow = false;
+                            m_CallerIsNotAfxWindow = false;
                         }
                     }
                 }
@@ -783,7 +783,7 @@ namespace Seldanix.GISquirrel
                         dataset.DatasetName = dsName;
 
                         // Get the GxObject
-                        IGxObject gxObject = dataset as IGxObject;
+                        IGxObject gxObject = dataset;
                         gxObject.Attach(this, m_Catalog);
 
                         // Add the child
@@ -802,7 +802,7 @@ namespace Seldanix.GISquirrel
                         // user's dataset selection is kept.
                         if (selObj == null)
                         {
-                            if (m_CallerIsAfxWindow)
+                            if (m_CallerIsNotAfxWindow)
                             {
                                 m_Catalog.Selection.SetLocation(this, null);
                                 application.TreeView.ExpandSelection(application.Selection);

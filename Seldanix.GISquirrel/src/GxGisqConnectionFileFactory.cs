@@ -199,8 +199,8 @@ namespace Seldanix.GISquirrel
                         }
                         // Only files in the settings folder that the connections folder does not
                         // already list are added; paths are compared by exact string.
-                        var except = fileNames.Except(connFiles).ToList();
-                        if (except.Any())
+                        var unlistedFiles = fileNames.Except(connFiles).ToList();
+                        if (unlistedFiles.Any())
                         {
                             // Events are unhooked while adding, since ObjectAdded and
                             // ObjectRefreshed would otherwise re-enter this sync; finally restores
@@ -208,7 +208,7 @@ namespace Seldanix.GISquirrel
                             UnWireEvents();
                             try
                             {
-                                foreach (var file in except)
+                                foreach (var file in unlistedFiles)
                                 {
                                     var gxObj = new GxGisqConnectionFileClass(file);
                                     dbConnFolder.AddChild(gxObj);
@@ -236,15 +236,15 @@ namespace Seldanix.GISquirrel
             gxObject = null;
             if (!string.IsNullOrEmpty(fullName) && m_Catalog != null)
             {
-                int dummy;
-                var catalogUiObject = m_Catalog.GetObjectFromFullName(fullName, out dummy) ??
+                int resultCount;
+                var catalogUiObject = m_Catalog.GetObjectFromFullName(fullName, out resultCount) ??
                                       ((IGxApplication) GISquirrelExtension.Application).Catalog.
-                                      GetObjectFromFullName(fullName, out dummy);
+                                      GetObjectFromFullName(fullName, out resultCount);
                 if (catalogUiObject != null)
                 {
                     // The out count tells what was returned: 0 shows a warning and fails, 1 is a
                     // single object, more gives an enumerator whose first item is taken.
-                    switch (dummy)
+                    switch (resultCount)
                     {
                         case 0:
                             MessageBox.Show($"Failed to open dataset '{fullName}'.", Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -53,8 +53,8 @@ namespace Seldanix.GISquirrel
             {
                 // A double-click runs the command when the list has no scroll bar or the click did
                 // not start on a scroll bar, so fast scrolling does not trigger it.
-                ScrollBar sb = WpfHelpers.GetVisualChild<ScrollBar>(lb) as ScrollBar;
-                var scrollBarEventOrigin = WpfHelpers.GetVisualParent<ScrollBar>(e.OriginalSource as UIElement) as ScrollBar;
+                ScrollBar sb = WpfHelpers.GetVisualChild<ScrollBar>(lb);
+                var scrollBarEventOrigin = WpfHelpers.GetVisualParent<ScrollBar>(e.OriginalSource as UIElement);
                 if (sb == null || scrollBarEventOrigin == null)
                 {
                     ICommand command = (ICommand)lb.GetValue(ListBoxDoubleClickCommandProperty);

@@ -393,7 +393,7 @@ namespace Seldanix.GISquirrel
                 }
                 // Sources are grouped by the class id of their workspace factory. CanLoadQuery
                 // lets a filter be used only while every source shares one such id.
-                string clsid = ((UID)((IDataset)fClass).Workspace.WorkspaceFactory.GetClassID()).Value.ToString();
+                string clsid = ((IDataset)fClass).Workspace.WorkspaceFactory.GetClassID().Value.ToString();
                 List<string> datasets;
                 if(_sourceWsTypes.TryGetValue(clsid, out datasets))
                 {
@@ -583,14 +583,14 @@ namespace Seldanix.GISquirrel
             if (fClass != null)
             {
                 IField field;
-                IFields _fldsFC = fClass.Fields;
+                IFields classFields = fClass.Fields;
                 int shapeLengthIndex = -1;
                 try
                 {
-                    var f = fClass.LengthField;
-                    if (f != null)
+                    var lengthField = fClass.LengthField;
+                    if (lengthField != null)
                     {
-                        shapeLengthIndex = _fldsFC.FindField(f.Name);
+                        shapeLengthIndex = classFields.FindField(lengthField.Name);
                     }
                 }
                 catch
@@ -601,10 +601,10 @@ namespace Seldanix.GISquirrel
                 int shapeAreaIndex = -1;
                 try
                 {
-                    var a = fClass.AreaField;
-                    if (a != null)
+                    var areaField = fClass.AreaField;
+                    if (areaField != null)
                     {
-                        shapeAreaIndex = _fldsFC.FindField(a.Name);
+                        shapeAreaIndex = classFields.FindField(areaField.Name);
                     }
                 }
                 catch
@@ -612,9 +612,9 @@ namespace Seldanix.GISquirrel
                     shapeAreaIndex = -1;
                 }
 
-                for (int idx = 0; idx < _fldsFC.FieldCount; idx++)
+                for (int idx = 0; idx < classFields.FieldCount; idx++)
                 {
-                    field = _fldsFC.get_Field(idx);
+                    field = classFields.get_Field(idx);
                     // ObjectID, geometry, and the class's own length and area fields are left out.
                     // These are kept by the data source itself and cannot be loaded.
                     if (field.Type == esriFieldType.esriFieldTypeOID || field.Type == esriFieldType.esriFieldTypeGeometry || idx == shapeLengthIndex || idx == shapeAreaIndex)
