@@ -87,11 +87,11 @@ namespace Seldanix.GISquirrel
 
         private void OkCommandClick(object param)
         {
-            var dbType = Enum.GetName(typeof(DatabaseType), _dbType);
+            var dbTypeName = Enum.GetName(typeof(DatabaseType), _dbType);
             // The setting is saved only when the choice differs from the stored one.
-            if (!dbType.Equals(Properties.Settings.Default.LastUsedDatabaseType))
+            if (!dbTypeName.Equals(Properties.Settings.Default.LastUsedDatabaseType))
             {
-                Properties.Settings.Default.LastUsedDatabaseType = dbType;
+                Properties.Settings.Default.LastUsedDatabaseType = dbTypeName;
                 Properties.Settings.Default.Save();
             }
             // Reports the confirmed type to the listener, which closes the window.

@@ -66,20 +66,20 @@ namespace Seldanix.GISquirrel
                 }
                 catch
                 {
-                    byte[] feature = new byte[0];
+                    byte[] wkb = new byte[0];
                     try
                     {
                         // Last resorts use the platform's own WKB export, then re-encode it
-                        // through NetTopologySuite; feature starts empty so the final attempt
+                        // through NetTopologySuite; wkb starts empty so the final attempt
                         // always has an array.
-                        feature = (byte[])((IGeometryFactory3)new GeometryEnvironment()).CreateWkbVariantFromGeometry(geometry);
-                        return Microsoft.SqlServer.Types.SqlGeometry.STGeomFromWKB(new System.Data.SqlTypes.SqlBytes(feature), epsg);
+                        wkb = (byte[])((IGeometryFactory3)new GeometryEnvironment()).CreateWkbVariantFromGeometry(geometry);
+                        return Microsoft.SqlServer.Types.SqlGeometry.STGeomFromWKB(new System.Data.SqlTypes.SqlBytes(wkb), epsg);
                     }
                     catch
                     {
                         try
                         {
-                            return Microsoft.SqlServer.Types.SqlGeometry.STGeomFromWKB(new System.Data.SqlTypes.SqlBytes(GetWkbfromWkb(feature)), epsg);
+                            return Microsoft.SqlServer.Types.SqlGeometry.STGeomFromWKB(new System.Data.SqlTypes.SqlBytes(GetWkbfromWkb(wkb)), epsg);
                         }
                         catch { throw; }
                     }
@@ -93,7 +93,7 @@ namespace Seldanix.GISquirrel
         /// </summary>
         internal static byte[] ConvertEsriGeometryToWkb(IGeometry geometry, ISpatialReference spatialReference)
         {
-            byte[] feature = null;
+            byte[] wkb = null;
 
             try
             {
@@ -105,32 +105,32 @@ namespace Seldanix.GISquirrel
                 switch (geometry.GeometryType)
                 {
                     case esriGeometryType.esriGeometryPoint:
-                        feature = ConvertEsriPointToWkbPoint((IPoint)geometry);
+                        wkb = ConvertEsriPointToWkbPoint((IPoint)geometry);
                         break;
 
                     case esriGeometryType.esriGeometryMultipoint:
-                        feature = ConvertEsriMultiPointToWkbMultiPoint((IMultipoint)geometry);
+                        wkb = ConvertEsriMultiPointToWkbMultiPoint((IMultipoint)geometry);
                         break;
 
                     case esriGeometryType.esriGeometryPolyline:
                         // Will always output linestrings as MultiLineString because that closer reflects how ESRI structures polylines (with "segments"),
                         // even if the polyline is just a single segment.
                         // For safety, will always run Geometry.Generalize() to correct the Polyline into SQL format
-                        feature = ConvertEsriPolylineToWkbMultiLineString(true, (IPolyline4)geometry);
+                        wkb = ConvertEsriPolylineToWkbMultiLineString(true, (IPolyline4)geometry);
                         break;
 
                     case esriGeometryType.esriGeometryPolygon:
                         // Will output the Polygon as a MultiPolygon structure because ESRI structures polygons slightly
                         // differently to SQL ones.
                         // To be extra safe, will always run Geometry.Generalize() to correct the polygon into SQL format
-                        feature = ConvertEsriPolygonToWkbMultiPolygon(true, (IPolygon4)geometry);
+                        wkb = ConvertEsriPolygonToWkbMultiPolygon(true, (IPolygon4)geometry);
                         break;
 
                     default:
                         throw new Exception("Unsupported geometry type");
                 }
 
-                return feature;
+                return wkb;
             }
             catch { throw; }
         }
@@ -191,13 +191,13 @@ namespace Seldanix.GISquirrel
                 Buffer.BlockCopy(BitConverter.GetBytes(count), 0, wkb, 5, 4);
 
                 IPoint point;
-                int bcindx = 9;
+                int wkbIndx = 9;
 
                 for (int ptx = 0; ptx < count; ptx++)
                 {
                     point = pcoll.get_Point(ptx);
 
-                    ConvertEsriPointToWkb(ref point, ref bcindx, ref wkb);
+                    ConvertEsriPointToWkb(ref point, ref wkbIndx, ref wkb);
                 }
 
                 return wkb;
@@ -233,7 +233,7 @@ namespace Seldanix.GISquirrel
                         byte[] wkb = null;
                         wkb = new byte[0];
 
-                        IGeometry segment = geomCol.get_Geometry(0) as IGeometry;
+                        IGeometry segment = geomCol.get_Geometry(0);
                         ConvertEsriPolylineToWkbLineString(ref segment, ref wkbIndx, ref wkb);
 
                         return wkb;
@@ -286,7 +286,7 @@ namespace Seldanix.GISquirrel
 
                         for (int x = 0; x < segCount; x++)
                         {
-                            IGeometry segment = geomCol.get_Geometry(x) as IGeometry;
+                            IGeometry segment = geomCol.get_Geometry(x);
 
                             ConvertEsriPolylineToWkbLineString(ref segment, ref wkbIndx, ref wkb);
                         }
@@ -557,8 +557,8 @@ namespace Seldanix.GISquirrel
         }
 
         /// <summary>Enumerates the vertices in a point collection and writes them to a WKB datastream</summary>
-        private static void ConvertEsriPointCollectionToWkb<pc>(ref pc ptColl, ref int wkbOffset, ref byte[] wkb)
-            where pc : IPointCollection
+        private static void ConvertEsriPointCollectionToWkb<TPointCollection>(ref TPointCollection ptColl, ref int wkbOffset, ref byte[] wkb)
+            where TPointCollection : IPointCollection
         {
             IEnumVertex ptEnum = ptColl.EnumVertices;
             Point pt = new PointClass();
@@ -581,8 +581,8 @@ namespace Seldanix.GISquirrel
         /// Curves cannot go into WKB linestrings, so they are densified into straight segments,
         /// then resimplified and snapped to the grid.
         /// </summary>
-        private static void GeneralizeSegments<pc>(bool forceSimplify, ref pc segments)
-            where pc : IPolycurve
+        private static void GeneralizeSegments<TPolycurve>(bool forceSimplify, ref TPolycurve segments)
+            where TPolycurve : IPolycurve
         {
             ITopologicalOperator4 topOp4 = segments as ITopologicalOperator4;
             ITopologicalOperator3 topOp3 = null;
